@@ -243,7 +243,7 @@ public static class SubPanelHeaders
     {
         if (headers is not { Count: > 0 })
         {
-            return new SubPanelInfo();
+            return new SubPanelInfo { Title = string.Empty };
         }
         // Looks up by linear case-insensitive search, so it works whatever comparer the caller's
         // dictionary uses; a missing key gives null.
@@ -271,7 +271,7 @@ public static class SubPanelHeaders
 
         var info = new SubPanelInfo
         {
-            Title = title,
+            Title = title ?? string.Empty,
             HasUserInfo = hasInfo,
             Upload = upload,
             Download = download,
@@ -282,39 +282,38 @@ public static class SubPanelHeaders
             WebPageUrl = ParseLink(get(WebPageUrl)),
             Announce = Clip(DecodeText(get(Announce)), MaxAnnounce),
             AccountToken = ParseToken(get(AccountToken)),
-            AnnounceUrl = ParseSecureLink(get(AnnounceUrl))
+            AnnounceUrl = ParseSecureLink(get(AnnounceUrl)),
+            InfoText = infoText ?? infoText,
+            // Only the sub-info set carries a colour; legacy banner text is always shown with the info
+            // tone.
+            InfoTone = vpnText is not null ? ParseTone(get(SubInfoColor)) : ToneInfo,
+            // Button text is dropped when no valid link exists, so a button is never produced without
+            // a target.
+            InfoButtonText = infoButtonUrl is null ? null : ButtonText(infoButtonText),
+            InfoButtonUrl = infoButtonUrl,
+            ExpiryNotice = ParseFlag(get(SubExpire)),
+            ExpiryText = BannerTextOf(get(ExpiryBannerText)),
+            ExpiryButtonText = ButtonText(get(ExpiryBannerButtonText)),
+            ExpiryButtonUrl = ParseSecureLink(get(ExpiryBannerButtonUrl)) ?? ParseSecureLink(get(ExpiryBannerUrl)) ??
+                        ParseSecureLink(get(SubExpireButtonLink)),
+
+            // Unset or unrecognised flags default to false here, while ExpiryNotice above keeps null
+            // to mean "not specified".
+            Autoconnect = ParseFlag(get(Autoconnect)) ?? false,
+            AutoconnectType = ParseAutoconnectType(get(AutoconnectType)),
+            SortType = ParseSortType(get(SortType)) ?? ParseSortType(get(SortOrder)),
+            PingOnOpen = ParseFlag(get(PingOnOpen)) ?? false,
+            PingType = ParsePingType(get(PingType)),
+            CheckUrl = ParseCheckUrl(get(CheckUrl)),
+            // Either the update-always or the auto-update-open header turns this on; an explicit false
+            // in one does not cancel a true in the other.
+            UpdateOnOpen = ParseFlag(get(UpdateAlways)) == true ||
+                             ParseFlag(get(UpdateOnOpen)) == true,
+            NewUrl = ParseNewUrl(get(NewUrl)),
+            NewDomain = ParseNewDomain(get(NewDomain)),
+            HideSettings = ParseFlag(get(HideSettings)) ?? false,
+            HideUrl = ParseFlag(get(HideUrl)) ?? false
         };
-
-        info.InfoText = infoText ?? infoText;
-        // Only the sub-info set carries a colour; legacy banner text is always shown with the info
-        // tone.
-        info.InfoTone = vpnText is not null ? ParseTone(get(SubInfoColor)) : ToneInfo;
-        // Button text is dropped when no valid link exists, so a button is never produced without
-        // a target.
-        info.InfoButtonText = infoButtonUrl is null ? null : ButtonText(infoButtonText);
-        info.InfoButtonUrl = infoButtonUrl;
-        info.ExpiryNotice = ParseFlag(get(SubExpire));
-        info.ExpiryText = BannerTextOf(get(ExpiryBannerText));
-        info.ExpiryButtonText = ButtonText(get(ExpiryBannerButtonText));
-        info.ExpiryButtonUrl = ParseSecureLink(get(ExpiryBannerButtonUrl)) ?? ParseSecureLink(get(ExpiryBannerUrl)) ??
-                    ParseSecureLink(get(SubExpireButtonLink));
-
-        // Unset or unrecognised flags default to false here, while ExpiryNotice above keeps null
-        // to mean "not specified".
-        info.Autoconnect = ParseFlag(get(Autoconnect)) ?? false;
-        info.AutoconnectType = ParseAutoconnectType(get(AutoconnectType));
-        info.SortType = ParseSortType(get(SortType)) ?? ParseSortType(get(SortOrder));
-        info.PingOnOpen = ParseFlag(get(PingOnOpen)) ?? false;
-        info.PingType = ParsePingType(get(PingType));
-        info.CheckUrl = ParseCheckUrl(get(CheckUrl));
-        // Either the update-always or the auto-update-open header turns this on; an explicit false
-        // in one does not cancel a true in the other.
-        info.UpdateOnOpen = ParseFlag(get(UpdateAlways)) == true ||
-                         ParseFlag(get(UpdateOnOpen)) == true;
-        info.NewUrl = ParseNewUrl(get(NewUrl));
-        info.NewDomain = ParseNewDomain(get(NewDomain));
-        info.HideSettings = ParseFlag(get(HideSettings)) ?? false;
-        info.HideUrl = ParseFlag(get(HideUrl)) ?? false;
 
         return info;
     }

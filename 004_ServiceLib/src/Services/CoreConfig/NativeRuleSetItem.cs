@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Reactive;
-using ReactiveUI.Fody.Helpers;
 using ServiceLib.Models.Configs;
 
 namespace ServiceLib.Services.CoreConfig;

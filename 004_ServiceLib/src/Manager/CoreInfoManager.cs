@@ -1,0 +1,63 @@
+namespace ServiceLib.Manager;
+
+/// <summary>
+/// The cores the app knows and where their programs are found.
+/// </summary>
+public sealed class CoreInfoManager
+{
+    private static readonly Lazy<CoreInfoManager> _instance = new(() => new());
+    public static CoreInfoManager Instance => _instance.Value;
+
+    private readonly List<CoreInfo> _coreInfo =
+    [
+        new() { CoreType = ECoreType.Xray, CoreExes = ["xray", "v2ray"], Arguments = "run -c {0}" },
+        new() { CoreType = ECoreType.v2fly, CoreExes = ["v2ray"], Arguments = "-config {0}" },
+        new() { CoreType = ECoreType.v2fly_v5, CoreExes = ["v2ray"], Arguments = "run -c {0} -format jsonv5" },
+        new() { CoreType = ECoreType.sing_box, CoreExes = ["sing-box"], Arguments = "run -c {0} --disable-color" },
+        new() { CoreType = ECoreType.mieru, CoreExes = ["mieru"], Arguments = "run -c {0}" },
+        new() { CoreType = ECoreType.velocore, CoreExes = ["velocore"], Arguments = "-f {0}" },
+        new() { CoreType = ECoreType.aether, CoreExes = ["aether"], Arguments = "{0}" },
+    ];
+
+    public IEnumerable<CoreInfo> GetCoreInfo() => _coreInfo;
+
+    public CoreInfo? GetCoreInfo(ECoreType coreType) => _coreInfo.FirstOrDefault(t => t.CoreType == coreType);
+
+    /// <summary>
+    /// The core's program: in the bin folder, in its core folder, or on the PATH; empty with a
+    /// message when none is found.
+    /// </summary>
+    public string GetCoreExecFile(CoreInfo? coreInfo, out string msg)
+    {
+        msg = string.Empty;
+        if (coreInfo?.CoreExes is null)
+        {
+            msg = ResUI.FailedToRunCore;
+            return string.Empty;
+        }
+        foreach (var name in coreInfo.CoreExes)
+        {
+            var exe = Utils.GetExeName(name);
+            foreach (var candidate in new[] { Utils.GetBinPath(exe, coreInfo.CoreType.ToString()), Utils.GetBinPath(exe) })
+            {
+                if (File.Exists(candidate))
+                {
+                    return candidate;
+                }
+            }
+        }
+        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        {
+            foreach (var name in coreInfo.CoreExes)
+            {
+                var candidate = Path.Combine(dir, Utils.GetExeName(name));
+                if (File.Exists(candidate))
+                {
+                    return candidate;
+                }
+            }
+        }
+        msg = $"{ResUI.FailedToRunCore}: {string.Join(", ", coreInfo.CoreExes)} ({Utils.GetBinPath(string.Empty, coreInfo.CoreType.ToString())})";
+        return string.Empty;
+    }
+}

@@ -1,0 +1,51 @@
+namespace ServiceLib.Services.CoreConfig;
+
+/// <summary>
+/// Writes the config file of the core a context names.
+/// </summary>
+public static class CoreConfigHandler
+{
+    private static readonly string _tag = "CoreConfigHandler";
+
+    /// <summary>
+    /// Builds the context's config and writes it to fileName; Data of the result holds the text.
+    /// </summary>
+    public static async Task<RetResult> GenerateClientConfig(CoreConfigContext context, string? fileName)
+    {
+        var result = new RetResult();
+        try
+        {
+            var node = context.Node;
+            if (node.ConfigType == EConfigType.Custom)
+            {
+                var file = File.Exists(node.Address) ? node.Address : Utils.GetConfigPath(node.Address);
+                if (!File.Exists(file))
+                {
+                    result.Msg = ResUI.FailedToRunCore;
+                    return result;
+                }
+                result.Data = await File.ReadAllTextAsync(file);
+                result.Success = true;
+            }
+            else
+            {
+                result = context.RunCoreType switch
+                {
+                    ECoreType.sing_box => new CoreConfigSingboxService(context).GenerateClientConfigContent(),
+                    _ => new CoreConfigV2rayService(context).GenerateClientConfigContent(),
+                };
+            }
+            if (result.Success && fileName.IsNotEmpty())
+            {
+                await File.WriteAllTextAsync(fileName, result.Data?.ToString());
+            }
+        }
+        catch (Exception ex)
+        {
+            Logging.SaveLog(_tag, ex);
+            result.Success = false;
+            result.Msg = ex.Message;
+        }
+        return result;
+    }
+}
