@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace ServiceLib.Common;
 
-public static class Extension
+public static partial class Extension
 {
     public static bool IsNullOrEmpty([NotNullWhen(false)] this string? value)
         => string.IsNullOrWhiteSpace(value);

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace ServiceLib.Common;
 
-public static class JsonUtils
+public static partial class JsonUtils
 {
     private static readonly string _tag = "JsonUtils";
 

@@ -3,7 +3,7 @@ namespace ServiceLib.Common;
 /// <summary>
 /// The app log: one file a day in the log folder.
 /// </summary>
-public static class Logging
+public static partial class Logging
 {
     private static readonly object _lock = new();
 

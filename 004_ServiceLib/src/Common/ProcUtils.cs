@@ -1,6 +1,6 @@
 namespace ServiceLib.Common;
 
-public static class ProcUtils
+public static partial class ProcUtils
 {
     private static readonly string _tag = "ProcUtils";
 

@@ -10,7 +10,7 @@ namespace ServiceLib.Common;
 /// <summary>
 /// Paths, versions, platform checks and the small text and network helpers every part uses.
 /// </summary>
-public static class Utils
+public static partial class Utils
 {
     private static readonly string _tag = "Utils";
 

@@ -3,7 +3,7 @@ namespace ServiceLib.Handler;
 /// <summary>
 /// Starts the app with the user's logon.
 /// </summary>
-public static class AutoStartupHandler
+public static partial class AutoStartupHandler
 {
     public static Task<bool> UpdateTask(Config config)
         => throw new NotImplementedException("pending: base services issue");

@@ -5,7 +5,7 @@ namespace ServiceLib.Helper;
 /// <summary>
 /// The app's SQLite store (sqlite-net) in the data folder.
 /// </summary>
-public sealed class SQLiteHelper
+public sealed partial class SQLiteHelper
 {
     private static readonly Lazy<SQLiteHelper> _instance = new(() => new());
     public static SQLiteHelper Instance => _instance.Value;

@@ -3,7 +3,7 @@ namespace ServiceLib.Manager;
 /// <summary>
 /// The cores the app knows and where their programs are found.
 /// </summary>
-public sealed class CoreInfoManager
+public sealed partial class CoreInfoManager
 {
     private static readonly Lazy<CoreInfoManager> _instance = new(() => new());
     public static CoreInfoManager Instance => _instance.Value;

@@ -3,7 +3,7 @@ namespace ServiceLib.Manager;
 /// <summary>
 /// The members of group profiles (groups, policy groups, chains), named by ChildItems.
 /// </summary>
-public static class GroupProfileManager
+public static partial class GroupProfileManager
 {
     /// <summary>
     /// The direct members of a group, in ChildItems order, and the group's protocol extras.

@@ -3,7 +3,7 @@ namespace ServiceLib.Manager;
 /// <summary>
 /// Messages for the user: short notices for the snackbar and lines for the log pane.
 /// </summary>
-public sealed class NoticeManager
+public sealed partial class NoticeManager
 {
     private static readonly Lazy<NoticeManager> _instance = new(() => new());
     public static NoticeManager Instance => _instance.Value;

@@ -3,7 +3,7 @@ namespace ServiceLib.Manager;
 /// <summary>
 /// The per-profile extras (delays, favourites), kept in memory and saved to the store.
 /// </summary>
-public sealed class ProfileExManager
+public sealed partial class ProfileExManager
 {
     private static readonly Lazy<ProfileExManager> _instance = new(() => new());
     public static ProfileExManager Instance => _instance.Value;

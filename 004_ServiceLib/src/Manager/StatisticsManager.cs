@@ -3,7 +3,7 @@ namespace ServiceLib.Manager;
 /// <summary>
 /// Polls the running core's traffic counters and reports the speed.
 /// </summary>
-public sealed class StatisticsManager
+public sealed partial class StatisticsManager
 {
     private static readonly Lazy<StatisticsManager> _instance = new(() => new());
     public static StatisticsManager Instance => _instance.Value;

@@ -1,6 +1,6 @@
 namespace ServiceLib.Services;
 
-public class DownloadResultEventArgs(bool success, string? msg) : EventArgs
+public partial class DownloadResultEventArgs(bool success, string? msg) : EventArgs
 {
     public bool Success { get; } = success;
     public string? Msg { get; } = msg;
@@ -9,7 +9,7 @@ public class DownloadResultEventArgs(bool success, string? msg) : EventArgs
 /// <summary>
 /// Downloads files and text, directly or through the local proxy.
 /// </summary>
-public sealed class DownloadService : IDisposable
+public sealed partial class DownloadService : IDisposable
 {
     public event EventHandler<DownloadResultEventArgs>? UpdateCompleted;
     public event ErrorEventHandler? Error;

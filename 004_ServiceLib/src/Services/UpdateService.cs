@@ -3,7 +3,7 @@ namespace ServiceLib.Services;
 /// <summary>
 /// Updates cores and geo files; the callback gets success and a message or the downloaded file.
 /// </summary>
-public class UpdateService(Config config, Func<bool, string, Task> updateFunc)
+public partial class UpdateService(Config config, Func<bool, string, Task> updateFunc)
 {
     private readonly Config _config = config;
     private readonly Func<bool, string, Task> _updateFunc = updateFunc;

@@ -3,7 +3,7 @@ namespace ServiceLib.Handler.Builder;
 /// <summary>
 /// Whether a core can run a node as it stands.
 /// </summary>
-public static class NodeValidator
+public static partial class NodeValidator
 {
     public static ValidatorResult Validate(ProfileItem item, ECoreType coreType)
     {

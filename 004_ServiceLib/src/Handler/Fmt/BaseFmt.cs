@@ -3,7 +3,7 @@ namespace ServiceLib.Handler.Fmt;
 /// <summary>
 /// Shared pieces of the share-link formats.
 /// </summary>
-public class BaseFmt
+public partial class BaseFmt
 {
     /// <summary>
     /// scheme://userInfo@address:port?query#remark; the remark comes already prefixed with "#".

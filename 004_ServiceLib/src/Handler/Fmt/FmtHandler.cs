@@ -3,7 +3,7 @@ namespace ServiceLib.Handler.Fmt;
 /// <summary>
 /// Share links to profiles and back, by scheme.
 /// </summary>
-public static class FmtHandler
+public static partial class FmtHandler
 {
     private static readonly string _tag = "FmtHandler";
 

@@ -3,7 +3,7 @@ namespace ServiceLib.Handler.SysProxy;
 /// <summary>
 /// Points the system proxy at the local port, or clears it.
 /// </summary>
-public static class SysProxyHandler
+public static partial class SysProxyHandler
 {
     public static Task<bool> UpdateSysProxy(Config config, bool forceDisable)
         => throw new NotImplementedException("pending: base services issue");

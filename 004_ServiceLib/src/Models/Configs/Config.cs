@@ -29,7 +29,7 @@ public partial class Config
 }
 
 [Serializable]
-public class CoreBasicItem
+public partial class CoreBasicItem
 {
     public bool LogEnabled { get; set; }
     public string Loglevel { get; set; } = "warning";
@@ -48,7 +48,7 @@ public class CoreBasicItem
 }
 
 [Serializable]
-public class TunModeItem
+public partial class TunModeItem
 {
     public bool EnableTun { get; set; }
     public bool AutoRoute { get; set; } = true;
@@ -87,7 +87,7 @@ public partial class GUIItem
 }
 
 [Serializable]
-public class SystemProxyItem
+public partial class SystemProxyItem
 {
     public ESysProxyType SysProxyType { get; set; } = ESysProxyType.ForcedClear;
     public string SystemProxyExceptions { get; set; } = string.Empty;
@@ -95,7 +95,7 @@ public class SystemProxyItem
 }
 
 [Serializable]
-public class SpeedTestItem
+public partial class SpeedTestItem
 {
     public int SpeedTestTimeout { get; set; } = 10;
     public string SpeedTestUrl { get; set; } = string.Empty;
@@ -104,14 +104,14 @@ public class SpeedTestItem
 }
 
 [Serializable]
-public class CheckUpdateItem
+public partial class CheckUpdateItem
 {
     public bool CheckPreReleaseUpdate { get; set; }
     public bool UpdateViaProxy { get; set; }
 }
 
 [Serializable]
-public class ConstItem
+public partial class ConstItem
 {
     public string? SubConvertUrl { get; set; }
     public string? GeoSourceUrl { get; set; }
@@ -120,7 +120,7 @@ public class ConstItem
 }
 
 [Serializable]
-public class SimpleDNSItem
+public partial class SimpleDNSItem
 {
     public bool? UseSystemHosts { get; set; }
     public bool? AddCommonHosts { get; set; }
@@ -130,13 +130,13 @@ public class SimpleDNSItem
 }
 
 [Serializable]
-public class ClashUIItem
+public partial class ClashUIItem
 {
     public ERuleMode RuleMode { get; set; } = ERuleMode.Rule;
 }
 
 [Serializable]
-public class RoutingBasicItem
+public partial class RoutingBasicItem
 {
     public string DomainStrategy { get; set; } = "AsIs";
     public string DomainStrategy4Singbox { get; set; } = string.Empty;
@@ -145,7 +145,7 @@ public class RoutingBasicItem
 }
 
 [Serializable]
-public class InItem
+public partial class InItem
 {
     public int LocalPort { get; set; } = 10808;
     public int? PreferredLocalPort { get; set; }
@@ -162,7 +162,7 @@ public class InItem
 }
 
 [Serializable]
-public class CoreTypeItem
+public partial class CoreTypeItem
 {
     public EConfigType ConfigType { get; set; }
     public ECoreType CoreType { get; set; }

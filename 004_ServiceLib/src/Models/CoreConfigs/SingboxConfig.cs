@@ -3,7 +3,7 @@ namespace ServiceLib.Models.CoreConfigs;
 /// <summary>
 /// The sing-box JSON config, with the JSON names as member names.
 /// </summary>
-public class SingboxConfig
+public partial class SingboxConfig
 {
     public Log4Sbox log { get; set; } = new();
     public Dns4Sbox? dns { get; set; }
@@ -13,14 +13,14 @@ public class SingboxConfig
     public Experimental4Sbox? experimental { get; set; }
 }
 
-public class Log4Sbox
+public partial class Log4Sbox
 {
     public bool? disabled { get; set; }
     public string level { get; set; } = "warn";
     public bool timestamp { get; set; } = true;
 }
 
-public class Dns4Sbox
+public partial class Dns4Sbox
 {
     public List<Server4Sbox> servers { get; set; } = [];
     public List<Rule4Sbox>? rules { get; set; }
@@ -28,7 +28,7 @@ public class Dns4Sbox
     public string? strategy { get; set; }
 }
 
-public class Server4Sbox
+public partial class Server4Sbox
 {
     public string tag { get; set; } = string.Empty;
     public string type { get; set; } = "udp";
@@ -37,7 +37,7 @@ public class Server4Sbox
     public string? detour { get; set; }
 }
 
-public class Inbound4Sbox
+public partial class Inbound4Sbox
 {
     public string type { get; set; } = "socks";
     public string tag { get; set; } = Global.InboundSocks;
@@ -53,13 +53,13 @@ public class Inbound4Sbox
     public List<User4Sbox>? users { get; set; }
 }
 
-public class User4Sbox
+public partial class User4Sbox
 {
     public string? username { get; set; }
     public string? password { get; set; }
 }
 
-public class Outbound4Sbox
+public partial class Outbound4Sbox
 {
     public string type { get; set; } = "direct";
     public string tag { get; set; } = Global.ProxyTag;
@@ -93,13 +93,13 @@ public class Outbound4Sbox
     public Multiplex4Sbox? multiplex { get; set; }
 }
 
-public class Obfs4Sbox
+public partial class Obfs4Sbox
 {
     public string? type { get; set; }
     public string? password { get; set; }
 }
 
-public class Tls4Sbox
+public partial class Tls4Sbox
 {
     public bool enabled { get; set; }
     public string? server_name { get; set; }
@@ -109,20 +109,20 @@ public class Tls4Sbox
     public Reality4Sbox? reality { get; set; }
 }
 
-public class Utls4Sbox
+public partial class Utls4Sbox
 {
     public bool enabled { get; set; }
     public string? fingerprint { get; set; }
 }
 
-public class Reality4Sbox
+public partial class Reality4Sbox
 {
     public bool enabled { get; set; }
     public string? public_key { get; set; }
     public string? short_id { get; set; }
 }
 
-public class Transport4Sbox
+public partial class Transport4Sbox
 {
     public string type { get; set; } = "ws";
     public string? path { get; set; }
@@ -131,21 +131,21 @@ public class Transport4Sbox
     public string? service_name { get; set; }
 }
 
-public class Multiplex4Sbox
+public partial class Multiplex4Sbox
 {
     public bool enabled { get; set; }
     public string? protocol { get; set; }
     public int? max_connections { get; set; }
 }
 
-public class Route4Sbox
+public partial class Route4Sbox
 {
     public bool? auto_detect_interface { get; set; }
     public List<Rule4Sbox> rules { get; set; } = [];
     public string? final { get; set; }
 }
 
-public class Rule4Sbox
+public partial class Rule4Sbox
 {
     public string? action { get; set; }
     public string? outbound { get; set; }
@@ -165,12 +165,12 @@ public class Rule4Sbox
     public bool? ip_is_private { get; set; }
 }
 
-public class Experimental4Sbox
+public partial class Experimental4Sbox
 {
     public ClashApi4Sbox? clash_api { get; set; }
 }
 
-public class ClashApi4Sbox
+public partial class ClashApi4Sbox
 {
     public string? external_controller { get; set; }
 }

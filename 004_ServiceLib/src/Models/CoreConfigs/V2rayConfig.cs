@@ -3,7 +3,7 @@ namespace ServiceLib.Models.CoreConfigs;
 /// <summary>
 /// The Xray/v2ray JSON config, with the JSON names as member names.
 /// </summary>
-public class V2rayConfig
+public partial class V2rayConfig
 {
     public Log4Ray log { get; set; } = new();
     public Dns4Ray? dns { get; set; }
@@ -17,43 +17,43 @@ public class V2rayConfig
     public BurstObservatory4Ray? burstObservatory { get; set; }
 }
 
-public class Log4Ray
+public partial class Log4Ray
 {
     public string? access { get; set; }
     public string? error { get; set; }
     public string loglevel { get; set; } = "warning";
 }
 
-public class Dns4Ray
+public partial class Dns4Ray
 {
     public List<object> servers { get; set; } = [];
     public Dictionary<string, object>? hosts { get; set; }
     public string? queryStrategy { get; set; }
 }
 
-public class Stats4Ray
+public partial class Stats4Ray
 {
 }
 
-public class API4Ray
+public partial class API4Ray
 {
     public string tag { get; set; } = Global.InboundApi;
     public List<string> services { get; set; } = ["StatsService"];
 }
 
-public class Policy4Ray
+public partial class Policy4Ray
 {
     public SystemPolicy4Ray? system { get; set; }
     public Dictionary<string, LevelPolicy4Ray>? levels { get; set; }
 }
 
-public class SystemPolicy4Ray
+public partial class SystemPolicy4Ray
 {
     public bool statsOutboundUplink { get; set; }
     public bool statsOutboundDownlink { get; set; }
 }
 
-public class Inbounds4Ray
+public partial class Inbounds4Ray
 {
     public string tag { get; set; } = Global.InboundSocks;
     public int port { get; set; }
@@ -63,7 +63,7 @@ public class Inbounds4Ray
     public Inboundsettings4Ray? settings { get; set; }
 }
 
-public class Inboundsettings4Ray
+public partial class Inboundsettings4Ray
 {
     public string? auth { get; set; }
     public bool? udp { get; set; }
@@ -74,20 +74,20 @@ public class Inboundsettings4Ray
     public List<AccountsItem4Ray>? accounts { get; set; }
 }
 
-public class AccountsItem4Ray
+public partial class AccountsItem4Ray
 {
     public string? user { get; set; }
     public string? pass { get; set; }
 }
 
-public class Sniffing4Ray
+public partial class Sniffing4Ray
 {
     public bool enabled { get; set; }
     public List<string>? destOverride { get; set; }
     public bool routeOnly { get; set; }
 }
 
-public class Outbounds4Ray
+public partial class Outbounds4Ray
 {
     public string tag { get; set; } = Global.ProxyTag;
     public string protocol { get; set; } = "freedom";
@@ -96,7 +96,7 @@ public class Outbounds4Ray
     public Mux4Ray? mux { get; set; }
 }
 
-public class Outboundsettings4Ray
+public partial class Outboundsettings4Ray
 {
     public List<VnextItem4Ray>? vnext { get; set; }
     public List<ServersItem4Ray>? servers { get; set; }
@@ -109,14 +109,14 @@ public class Outboundsettings4Ray
     public List<int>? reserved { get; set; }
 }
 
-public class VnextItem4Ray
+public partial class VnextItem4Ray
 {
     public string address { get; set; } = string.Empty;
     public int port { get; set; }
     public List<UsersItem4Ray> users { get; set; } = [];
 }
 
-public class UsersItem4Ray
+public partial class UsersItem4Ray
 {
     public string? id { get; set; }
     public int? alterId { get; set; }
@@ -129,7 +129,7 @@ public class UsersItem4Ray
     public int? level { get; set; }
 }
 
-public class ServersItem4Ray
+public partial class ServersItem4Ray
 {
     public string address { get; set; } = string.Empty;
     public int port { get; set; }
@@ -142,32 +142,32 @@ public class ServersItem4Ray
     public List<SocksUsersItem4Ray>? users { get; set; }
 }
 
-public class SocksUsersItem4Ray
+public partial class SocksUsersItem4Ray
 {
     public string user { get; set; } = string.Empty;
     public string pass { get; set; } = string.Empty;
     public int? level { get; set; }
 }
 
-public class WireguardPeer4Ray
+public partial class WireguardPeer4Ray
 {
     public string publicKey { get; set; } = string.Empty;
     public string? preSharedKey { get; set; }
     public string endpoint { get; set; } = string.Empty;
 }
 
-public class Response4Ray
+public partial class Response4Ray
 {
     public string? type { get; set; }
 }
 
-public class Mux4Ray
+public partial class Mux4Ray
 {
     public bool enabled { get; set; }
     public int? concurrency { get; set; }
 }
 
-public class StreamSettings4Ray
+public partial class StreamSettings4Ray
 {
     public string network { get; set; } = "raw";
     public string? security { get; set; }
@@ -182,7 +182,7 @@ public class StreamSettings4Ray
     public JsonObject? finalmask { get; set; }
 }
 
-public class TlsSettings4Ray
+public partial class TlsSettings4Ray
 {
     public bool? allowInsecure { get; set; }
     public string? serverName { get; set; }
@@ -195,24 +195,24 @@ public class TlsSettings4Ray
     public string? echConfigList { get; set; }
 }
 
-public class RawSettings4Ray
+public partial class RawSettings4Ray
 {
     public JsonObject? header { get; set; }
 }
 
-public class WsSettings4Ray
+public partial class WsSettings4Ray
 {
     public string? path { get; set; }
     public string? host { get; set; }
 }
 
-public class HttpupgradeSettings4Ray
+public partial class HttpupgradeSettings4Ray
 {
     public string? path { get; set; }
     public string? host { get; set; }
 }
 
-public class XhttpSettings4Ray
+public partial class XhttpSettings4Ray
 {
     public string? path { get; set; }
     public string? host { get; set; }
@@ -220,27 +220,27 @@ public class XhttpSettings4Ray
     public JsonObject? extra { get; set; }
 }
 
-public class GrpcSettings4Ray
+public partial class GrpcSettings4Ray
 {
     public string? authority { get; set; }
     public string? serviceName { get; set; }
     public bool multiMode { get; set; }
 }
 
-public class KcpSettings4Ray
+public partial class KcpSettings4Ray
 {
     public JsonObject? header { get; set; }
     public string? seed { get; set; }
 }
 
-public class Routing4Ray
+public partial class Routing4Ray
 {
     public string? domainStrategy { get; set; }
     public List<RulesItem4Ray> rules { get; set; } = [];
     public List<BalancersItem4Ray>? balancers { get; set; }
 }
 
-public class RulesItem4Ray
+public partial class RulesItem4Ray
 {
     public string type { get; set; } = "field";
     public string? port { get; set; }
@@ -254,19 +254,19 @@ public class RulesItem4Ray
     public List<string>? process { get; set; }
 }
 
-public class BalancersItem4Ray
+public partial class BalancersItem4Ray
 {
     public string tag { get; set; } = string.Empty;
     public List<string> selector { get; set; } = [];
     public BalancersStrategy4Ray? strategy { get; set; }
 }
 
-public class BalancersStrategy4Ray
+public partial class BalancersStrategy4Ray
 {
     public string? type { get; set; }
 }
 
-public class Observatory4Ray
+public partial class Observatory4Ray
 {
     public string? probeUrl { get; set; }
     public string? probeInterval { get; set; }
@@ -274,13 +274,13 @@ public class Observatory4Ray
     public List<string>? subjectSelector { get; set; }
 }
 
-public class BurstObservatory4Ray
+public partial class BurstObservatory4Ray
 {
     public List<string>? subjectSelector { get; set; }
     public BurstObservatoryPingConfig4Ray? pingConfig { get; set; }
 }
 
-public class BurstObservatoryPingConfig4Ray
+public partial class BurstObservatoryPingConfig4Ray
 {
     public string? destination { get; set; }
     public string? interval { get; set; }

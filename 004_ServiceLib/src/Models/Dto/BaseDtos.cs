@@ -1,6 +1,6 @@
 namespace ServiceLib.Models.Dto;
 
-public class RetResult
+public partial class RetResult
 {
     public RetResult()
     {
@@ -16,7 +16,7 @@ public class RetResult
     public object? Data { get; set; }
 }
 
-public class ServerTestItem
+public partial class ServerTestItem
 {
     public string IndexId { get; set; } = string.Empty;
     public string Address { get; set; } = string.Empty;
@@ -28,7 +28,7 @@ public class ServerTestItem
     public ProfileItem? Profile { get; set; }
 }
 
-public class ServerSpeedItem
+public partial class ServerSpeedItem
 {
     public long ProxyUp { get; set; }
     public long ProxyDown { get; set; }
@@ -46,7 +46,7 @@ public partial class SpeedTestResult
 /// <summary>
 /// A server row: the ProfileItem fields plus its last delay.
 /// </summary>
-public class ProfileItemModel : ProfileItem
+public partial class ProfileItemModel : ProfileItem
 {
     public int Delay { get; set; }
     public string? SubRemarks { get; set; }
@@ -54,13 +54,13 @@ public class ProfileItemModel : ProfileItem
 
 public record IpInfoResult(string Country, string Ip);
 
-public class FileDownloadRequest
+public partial class FileDownloadRequest
 {
     public string FileUrl { get; set; } = string.Empty;
     public string FilePath { get; set; } = string.Empty;
 }
 
-public class CoreInfo
+public partial class CoreInfo
 {
     public ECoreType CoreType { get; set; }
     public List<string>? CoreExes { get; set; }

@@ -6,7 +6,7 @@ namespace ServiceLib.Models.Entities;
 /// The DNS settings of one core type.
 /// </summary>
 [Serializable]
-public class DNSItem
+public partial class DNSItem
 {
     [PrimaryKey]
     public string Id { get; set; } = string.Empty;

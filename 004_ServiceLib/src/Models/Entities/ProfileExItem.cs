@@ -6,7 +6,7 @@ namespace ServiceLib.Models.Entities;
 /// Per-profile run-time extras: the last measured delay (&gt;0 measured, &lt;0 failed, 0 untested).
 /// </summary>
 [Serializable]
-public class ProfileExItem
+public partial class ProfileExItem
 {
     [PrimaryKey]
     public string IndexId { get; set; } = string.Empty;

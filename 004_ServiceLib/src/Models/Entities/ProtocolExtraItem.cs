@@ -3,7 +3,7 @@ namespace ServiceLib.Models.Entities;
 /// <summary>
 /// Protocol settings kept as JSON in ProfileItem.ProtoExtra.
 /// </summary>
-public record ProtocolExtraItem
+public partial record ProtocolExtraItem
 {
     public string? ChildItems { get; init; }
     public EMultipleLoad? MultipleLoad { get; init; }

@@ -6,7 +6,7 @@ namespace ServiceLib.Models.Entities;
 /// A routing rule set; RuleSet holds the rules as a JSON list of RulesItem.
 /// </summary>
 [Serializable]
-public class RoutingItem
+public partial class RoutingItem
 {
     [PrimaryKey]
     public string Id { get; set; } = string.Empty;

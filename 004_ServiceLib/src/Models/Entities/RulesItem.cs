@@ -4,7 +4,7 @@ namespace ServiceLib.Models.Entities;
 /// One routing rule inside RoutingItem.RuleSet.
 /// </summary>
 [Serializable]
-public class RulesItem
+public partial class RulesItem
 {
     public string? Id { get; set; }
     public string? Type { get; set; }

@@ -5,7 +5,7 @@ namespace ServiceLib.Models.Entities;
 /// <summary>
 /// Per-server usage counters: tests, answers, delays and connected time.
 /// </summary>
-public class ServerUsageItem
+public partial class ServerUsageItem
 {
     [PrimaryKey]
     public string IndexId { get; set; } = string.Empty;
@@ -30,7 +30,7 @@ public class ServerUsageItem
 /// <summary>
 /// Seconds connected on one day ("yyyy-MM-dd").
 /// </summary>
-public class UsageDayItem
+public partial class UsageDayItem
 {
     [PrimaryKey]
     public string Day { get; set; } = string.Empty;

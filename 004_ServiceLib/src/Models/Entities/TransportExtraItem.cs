@@ -3,7 +3,7 @@ namespace ServiceLib.Models.Entities;
 /// <summary>
 /// Transport settings kept as JSON in ProfileItem.TransportExtra.
 /// </summary>
-public record TransportExtraItem
+public partial record TransportExtraItem
 {
     public string? Host { get; init; }
     public string? Path { get; init; }

@@ -3,7 +3,7 @@ namespace ServiceLib.Services.CoreConfig;
 /// <summary>
 /// Writes the config file of the core a context names.
 /// </summary>
-public static class CoreConfigHandler
+public static partial class CoreConfigHandler
 {
     private static readonly string _tag = "CoreConfigHandler";
 
