@@ -37,7 +37,7 @@ public static class AetherMembers
             return string.Format(ResUI.MsgCoreNotSupportProtocol, ECoreType.sing_box, EConfigType.Aether);
         }
 
-        return groupType == EConfigType.ProxyChain && HasSecondAetherMember(list.Select(member => member.ConfigType))
+        return groupType == EConfigType.ProxyChain && HasSecondAetherMember(list.Select(member => (EConfigType?)member.ConfigType))
             ? ResUI.MsgAetherChainOneProfile
             : null;
     }
@@ -64,7 +64,7 @@ public static class AetherMembers
         var members = await GroupProfileManager.GetChildProfileItemsByProtocolExtra(protocolExtra);
         // The group itself is counted with its members, and a group with no core set is checked as
         // running on the Aether core.
-        return SaveProblem(group.ConfigType, group.CoreType ?? ECoreType.Aether, [group, .. members]);
+        return SaveProblem(group.ConfigType, group.CoreType ?? ECoreType.aether, [group, .. members]);
     }
 
     /// <summary>

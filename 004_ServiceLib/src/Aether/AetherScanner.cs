@@ -113,10 +113,10 @@ public static partial class AetherScanner
     /// </summary>
     public static AetherScanResult? Parse(AetherProtocol protocol, string line) => protocol switch
     {
-        AetherProtocol.Gool => HopsOf(GoolHopsRegex(), line),
-        AetherProtocol.Mim => HopsOf(MimHopsRegex(), line),
-        AetherProtocol.Masque => OneHopOf(MasqueGatewayRegex(), line),
-        AetherProtocol.WireGuard => OneHopOf(WireGuardEndpointRegex(), line),
+        _ when protocol == AetherProtocol.Gool => HopsOf(GoolHopsRegex(), line),
+        _ when protocol == AetherProtocol.Mim => HopsOf(MimHopsRegex(), line),
+        _ when protocol == AetherProtocol.Masque => OneHopOf(MasqueGatewayRegex(), line),
+        _ when protocol == AetherProtocol.WireGuard => OneHopOf(WireGuardEndpointRegex(), line),
         _ => OneHopOf(GoolOverMasqueReadyRegex(), line),
     };
 

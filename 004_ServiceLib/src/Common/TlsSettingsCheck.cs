@@ -1,7 +1,6 @@
 using ServiceLib.Aether;
 using ServiceLib.Enums;
 using ServiceLib.Handler;
-using ServiceLib.Handler.CoreConfig;
 using ServiceLib.Models.Entities;
 
 namespace ServiceLib.Common;

@@ -38,6 +38,7 @@ public sealed partial class CoreManager
     /// </summary>
     public async Task LoadCore(CoreConfigContext? mainContext, CoreConfigContext? preContext)
     {
+        if (await LoadAetherCore(mainContext, preContext)) return;
         await CoreStop();
         if (mainContext is null)
         {
@@ -84,6 +85,7 @@ public sealed partial class CoreManager
         try
         {
             IsReady = false;
+            await StopAetherCore();
             foreach (var process in new[] { _process, _processPre })
             {
                 if (process is not null)

@@ -863,7 +863,7 @@ public partial class AddServerAetherViewModel : MyReactiveObject, ICloseable
 
                 Log.Append(AetherLogPriority.Info, ResUI.MsgAetherScanStarted);
                 var outcome = await _source.ScanAsync(profile, Log.AppendOutput, cancellation.Token);
-                if (outcome.Outcome == AetherRunOutcome.NotStarted)
+                if (outcome.Outcome == AetherRunOutcome.CannotStart)
                 {
                     Log.Append(AetherLogPriority.Error, ResUI.MsgAetherCoreCannotStart);
                 }

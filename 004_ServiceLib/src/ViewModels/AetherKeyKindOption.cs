@@ -1,3 +1,5 @@
+using ReactiveUI;
+using ReactiveUI.SourceGenerators;
 using ServiceLib.Aether;
 
 namespace ServiceLib.ViewModels;
