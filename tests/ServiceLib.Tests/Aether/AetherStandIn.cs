@@ -51,6 +51,7 @@ internal static class AetherStandIn
     {
         foreach (var dir in new[] { AetherPaths.WorkDir, AetherPaths.RenewalDir })
         {
+            Directory.CreateDirectory(dir);
             foreach (var file in AetherPaths.KeyFiles)
             {
                 File.Delete(Path.Combine(dir, file));
