@@ -169,7 +169,7 @@ public static class GalvimexAccountApi
                 Str(p, "provider") ?? string.Empty,
                 Str(p, "kind") ?? "purchase",
                 Int(p, "plan_days"),
-                Str(p, "status") ?? "paid"));
+                Str(p, "status") ?? "paid") { Id = TryInt(p, "id", out var id) ? id : null });
         }
         return list;
     }

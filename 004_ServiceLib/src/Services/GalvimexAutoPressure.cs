@@ -94,6 +94,9 @@ public static class GalvimexAutoPressure
     {
         public bool OwnsStartup() => (StartedCurrent ?? Current)();
 
+        /// <summary>A pass whose state changed while it ran; it owns nothing.</summary>
+        public static Selection Stale { get; } = new(string.Empty, static () => false);
+
         /// <summary>
         /// Checks currency before and after the read and requires the returned item to carry the
         /// same id, so a selection invalidated during the await, or a read returning another

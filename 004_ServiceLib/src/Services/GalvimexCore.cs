@@ -10,8 +10,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CliWrap;
-using CliWrap.EventStream;
 using ReactiveUI;
 using ServiceLib.Common;
 using ServiceLib.ViewModels;

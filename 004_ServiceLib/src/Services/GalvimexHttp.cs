@@ -37,6 +37,8 @@ public static class GalvimexHttp
     /// 256 KiB (262144 bytes) is the largest response body read into memory.
     /// </summary>
     private const int MaxBody = 256 * 1024;
+    /// <summary>The Status of a result that got no HTTP reply at all.</summary>
+    public static readonly int? NoHttpStatus = null;
 
     public static string UserAgent => Utils.GetVersion(false);
 

@@ -15,7 +15,7 @@ namespace ServiceLib.Services;
 /// <summary>
 /// User-facing text of the shell in Russian and English, chosen by the app language.
 /// </summary>
-public sealed class GalvimexLocale
+public sealed partial class GalvimexLocale
 {
     // The app language (Settings → Language). ru stays the fallback for any other UI language.
     private static bool IsEn() =>

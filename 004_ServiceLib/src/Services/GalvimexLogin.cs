@@ -402,22 +402,21 @@ public static partial class GalvimexLogin
     {
         // Only the platform keyword and the capped host name are sent as device facts.
         var device = new GalvimexLoginDevice { Platform = PlatformName(), Name = DeviceName(Environment.MachineName) };
-        var payload = new GalvimexLoginStartRequest { Device = device, TrialCode = trialCode, TrialHandover = trialHandover ? true : null };
-        var body = System.Text.Json.JsonSerializer.Serialize(payload, GalvimexAccount.InfoJsonOptions);
         // A new verifier is made for every start. Only the challenge leaves with this request, and
         // the verifier is kept in the session created below.
         var (verifier, challenge) = NewPollProof();
+        var payload = new GalvimexLoginStartRequest(device.Name, device.Platform, trialCode, challenge, trialHandover ? true : null);
+        var body = System.Text.Json.JsonSerializer.Serialize(payload, GalvimexAccount.InfoJsonOptions);
         var result = await GalvimexHttp.SendAsync(
-            HttpMethod.Post, ApiBase + "/app/login/start", body, null, RequestTimeout, ct,
-            pollChallenge: challenge, acceptRecovery: true);
+            HttpMethod.Post, ApiBase + "/app/login/start", body, null, RequestTimeout, ct);
         if (result.Status != 200)
         {
             Logging.SaveLog($"{_tag}: start failed ({result.Status ?? 0})");
             // A transport failure reported as GalvimexHttp.NoHttpStatus is classed as Network; any
             // other non-200 status is ServiceError.
             return new GalvimexLoginStart(result.Status == GalvimexHttp.NoHttpStatus
-                ? GalvimexLoginStartKind.Network
-                : GalvimexLoginStartKind.ServiceError);
+                ? GalvimexLoginStartKind.Offline
+                : GalvimexLoginStartKind.Unavailable);
         }
         try
         {
@@ -429,13 +428,13 @@ public static partial class GalvimexLogin
             // not from any server time.
             var session = ToProtectedSession(response, DateTimeOffset.UtcNow, verifier);
             return session is null
-                ? new GalvimexLoginStart(GalvimexLoginStartKind.InvalidResponse)
-                : new GalvimexLoginStart(GalvimexLoginStartKind.Started, session);
+                ? new GalvimexLoginStart(GalvimexLoginStartKind.Unavailable)
+                : new GalvimexLoginStart(GalvimexLoginStartKind.Ok, session);
         }
         catch (Exception ex)
         {
             Logging.SaveLog($"{_tag}: could not read the start reply", ex);
-            return new GalvimexLoginStart(GalvimexLoginStartKind.InvalidResponse);
+            return new GalvimexLoginStart(GalvimexLoginStartKind.Unavailable);
         }
     }
 
@@ -446,7 +445,7 @@ public static partial class GalvimexLogin
         // URL-safe characters.
         var url = ApiBase + "/app/login/poll/" + Uri.EscapeDataString(s.Code);
         var result = await GalvimexHttp.SendAsync(HttpMethod.Get, url, null, null, RequestTimeout, ct,
-            pollVerifier: s.PollVerifier, acceptRecovery: true);
+            loginVerifier: s.PollVerifier);
         var outcome = InterpretPoll(result.Status, result.Body, result.RetryAfter);
         // Pending replies are not logged, so a long wait adds no log lines; every other kind is
         // logged once, by name only.
@@ -468,7 +467,7 @@ public static partial class GalvimexLogin
         // The acknowledgement proves ownership with the same raw verifier as the polls and sends
         // an empty JSON object as its body.
         var result = await GalvimexHttp.SendAsync(HttpMethod.Post, url, "{}", null, RequestTimeout, ct,
-            pollVerifier: session.PollVerifier, acceptRecovery: true);
+            loginVerifier: session.PollVerifier);
         return InterpretAcknowledgement(result.Status, result.Body);
     }
 }

@@ -118,6 +118,9 @@ public sealed class GalvimexReconnectPolicy
 
     public void CancelPendingProbe() => _probeFailed = false;
 
+    /// <summary>Rank of a server when the guard picks one; the policy keeps no per-server ranking, so every server ranks equal and the list order stands.</summary>
+    public int OrderOf(string indexId) => 0;
+
     public GalvimexGuardDecision Next(bool coreAlive, bool networkUp, DateTime now)
     {
         _deadTicks = coreAlive ? 0 : _deadTicks + 1;
@@ -194,7 +197,7 @@ public sealed class GalvimexReconnectPolicy
             }
 
             _nextCheck = now + CheckGap;
-            var trigger = wokeSettled ? GalvimexTrigger.WokeFromSleep : GalvimexTrigger.NetworkChanged;
+            var trigger = wokeSettled ? GalvimexTrigger.Woke : GalvimexTrigger.NetworkChanged;
             _networkChangedAt = null;
             _wakeAt = null;
             return new GalvimexGuardDecision(GalvimexGuardAction.CheckHealth, trigger, 0, false);

@@ -41,4 +41,7 @@ public sealed record GalvimexPendingHandover(
     /// Verifier, with fixed text that is safe to log.
     /// </summary>
     public override string ToString() => "GalvimexPendingHandover { secrets redacted }";
+
+    /// <summary>Remarks of the target subscription, when known (null matches any).</summary>
+    public string? SubscriptionRemarks { get; init; }
 }

@@ -158,7 +158,7 @@ public static class GalvimexTrial
                 // null.
                 if (r != null && IsAcceptableUrl(r.SubscriptionUrl) && r.Code != null && CodePattern.IsMatch(r.Code) && r.Days is > 0 and <= 366)
                 {
-                    return new(GalvimexTrialKind.Issued, r.SubscriptionUrl!.Trim(), r.Code, r.Days.Value, r.ExpiresAt);
+                    return new(GalvimexTrialKind.Ok, r.SubscriptionUrl!.Trim(), r.Code, r.Days.Value, r.ExpiresAt);
                 }
 
                 return new(GalvimexTrialKind.Failed);
@@ -171,7 +171,7 @@ public static class GalvimexTrial
                     reason = "ip";
                 }
 
-                return new(GalvimexTrialKind.RateLimited, Reason: reason, Detail: DetailOf(body));
+                return new(GalvimexTrialKind.Refused, Reason: reason, Detail: DetailOf(body));
             case 400:
                 return new(GalvimexTrialKind.NoConsent);
             case 422:

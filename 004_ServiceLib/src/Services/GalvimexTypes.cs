@@ -122,26 +122,6 @@ public enum GalvimexTrialKind
     Failed
 }
 
-public enum GalvimexPaymentsKind
-{
-    Ok,
-    Unavailable,
-    Offline,
-    Error
-}
-
-[JsonConverter(typeof(JsonStringEnumConverter))]
-public enum GalvimexPayStatus
-{
-    /// <summary>
-    /// Pending is the zero value, so a status missing from the JSON deserializes as Pending.
-    /// </summary>
-    Pending,
-    Paid,
-    Failed,
-    Expired
-}
-
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum GalvimexSupportAvailability
 {
@@ -159,14 +139,8 @@ public enum GalvimexSendKind
     RateLimited,
     Guest,
     Unavailable,
-    Failed
-}
-
-public enum GalvimexTrayKind
-{
-    Action,
-    Separator,
-    Submenu
+    Failed,
+    Offline
 }
 
 public enum GalvimexConnectionState

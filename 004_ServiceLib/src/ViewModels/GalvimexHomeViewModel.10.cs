@@ -143,7 +143,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         int? port = _connected
             ? AppManager.Instance.GetLocalPort(EInboundProtocol.socks)
             : null;
-        var res = await GalvimexPayments.GetPlansAsync(sub, port);
+        var res = await GalvimexPayments.GetPlansAsync(sub, port, CancellationToken.None);
         switch (res.Kind)
         {
             case GalvimexPaymentsKind.Ok when res.Plans is not null:
@@ -219,7 +219,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         int? port = _connected
             ? AppManager.Instance.GetLocalPort(EInboundProtocol.socks)
             : null;
-        var start = await GalvimexPayments.StartAsync(sub, _payPlanId, _payMethodId, port);
+        var start = await GalvimexPayments.StartAsync(sub, _payPlanId, _payMethodId, port, CancellationToken.None);
         switch (start.Kind)
         {
             case GalvimexPaymentsKind.Offline:

@@ -174,7 +174,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     /// </summary>
     private GalvimexDiagInput CollectDiagInputNow(bool recent)
     {
-        var cfg = MyReactiveObject._config;
+        var cfg = _config;
         string client;
         {
             var t = _guardTitle;
@@ -185,17 +185,17 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                      _connected ? "подключено" : "отключено";
         }
         return new GalvimexDiagInput(
-            Client: "TER " + Utils.GetVersionInfo(),
-            System: GalvimexSystemInfo.Describe(),
+            AppVersion: "TER " + Utils.GetVersionInfo(),
+            Os: GalvimexSystemInfo.Describe(),
             Mode: (cfg.TunModeItem?.EnableTun ?? false) ? "TUN (весь трафик)" : "системный прокси",
             Server: _serverDesc,
-            ClientState: client,
-            RouteChip: RouteChipText ?? string.Empty,
-            ProtocolChip: ProtocolChipText ?? string.Empty,
+            State: client,
+            Route: RouteChipText ?? string.Empty,
+            ProtocolPref: ProtocolChipText ?? string.Empty,
             Errors: GalvimexErrorLog.Last(5),
-            ConnLines: recent ? GalvimexConnCheck.ReportLines(_lastProbes!) : null,
-            ConnTime: recent ? _lastProbeAt : null,
-            ConnNote: "не запускалась");
+            CheckLines: recent ? GalvimexConnCheck.ReportLines(_lastProbes!) : null,
+            CheckAtLocal: recent ? _lastProbeAt : null,
+            CheckNote: "не запускалась");
     }
 
     /// <summary>The single send path; only one send runs at a time.</summary>
@@ -282,7 +282,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 OnUi(() => SetReportStage(ReportStage.Sent));
                 // After a successful send, support messages are polled in the background; a full
                 // load is requested only if one has not happened yet.
-                Bg(() => PollSupportAsync(!_supportFullLoaded));
+                Bg(() => SupportPollAsync(!_supportFullLoaded));
                 break;
             case GalvimexSendKind.Guest:
             case GalvimexSendKind.Unavailable:

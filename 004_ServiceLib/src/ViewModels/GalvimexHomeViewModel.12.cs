@@ -165,9 +165,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 if (
                     localExpired &&
                     outcome.Kind is
-                        GalvimexPollKind.NotFound or
-                        GalvimexPollKind.Expired or
-                        GalvimexPollKind.Invalid)
+                        GalvimexPollKind.Expired)
                 {
                     GalvimexHandoverStore.Clear();
                 }
@@ -519,7 +517,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         _renewUrl = _topupUrl = null;
 
         await RefreshStateAsync();
-        RefreshAccountAsync();
+        RefreshAccountAsync(false);
         // Aborted shows LoginExpired. Completed queues one result line and clears the status.
         if (acknowledgement == GalvimexHandoverAck.Aborted)
         {
@@ -590,12 +588,12 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                         IsLoginImporting = true;
                     });
                     // A failed import keeps first-run mode off but collapses the card.
-                    var imported = await ImportUrlAsync(outcome.SubscriptionUrl, auto: true);
+                    var imported = await ImportUrlAsync(outcome.SubscriptionUrl, fromLogin: true);
                     OnUi(() => IsLoginImporting = false);
                     if (!imported)
                     {
                         // Import failed; leave the card so the user can retry.
-                        SetFirstRunMode(false, expanded: false);
+                        SetFirstRunMode(false, waiting: false);
                         break;
                     }
                     // Exactly one transient line; the URL itself is never shown.
@@ -653,7 +651,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             var socksPort = _connected ? AppManager.Instance.GetLocalPort(EInboundProtocol.socks) : (int?)null;
             // A non-Success result or a failed parse gives null, which leaves the earlier referral
             // state as it was.
-            var refs = (await GalvimexAccountApi.GetReferralsAsync(sub, socksPort)) is { Kind: GalvimexAccountResultKind.Success } result
+            var refs = (await GalvimexAccountApi.GetReferralsAsync(sub, socksPort, CancellationToken.None)) is { Kind: GalvimexAcctKind.Ok } result
                 ? GalvimexAccountApi.ParseReferrals(result.Body)
                 : null;
             if (refs != null)

@@ -218,7 +218,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 GalvimexSettings.ConnectAfterElevation,
                 Utils.IsAdministrator(),
                 Utils.IsWindows());
-            if (step == GalvimexTunPlan.StartupStep.None)
+            if (step == GalvimexTunPlan.StartupStep.Nothing)
             {
                 return;
             }

@@ -29,7 +29,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     /// Applies one speed-test result, but only while the probe run that produced it is still
     /// current and the measured profile still matches ProbePolicy.
     /// </summary>
-    private async Task ApplyProbeResultAsync(SpeedTestResult result, ProfileItem measured, int probeEpoch,
+    private async Task ApplyProbeResultAsync(SpeedTestResult result, GalvimexProbeSnapshot measured, int probeEpoch,
         IReadOnlyDictionary<string, ProfileItem> measuredProfiles)
     {
         // Volatile.Read makes sure the epoch compared here is the latest value written by any
@@ -114,7 +114,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             .OrderBy(x => !tested ? 0 : x.best is <= 0 ? 2 : x.loc.IsRussia ? 1 : 0)
             .ThenBy(x => tested && x.best > 0 && !x.loc.IsRussia ? x.best : x.idx)
             .Select(x => new GalvimexLocationRowData(x.loc.Key,
-                GalvimexLocations.DisplayParts(x.loc.Title).flag, GalvimexLocations.DisplayParts(x.loc.Title).name,
+                GalvimexLocations.DisplayParts(x.loc.Title).flag, GalvimexLocations.DisplayParts(x.loc.Title).node,
                 !tested ? (x.loc.IsRussia ? Loc.RussiaCaption : string.Empty)
                     : x.best is <= 0 ? (_probeOutcomes.Location(x.loc.IndexIds) == GalvimexProbeOutcome.NoResponse ? Loc.NotResponding : Loc.ProbeUnknown)
                     : x.loc.IsRussia ? Loc.RussiaCaption : string.Empty,
@@ -146,124 +146,6 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         // port as the status still being checked.
         var port = _connected ? AppManager.Instance.GetLocalPort(EInboundProtocol.socks) : (int?)null;
         return (sub, port);
-    }
-
-    /// <summary>
-    /// Picks the status st in this order: a preview while disconnected with no localStatus, an
-    /// empty status with no subscription, otherwise KnownStatus. When offline it falls back to the
-    /// last known status saved under the profiles directory for sub.Id, and then to a preview.
-    /// localStatus supplies only the detail text and enables the traffic lines.
-    /// </summary>
-    private void ApplyAccountDisplay(SubItem? sub, bool savedShown, bool offline, int? port = null,
-        GalvimexAccountStatus? localStatus = null)
-    {
-        var hasSub = sub != null;
-        var telegram = GalvimexContact.Username(sub?.SubscriptionUrl);
-        var title = !hasSub ? Loc.NotSignedIn
-            : port is null ? Loc.CheckingStatus
-            : savedShown ? Loc.SavedStatus
-            : offline ? Loc.OfflineStatus
-            : Loc.SubscriptionActive;
-        var detail = localStatus?.Detail ?? string.Empty;
-        var st = sub is not null && port is null && localStatus is null
-            ? GalvimexAccount.PreviewStatus(sub, _sublink, GalvimexCandidateStatus.Unknown)
-            : sub == null ? new GalvimexAccountStatus()
-            : GalvimexAccount.KnownStatus(sub) ?? (offline
-                ? GalvimexAccount.LastKnownStatus(sub, _sublink,$"{Cache.ProfilesDirectory.Value}/{sub.Id}")
-                    ?? GalvimexAccount.PreviewStatus(sub, _sublink, GalvimexCandidateStatus.Unknown)
-                : GalvimexAccount.PreviewStatus(sub, _sublink, GalvimexCandidateStatus.Unknown));
-
-        var traffic = "";
-        var devices = "";
-        var balance = "";
-        var devicesList = st.Devices;
-
-        // Traffic, device and balance lines are filled only when connected or when a localStatus
-        // was given. Otherwise they stay empty and their Has flags are false.
-        if (sub is not null && (port is not null || localStatus is not null))
-        {
-            traffic = GalvimexAccount.TrafficLine(st, Loc.Traffic, Loc.TrafficUnlimited);
-            if (st.DeviceCurrent is { } cur)
-            {
-                // The UnlimitedDevices value shows localized text; a limit of 3 with 2 in use
-                // gives DevicesLine(2, "3").
-                var dl = st.DeviceLimit == GalvimexAccount.UnlimitedDevices ? Loc.DevicesUnlimited : $"{st.DeviceLimit}";
-                devices = Loc.DevicesLine(cur, dl);
-            }
-
-            if (st.UserId is { } uid)
-            {
-                balance = Loc.BalanceLine($"🪙{Loc.Points(GalvimexAccount.PointsBalance(uid))}", $"🟡{Loc.Coins(CoinCache.CachedBalance(uid))}");
-            }
-        }
-
-        // A relative age is shown only when saved data is on screen and carries a refresh time.
-        // Otherwise an Unchecked state reads as not synced and any other state as just synced.
-        var updated = savedShown && st.RefreshedAt is { } ts
-            ? Loc.SyncAgo(GalvimexAccount.RelativeAge(_account, ts))
-            : st.State == GalvimexAccountState.Unchecked
-                ? Loc.NotSyncedYet
-                : Loc.JustSynced;
-
-        // For a paid plan with a future expiry that is not Expired, the chip shows the day count,
-        // for example DaysShort(5). This relies on DaysUntil returning a value for a non-null
-        // ExpiryAt.
-        var chip = !hasSub ? Loc.NotSignedIn
-            : port is null && localStatus is null ? Loc.CheckingStatus
-            : st.State == GalvimexAccountState.Unchecked ? Loc.NotSyncedYet
-            : sub!.IsTrial ? st.State == GalvimexAccountState.Expired ? Loc.TrialEnded : Loc.Trial
-            : st.ExpiryAt is null ? Loc.Subscribed
-            : st.State == GalvimexAccountState.Expired ? Loc.Expired
-            : Loc.DaysShort(GalvimexAccount.DaysUntil(st.ExpiryAt)!.Value);
-
-        // Passes the value stored under ReminderAckKey, or empty if none, along with the message
-        // texts. The banner is shown only when signed in and the returned text is not empty.
-        var banner = GalvimexAccount.ReminderBanner(st.ExpiryAt, sub?.IsTrial == true, _account,
-            _account.Get(GalvimexAccount.ReminderAckKey, ""),
-            Loc.SubEndsIn, Loc.SubEndsToday, Loc.SubEnded, Loc.TrialEndsIn, Loc.TrialEndsToday, Loc.TrialEnded);
-
-        // Everything is computed before this point, so the UI thread only assigns values.
-        // SubChipExpired copies AccountBad, so it must be set after AccountBad.
-        void publish()
-        {
-            AccountSignedIn = hasSub;
-            AccountOffline = offline;
-            AccountShowingSaved = savedShown;
-            AccountTelegram = telegram ?? string.Empty;
-            HasTelegram = telegram != null;
-            AccountStatusTitle = title;
-            AccountStatusDetail = detail;
-            AccountOk = st.State == GalvimexAccountState.Active;
-            AccountWarn = st.State == GalvimexAccountState.Expiring;
-            AccountBad = st.State is GalvimexAccountState.Expired or GalvimexAccountState.Deleted;
-            AccountTraffic = traffic;
-            HasAccountTraffic = traffic.Length > 0;
-            AccountPlan = st.Plan ?? string.Empty;
-            HasAccountPlan = st.Plan != null;
-            AccountDevices = devices;
-            HasAccountDevices = devices.Length > 0;
-            GalvimexCollections.SyncReplace(AccountDeviceList, devicesList, d => d);
-            HasDeviceList = devicesList.Count > 0;
-            AccountBalance = balance;
-            HasBalance = balance.Length > 0;
-            HasTopup = st.TopupUrl != null;
-            AccountUpdated = updated;
-            SubChipText = chip;
-            SubChipWarn = st.State == GalvimexAccountState.Expiring;
-            SubChipExpired = AccountBad;
-            ShowExpiryBanner = hasSub && banner.Length > 0;
-            ExpiryBannerText = banner;
-        }
-
-        OnUi(publish);
-    }
-
-    private void ApplyTrialDisplay()
-    {
-        // The line is rebuilt from the clock's current UTC time on every call, so it changes only
-        // as often as this method is called.
-        var line = Loc.GuestTrialLine(_trial.Remaining(), _clock.GetUtcNow(), _trial.Mode(), _trial.Site(), _realConnect);
-        OnUi(() => TrialLineText = line);
     }
 
     #endregion account + guest trial

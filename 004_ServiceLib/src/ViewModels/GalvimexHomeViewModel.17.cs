@@ -132,8 +132,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             var auto = _choice == string.Empty;
             OnUi(() =>
             {
-                IsAuto = auto;
-                Choice = auto ? "" : _choice;
+                IsAutoChoice = auto;
             }, nameof(Init), 505);
             try
             {

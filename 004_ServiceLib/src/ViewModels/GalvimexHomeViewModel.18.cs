@@ -17,9 +17,7 @@ using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models;
 using ServiceLib.Models.Entities;
-using ServiceLib.Models.ProfileEx;
 using ServiceLib.Resx;
-using ServiceLib.Sample;
 using ServiceLib.Services;
 
 namespace ServiceLib.ViewModels;
@@ -37,8 +35,6 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         }
 
         _loggingOut = true;
-        // Sets the flag before raising can-execute so bound commands see the logout as running.
-        OnUi(() => RaiseCanExecuteChanged(), nameof(LogoutAsync));
         try
         {
             try
@@ -107,10 +103,9 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             Acct2Reset();
             ClearTrialState();
             Logging.SaveLog($"{_tag}: logged out ({subs.Count} subscription(s) removed)");
-            OnUi(() => SubId = "", nameof(LogoutAsync));
             SetFirstRunMode(false, false);
             OnUi(() => PublishSupport(), nameof(LogoutAsync));
-            OnUi(() => RenderAccount(), nameof(LogoutAsync));
+            OnUi(() => _ = RenderAccountAsync(), nameof(LogoutAsync));
 
             PublishSupport();
             await RefreshStateAsync();
@@ -133,7 +128,6 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         {
             _reloginAfterLogout = false;
             _loggingOut = false;
-            OnUi(() => RaiseCanExecuteChanged(), nameof(LogoutAsync));
         }
     }
 
@@ -163,31 +157,9 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         OnUi(() =>
         {
             // With no profiles the screen always shows disconnected and NoServer.
-            Connected = hasProfiles ? connected : false;
-            Server = hasProfiles ? (server?.Remarks ?? Loc.NoServer) : Loc.NoServer;
-            TimeColor = "";
-            // Example: engine alive, not interrupted, _connected false leads to EnableUrls false,
-            // so Time and TimeColor come from ConnectionHealthLabel.
-            if (engineAlive && !interrupted)
-            {
-                EnableUrls = Connected;
-                if (!EnableUrls)
-                {
-                    var (txt, color) = ConnectionHealthLabel();
-                    Time = txt;
-                    TimeColor = color;
-                }
-            }
-            else
-            {
-                EnableUrls = false;
-                SelectedLocation = null;
-                Time = "";
-            }
-            Busy = busy;
-            NoConnection = noConnection;
-            GuardTitle = guardTitle;
-            GuardHint = guardHint;
+            IsConnected = hasProfiles ? connected : false;
+            UpdateLocation(hasProfiles ? server : null);
+            IsBusy = busy;
         });
         await RenderAccountAsync();
         UpdateLiveForState(connected && engineAlive && !interrupted);

@@ -126,7 +126,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 && GalvimexSettings.TrialCode.IsNotEmpty()) 
             {
                 var trialLine = GalvimexTrial.TrialLine(trial.Item1, st.Until ?? trial.Item2, now, en);
-                OnUi(() => TrialLine = trialLine, "RenderAccountAsync", 1954);
+                OnUi(() => TrialLineText = trialLine, "RenderAccountAsync", 1954);
             }
 
             // Used with total gives "used of total", used alone gives the unlimited text, and no
@@ -163,19 +163,17 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             var telegram = hasSub ? st.Telegram : null;
             OnUi(() =>
             {
-                _state = st;
                 AccountBalance = balance;
-                AccountDevicesList = devicesList;
-                AccountTitle = title;
-                AccountDetail = detail;
-                AccountChip = chip;
-                AccountBanner = banner;
+                GalvimexCollections.SyncReplace(AccountDeviceList, devicesList, d => d);
+                AccountStatusTitle = title;
+                AccountStatusDetail = detail;
+                SubChipText = chip;
+                ShowExpiryBanner = (ExpiryBannerText = banner).Length > 0;
                 AccountTraffic = traffic;
                 AccountDevices = devices;
                 AccountUpdated = updated;
-                HasSub = hasSub;
-                AccountOfflineShown = offline;
-                SavedShown = savedShown;
+                HasSubscription = hasSub;
+                AccountOffline = offline;
                 AccountTelegram = telegram;
             }, "RenderAccountAsync", 1980);
         }
@@ -313,7 +311,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         if (ok)
         {
             // Asks for a full load when the full history has not been loaded yet.
-            await PollSupportAsync(!_supportFullLoaded);
+            await SupportPollAsync(!_supportFullLoaded);
         }
     }
 
@@ -330,29 +328,6 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         Failed,
         Expired,
         TimedOut
-    }
-    private enum ReportStage
-    {
-        Editing,
-        Sending,
-        Sent,
-        Offline,
-        Bot
-    }
-    private enum TunResult
-    {
-        Ready,
-        Skipped,
-        Exiting
-    }
-    private enum UpdateStage
-    {
-        None,
-        Available,
-        Downloading,
-        Installing,
-        Manual,
-        Failed
     }
 }
 

@@ -212,7 +212,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         // change this request.
         var name = AcctRenameText.Trim();
         var id = _acctTargetId;
-        var (node, index) = await AcctCtxAsync();
+        var (node, index) = await RuntimeContextAsync();
         // With no context, no target or a blank name the method returns without marking the sheet
         // busy.
         if (node is null || id is null || name.Length == 0) return;
@@ -227,7 +227,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     private async Task AcctRemoveAsync()
     {
         var id = _acctTargetId;
-        var (node, index) = await AcctCtxAsync();
+        var (node, index) = await RuntimeContextAsync();
         if (node is null || id is null) return;
         // Whether the target is this device must be known before removal, because the reload would
         // drop it from the list.
@@ -246,7 +246,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     private async Task AcctToggleManageAsync(int id)
     {
         var device = _acctDevices.FirstOrDefault(x => x.Id == id);
-        var (node, index) = await AcctCtxAsync();
+        var (node, index) = await RuntimeContextAsync();
         if (device is null || node is null) return;
         // The request asks for the opposite of the cached CanManage flag.
         var r = await GalvimexAccountApi.SetManageAsync(node, id, !device.CanManage, index, CancellationToken.None);
@@ -259,7 +259,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
 
     private async Task AcctInviteAsync(bool confirmPay)
     {
-        var (node, index) = await AcctCtxAsync();
+        var (node, index) = await RuntimeContextAsync();
         if (node is null) return;
         // With confirmPay the call comes from the InvitePay sheet and reports through it.
         // Otherwise it is the direct button, guarded by Acct2Inviting so repeated taps are
@@ -327,7 +327,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     {
         // Any value other than "days" means money.
         var want = reward == "days" ? "days" : "money";
-        var (node, index) = await AcctCtxAsync();
+        var (node, index) = await RuntimeContextAsync();
         if (node is null) return;
         var wasDays = RewardIsDays;
         // Nothing is sent when the wanted reward is already selected.
@@ -346,7 +346,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
 
     private async Task AcctRotateAsync()
     {
-        var (node, index) = await AcctCtxAsync();
+        var (node, index) = await RuntimeContextAsync();
         if (node is null) return;
         SheetBusy();
         var r = await GalvimexAccountApi.RotateLinkAsync(node, index, CancellationToken.None);
@@ -379,7 +379,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     public Task DebugAcct2Async(string step, string arg) => Bg(async () =>
     {
         // The context is read once; the list is reloaded at the end only if a context existed.
-        var (node, index) = await AcctCtxAsync();
+        var (node, index) = await RuntimeContextAsync();
         switch (step)
         {
             case "invite": await AcctInviteAsync(false); break;
@@ -395,7 +395,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             case "remove":
                 // Without an arg, the last device in the list is removed.
                 _acctTargetId = arg.Length > 0 ? int.Parse(arg) : _acctDevices.LastOrDefault()?.Id;
-                OnUi(() => OpenAcctSheet(Acct2Sheet.Remove, Loc.AcctRemoveTitle, Loc.AcctRemoveBody));
+                OnUi(() => OpenAcctSheet(Acct2Sheet.Remove, Loc.AcctRemoveTitle(_acctDevices.FirstOrDefault(d => d.Id == _acctTargetId)?.Name ?? string.Empty), Loc.AcctRemoveBody));
                 if (_acctTargetId is { } id) await AcctRemoveAsync();
                 else OnUi(CloseAcctSheet);
                 break;
@@ -410,7 +410,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 // Any other step treats arg as a payment id, or else takes the latest payment by
                 // IssuedAt. The sheet title is the refund text for a topup and the referral text
                 // otherwise.
-                _acctTargetId = arg.Length > 0 ? int.Parse(arg) : _acctPayments.OrderBy(p => p.IssuedAt).LastOrDefault()?.Id;
+                _acctTargetId = arg.Length > 0 ? int.Parse(arg) : _acctPayments.OrderBy(p => p.Date).LastOrDefault()?.Id;
                 if (_acctTargetId is not null)
                     OnUi(() => OpenAcctSheet(Acct2Sheet.Friend, _acctPayments.FirstOrDefault(p => p.Id == _acctTargetId)?.Kind == "topup" ? Loc.AcctPayRefund : Loc.AcctPayReferral, Loc.AcctPayFriendBody));
                 break;
@@ -495,7 +495,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
 
         // The probe is reported as failed, and the policy then chooses the next action.
         _policy.ReportProbe(false);
-        var first = _policy.Next(networkLive: true, workingNow: true, DateTime.UtcNow);
+        var first = _policy.Next(coreAlive: true, networkUp: true, DateTime.UtcNow);
         // If the state changed while the policy decided, its pending probe is cancelled and
         // nothing else is done.
         if (!StillCurrent())

@@ -11,7 +11,6 @@ using ReactiveUI.SourceGenerators;
 using ServiceLib.Enums;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
-using ServiceLib.Models.Config;
 using ServiceLib.Models.Entities;
 using ServiceLib.Services;
 using LocationItem = ServiceLib.Services.GalvimexLocations.Location;
@@ -20,31 +19,6 @@ namespace ServiceLib.ViewModels;
 
 public partial class GalvimexHomeViewModel : MyReactiveObject
 {
-    /// <summary>
-    /// Read only through Interlocked; ApplyIdleAutoPressureAsync snapshots it and treats any change
-    /// before it finishes as a reason to return Stale.
-    /// </summary>
-    private long _autoHealthEpoch;
-    /// <summary>
-    /// Запуск конфига прогоняет эти же пробы за одну секунду; вторая проба в то же окно
-    /// считалась бы по тому же URL — второй GET впустую, и на лимите Galvimex VPN это
-    /// чистый минус. Перепроверку просим только когда снимок устарел: после теста
-    /// соседа или намеренной правки это уместно, а после свежих проб — нет.
-    /// </summary>
-    private DateTime? _lastProbeAt;
-    /// <summary>
-    /// PublishCheckAsync and RaiseConnErrorAsync replace the whole list together with _lastProbeAt;
-    /// it is never changed in place.
-    /// </summary>
-    private volatile List<GalvimexProbe>? _lastProbes;
-    private readonly MainWindowViewModel _main;
-    /// <summary>
-    /// These flags are volatile because background tasks started through Bg read and write them.
-    /// </summary>
-    private volatile bool _connected;
-    private volatile bool _busy;
-    private volatile bool _recovering;
-    private volatile bool _loggingOut;
     /// <summary>
     /// Returns null when this pass does not apply, and Stale when the state changed during an
     /// await. It returns a Selection of the current server with ConfigChanged false when nothing
@@ -153,7 +127,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         // No reported pressure means the current server stays as it is.
         if (penalties.Count == 0)
         {
-            return new GalvimexAutoPressure.Selection(selected, ConfigChanged: false);
+            return new GalvimexAutoPressure.Selection(selected, Current);
         }
 
         // _choice is always empty here, so Pick chooses freely. The result must still be among the
@@ -161,7 +135,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         var best = GalvimexLocations.Pick(_choice, _locations, _delays, PreferredTransport(), penalties);
         if (best == null || !after.Any(p => p.IndexId == best))
         {
-            return new GalvimexAutoPressure.Selection(selected, ConfigChanged: false);
+            return new GalvimexAutoPressure.Selection(selected, Current);
         }
 
         // SelectAsync re-checks Current before saving through SetDefaultServerIndex. A false
@@ -170,17 +144,8 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             selected,
             best,
             _ => Current(),
-            id => ConfigHandler.SetDefaultServerIndex(_config, id)) ? new(best) : GalvimexAutoPressure.Selection.Stale;
+            id => ConfigHandler.SetDefaultServerIndex(_config, id)) ? new(best, Current) : GalvimexAutoPressure.Selection.Stale;
     }
-    /// <summary>
-    /// These are plain properties, not reactive ones; the idle pass reads them on each Current
-    /// check.
-    /// </summary>
-    public bool IsTesting { get; set; }
-    public bool IsServerRefreshing { get; set; }
-    public bool IsLoginImporting { get; set; }
-    public bool ShowOtherVpn { get; set; }
-    public bool TrialBindBusy { get; set; }
 
     [Reactive] public partial bool ShowCheck { get; set; }
     [Reactive] public partial bool CheckRunning { get; set; }
@@ -196,14 +161,14 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     /// <summary>
     /// InitCheck assigns an empty string to each of these non-null strings.
     /// </summary>
-    [Reactive] [MemberNotNull(nameof(field))] public partial string CheckStamp { get; set; }
+    [Reactive] public partial string CheckStamp { get; set; }
     public ReactiveCommand<RxVoid, RxVoid> CheckRunCmd { get; private set; }
     public ReactiveCommand<string, RxVoid> CheckAdviceCmd { get; private set; }
 
     [Reactive] public partial bool ShowConnError { get; set; }
-    [Reactive] [MemberNotNull(nameof(field))] public partial string ConnErrTitle { get; set; }
-    [Reactive] [MemberNotNull(nameof(field))] public partial string ConnErrFailed { get; set; }
-    [Reactive] [MemberNotNull(nameof(field))] public partial string ConnErrWorks { get; set; }
+    [Reactive] public partial string ConnErrTitle { get; set; }
+    [Reactive] public partial string ConnErrFailed { get; set; }
+    [Reactive] public partial string ConnErrWorks { get; set; }
     public ReactiveCommand<RxVoid, RxVoid> ConnErrTryOtherCmd { get; private set; }
     public ReactiveCommand<RxVoid, RxVoid> ConnErrDismissCmd { get; private set; }
     public ReactiveCommand<RxVoid, RxVoid> ConnErrCheckCmd { get; private set; }
@@ -255,7 +220,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 continue;
             }
 
-            var kind = p.ConfigType == EConfigType.Hysteria2 ? GalvimexProbeKind.Hysteria2 : GalvimexProbeKind.Vmess;
+            var kind = p.ConfigType == EConfigType.Hysteria2 ? GalvimexProbeKind.Udp : GalvimexProbeKind.Tcp;
             // Examples: a Hysteria2 profile becomes "HYSTERIA2"; a VMess profile on network "ws"
             // becomes "VMESS/ws"; with "tcp" or no network it has no suffix.
             var transport = p.ConfigType.ToString().ToUpperInvariant()
@@ -370,7 +335,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 await TryAnotherServerAsync();
                 break;
             case nameof(GalvimexAdviceAction.Report):
-                await OpenReportAsync(keep: "connect");
+                await OpenReportAsync(chip: "connect");
                 break;
         }
     }
@@ -487,14 +452,4 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     [Reactive] public partial bool IsBusy { get; set; }
     [Reactive] public partial bool IsDisconnecting { get; set; }
     [Reactive] public partial bool FutureOn { get; set; }
-    private List<LocationItem> _locations = [];
-    /// <summary>
-    /// Delays keyed by IndexId. Test runs fill it in the background, which is why it is a
-    /// concurrent dictionary; empty means no test has run.
-    /// </summary>
-    private readonly ConcurrentDictionary<string, int> _delays = new();
-    /// <summary>
-    /// A non-empty choice stops the idle pass from moving the saved server.
-    /// </summary>
-    private string _choice = string.Empty;
 }

@@ -16,7 +16,6 @@ using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Models;
 using ServiceLib.Resx;
-using WebDav;
 
 namespace ServiceLib.ViewModels;
 

@@ -190,7 +190,8 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         var connected = await GalvimexConnectionStartup.ConfirmAsync(
             () => core.GalvimexCoreAlive() is true ? core.GalvimexProcessStartTime() : null,
             ProbeTunnelAsync,
-            epoch => Interlocked.Read(ref _autoHealthEpoch) == epoch);
+            epoch => Interlocked.Read(ref _autoHealthEpoch) == epoch,
+            connectEpoch);
         if (pressureSelection?.OwnsStartup() == false) return;
         if (!connected)
             SetNoConnectionState();
@@ -384,7 +385,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             foreach (var p in profiles)
             {
                 var kind = p.ConfigType == EConfigType.Hysteria2
-                    ? GalvimexProbeKind.Hysteria2
+                    ? GalvimexProbeKind.Udp
                     : GalvimexProbeKind.Tcp;
                 _delays[p.IndexId] = GalvimexConnCheck.ApplySpec(
                     parsed,
@@ -393,7 +394,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                     120);
                 _probeOutcomes.Record(
                     p.IndexId,
-                    _delays[p.IndexId] > 0 ? GalvimexProbeOutcome.Measured : GalvimexProbeOutcome.Failed);
+                    _delays[p.IndexId] > 0 ? GalvimexProbeOutcome.Answered : GalvimexProbeOutcome.NoResponse);
             }
             await Task.Delay(400);
             return await ProbeStillOwnsAsync(profiles[0], measured);
@@ -410,10 +411,10 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                     // Galvimex_Defer_Pending localization entry is PendingAuth.
                     _delays[r.IndexId] = int.TryParse(r.Delay, out var d) ? d : -1;
                     _probeOutcomes.Record(r.IndexId, d > 0
-                        ? GalvimexProbeOutcome.Measured
+                        ? GalvimexProbeOutcome.Answered
                         : (int.TryParse(Localization.Get("Galvimex_Defer_Pending"), out var pendingCode) && d == pendingCode
-                            ? GalvimexProbeOutcome.PendingAuth
-                            : GalvimexProbeOutcome.Failed));
+                            ? GalvimexProbeOutcome.EngineError
+                            : GalvimexProbeOutcome.NoResponse));
                 }
                 return Task.CompletedTask;
             },

@@ -106,7 +106,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             }
             // A full load is requested only while the page is visible and no full load has been
             // done yet.
-            await PollSupportAsync(active && !_supportFullLoaded);
+            await SupportPollAsync(active && !_supportFullLoaded);
         }
         catch (Exception e)
         {
@@ -143,7 +143,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             // Publishing before the poll shows the cached state right away, and the poll then
             // fills in fresh data.
             PublishSupport();
-            await PollSupportAsync(first);
+            await SupportPollAsync(first);
         }
         finally
         {

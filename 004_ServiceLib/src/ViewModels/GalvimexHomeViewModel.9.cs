@@ -12,7 +12,6 @@ using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using CliWrap;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using ReactiveUI.SourceGenerators;
@@ -99,14 +98,14 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             {
                 // Blocked-only wins over route-all, and anything else shows the except-RU chip;
                 // with both RouteBlockedOnly and RouteAll true, the blocked chip is shown.
-                RouteChipText = t.Item2 ? Loc.RouteChipBlocked : t.Item3 ? Loc.RouteChipAll : Loc.RouteChipExceptRu;
+                RouteChipText = t.Property2 ? Loc.RouteChipBlocked : t.Property3 ? Loc.RouteChipAll : Loc.RouteChipExceptRu;
             });
         // Put the connect button in a connection phase the moment the user
         // clicks it — IsConnecting is only true while the operation is in flight.
         this.WhenAnyValue(x => x.IsConnected, x => x.IsConnecting)
             .Subscribe(t =>
             {
-                ConnectCaption = t.Item2 ? Loc.ConnectCaptionBusy : (t.Item1 ? Loc.ConnectCaptionOn : Loc.ConnectCaptionOff);
+                ConnectCaption = t.Property2 ? Loc.ConnectCaptionBusy : (t.Property1 ? Loc.ConnectCaptionOn : Loc.ConnectCaptionOff);
             });
 
         // Popover mirrors connection state
@@ -117,8 +116,8 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             {
                 // Precedence is busy, then warning, then on or off, so a warning never hides an
                 // in-flight connect; the subline ignores StatusWarn entirely.
-                PopStatus = t.Item2 ? Loc.PopBusy : t.Item3 ? Loc.PopWarn : (t.Item1 ? Loc.PopOn : Loc.PopOff);
-                PopSubline = t.Item2 ? Loc.ConnectCaptionBusy : (t.Item1 ? Loc.ConnectCaptionOn : Loc.ConnectCaptionOff);
+                PopStatus = t.Property2 ? Loc.PopBusy : t.Property3 ? Loc.PopWarn : (t.Property1 ? Loc.PopOn : Loc.PopOff);
+                PopSubline = t.Property2 ? Loc.ConnectCaptionBusy : (t.Property1 ? Loc.ConnectCaptionOn : Loc.ConnectCaptionOff);
             });
 
         // Speed samples — same feed the legacy speedometer uses
@@ -325,7 +324,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
                 try
                 {
                     var ms = await GalvimexLive.PingThroughTunnelAsync(AppManager.Instance.GetLocalPort(EInboundProtocol.socks),
-                        _config.SpeedTestItem?.SpeedPingTestUrl ?? Global.SpeedPingTestUrls.First());
+                        _config.SpeedTestItem?.SpeedPingTestUrl ?? Global.SpeedPingTestUrls.First(), CancellationToken.None);
                     if (!_connected || _config.IndexId != id
                         || !generation.HasValue
                         || !CoreManager.Instance.GalvimexCoreRunMatches(id, generation.Value))
@@ -373,15 +372,15 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         // rather than connected.
         var sb = StatusBarViewModel.Instance;
         return new GalvimexTrayState(
-            connected: IsConnected && !IsConnecting,
-            busy: IsConnecting || IsBusy,
-            hasSubscription: HasSubscription,
-            autoChoice: IsAutoChoice,
-            locations: Locations.Select(l => (l.Key, l.Title, l.IsSelected)).ToList(),
-            systemProxyClear: sb.BlSystemProxyClear,
-            systemProxySet: sb.BlSystemProxySet,
-            systemProxyNothing: sb.BlSystemProxyNothing,
-            noConnectionLabel: _noConn);
+            Connected: IsConnected && !IsConnecting,
+            Connecting: IsConnecting || IsBusy,
+            HasSubscription: HasSubscription,
+            AutoChoice: IsAutoChoice,
+            Countries: Locations.Select(l => (l.Key, l.Title, l.IsSelected)).ToList(),
+            SysProxyClear: sb.BlSystemProxyClear,
+            SysProxySet: sb.BlSystemProxySet,
+            SysProxyNothing: sb.BlSystemProxyNothing,
+            NoConnection: _noConn);
     }
 
     public void DebugFakeConnected(bool idle = false)

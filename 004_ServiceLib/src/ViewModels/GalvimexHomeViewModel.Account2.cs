@@ -19,9 +19,6 @@ using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Entities;
 using ServiceLib.Services;
-using ZXing;
-using ZXing.Common;
-using ZXing.SkiaSharp;
 
 namespace ServiceLib.ViewModels;
 
@@ -282,7 +279,7 @@ public partial class GalvimexHomeViewModel
             }
 
             // A non-manager gets the guest state instead of an error.
-            var dev = await GalvimexAccountApi.GetDevicesAsync(sub, port);
+            var dev = await GalvimexAccountApi.GetDevicesAsync(sub, port, CancellationToken.None);
             if (dev.Kind == GalvimexAcctKind.NotManager)
             {
                 OnUi(() =>
@@ -313,8 +310,8 @@ public partial class GalvimexHomeViewModel
             // Both requests start together, and only after the device list succeeded. If either
             // task faults, WhenAll rethrows into the catch and the whole section shows a load
             // error. Otherwise reading Result does not block, because both tasks have finished.
-            var refTask = GalvimexAccountApi.GetReferralsAsync(sub, port);
-            var payTask = GalvimexAccountApi.GetPaymentsAsync(sub, port);
+            var refTask = GalvimexAccountApi.GetReferralsAsync(sub, port, CancellationToken.None);
+            var payTask = GalvimexAccountApi.GetPaymentsAsync(sub, port, CancellationToken.None);
             await Task.WhenAll(refTask, payTask);
             var referrals = refTask.Result.Kind == GalvimexAcctKind.Ok
                 ? GalvimexAccountApi.ParseReferrals(refTask.Result.Body)

@@ -38,7 +38,7 @@ partial class GalvimexHomeViewModel
             "stats" => async () => { TickSession(); await RefreshStateAsync(); },
             "home" => async () => { TickSession(); await RefreshStateAsync(); },
             "account" => AccountOnOpenAsync,
-            "support" => () => SupportOnOpenAsync(),
+            "support" => () => SupportOnOpenAsync(false),
             "check" => RunCheckAsync,
             _ => null
         };
@@ -64,7 +64,7 @@ partial class GalvimexHomeViewModel
     /// <summary>Current settings and routing for the Settings and Routing screens.</summary>
     private async Task LoadSettingsAsync()
     {
-        var routing = await ConfigHandler.GetDefaultRouting(Config);
+        var routing = await ConfigHandler.GetDefaultRouting(_config);
         var name = routing?.Remarks ?? string.Empty;
         var killSwitch = GalvimexSettings.KillSwitch;
         var allTraffic = GalvimexSettings.AllTraffic;
@@ -73,7 +73,7 @@ partial class GalvimexHomeViewModel
             // _settingsLoading is raised while the flags are assigned, so SetAutoRunAsync ignores
             // these assignments instead of saving them.
             _settingsLoading = true;
-            AutoRun = Config.GuiItem.AutoRun;
+            AutoRun = _config.GuiItem.AutoRun;
             AllTraffic = allTraffic;
             KillSwitch = killSwitch;
             // An empty remark, including the case with no default routing, counts as the except-RU
@@ -89,13 +89,13 @@ partial class GalvimexHomeViewModel
     {
         // Returns early while loading or when the value is unchanged, so the config is saved and
         // the startup task updated only on a real change.
-        if (_settingsLoading || Config.GuiItem.AutoRun == on)
+        if (_settingsLoading || _config.GuiItem.AutoRun == on)
         {
             return;
         }
-        Config.GuiItem.AutoRun = on;
-        await ConfigHandler.SaveConfig(Config);
-        await AutoStartupHandler.UpdateTask(Config);
+        _config.GuiItem.AutoRun = on;
+        await ConfigHandler.SaveConfig(_config);
+        await AutoStartupHandler.UpdateTask(_config);
     }
 
     /// <summary>Switch between the three routing modes from the menu.</summary>
@@ -123,7 +123,7 @@ partial class GalvimexHomeViewModel
     }
 
     private Task<SubItem?> CurrentSubAsync()
-        => GalvimexAccount.CurrentSubscriptionAsync(Config);
+        => GalvimexAccount.CurrentSubscriptionAsync(_config);
 
     private async Task AccountOnOpenAsync()
     {

@@ -27,7 +27,7 @@ partial class GalvimexHomeViewModel
         }
         // Missing core files make a restart pointless, so the attempt becomes a CoreDied give-up
         // with the full attempt count.
-        var missing = GalvimexCoreFiles.MissingOnWindows(Config.TunModeItem?.EnableTun == true);
+        var missing = GalvimexCoreFiles.MissingOnWindows(_config.TunModeItem?.EnableTun == true);
         if (missing is { Count: > 0 })
         {
             if (stillCurrent?.Invoke() == false)
@@ -75,7 +75,7 @@ partial class GalvimexHomeViewModel
         // The timer and the previous server id are taken before any change, so the log can report
         // duration and the success path can tell whether the server changed.
         var watch = Stopwatch.StartNew();
-        var before = Config.IndexId;
+        var before = _config.IndexId;
         try
         {
             if (d.Repick)
@@ -111,7 +111,7 @@ partial class GalvimexHomeViewModel
                         {
                             return;
                         }
-                        await ConfigHandler.SetDefaultServerIndex(Config, other);
+                        await ConfigHandler.SetDefaultServerIndex(_config, other);
                     }
                 }
             }
@@ -164,7 +164,7 @@ partial class GalvimexHomeViewModel
             {
                 // Outside TUN mode with the forced system proxy, the proxy is published again once
                 // the connection works.
-                if (Config.TunModeItem?.EnableTun != true && Config.SystemProxyItem?.SysProxyType == ESysProxyType.ForcedChange)
+                if (_config.TunModeItem?.EnableTun != true && _config.SystemProxyItem?.SysProxyType == ESysProxyType.ForcedChange)
                 {
                     PublishSysProxy(ESysProxyType.ForcedChange);
                 }
@@ -172,7 +172,7 @@ partial class GalvimexHomeViewModel
                 {
                     await OnRestoredAsync();
                 }
-                if (Config.IndexId != before && d.Trigger != GalvimexTrigger.CoreDied)
+                if (_config.IndexId != before && d.Trigger != GalvimexTrigger.CoreDied)
                 {
                     await AnnounceSwitchAsync();
                 }
@@ -209,7 +209,7 @@ partial class GalvimexHomeViewModel
             GalvimexErrorLog.Add(d.Trigger == GalvimexTrigger.Woke ? "после сна туннель не отвечает" : "после смены сети туннель не отвечает");
             return;
         }
-        if (Config.TunModeItem?.EnableTun != true && Config.SystemProxyItem?.SysProxyType == ESysProxyType.ForcedChange)
+        if (_config.TunModeItem?.EnableTun != true && _config.SystemProxyItem?.SysProxyType == ESysProxyType.ForcedChange)
         {
             PublishSysProxy(ESysProxyType.ForcedChange);
         }
@@ -229,7 +229,7 @@ partial class GalvimexHomeViewModel
             // Probes through the local SOCKS inbound to the configured ping URL, falling back to
             // the first global one. There are at most two tries, each with a 5-second timeout and
             // a 1.5-second pause after the first.
-            var url = Config.SpeedTestItem?.SpeedPingTestUrl ?? Global.SpeedPingTestUrls.First();
+            var url = _config.SpeedTestItem?.SpeedPingTestUrl ?? Global.SpeedPingTestUrls.First();
             for (var i = 0; i < 2; i++)
             {
                 if (await GalvimexNetwork.ProbeThroughCoreAsync(port, url, TimeSpan.FromSeconds(5)))
@@ -272,7 +272,7 @@ partial class GalvimexHomeViewModel
 
     private async Task AnnounceSwitchAsync()
     {
-        var now = Config.IndexId;
+        var now = _config.IndexId;
         // Names the location that now holds the default server; if none does, nothing is
         // announced.
         var loc = _locations.FirstOrDefault(l => l.IndexIds.Contains(now));
@@ -280,7 +280,7 @@ partial class GalvimexHomeViewModel
         {
             return;
         }
-        var text = Loc.SwitchedAfterNetwork(GalvimexLocations.DisplayParts(loc.Key).Server);
+        var text = Loc.SwitchedAfterNetwork(GalvimexLocations.DisplayParts(loc.Key).node);
         Logging.SaveLog($"GalvimexHome: guard switched server after a network change");
         NoticeManager.Instance.Enqueue(text);
         OnUi(() => SubStatusText = text);
@@ -357,7 +357,7 @@ partial class GalvimexHomeViewModel
             _guardTitle = Loc.KillSwitchBlocked;
             _guardHint = Loc.KillSwitchBlockedHint;
             // The proxy is published only if it is not already forced.
-            if (Config.SystemProxyItem?.SysProxyType != ESysProxyType.ForcedChange)
+            if (_config.SystemProxyItem?.SysProxyType != ESysProxyType.ForcedChange)
             {
                 PublishSysProxy(ESysProxyType.ForcedChange);
             }
