@@ -122,7 +122,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             }
             if (server == null)
             {
-                OnUi(() => SubStatusText = Loc.ErrNoConfigs, nameof(ConnectAsync), 758);
+                OnUi(() => { IsConnecting = false; StatusText = Loc.TapToConnect; SubStatusText = Loc.ErrNoConfigs; }, nameof(ConnectAsync), 758);
                 SetBusy(false);
                 await RaiseConnErrorAsync(Loc.ErrTitleNoServer, "ни один сервер не ответил на проверку");
                 return;
