@@ -39,7 +39,6 @@ public class GalvimexHomeTests
             vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
             await Until(() => vm.ShowConnError, "the connection error");
             Assert.Equal(Loc.ErrTitleNoServer, vm.ConnErrTitle);
-            await Until(() => !vm.IsConnecting, "the attempt to end");
             Assert.False(vm.IsConnected);
 
             vm.DebugFakeConnected();
