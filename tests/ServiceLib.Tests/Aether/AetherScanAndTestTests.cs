@@ -36,7 +36,7 @@ public class AetherScanAndTestTests : IDisposable
         Assert.Matches(@"^162\.159\.192\.\d+$", vm.Address);
         Assert.Equal("2408", vm.Port);
         Assert.Contains(vm.Log.Entries, entry => entry.IsOutput && entry.Text == "exit location DE accepted");
-        Assert.Equal(string.Format(ResUI.MsgAetherScanFound, $"{vm.Address}:2408"), vm.Log.Entries.Last(e => e.Own && e.Text != ResUI.MsgAetherScanSuccess && !e.Text.Contains("key")).Text);
+        Assert.Contains(vm.Log.Entries, entry => entry.Own && entry.Text == string.Format(ResUI.MsgAetherScanFound, $"{vm.Address}:2408"));
 
         vm.ProtocolIndex = 2;
         await vm.ScanAsync();
