@@ -7,6 +7,7 @@ public sealed partial class CoreManager
     private readonly AetherCoreTurns _aetherTurns = new();
     private IAetherExit? _aetherExit;
     private bool _aetherWatched;
+    private bool _aetherStarted;
 
     /// <summary>Starts Xray on a config file in the bin config folder, for an Aether exit or test.</summary>
     public async Task<ProcessService?> RunAetherExitXrayAsync(string configFileName)
@@ -74,13 +75,18 @@ public sealed partial class CoreManager
             }
             core = core.Through(_aetherExit.Port);
         }
+        _aetherStarted = true;
         return await AetherCoreManager.Instance.StartSessionAsync(core, generation);
     }
 
-    /// <summary>Ends the Aether session and its exit, if any runs.</summary>
+    /// <summary>Ends the Aether session this manager started and its exit, if any runs.</summary>
     private async Task StopAetherCore()
     {
-        await AetherCoreManager.Instance.StopSessionAsync();
+        if (_aetherStarted)
+        {
+            _aetherStarted = false;
+            await AetherCoreManager.Instance.StopSessionAsync();
+        }
         if (Interlocked.Exchange(ref _aetherExit, null) is { } exit)
         {
             await exit.DisposeAsync();
