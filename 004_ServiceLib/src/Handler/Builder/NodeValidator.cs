@@ -12,7 +12,7 @@ public static partial class NodeValidator
         {
             return ValidatorResult.Ok();
         }
-        if (item.ConfigType != EConfigType.Custom && (item.Address.IsNullOrEmpty() || item.Port is <= 0 or > 65535))
+        if (item.ConfigType is not (EConfigType.Custom or EConfigType.Aether) && (item.Address.IsNullOrEmpty() || item.Port is <= 0 or > 65535))
         {
             errors.Add(string.Format(ResUI.MsgInvalidProperty, nameof(item.Address)));
         }
