@@ -26,6 +26,8 @@ public sealed partial class CoreManager
         }
         var cores = AetherCoreManager.Instance;
         var core = AetherCore.Of(profile, cores.ListenPort);
+        // The core's output goes where the other cores' does, when the profile shows its log.
+        cores.Relay = profile.DisplayLog ? line => UpdateFunc(false, line + Environment.NewLine) : null;
         if (!_aetherWatched)
         {
             _aetherWatched = true;
