@@ -33,7 +33,12 @@ internal static class AetherStandIn
         var target = Utils.GetBinPath(string.Empty, ECoreType.aether.ToString());
         foreach (var file in Directory.GetFiles(built, "aether*"))
         {
-            File.Copy(file, Path.Combine(target, Path.GetFileName(file)), overwrite: true);
+            var copy = new FileInfo(Path.Combine(target, Path.GetFileName(file)));
+            // A copy as new as the build stays (a core left running keeps its program busy).
+            if (!copy.Exists || copy.LastWriteTimeUtc < File.GetLastWriteTimeUtc(file))
+            {
+                File.Copy(file, copy.FullName, overwrite: true);
+            }
         }
         return target;
     }
