@@ -45,6 +45,7 @@ public sealed partial class CoreManager
             return;
         }
         _config ??= mainContext.AppConfig;
+        if ((mainContext = await PrepareVeloAsync(mainContext, preContext)) is null) return;
 
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);
         var result = await CoreConfigHandler.GenerateClientConfig(mainContext, fileName);
@@ -59,6 +60,7 @@ public sealed partial class CoreManager
         {
             return;
         }
+        if (mainContext.RunCoreType == ECoreType.velocore && !await AttachVeloAsync(mainContext, preContext, fileName)) return;
         AppManager.Instance.RunningCoreType = mainContext.RunCoreType;
 
         if (preContext is not null)
@@ -84,6 +86,7 @@ public sealed partial class CoreManager
         try
         {
             IsReady = false;
+            await StopVeloAsync();
             foreach (var process in new[] { _process, _processPre })
             {
                 if (process is not null)

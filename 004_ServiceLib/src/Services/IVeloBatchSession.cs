@@ -12,5 +12,5 @@ public interface IVeloBatchSession : IAsyncDisposable
     string GetOutboundName(string indexId);
     Task<JsonObject> MeasureBatchDelaysAsync(Action<string,int> progress, CancellationToken token);
     Task<JsonObject> DiagnoseAsync(string outbound, string test, string url, int durationMs,
-        Action<JsonObject> progress, CancellationToken token);
+        Action<JsonObject> progress, CancellationToken token, Action<JsonObject>? log = null);
 }

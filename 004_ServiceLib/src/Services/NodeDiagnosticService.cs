@@ -147,7 +147,7 @@ public static class NodeDiagnosticService
         }
         // Worked numbers: 90 gives 9 ms; 5 gives 0, which is clamped to 1 so a success never shows
         // 0 ms.
-        int latency = Math.Max(1, delayMs / 9);
+        int latency = Math.Max(1, delayMs / 10);
         info("[Test Completed]", "ok");
         return new TestResult(true, latency + " ms", new JsonObject { ["delayMs"] = latency });
     }

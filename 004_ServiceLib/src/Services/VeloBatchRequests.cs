@@ -95,7 +95,8 @@ public static class VeloBatchRequests
         string? url,
         int durationMs,
         Action<JsonObject>? progress,
-        CancellationToken token)
+        CancellationToken token,
+        Action<JsonObject>? log = null)
     {
         using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(token, shutdown);
         await gate.WaitAsync(lifetime.Token);
@@ -129,6 +130,12 @@ public static class VeloBatchRequests
                 if (data["runId"]?.GetValue<string>() != runId)
                 {
                     return;
+                }
+
+                if (name == "diag")
+                {
+                    // Every step of the run reaches the log callback; a throwing observer is ignored.
+                    try { log?.Invoke(data); } catch { }
                 }
 
                 if (name == "diag.done")

@@ -161,9 +161,10 @@ public sealed class VeloCatalogBatchSession : IVeloBatchSession, IAsyncDisposabl
         string? url,
         int durationMs,
         Action<JsonObject>? progress,
-        CancellationToken token)
+        CancellationToken token,
+        Action<JsonObject>? log = null)
         => VeloBatchRequests.DiagnoseAsync(
-            _ctl, _diagnostic, _shutdown.Token, outbound, test, url, durationMs, progress, token);
+            _ctl, _diagnostic, _shutdown.Token, outbound, test, url, durationMs, progress, token, log);
 
     public ValueTask DisposeAsync()
     {

@@ -187,8 +187,8 @@ public sealed class VeloMainBatchSession : IVeloBatchSession, IAsyncDisposable
         }
     }
 
-    public Task<JsonObject> DiagnoseAsync(string outbound, string test, string url, int durationMs, Action<JsonObject>? progress, CancellationToken token)
-        => VeloBatchRequests.DiagnoseAsync(Ctl, _diagnostic, _shutdown.Token, outbound, test, url, durationMs, progress, token);
+    public Task<JsonObject> DiagnoseAsync(string outbound, string test, string url, int durationMs, Action<JsonObject>? progress, CancellationToken token, Action<JsonObject>? log = null)
+        => VeloBatchRequests.DiagnoseAsync(Ctl, _diagnostic, _shutdown.Token, outbound, test, url, durationMs, progress, token, log);
 
     public async ValueTask DisposeAsync()
     {

@@ -1,7 +1,4 @@
-using System.Reactive;
-using System.Reactive.Concurrency;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using ServiceLib.Base;
 using ServiceLib.Common;
 using ServiceLib.Enums;
@@ -17,25 +14,25 @@ namespace ServiceLib.ViewModels;
 /// Edits the built-in core's DNS, split-DNS and interface settings on a copy, and writes them into
 /// the shared config only once every field has been validated.
 /// </summary>
-public class VeloSettingViewModel : MyReactiveObject
+public partial class VeloSettingViewModel : MyReactiveObject
 {
     private readonly string _debugConfigPath;
 
-    [Reactive] public bool PreferVelo { get; set; }
-    [Reactive] public string Servers { get; set; }
-    [Reactive] public string BootstrapDNS { get; set; }
-    [Reactive] public bool IncludeSystemDNS { get; set; }
-    [Reactive] public NetworkInterfaceChoice SelectedBindInterface { get; set; }
-    [Reactive] public bool SplitDnsEnabled { get; set; }
-    [Reactive] public string DomesticServers { get; set; }
-    [Reactive] public string ForeignServers { get; set; }
-    [Reactive] public string CustomDnsRules { get; set; }
+    [Reactive] public partial bool PreferVelo { get; set; }
+    [Reactive] public partial string Servers { get; set; }
+    [Reactive] public partial string BootstrapDNS { get; set; }
+    [Reactive] public partial bool IncludeSystemDNS { get; set; }
+    [Reactive] public partial NetworkInterfaceChoice SelectedBindInterface { get; set; }
+    [Reactive] public partial bool SplitDnsEnabled { get; set; }
+    [Reactive] public partial string DomesticServers { get; set; }
+    [Reactive] public partial string ForeignServers { get; set; }
+    [Reactive] public partial string CustomDnsRules { get; set; }
     public string AutoDnsRules { get; }
-    [ObservableAsProperty] public string SystemDnsServers { get; }
+    [ObservableAsProperty] public partial string SystemDnsServers { get; }
     public List<NetworkInterfaceChoice> BindInterfaceChoices { get; }
-    public ReactiveCommand<Unit, Unit> SaveCmd { get; }
-    public ReactiveCommand<Unit, Unit> ResetDnsCmd { get; }
-    public ReactiveCommand<Unit, Unit> QuickSplitDnsCmd { get; }
+    public ReactiveCommand<RxVoid, RxVoid> SaveCmd { get; }
+    public ReactiveCommand<RxVoid, RxVoid> ResetDnsCmd { get; }
+    public ReactiveCommand<RxVoid, RxVoid> QuickSplitDnsCmd { get; }
 
     public VeloSettingViewModel(Func<EViewAction, object?, Task<bool>> updateView)
     {
@@ -70,7 +67,7 @@ public class VeloSettingViewModel : MyReactiveObject
         SelectedBindInterface = BindInterfaceChoices.FirstOrDefault(n => n.Name == binding) ?? BindInterfaceChoices[0];
         // Recomputed whenever the interface or the include flag changes, so the displayed system
         // DNS always matches the current selection.
-        this.WhenAnyValue(
+        _systemDnsServersHelper = this.WhenAnyValue(
                 x => x.SelectedBindInterface,
                 x => x.IncludeSystemDNS,
                 (iface, includeSystem) =>
@@ -86,7 +83,7 @@ public class VeloSettingViewModel : MyReactiveObject
                                .NullIfEmpty()
                            ?? ResUI.VeloSystemDnsUnavailable;
                 })
-            .ToPropertyEx(this, x => x.SystemDnsServers);
+            .ToProperty(this, x => x.SystemDnsServers);
         SaveCmd = ReactiveCommand.CreateFromTask(SaveAsync);
         // Resets only the general DNS fields; the split-DNS settings are left as they are.
         ResetDnsCmd = ReactiveCommand.Create(() =>

@@ -17,6 +17,7 @@ public static partial class FmtHandler
             return item.ConfigType switch
             {
                 EConfigType.Mieru => MieruFmt.ToUri(item),
+                EConfigType.Masque => MasqueFmt.ToUri(item),
                 _ => null,
             };
         }
@@ -54,6 +55,7 @@ public static partial class FmtHandler
             return scheme switch
             {
                 "mierus://" => MieruFmt.Resolve(str, out msg),
+                "masque://" => MasqueFmt.Resolve(str, out msg),
                 _ => null,
             };
         }

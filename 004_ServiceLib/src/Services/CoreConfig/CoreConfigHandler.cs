@@ -32,6 +32,8 @@ public static partial class CoreConfigHandler
                 result = context.RunCoreType switch
                 {
                     ECoreType.sing_box => new CoreConfigSingboxService(context).GenerateClientConfigContent(),
+                    ECoreType.velocore => CoreConfigVeloService.GenerateClientConfig(context),
+                    ECoreType.mieru => new CoreConfigMieruService(context.AppConfig).GenerateClientConfig(context),
                     _ => new CoreConfigV2rayService(context).GenerateClientConfigContent(),
                 };
             }

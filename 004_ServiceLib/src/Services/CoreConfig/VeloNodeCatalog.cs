@@ -122,7 +122,7 @@ public sealed class VeloNodeCatalog
                 var subid = item.Subid ?? string.Empty;
                 if (!subscriptionSupported.TryGetValue(subid, out var supported))
                 {
-                    subscriptionSupported[subid] = supported = await VeloCoreSupport.HasSubscriptionChain(item);
+                    subscriptionSupported[subid] = supported = !await VeloCoreSupport.HasSubscriptionChain(item);
                 }
 
                 if (coreType != ECoreType.velocore || !supported
