@@ -73,4 +73,86 @@ public class VeloRuntimeTests
         Assert.Null(CoreManager.Instance.VeloControl);
         Assert.False(CoreManager.Instance.IsCoreRunning);
     }
+
+    [Fact]
+    public async Task BatchDelaysUseTheRunningCatalogThenATemporaryGroup()
+    {
+        using var server = new LoopbackServer();
+        var current = VeloKit.Node(EConfigType.Trojan, server.Port);
+        var extra = VeloKit.Node(EConfigType.Anytls, server.Port);
+        var dead = VeloKit.Node(EConfigType.Trojan, VeloKit.FreePort());
+        await StartAsync(server, current);
+        try
+        {
+            // The current node is in the running catalog; the others are not.
+            await using (var catalog = VeloCatalogBatchSession.TryCreate([current, extra, dead], out var uncovered)!)
+            {
+                Assert.Equal([extra, dead], uncovered);
+                var delays = await catalog.MeasureBatchDelaysAsync(null, CancellationToken.None);
+                Assert.True(delays[catalog.GetOutboundName(current.IndexId)]!.GetValue<int>() > 0);
+            }
+
+            var progress = new List<(string, int)>();
+            var main = await VeloMainBatchSession.TryStartAsync(AppManager.Instance.Config, [extra, dead], CancellationToken.None);
+            Assert.NotNull(main);
+            var results = await main!.MeasureBatchDelaysAsync((name, ms) => { lock (progress) progress.Add((name, ms)); }, CancellationToken.None);
+            Assert.True(results[main.GetOutboundName(extra.IndexId)]!.GetValue<int>() > 0);
+            Assert.Equal(0, results[main.GetOutboundName(dead.IndexId)]!.GetValue<int>());
+            Assert.Equal(2, progress.Count);
+            await main.DisposeAsync();
+            await main.Cleanup;
+            var list = await CoreManager.Instance.VeloControl!.RequestAsync("proxies.list");
+            Assert.False(VeloCtlClient.ContainsOutbound(list, VeloMainBatchSession.GroupName));
+        }
+        finally
+        {
+            await CoreManager.Instance.CoreStop();
+        }
+    }
+
+    [Fact]
+    public async Task NodeDiagnosticsRunInAPrivateCoreWhenNoneRuns()
+    {
+        await CoreManager.Instance.CoreStop();
+        using var server = new LoopbackServer();
+        var config = VeloKit.NewConfig(server.Url("/generate_204"));
+        var node = VeloKit.Node(EConfigType.Trojan, server.Port);
+        var log = new List<NodeDiagnosticService.LogLine>();
+
+        var tcp = await NodeDiagnosticService.RunAsync(config, node, NodeDiagnosticService.TestTcp, l => { lock (log) log.Add(l); }, _ => { }, CancellationToken.None);
+        Assert.True(tcp.Ok, tcp.Summary);
+        Assert.StartsWith("建连 ", tcp.Summary);
+        Assert.Contains(log, l => l.Text == "Test runs in: private test process");
+        Assert.Contains(log, l => l.Text.StartsWith("tcp via "));
+
+        var latency = await NodeDiagnosticService.RunAsync(config, node, NodeDiagnosticService.TestLatency, _ => { }, _ => { }, CancellationToken.None);
+        Assert.True(latency.Ok);
+        Assert.EndsWith(" ms", latency.Summary);
+
+        // A test the core cannot run comes back as a failed result, not an exception.
+        var udp = await NodeDiagnosticService.RunAsync(config, node, NodeDiagnosticService.TestUdp, _ => { }, _ => { }, CancellationToken.None);
+        Assert.False(udp.Ok);
+        Assert.Empty(Directory.GetFiles(Utils.GetBinConfigPath(), "velo-test-*.conf"));
+    }
+
+    [Fact]
+    public async Task ProfilesVelocoreCannotCarryFallBackToAnotherCoreWithTheVeloRules()
+    {
+        var config = VeloKit.NewConfig();
+        config.CoreBasicItem.VeloRoutingRules = "DOMAIN-SUFFIX,example.test,REJECT\nRULE-SET,LAN,DIRECT\nFINAL,proxy";
+        var vmess = VeloKit.Node(EConfigType.VMess, 443);
+        var context = await CoreManager.Instance.PrepareVeloAsync(VeloKit.Context(config, vmess), null);
+        Assert.Equal(ECoreType.Xray, context!.RunCoreType);
+        var rules = JsonUtils.Deserialize<List<RulesItem>>(context.RoutingItem!.RuleSet)!;
+        Assert.Equal(["block", "direct", "direct", "proxy"], rules.Select(r => r.OutboundTag));
+        Assert.Equal(["domain:example.test"], rules[0].Domain);
+        Assert.Contains("192.168.0.0/16", rules[2].Ip!);
+        Assert.Equal("0-65535", rules[3].Port);
+
+        // A supported node stays on velocore; Mieru over UDP has no other core to go to.
+        Assert.Equal(ECoreType.velocore, (await CoreManager.Instance.PrepareVeloAsync(VeloKit.Context(config, VeloKit.Node(EConfigType.Trojan, 443)), null))!.RunCoreType);
+        var mieru = VeloKit.Node(EConfigType.Mieru, 443);
+        mieru.SetProtocolExtra(new() { MieruTransport = "UDP" });
+        Assert.Null(await CoreManager.Instance.PrepareVeloAsync(VeloKit.Context(config, mieru), null));
+    }
 }
