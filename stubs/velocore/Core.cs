@@ -293,11 +293,11 @@ public sealed class Core(string configPath)
         if (proxy != null && proxy.Type != "socks5")
         {
             using var s = await Tcp(proxy.Host, proxy.Port, timeout.Token);
-            return (int)watch.ElapsedMilliseconds;
+            return Math.Max(1, (int)watch.ElapsedMilliseconds);
         }
         var (status, _) = await HttpGetAsync(outbound, url ?? Config.General.GetValueOrDefault("proxy-test-url", "http://localhost/"), timeout.Token, 0);
         if (status is < 200 or >= 400) throw new IOException("Proto");
-        return (int)watch.ElapsedMilliseconds;
+        return Math.Max(1, (int)watch.ElapsedMilliseconds); // 0 is reserved for "failed"
     }
 
     /// <summary>HTTP/1.1 GET through an outbound; reads the body up to maxBody bytes (0 = headers only).</summary>
