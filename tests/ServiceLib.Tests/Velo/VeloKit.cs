@@ -17,10 +17,10 @@ internal static class VeloKit
         var target = Path.GetDirectoryName(Utils.GetBinPath(Utils.GetExeName("velocore"), "velocore"))!;
         foreach (var file in new[] { Utils.GetExeName("velocore"), "velocore.dll", "velocore.runtimeconfig.json", "velocore.deps.json" })
         {
-            var to = Path.Combine(target, file);
-            if (!File.Exists(to))
+            var (from, to) = (Path.Combine(AppContext.BaseDirectory, file), Path.Combine(target, file));
+            if (!File.Exists(to) || File.GetLastWriteTimeUtc(to) < File.GetLastWriteTimeUtc(from))
             {
-                File.Copy(Path.Combine(AppContext.BaseDirectory, file), to, true);
+                File.Copy(from, to, true);
             }
         }
     }
