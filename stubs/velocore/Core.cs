@@ -222,7 +222,10 @@ public sealed class Core(string configPath)
         if (outbound == "DIRECT") return await Tcp(host, port, token);
         var proxy = Config.Proxies.FirstOrDefault(p => p.Name == outbound) ?? throw new IOException("Route");
         if (proxy.Type != "socks5") throw new NotSupportedException("Proto");
-        var stream = await Tcp(proxy.Host, proxy.Port, token);
+        // A chain hop reaches its server through the hop before it.
+        var stream = proxy.Opts.TryGetValue("underlying-proxy", out var under)
+            ? await DialAsync(Resolve(under), proxy.Host, proxy.Port, token)
+            : await Tcp(proxy.Host, proxy.Port, token);
         try
         {
             var user = proxy.Opts.GetValueOrDefault("username", "");

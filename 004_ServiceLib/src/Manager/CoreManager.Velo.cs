@@ -100,7 +100,9 @@ public sealed partial class CoreManager
             p.ErrorDataReceived += (_, e) => log.Line(e.Data);
             p.Exited += (_, _) =>
             {
-                log.Exited(p.ExitCode, _veloClientAction, "main", true);
+                // The process object may already be disposed by CoreStop when this runs.
+                try { log.Exited(p.ExitCode, _veloClientAction, "main", true); }
+                catch (InvalidOperationException) { log.Lifecycle("exited"); }
                 try { timeout.Cancel(); }
                 catch (ObjectDisposedException) { }
             };
