@@ -295,7 +295,7 @@ public sealed class GardarexBlockCheck
         // True for the listed config types, or when the profile's network is quic or kcp; for
         // these a TCP connect to the port would say nothing.
         var net = server.ConfigType is EConfigType.WireGuard or EConfigType.Hysteria2 or EConfigType.TUIC
-                  || server.ConfigType == EConfigType.MASQUE;
+                  || server.ConfigType == EConfigType.Masque;
         return net || server.GetNetwork() is "quic" or "kcp";
     }
 

@@ -99,7 +99,7 @@ public static class GardarexBypass
         // Group, custom, outbound and these protocols get an empty list, so the tuner has at most
         // the clean run to try for them.
         if (node.ConfigType.IsGroupType() || node.ConfigType is EConfigType.Custom or EConfigType.Outbound
-            || node.ConfigType is EConfigType.Hysteria2 or EConfigType.TUIC or EConfigType.WireGuard or EConfigType.Naive or EConfigType.MASQUE)
+            || node.ConfigType is EConfigType.Hysteria2 or EConfigType.TUIC or EConfigType.WireGuard or EConfigType.Naive or EConfigType.Masque)
         {
             return Array.Empty<GardarexBypassVariant>();
         }

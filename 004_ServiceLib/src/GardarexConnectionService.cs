@@ -238,7 +238,7 @@ public sealed class GardarexConnectionService
         if (proxyChanged)
         {
             // Only when the proxy method itself changes is it applied, through the status bar's own method.
-            status.ChangeSystemProxyAsync(proxy, startHandler: true, updateActivated: false);
+            _ = status.ChangeSystemProxyAsync(proxy, true, updateActivated: false);
             NoticeManager.Instance.SendMessageEx($"{ResUI.TipChangeSystemProxy} - {proxy}");
         }
 

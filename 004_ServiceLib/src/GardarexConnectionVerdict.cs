@@ -81,7 +81,7 @@ public static class GardarexConnectionVerdict
             AvailabilityState.Checking => (EV2pnVerdictKind.Checking, EV2pnVerdict.Checking),
             AvailabilityState.Available => protection == EV2pnProtection.LocalOnly
                 ? (EV2pnVerdictKind.Safe, EV2pnVerdict.LocalOnly)
-                : (EV2pnVerdictKind.Safe, s.EnableTun ? EV2pnVerdict.OkTun : EV2pnVerdict.OkSystemProxy),
+                : (EV2pnVerdictKind.Safe, s.EnableTun ? EV2pnVerdict.VpnConnected : EV2pnVerdict.ProxyConnected),
             _ => (EV2pnVerdictKind.Warn, EV2pnVerdict.CheckProblem),
         };
     }

@@ -323,7 +323,7 @@ public sealed class GardarexControlApp : IV2pnControlApp
             _config.IndexId,
             _status.SelectedRouting?.Id,
             _connection.Requests,
-            GardarexCoreWatch.Failure != GardarexCoreWatchFailure.None);
+            GardarexCoreWatch.Failure != EV2pnFailure.None);
 
     /// <summary>
     /// The state now — what a <c>wait</c> compares itself against.
@@ -380,6 +380,6 @@ public sealed class GardarexControlApp : IV2pnControlApp
     /// <summary>
     /// One line in the user's log, written through the window (<see cref="IV2pnControlUi.Announce"/>).
     /// </summary>
-    public void Announce(EV2pnControlNotice notice, string source, string detail)
+    public void Announce(EV2pnControlNotice notice, string source, string? detail)
         => _ui.Announce(notice, source, detail);
 }

@@ -55,7 +55,7 @@ public static class GardarexControlData
             return "none";
         }
         // A null Name, as when no entry of Routes has this id, falls back to "custom".
-        return GardarexControlProtocol.Routes.FirstOrDefault(r => r.Id == routingId).Name ?? "custom";
+        return GardarexControlProtocol.Routes.FirstOrDefault(r => r.Setting == routingId).Wire ?? "custom";
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public static class GardarexControlData
         var (kind, verdict) = GardarexConnectionVerdict.Of(snapshot);
         // Anything but Unprotected counts as connected, so this stays true at every protected
         // level, not just a full connection.
-        var connected = GardarexConnectionVerdict.Protection(snapshot) != EV2pnProtection.Unprotected;
+        var connected = GardarexConnectionVerdict.Protection(snapshot) != EV2pnProtection.Off;
         var o = new JsonObject
         {
             ["connected"] = connected,

@@ -376,7 +376,7 @@ public sealed class GardarexControlMcp
                 var route = GardarexControlJson.String(arguments["route"]);
                 // Accepted routes are exactly those in GardarexControlProtocol.Routes. The error text
                 // and the enum in the gardarex_set_route schema must list the same names.
-                if (!GardarexControlProtocol.Routes.Any(r => r.Route == route))
+                if (!GardarexControlProtocol.Routes.Any(r => r.Wire == route))
                 {
                     error = "route must be ru-direct, blocked-only or all.";
                     return null;

@@ -166,7 +166,7 @@ namespace ServiceLib
         public static readonly string[] RevertibleCommands = { Connect, Disconnect, Use, Mode, Route };
 
         /// <summary>Each route mode's name beside the settings string it is stored as.</summary>
-        public static readonly (string Mode, string Setting)[] Routes =
+        public static readonly (string Wire, string Setting)[] Routes =
         {
             ("ru-direct", "gardarex-ru-direct"),
             ("blocked-only", "gardarex-blocked-only"),

@@ -22,7 +22,7 @@ namespace ServiceLib;
 /// A partner's wording of the core: at most eight outbounds and four balancers, thirty-two rules,
 /// and nothing else from a core's own file.
 /// </summary>
-public sealed class GardarexCoreFragment
+public sealed partial class GardarexCoreFragment
 {
     /// <summary>
     /// Stores the parts exactly as given; nothing here checks limits or tags.

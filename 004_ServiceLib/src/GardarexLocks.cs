@@ -81,7 +81,7 @@ public sealed class GardarexLocks
         // escapes these handlers. Until the first refresh finishes, both maps are empty and every
         // subscription reads as unlocked.
         GardarexPartners.Instance.Changed += () => _ = RefreshAsync();
-        SubInfoManager.Instance.Changed += _ => _ = RefreshAsync();
+        SubInfoManager.Instance.Changed += _ => RefreshAsync();
         _ = RefreshAsync();
     }
 

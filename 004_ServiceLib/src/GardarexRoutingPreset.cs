@@ -13,7 +13,7 @@ namespace ServiceLib;
 
 /// The routing a virtual private network arrives with, which its provider may set: where each
 /// kind of traffic goes.
-public sealed record GardarexRoutingPreset(string Name, IReadOnlyList<GardarexRouteRule> Rules, string Default)
+public sealed partial record GardarexRoutingPreset(string Name, IReadOnlyList<GardarexRouteRule> Rules, string Default)
 {
     public const string Proxy = "proxy";
     public const string Direct = "direct";
