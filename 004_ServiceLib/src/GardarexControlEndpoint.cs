@@ -1,5 +1,3 @@
-using ServiceLib.Common;
-
 namespace ServiceLib;
 
 /// <summary>

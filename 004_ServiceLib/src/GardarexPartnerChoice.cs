@@ -76,7 +76,7 @@ public static class GardarexPartnerChoice
                 // Only healthy candidates with a reported load and a non-negative delay qualify.
                 // Among equal loads, a delay of 0 sorts as int.MaxValue, so it comes after any
                 // measured delay.
-                var least = servers.Where(s => s.Note.Load.HasValue && s.Note.Healthy == true && s.Delay >= 0)
+                var least = servers.Where(s => s.Note?.Load is not null && s.Note?.Healthy == true && s.Delay >= 0)
                     .OrderBy(s => s.Note.Load!.Value)
                     .ThenBy(s => s.Delay > 0 ? s.Delay : int.MaxValue)
                     .ThenByDescending(s => s.Priority)

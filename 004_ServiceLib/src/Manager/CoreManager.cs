@@ -46,6 +46,7 @@ public sealed partial class CoreManager
         }
         _config ??= mainContext.AppConfig;
 
+        GardarexCoreWatch.MarkStarting();
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);
         var result = await CoreConfigHandler.GenerateClientConfig(mainContext, fileName);
         if (!result.Success)
@@ -60,6 +61,7 @@ public sealed partial class CoreManager
             return;
         }
         AppManager.Instance.RunningCoreType = mainContext.RunCoreType;
+        GardarexCoreWatch.MarkRunning();
 
         if (preContext is not null)
         {
@@ -95,6 +97,7 @@ public sealed partial class CoreManager
             _process = null;
             _processPre = null;
             AppManager.Instance.RunningCoreType = null;
+            GardarexCoreWatch.MarkStopped();
         }
         catch (Exception ex)
         {
