@@ -1,0 +1,61 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace ServiceLib.Tests.Gardarex;
+
+/// <summary>A static HTTP server on 127.0.0.1 for the tests: path → (status, body); unknown paths answer 404.</summary>
+public sealed class LoopbackServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public Dictionary<string, byte[]> Files { get; } = new(StringComparer.Ordinal);
+    public List<string> Asked { get; } = [];
+
+    public LoopbackServer()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public int Port { get; }
+    public string Url => $"http://127.0.0.1:{Port}";
+
+    public void Put(string path, string text) => Files[path] = System.Text.Encoding.UTF8.GetBytes(text);
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await _listener.GetContextAsync();
+            }
+            catch
+            {
+                return;
+            }
+            var path = context.Request.Url!.PathAndQuery;
+            lock (Asked)
+            {
+                Asked.Add(path + (context.Request.Headers["Authorization"] is { } auth ? " " + auth : string.Empty));
+            }
+            if (Files.TryGetValue(path, out var body) || Files.TryGetValue(context.Request.Url.AbsolutePath, out body))
+            {
+                context.Response.StatusCode = 200;
+                await context.Response.OutputStream.WriteAsync(body);
+            }
+            else
+            {
+                context.Response.StatusCode = 404;
+            }
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
