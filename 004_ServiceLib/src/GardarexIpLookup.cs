@@ -23,8 +23,8 @@ namespace ServiceLib;
 /// </summary>
 public static class GardarexIpLookup
 {
-    public const string IpWhoUrl = "https://ipwho.is/";
-    public const string IpSbUrl = "https://api.ip.sb/geoip";
+    public static string IpWhoUrl { get; set; } = "https://ipwho.is/";
+    public static string IpSbUrl { get; set; } = "https://api.ip.sb/geoip";
     public const string BrowserUrl = "https://2ip.io/";
     /// <summary>
     /// Passed as the body limit to every request here, so all three services share one 64 KiB
