@@ -324,7 +324,7 @@ public static class GardarexForeignLinks
         };
         foreach (var outbound in outbounds.OfType<JsonObject>())
         {
-            var type = outbound["type"]?.GetValue<string>();
+            var type = outbound["type"] is JsonValue typeValue && typeValue.TryGetValue<string>(out var typeText) ? typeText : null;
             // Routing-only outbound types carry no server, so they are passed over without being
             // counted as skipped, unlike real servers that fail to convert.
             if (type is null or "direct" or "block" or "dns" or "selector" or "urltest")
