@@ -47,6 +47,7 @@ public sealed partial class CoreManager
         _config ??= mainContext.AppConfig;
         if ((mainContext = await PrepareVeloAsync(mainContext, preContext)) is null) return;
 
+        GardarexCoreWatch.MarkStarting();
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);
         var result = await CoreConfigHandler.GenerateClientConfig(mainContext, fileName);
         if (!result.Success)
@@ -62,6 +63,7 @@ public sealed partial class CoreManager
         }
         if (mainContext.RunCoreType == ECoreType.velocore && !await AttachVeloAsync(mainContext, preContext, fileName)) return;
         AppManager.Instance.RunningCoreType = mainContext.RunCoreType;
+        GardarexCoreWatch.MarkRunning();
 
         if (preContext is not null)
         {
@@ -98,6 +100,7 @@ public sealed partial class CoreManager
             _process = null;
             _processPre = null;
             AppManager.Instance.RunningCoreType = null;
+            GardarexCoreWatch.MarkStopped();
         }
         catch (Exception ex)
         {
