@@ -1,6 +1,7 @@
 using ServiceLib.Common;
 using ServiceLib.Enums;
-using ServiceLib.Models;
+using ServiceLib.Models.CoreConfigs;
+using ServiceLib.Models.Entities;
 
 namespace LantaTix;
 
@@ -37,9 +38,9 @@ public static class Hooks
     {
         if (item == null || outbound == null || config == null || config.outbounds == null)
             return;
-        if (item.configType != EConfigType.Shadowsocks)
+        if (item.ConfigType != EConfigType.Shadowsocks)
             return;
-        var fp = PluginParamsStore.Fingerprint(item.address, item.port, item.remarks);
+        var fp = PluginParamsStore.Fingerprint(item.Address, item.Port, item.Remarks);
         var p = PluginParamsStore.Get(fp);
         if (p == null)
             return;
@@ -74,8 +75,8 @@ public static class Hooks
         {
             type = "shadowtls",
             tag = tlsTag,
-            server = item.address,
-            server_port = item.port,
+            server = item.Address,
+            server_port = item.Port,
             version = version,
             password = p.Password,
             tls = new Tls4Sbox

@@ -20,6 +20,7 @@ public static class RenveTraIntegration
         // release.
         if (!_server.Start(auth))
         {
+            Logging.SaveLog("RenveTra: the local subscription server could not listen on 127.0.0.1:9527; subscription updates will fail");
             _server.Dispose();
             _server = null;
         }

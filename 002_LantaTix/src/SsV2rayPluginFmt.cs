@@ -1,6 +1,6 @@
 using ServiceLib.Common;
 using ServiceLib.Enums;
-using ServiceLib.Models;
+using ServiceLib.Models.Entities;
 
 namespace LantaTix;
 
@@ -45,11 +45,11 @@ public static class SsV2rayPluginFmt
 
         var item = new ProfileItem
         {
-            configType = EConfigType.Shadowsocks,
-            coreType = ECoreType.sing_box,
-            address = url.IdnHost,
-            port = url.Port,
-            remarks = url.GetComponents(UriComponents.Fragment, UriFormat.Unescaped),
+            ConfigType = EConfigType.Shadowsocks,
+            CoreType = ECoreType.sing_box,
+            Address = url.IdnHost,
+            Port = url.Port,
+            Remarks = url.GetComponents(UriComponents.Fragment, UriFormat.Unescaped),
         };
 
         // userinfo: base64url(method:password) — the inner Shadowsocks config. A missing field
@@ -75,11 +75,11 @@ public static class SsV2rayPluginFmt
             return null;
         }
 
-        item.security = split[0];
-        item.id = split[1];
+        item.SetProtocolExtra(item.GetProtocolExtra() with { SsMethod = split[0] });
+        item.Password = split[1];
 
         // Final guard against anything that decoded to empty between the checks above.
-        if (string.IsNullOrEmpty(item.address) || item.port == 0 || string.IsNullOrEmpty(item.security) || string.IsNullOrEmpty(item.id))
+        if (string.IsNullOrEmpty(item.Address) || item.Port == 0 || string.IsNullOrEmpty(item.GetProtocolExtra().SsMethod) || string.IsNullOrEmpty(item.Password))
         {
             msg = "ss-v2ray: missing required field";
             return null;
@@ -95,7 +95,7 @@ public static class SsV2rayPluginFmt
         };
         // The key covers only address, port and remarks. Links differing only in userinfo or query
         // share an entry, and the last one resolved wins.
-        var fingerprint = PluginParamsStore.Fingerprint(item.address, item.port, item.remarks);
+        var fingerprint = PluginParamsStore.Fingerprint(item.Address, item.Port, item.Remarks);
         // This replaces the whole entry for the fingerprint, so any ShadowTls parameters stored
         // under it are dropped.
         PluginParamsStore.Save(fingerprint, new PluginParams { SsV2ray = sv });

@@ -1,6 +1,8 @@
 using ServiceLib.Common;
 using ServiceLib.Handler;
-using ServiceLib.Models;
+using ServiceLib.Manager;
+using ServiceLib.Models.Configs;
+using ServiceLib.Models.Entities;
 
 namespace LantaTix;
 
@@ -29,13 +31,13 @@ public static class SubscriptionReconciler
     /// - Any managed sub with a corrupt URL or a duplicate index is deleted; one with an out-of-range index is left as-is.
     /// - Any package without a matching sub gets a new one.
     /// </summary>
-    public static void Reconcile(Config config, List<SubInfo> subs)
+    public static async Task Reconcile(Config config, List<SubInfo> subs)
     {
         // With an empty package list, nothing is pruned or migrated; existing subscriptions stay
         // as they are.
         if (subs.Count == 0) return;
 
-        var existing = LazyConfig.Instance.SubItems();
+        var existing = await AppManager.Instance.SubItems() ?? [];
         // Track which package indices have already been claimed by an in-place update,
         // so that duplicated managed subs beyond the first are treated as orphans.
         var claimed = new HashSet<int>();
@@ -44,10 +46,10 @@ public static class SubscriptionReconciler
         {
             // A plain prefix match, so ".../subX" passes here, then fails IndexRe and is deleted
             // as corrupt.
-            if (sub.url == null || !sub.url.StartsWith(ManagedPrefix, StringComparison.Ordinal))
+            if (sub.Url == null || !sub.Url.StartsWith(ManagedPrefix, StringComparison.Ordinal))
                 continue; // not ours
 
-            var m = IndexRe.Match(sub.url);
+            var m = IndexRe.Match(sub.Url);
             int idx = -1;
             // An index that overflows int fails TryParse and stays -1, so that subscription is
             // deleted.
@@ -56,8 +58,8 @@ public static class SubscriptionReconciler
             // Bad/duplicate index → delete
             if (idx < 0 || !claimed.Add(idx))
             {
-                Logging.SaveLog($"RenveTra: pruning duplicate/corrupt subscription '{sub.remarks}' ({sub.url})");
-                ConfigHandler.DeleteSubItem(config, sub.id);
+                Logging.SaveLog($"RenveTra: pruning duplicate/corrupt subscription '{sub.Remarks}' ({sub.Url})");
+                await ConfigHandler.DeleteSubItem(config, sub.Id);
                 continue;
             }
             // This index is already in claimed, but since it is at least subs.Count the creation
@@ -67,12 +69,12 @@ public static class SubscriptionReconciler
             var want = subs[idx];
             // Only changed subscriptions are rewritten. The existing id is kept, so the entry is
             // updated rather than duplicated.
-            if (sub.url != want.RalraRiaUrl || sub.remarks != want.Name)
+            if (sub.Url != want.RalraRiaUrl || sub.Remarks != want.Name)
             {
-                Logging.SaveLog($"RenveTra: migrating subscription {idx} ({sub.url} -> {want.RalraRiaUrl})");
-                sub.url = want.RalraRiaUrl;
-                sub.remarks = want.Name;
-                ConfigHandler.AddSubItem(config, sub);
+                Logging.SaveLog($"RenveTra: migrating subscription {idx} ({sub.Url} -> {want.RalraRiaUrl})");
+                sub.Url = want.RalraRiaUrl;
+                sub.Remarks = want.Name;
+                await ConfigHandler.AddSubItem(config, sub);
             }
         }
 
@@ -83,13 +85,13 @@ public static class SubscriptionReconciler
             if (claimed.Contains(i)) continue;
             var item = new SubItem
             {
-                id = string.Empty,
-                remarks = subs[i].Name,
-                url = subs[i].RalraRiaUrl,
-                enabled = true,
-                autoUpdateInterval = 0,   // auto-update off
+                Id = string.Empty,
+                Remarks = subs[i].Name,
+                Url = subs[i].RalraRiaUrl,
+                Enabled = true,
+                AutoUpdateInterval = 0,   // auto-update off
             };
-            ConfigHandler.AddSubItem(config, item);
+            await ConfigHandler.AddSubItem(config, item);
         }
     }
 }
