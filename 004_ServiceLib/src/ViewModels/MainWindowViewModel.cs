@@ -5,9 +5,14 @@ namespace ServiceLib.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel : MyReactiveObject
 {
+    private readonly SemaphoreSlim _reloadGate = new(1, 1);
+
     public ProfilesViewModel ProfilesViewModel { get; }
     public StatusBarViewModel StatusBarViewModel { get; }
 
+    /// <summary>
+    /// False while a reload runs.
+    /// </summary>
     [Reactive] public partial bool BlReloadEnabled { get; set; }
 
     public MainWindowViewModel(Func<EViewAction, object?, Task<bool>>? updateView)
@@ -16,11 +21,63 @@ public partial class MainWindowViewModel : MyReactiveObject
         _updateView = updateView;
         StatusBarViewModel = StatusBarViewModel.Instance;
         ProfilesViewModel = new ProfilesViewModel(updateView);
+        BlReloadEnabled = true;
+        StatusBarViewModel.ReloadRequested.AsObservable().Subscribe(v => { _ = Reload(); });
+        _ = CoreManager.Instance.Init(_config, UpdateHandler);
     }
 
-    public Task Reload()
-        => throw new NotImplementedException("pending: app issue");
+    /// <summary>
+    /// Restarts the core on the default server with the current config, then re-applies the
+    /// system proxy mode. Reloads run one at a time.
+    /// </summary>
+    public async Task Reload()
+    {
+        await _reloadGate.WaitAsync();
+        BlReloadEnabled = false;
+        try
+        {
+            var node = await ConfigHandler.GetDefaultServer(_config);
+            if (node is null)
+            {
+                await CoreManager.Instance.CoreStop();
+                NoticeManager.Instance.Enqueue(ResUI.CheckServerSettings);
+                return;
+            }
+            var result = await CoreConfigContextBuilder.BuildAll(_config, node);
+            if (!result.Success)
+            {
+                NoticeManager.Instance.Enqueue(string.Join(Environment.NewLine, result.CombinedValidatorResult?.Errors ?? [ResUI.CheckServerSettings]));
+                return;
+            }
+            await CoreManager.Instance.LoadCore(result.MainResult.Context, result.PreSocksResult?.Context);
+            await StatusBarViewModel.ChangeSystemProxyAsync(_config.SystemProxyItem.SysProxyType, true);
+        }
+        catch (Exception ex)
+        {
+            Logging.SaveLog(nameof(Reload), ex);
+            NoticeManager.Instance.Enqueue(ex.Message);
+        }
+        finally
+        {
+            BlReloadEnabled = true;
+            _reloadGate.Release();
+        }
+    }
 
-    public Task UpdateSubscriptionProcess(string subId, bool blProxy)
-        => throw new NotImplementedException("pending: app issue");
+    public async Task UpdateSubscriptionProcess(string subId, bool blProxy)
+    {
+        await StatusBarViewModel.UpdateSubscriptionsAsync(subId, blProxy);
+        await ProfilesViewModel.RefreshSubscriptions();
+        await ProfilesViewModel.RefreshServers();
+    }
+
+    private Task UpdateHandler(bool notify, string msg)
+    {
+        NoticeManager.Instance.SendMessageEx(msg);
+        if (notify)
+        {
+            NoticeManager.Instance.Enqueue(msg);
+        }
+        return Task.CompletedTask;
+    }
 }

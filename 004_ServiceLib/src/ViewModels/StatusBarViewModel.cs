@@ -8,9 +8,45 @@ public partial class StatusBarViewModel : MyReactiveObject
     private static readonly Lazy<StatusBarViewModel> _instance = new(() => new(null));
     public static StatusBarViewModel Instance => _instance.Value;
 
-    [Reactive] public partial RoutingItem? SelectedRouting { get; set; }
+    private RoutingItem? _selectedRouting;
+    private bool _enableTun;
+
+    /// <summary>
+    /// The active routing; choosing another one makes it the default and reloads the core.
+    /// </summary>
+    public RoutingItem? SelectedRouting
+    {
+        get => _selectedRouting;
+        set
+        {
+            var changed = value is not null && value.Id != _selectedRouting?.Id;
+            this.RaiseAndSetIfChanged(ref _selectedRouting, value);
+            if (changed)
+            {
+                _ = RoutingChangedAsync(value!);
+            }
+        }
+    }
+
     [Reactive] public partial int SystemProxySelected { get; set; }
-    [Reactive] public partial bool EnableTun { get; set; }
+
+    /// <summary>
+    /// TUN mode; a change from what the config holds is saved and reloads the core.
+    /// </summary>
+    public bool EnableTun
+    {
+        get => _enableTun;
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _enableTun, value);
+            if (_config.TunModeItem.EnableTun != value)
+            {
+                _config.TunModeItem.EnableTun = value;
+                _ = SaveAndReloadAsync();
+            }
+        }
+    }
+
     [Reactive] public partial bool BlSystemProxyClear { get; set; }
     [Reactive] public partial bool BlSystemProxySet { get; set; }
     [Reactive] public partial bool BlSystemProxyNothing { get; set; }
@@ -24,9 +60,73 @@ public partial class StatusBarViewModel : MyReactiveObject
     {
         _config = AppManager.Instance.Config;
         _updateView = updateView;
-        SubUpdateCmd = ReactiveCommand.CreateFromTask(() => throw new NotImplementedException("pending: app issue"));
+        _enableTun = _config.TunModeItem.EnableTun;
+        SetProxyFlags(_config.SystemProxyItem.SysProxyType);
+        SubUpdateCmd = ReactiveCommand.CreateFromTask(() => UpdateSubscriptionsAsync(string.Empty, false));
+        AppEvents.SysProxyChangeRequested.AsObservable().Subscribe(type => { _ = ChangeSystemProxyAsync(type, true); });
     }
 
-    public Task ChangeSystemProxyAsync(ESysProxyType type, bool blChange, bool updateActivated = true)
-        => throw new NotImplementedException("pending: app issue");
+    /// <summary>
+    /// Sets the system proxy mode in the config, applies it when startHandler is set, and (with
+    /// updateActivated) moves the mode switches to it; the config is saved.
+    /// </summary>
+    public async Task ChangeSystemProxyAsync(ESysProxyType type, bool startHandler, bool updateActivated = true)
+    {
+        _config.SystemProxyItem.SysProxyType = type;
+        if (startHandler)
+        {
+            await SysProxyHandler.UpdateSysProxy(_config, false);
+        }
+        if (updateActivated)
+        {
+            SetProxyFlags(type);
+        }
+        await ConfigHandler.SaveConfig(_config);
+    }
+
+    private void SetProxyFlags(ESysProxyType type)
+    {
+        SystemProxySelected = (int)type;
+        BlSystemProxyClear = type == ESysProxyType.ForcedClear;
+        BlSystemProxySet = type == ESysProxyType.ForcedChange;
+        BlSystemProxyNothing = type == ESysProxyType.Unchanged;
+    }
+
+    private async Task RoutingChangedAsync(RoutingItem item)
+    {
+        var active = await ConfigHandler.GetDefaultRouting(_config);
+        if (active?.Id == item.Id && active.IsActive)
+        {
+            return;
+        }
+        if (await ConfigHandler.SetDefaultRouting(_config, item) == 0)
+        {
+            NoticeManager.Instance.SendMessageEx(item.Remarks);
+            ReloadRequested.Publish();
+        }
+    }
+
+    private async Task SaveAndReloadAsync()
+    {
+        await ConfigHandler.SaveConfig(_config);
+        ReloadRequested.Publish();
+    }
+
+    /// <summary>
+    /// Updates one subscription (or all, subId ""), telling the user of each result; the core is
+    /// reloaded when the default server changed (its subscription replaced it).
+    /// </summary>
+    internal async Task UpdateSubscriptionsAsync(string subId, bool blProxy)
+    {
+        var before = _config.IndexId;
+        await SubscriptionHandler.UpdateProcess(_config, subId, blProxy, (_, msg) =>
+        {
+            NoticeManager.Instance.Enqueue(msg);
+            return Task.CompletedTask;
+        });
+        if ((await ConfigHandler.GetDefaultServer(_config))?.IndexId != before)
+        {
+            ReloadRequested.Publish();
+        }
+    }
 }
