@@ -16,6 +16,17 @@ public static partial class FmtHandler
         {
             return item.ConfigType switch
             {
+                EConfigType.VMess => VmessFmt.ToUri(item),
+                EConfigType.VLESS => VLESSFmt.ToUri(item),
+                EConfigType.Shadowsocks => ShadowsocksFmt.ToUri(item),
+                EConfigType.SOCKS => SocksFmt.ToUri(item),
+                EConfigType.HTTP => HttpFmt.ToUri(item),
+                EConfigType.Trojan => TrojanFmt.ToUri(item),
+                EConfigType.Hysteria2 => Hysteria2Fmt.ToUri(item),
+                EConfigType.TUIC => TuicFmt.ToUri(item),
+                EConfigType.WireGuard => WireguardFmt.ToUri(item),
+                EConfigType.Anytls => AnytlsFmt.ToUri(item),
+                EConfigType.Naive => NaiveFmt.ToUri(item),
                 EConfigType.Mieru => MieruFmt.ToUri(item),
                 _ => null,
             };
@@ -53,6 +64,17 @@ public static partial class FmtHandler
             var scheme = str.Split("://", 2)[0].ToLowerInvariant() + "://";
             return scheme switch
             {
+                "vmess://" => VmessFmt.Resolve(str, out msg),
+                "vless://" => VLESSFmt.Resolve(str, out msg),
+                "ss://" => ShadowsocksFmt.Resolve(str, out msg),
+                "socks://" or "socks5://" => SocksFmt.Resolve(str, out msg),
+                "http://" => HttpFmt.Resolve(str, out msg),
+                "trojan://" => TrojanFmt.Resolve(str, out msg),
+                "hysteria2://" or "hy2://" => Hysteria2Fmt.Resolve(str, out msg),
+                "tuic://" => TuicFmt.Resolve(str, out msg),
+                "wireguard://" => WireguardFmt.Resolve(str, out msg),
+                "anytls://" => AnytlsFmt.Resolve(str, out msg),
+                "naive+https://" => NaiveFmt.Resolve(str, out msg),
                 "mierus://" => MieruFmt.Resolve(str, out msg),
                 _ => null,
             };
