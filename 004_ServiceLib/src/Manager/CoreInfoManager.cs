@@ -10,7 +10,7 @@ public sealed partial class CoreInfoManager
 
     private readonly List<CoreInfo> _coreInfo =
     [
-        new() { CoreType = ECoreType.Xray, CoreExes = ["xray", "v2ray"], Arguments = "run -c {0}" },
+        new() { CoreType = ECoreType.Xray, CoreExes = ["xray", "v2ray"], Arguments = "run -c {0}", Environment = AssetLocation() },
         new() { CoreType = ECoreType.v2fly, CoreExes = ["v2ray"], Arguments = "-config {0}" },
         new() { CoreType = ECoreType.v2fly_v5, CoreExes = ["v2ray"], Arguments = "run -c {0} -format jsonv5" },
         new() { CoreType = ECoreType.sing_box, CoreExes = ["sing-box"], Arguments = "run -c {0} --disable-color" },
@@ -19,7 +19,33 @@ public sealed partial class CoreInfoManager
         new() { CoreType = ECoreType.aether, CoreExes = ["aether"], Arguments = "{0}" },
     ];
 
+    private readonly ConcurrentDictionary<string, string> _arguments = new();
+
+    /// <summary>
+    /// Xray and v2ray look for geoip.dat/geosite.dat in the bin folder.
+    /// </summary>
+    private static List<KeyValuePair<string, string>> AssetLocation()
+        => [new("XRAY_LOCATION_ASSET", Utils.GetBinPath(string.Empty)), new("V2RAY_LOCATION_ASSET", Utils.GetBinPath(string.Empty))];
+
     public IEnumerable<CoreInfo> GetCoreInfo() => _coreInfo;
+
+    /// <summary>
+    /// The argument template for the program found for a core. A v2ray 4.x program standing in
+    /// for Xray takes "-config FILE" where v5 and Xray take "run -c FILE"; its "-version" answer
+    /// tells them apart (asked once per program).
+    /// </summary>
+    public string GetCoreArguments(CoreInfo coreInfo, string exe)
+    {
+        if (coreInfo.CoreType != ECoreType.Xray || !Path.GetFileNameWithoutExtension(exe).Equals("v2ray", StringComparison.OrdinalIgnoreCase))
+        {
+            return coreInfo.Arguments;
+        }
+        return _arguments.GetOrAdd(exe, file =>
+        {
+            var version = Utils.GetCliWrapOutput(file, "-version").GetAwaiter().GetResult() ?? string.Empty;
+            return version.Contains("V2Ray 4.", StringComparison.Ordinal) ? "-config {0}" : coreInfo.Arguments;
+        });
+    }
 
     public CoreInfo? GetCoreInfo(ECoreType coreType) => _coreInfo.FirstOrDefault(t => t.CoreType == coreType);
 

@@ -126,7 +126,7 @@ public sealed partial class CoreManager
         }
         try
         {
-            var process = new ProcessService(exe, string.Format(coreInfo!.Arguments, configFile.AppendQuotes()),
+            var process = new ProcessService(exe, string.Format(CoreInfoManager.Instance.GetCoreArguments(coreInfo!, exe), configFile.AppendQuotes()),
                 Utils.GetBinConfigPath(), displayLog, coreInfo.Environment, UpdateFunc);
             await Task.Delay(100);
             if (process.HasExited)

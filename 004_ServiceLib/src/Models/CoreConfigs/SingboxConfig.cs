@@ -75,6 +75,12 @@ public partial class Outbound4Sbox
     public string? password { get; set; }
     public string? username { get; set; }
     public string? congestion_control { get; set; }
+    public string? private_key { get; set; }
+    public string? peer_public_key { get; set; }
+    public string? pre_shared_key { get; set; }
+    public List<string>? local_address { get; set; }
+    public List<int>? reserved { get; set; }
+    public int? mtu { get; set; }
     public int? up_mbps { get; set; }
     public int? down_mbps { get; set; }
     public Obfs4Sbox? obfs { get; set; }
@@ -143,6 +149,7 @@ public partial class Route4Sbox
     public bool? auto_detect_interface { get; set; }
     public List<Rule4Sbox> rules { get; set; } = [];
     public string? final { get; set; }
+    public string? default_domain_resolver { get; set; }
 }
 
 public partial class Rule4Sbox

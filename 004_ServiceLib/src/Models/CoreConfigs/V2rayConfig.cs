@@ -94,6 +94,12 @@ public partial class Outbounds4Ray
     public Outboundsettings4Ray? settings { get; set; }
     public StreamSettings4Ray? streamSettings { get; set; }
     public Mux4Ray? mux { get; set; }
+    public ProxySettings4Ray? proxySettings { get; set; }
+}
+
+public partial class ProxySettings4Ray
+{
+    public string tag { get; set; } = string.Empty;
 }
 
 public partial class Outboundsettings4Ray
@@ -103,7 +109,12 @@ public partial class Outboundsettings4Ray
     public Response4Ray? response { get; set; }
     public string? domainStrategy { get; set; }
     public string? secretKey { get; set; }
-    public List<string>? address { get; set; }
+    /// <summary>
+    /// A list of interface addresses (wireguard) or the server address (hysteria).
+    /// </summary>
+    public object? address { get; set; }
+    public int? port { get; set; }
+    public int? version { get; set; }
     public List<WireguardPeer4Ray>? peers { get; set; }
     public int? mtu { get; set; }
     public List<int>? reserved { get; set; }
@@ -179,7 +190,14 @@ public partial class StreamSettings4Ray
     public XhttpSettings4Ray? xhttpSettings { get; set; }
     public GrpcSettings4Ray? grpcSettings { get; set; }
     public KcpSettings4Ray? kcpSettings { get; set; }
+    public HysteriaSettings4Ray? hysteriaSettings { get; set; }
     public JsonObject? finalmask { get; set; }
+}
+
+public partial class HysteriaSettings4Ray
+{
+    public int version { get; set; } = 2;
+    public string? auth { get; set; }
 }
 
 public partial class TlsSettings4Ray

@@ -48,4 +48,23 @@ public static partial class CoreConfigHandler
         }
         return result;
     }
+
+    /// <summary>
+    /// Writes a speed-test config for the context's core: one socks inbound on the port that
+    /// sends everything to the node. Fails for a core without one.
+    /// </summary>
+    public static async Task<RetResult> GenerateClientSpeedtestConfig(CoreConfigContext context, int port, string fileName)
+    {
+        var result = context.RunCoreType switch
+        {
+            ECoreType.Xray or ECoreType.v2fly or ECoreType.v2fly_v5 => new CoreConfigV2rayService(context).GenerateClientSpeedtestConfig(port),
+            ECoreType.sing_box => new CoreConfigSingboxService(context).GenerateClientSpeedtestConfig(port),
+            _ => new RetResult { Msg = string.Format(ResUI.MsgCoreNotSupportProtocol, context.RunCoreType, context.Node.ConfigType) },
+        };
+        if (result.Success)
+        {
+            await File.WriteAllTextAsync(fileName, result.Data?.ToString());
+        }
+        return result;
+    }
 }
