@@ -31,6 +31,11 @@ public static partial class Global
     public const string DefaultSubUserAgent = "ralraRia";
     public const string SubscriptionUserInfoHeader = "subscription-userinfo";
 
+    /// <summary>
+    /// Where geosite.dat/geoip.dat come from; {0} is the file's base name.
+    /// </summary>
+    public const string GeoFilesUrl = "https://github.com/Loyalsoldier/v2ray-rules-dat/releases/latest/download/{0}.dat";
+
     public static readonly List<string> CoreTypes = ["Xray", "sing_box", "velocore"];
 
     /// <summary>

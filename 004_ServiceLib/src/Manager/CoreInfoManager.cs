@@ -10,10 +10,22 @@ public sealed partial class CoreInfoManager
 
     private readonly List<CoreInfo> _coreInfo =
     [
-        new() { CoreType = ECoreType.Xray, CoreExes = ["xray", "v2ray"], Arguments = "run -c {0}", Environment = AssetLocation() },
+        new()
+        {
+            CoreType = ECoreType.Xray, CoreExes = ["xray", "v2ray"], Arguments = "run -c {0}", Environment = AssetLocation(), VersionArg = "version",
+            ReleaseApiUrl = "https://api.github.com/repos/XTLS/Xray-core/releases",
+            DownloadUrlWin64 = "https://github.com/XTLS/Xray-core/releases/download/{0}/Xray-windows-64.zip",
+            DownloadUrlLinux64 = "https://github.com/XTLS/Xray-core/releases/download/{0}/Xray-linux-64.zip",
+        },
         new() { CoreType = ECoreType.v2fly, CoreExes = ["v2ray"], Arguments = "-config {0}" },
         new() { CoreType = ECoreType.v2fly_v5, CoreExes = ["v2ray"], Arguments = "run -c {0} -format jsonv5" },
-        new() { CoreType = ECoreType.sing_box, CoreExes = ["sing-box"], Arguments = "run -c {0} --disable-color" },
+        new()
+        {
+            CoreType = ECoreType.sing_box, CoreExes = ["sing-box"], Arguments = "run -c {0} --disable-color", VersionArg = "version",
+            ReleaseApiUrl = "https://api.github.com/repos/SagerNet/sing-box/releases",
+            DownloadUrlWin64 = "https://github.com/SagerNet/sing-box/releases/download/{0}/sing-box-{1}-windows-amd64.zip",
+            DownloadUrlLinux64 = "https://github.com/SagerNet/sing-box/releases/download/{0}/sing-box-{1}-linux-amd64.tar.gz",
+        },
         new() { CoreType = ECoreType.mieru, CoreExes = ["mieru"], Arguments = "run -c {0}" },
         new() { CoreType = ECoreType.velocore, CoreExes = ["velocore"], Arguments = "-f {0}" },
         new() { CoreType = ECoreType.aether, CoreExes = ["aether"], Arguments = "{0}" },

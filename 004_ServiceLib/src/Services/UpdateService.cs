@@ -8,9 +8,79 @@ public partial class UpdateService(Config config, Func<bool, string, Task> updat
     private readonly Config _config = config;
     private readonly Func<bool, string, Task> _updateFunc = updateFunc;
 
-    public Task CheckUpdateCore(ECoreType type, bool preRelease)
-        => throw new NotImplementedException("pending: base services issue");
+    /// <summary>
+    /// Looks up the core's newest release (pre-releases too when asked) and, unless the
+    /// installed program already has that version or checkOnly is set, downloads its archive for
+    /// this system into the temp folder; the callback then gets true and the archive's path.
+    /// </summary>
+    public async Task CheckUpdateCore(ECoreType type, bool preRelease, bool checkOnly = false)
+    {
+        var info = CoreInfoManager.Instance.GetCoreInfo(type);
+        var template = Utils.IsWindows() ? info?.DownloadUrlWin64 : info?.DownloadUrlLinux64;
+        if (info?.ReleaseApiUrl is null || template is null)
+        {
+            await _updateFunc(false, $"{type}: {ResUI.OperationFailed}");
+            return;
+        }
+        using var downloader = await DownloadService.CreateDownloadServiceWithCheck(_config.CheckUpdateItem.UpdateViaProxy);
+        var releases = JsonUtils.ParseJson(await downloader.TryDownloadString(info.ReleaseApiUrl, null)) as JsonArray;
+        var tag = releases?.FirstOrDefault(r => preRelease || r?["prerelease"]?.GetValue<bool>() != true)?["tag_name"]?.ToString();
+        if (tag.IsNullOrEmpty())
+        {
+            await _updateFunc(false, $"{type}: {ResUI.OperationFailed}");
+            return;
+        }
+        var current = await GetCoreVersion(info);
+        if (checkOnly || current == tag.TrimStart('v'))
+        {
+            await _updateFunc(false, $"{type}: {current ?? "-"} -> {tag}");
+            return;
+        }
+        var url = string.Format(template, tag, tag.TrimStart('v'));
+        await Download(downloader, url, Utils.GetTempPath(Path.GetFileName(new Uri(url).AbsolutePath)));
+    }
 
-    public Task UpdateGeoFileAll()
-        => throw new NotImplementedException("pending: base services issue");
+    /// <summary>
+    /// Downloads geosite.dat and geoip.dat into the bin folder (ConstItem.GeoSourceUrl, or the
+    /// default source, names the URL with {0} for the file's base name).
+    /// </summary>
+    public async Task UpdateGeoFileAll()
+    {
+        var template = _config.ConstItem.GeoSourceUrl.NullIfEmpty() ?? Global.GeoFilesUrl;
+        using var downloader = await DownloadService.CreateDownloadServiceWithCheck(_config.CheckUpdateItem.UpdateViaProxy);
+        foreach (var name in new[] { "geosite", "geoip" })
+        {
+            await Download(downloader, string.Format(template, name), Utils.GetBinPath($"{name}.dat"));
+        }
+    }
+
+    private async Task Download(DownloadService downloader, string url, string file)
+    {
+        var done = new TaskCompletionSource<(bool, string)>();
+        downloader.UpdateCompleted += (_, e) =>
+        {
+            if (e.Success)
+            {
+                done.TrySetResult((true, file));
+            }
+        };
+        downloader.Error += (_, e) => done.TrySetResult((false, e.GetException().Message));
+        await downloader.DownloadFileAsync(new FileDownloadRequest { FileUrl = url, FilePath = file }, CancellationToken.None);
+        var (success, msg) = done.Task.IsCompleted ? await done.Task : (false, ResUI.OperationFailed);
+        await _updateFunc(success, msg);
+    }
+
+    /// <summary>
+    /// The version the installed core program reports, or null.
+    /// </summary>
+    private static async Task<string?> GetCoreVersion(CoreInfo info)
+    {
+        var exe = CoreInfoManager.Instance.GetCoreExecFile(info, out _);
+        if (exe.IsNullOrEmpty() || info.VersionArg is null)
+        {
+            return null;
+        }
+        var output = await Utils.GetCliWrapOutput(exe, info.VersionArg);
+        return output is null ? null : Regex.Match(output, @"\d+\.\d+\.\d+").Value.NullIfEmpty();
+    }
 }
