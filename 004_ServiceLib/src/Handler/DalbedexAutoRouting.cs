@@ -84,6 +84,15 @@ public static class DalbedexAutoRouting
         }
     }
 
+    /// <summary>
+    /// The public geo-IP lookups, tried in order: URL and the JSON field holding the country code.
+    /// </summary>
+    internal static (string url, string field)[] Providers { get; set; } =
+    [
+        ("https://ipwho.is/?fields=success,country_code", "country_code"),
+        ("http://ip-api.com/json/?fields=countryCode", "countryCode")
+    ];
+
     private static async Task<string?> DetectCountryAsync()
     {
         // UseProxy is off so the lookup sees the machine's own public address, not the proxy's
@@ -93,15 +102,9 @@ public static class DalbedexAutoRouting
             Timeout = TimeSpan.FromSeconds(6)
         };
 
-        (string url, string field)[] providers =
-        [
-            ("https://ipwho.is/?fields=success,country_code", "country_code"),
-            ("http://ip-api.com/json/?fields=countryCode", "countryCode")
-        ];
-
         // Providers are tried in order; the first one returning a two-letter code wins, and any
         // failure or malformed reply falls through to the next.
-        foreach (var (url, field) in providers)
+        foreach (var (url, field) in Providers)
         {
             try
             {
