@@ -9,7 +9,7 @@ using System.Windows.Media;
 using MaterialDesignThemes.Wpf;
 using ServiceLib.Common;
 using ServiceLib.Enums;
-using ServiceLib.Global;
+using ServiceLib;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;

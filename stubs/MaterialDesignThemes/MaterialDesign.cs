@@ -13,11 +13,12 @@ using System.Windows.Media;
 
 namespace MaterialDesignThemes.Wpf;
 
-/// <summary>The icon kinds the screens name; each maps by name onto the Material.Icons set.</summary>
+/// <summary>The icon kinds the screens and the shell name; each maps by name onto the Material.Icons set.</summary>
 public enum PackIconKind
 {
     ShieldCheck, Plus, Power, ArrowUp, ArrowDown, ArrowLeft, Sort, ViewGrid, ViewAgenda, Speedometer,
     Refresh, Magnify, ServerOff, ChevronLeft, ChevronRight, ContentPaste, QrcodeScan, Check,
+    Home, FormatListBulleted, Cog, ContentCopy,
 }
 
 /// <summary>A 24x24 icon path, scaled to the control's size and filled with its Foreground.</summary>
