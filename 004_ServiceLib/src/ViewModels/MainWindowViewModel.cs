@@ -3,9 +3,10 @@ namespace ServiceLib.ViewModels;
 /// <summary>
 /// The main window's model: starts the core with the current config and updates subscriptions.
 /// </summary>
-public partial class MainWindowViewModel : MyReactiveObject
+public partial class MainWindowViewModel : MyReactiveObject, IDisposable
 {
     private readonly SemaphoreSlim _reloadGate = new(1, 1);
+    private readonly IDisposable _reloadSubscription;
 
     public ProfilesViewModel ProfilesViewModel { get; }
     public StatusBarViewModel StatusBarViewModel { get; }
@@ -22,7 +23,7 @@ public partial class MainWindowViewModel : MyReactiveObject
         StatusBarViewModel = StatusBarViewModel.Instance;
         ProfilesViewModel = new ProfilesViewModel(updateView);
         BlReloadEnabled = true;
-        StatusBarViewModel.ReloadRequested.AsObservable().Subscribe(v => { _ = Reload(); });
+        _reloadSubscription = StatusBarViewModel.ReloadRequested.AsObservable().Subscribe(v => { _ = Reload(); });
         _ = CoreManager.Instance.Init(_config, UpdateHandler);
     }
 
@@ -70,6 +71,11 @@ public partial class MainWindowViewModel : MyReactiveObject
         await ProfilesViewModel.RefreshSubscriptions();
         await ProfilesViewModel.RefreshServers();
     }
+
+    /// <summary>
+    /// Stops following the status bar's reload requests.
+    /// </summary>
+    public void Dispose() => _reloadSubscription.Dispose();
 
     private Task UpdateHandler(bool notify, string msg)
     {
