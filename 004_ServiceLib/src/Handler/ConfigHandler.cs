@@ -95,8 +95,8 @@ public static partial class ConfigHandler
     {
         return profileItem.ConfigType switch
         {
-            EConfigType.Trojan => await AddTrojanServer(config, profileItem, false),
-            EConfigType.VLESS => await AddVlessServer(config, profileItem, false),
+            EConfigType.Trojan => await AddTrojanServer(config, profileItem, true),
+            EConfigType.VLESS => await AddVlessServer(config, profileItem, true),
             _ => await AddServerCommon(config, profileItem, true),
         };
     }

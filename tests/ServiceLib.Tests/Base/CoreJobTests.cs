@@ -139,12 +139,13 @@ public class CoreJobTests : IClassFixture<LoopbackServers>, IDisposable
         {
             var reports = new List<bool>();
             await SubscriptionHandler.UpdateProcess(Config, sub.Id, false, (ok, _) => { reports.Add(ok); return Task.CompletedTask; });
+            Assert.Equal("base-test-agent", _servers.LastUserAgent);
             await SubscriptionHandler.UpdateProcess(Config, missing.Id, false, (ok, _) => { reports.Add(ok); return Task.CompletedTask; });
 
             Assert.Equal([true, false], reports);
             Assert.Equal(["sub-1", "sub-2"], (await AppManager.Instance.ProfileItems(sub.Id))!.Select(t => t.Remarks).Order());
             Assert.Equal(LoopbackServers.UserInfo, (await AppManager.Instance.GetSubItem(sub.Id))!.Memo);
-            Assert.Equal("base-test-agent", _servers.LastUserAgent);
+            Assert.Equal(Config.CoreBasicItem.DefUserAgent, _servers.LastUserAgent);
         }
         finally
         {
