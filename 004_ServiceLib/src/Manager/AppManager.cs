@@ -16,6 +16,11 @@ public sealed partial class AppManager
     public Config Config => _config ??= ConfigHandler.LoadConfig();
 
     /// <summary>
+    /// Reads the config file again (after a restore replaced it).
+    /// </summary>
+    public void ReloadConfig() => _config = ConfigHandler.LoadConfig();
+
+    /// <summary>
     /// The core type of the running core, null while none runs.
     /// </summary>
     public ECoreType? RunningCoreType { get; set; }
