@@ -39,6 +39,7 @@ public class CoreJobTests : IClassFixture<LoopbackServers>, IDisposable
         CoreManager.Instance.CoreStop().Wait();
         Config.Inbound[0].LocalPort = _oldPort;
         Config.SpeedTestItem.SpeedPingTestUrl = _oldPing;
+        ConfigHandler.SaveConfig(Config).Wait();
         ConfigHandler.RemoveServersViaSubid(_subId, false).Wait();
     }
 
