@@ -13,7 +13,23 @@ public sealed partial class AppManager
     /// <summary>
     /// The app config, loaded from the data folder on first use.
     /// </summary>
-    public Config Config => _config ??= ConfigHandler.LoadConfig();
+    public Config Config
+    {
+        get
+        {
+            // Loaded once under a lock: callers on several threads at start must share one object.
+            if (_config is null)
+            {
+                lock (_configLock)
+                {
+                    _config ??= ConfigHandler.LoadConfig();
+                }
+            }
+            return _config;
+        }
+    }
+
+    private readonly object _configLock = new();
 
     /// <summary>
     /// Reads the config file again (after a restore replaced it).

@@ -91,7 +91,7 @@ public class LinkAndConfigTests
     }
 
     [Fact]
-    public void XrayRoutingKeepsRulesInOrderAndDropsGeoEntriesTheCoreCannotLoad()
+    public void XrayRoutingDropsGeoEntriesTheCoreCannotLoadAndPreSocksCoreListensAlone()
     {
         var node = new ProfileItem { ConfigType = EConfigType.SOCKS, Address = "127.0.0.1", Port = 1080, Remarks = "routing" };
         List<RulesItem> rules =
@@ -103,7 +103,7 @@ public class LinkAndConfigTests
         ];
         var context = new CoreConfigContext
         {
-            Node = node, RunCoreType = ECoreType.Xray, AppConfig = Config,
+            Node = node, RunCoreType = ECoreType.Xray, AppConfig = Config, LocalSocksPort = 12345,
             RoutingItem = new RoutingItem { RuleSet = JsonUtils.Serialize(rules, false), DomainStrategy = "IPIfNonMatch" },
         };
 
@@ -113,6 +113,6 @@ public class LinkAndConfigTests
         Assert.Equal(["direct", "proxy"], routed.Select(t => t!["outboundTag"]!.ToString()));
         Assert.Equal(["192.0.2.0/24"], routed[0]!["ip"]!.AsArray().Select(t => t!.ToString()));
         Assert.Equal("IPIfNonMatch", json["routing"]!["domainStrategy"]!.ToString());
-        Assert.Equal(Config.Inbound[0].LocalPort, (int)json["inbounds"]![0]!["port"]!);
+        Assert.Equal([12345], json["inbounds"]!.AsArray().Select(t => (int)t!["port"]!));
     }
 }
