@@ -4,9 +4,9 @@ using SQLite;
 namespace ServiceLib.ViewModels;
 
 /// <summary>
-/// Backs the data folder up into a zip (the config, a consistent copy of the store, the custom
-/// config files) and restores one: the config is taken over in place, the store's rows are put
-/// back by key, the other files are copied back, and the core is reloaded.
+/// Backs the data folder up into a zip (BackupService) and restores one: the config is taken over
+/// in place, the store's rows are put back by key, the other files are copied back, and the core
+/// is reloaded.
 /// </summary>
 public partial class BackupAndRestoreViewModel : MyReactiveObject
 {
@@ -21,35 +21,13 @@ public partial class BackupAndRestoreViewModel : MyReactiveObject
 
     public async Task LocalBackup(string fileName)
     {
-        var temp = Utils.GetTempPath($"backup_{Utils.GetGuid(false)}");
-        try
-        {
-            Directory.CreateDirectory(temp);
-            await ConfigHandler.SaveConfig(_config);
-            foreach (var file in Directory.GetFiles(Utils.GetConfigPath()))
-            {
-                var name = Path.GetFileName(file);
-                if (!name.StartsWith(Global.ConfigDbFileName, StringComparison.OrdinalIgnoreCase))
-                {
-                    File.Copy(file, Path.Combine(temp, name));
-                }
-            }
-            await SQLiteHelper.Instance.ExecuteAsync("VACUUM INTO ?", Path.Combine(temp, Global.ConfigDbFileName));
-            File.Delete(fileName);
-            ZipFile.CreateFromDirectory(temp, fileName);
-            OperationMsg = ResUI.OperationSuccess;
-        }
-        catch (Exception ex)
-        {
-            Logging.SaveLog(nameof(LocalBackup), ex);
-            OperationMsg = $"{ResUI.OperationFailed}: {ex.Message}";
-        }
-        finally
-        {
-            TryDelete(temp);
-        }
+        OperationMsg = await BackupService.LocalBackup(fileName) ? ResUI.OperationSuccess : ResUI.OperationFailed;
     }
 
+    /// <summary>
+    /// Restores in place while the app runs (BackupService.LocalRestore would overwrite the open
+    /// store file and swap the Config object the screens hold, so it needs a restart).
+    /// </summary>
     public async Task LocalRestore(string fileName)
     {
         var temp = Utils.GetTempPath($"restore_{Utils.GetGuid(false)}");
