@@ -7,3 +7,6 @@ global using ServiceLib.Models.Configs;
 global using ServiceLib.Models.Dto;
 global using ServiceLib.Models.Entities;
 global using Xunit;
+
+// The families share the app singletons (config, store, core): their tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
