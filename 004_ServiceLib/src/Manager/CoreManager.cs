@@ -46,7 +46,9 @@ public sealed partial class CoreManager
             return;
         }
         _config ??= mainContext.AppConfig;
+        if ((mainContext = await PrepareVeloAsync(mainContext, preContext)) is null) return;
 
+        GardarexCoreWatch.MarkStarting();
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);
         var result = await CoreConfigHandler.GenerateClientConfig(mainContext, fileName);
         if (!result.Success)
@@ -60,7 +62,9 @@ public sealed partial class CoreManager
         {
             return;
         }
+        if (mainContext.RunCoreType == ECoreType.velocore && !await AttachVeloAsync(mainContext, preContext, fileName)) return;
         AppManager.Instance.RunningCoreType = mainContext.RunCoreType;
+        GardarexCoreWatch.MarkRunning();
 
         if (preContext is not null)
         {
@@ -86,6 +90,7 @@ public sealed partial class CoreManager
         {
             IsReady = false;
             await StopAetherCore();
+            await StopVeloAsync();
             foreach (var process in new[] { _process, _processPre })
             {
                 if (process is not null)
@@ -97,6 +102,7 @@ public sealed partial class CoreManager
             _process = null;
             _processPre = null;
             AppManager.Instance.RunningCoreType = null;
+            GardarexCoreWatch.MarkStopped();
         }
         catch (Exception ex)
         {
@@ -128,7 +134,7 @@ public sealed partial class CoreManager
         }
         try
         {
-            var process = new ProcessService(exe, string.Format(coreInfo!.Arguments, configFile.AppendQuotes()),
+            var process = new ProcessService(exe, string.Format(CoreInfoManager.Instance.GetCoreArguments(coreInfo!, exe), configFile.AppendQuotes()),
                 Utils.GetBinConfigPath(), displayLog, coreInfo.Environment, UpdateFunc);
             await Task.Delay(100);
             if (process.HasExited)
