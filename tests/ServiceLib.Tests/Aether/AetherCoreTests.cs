@@ -1,4 +1,6 @@
+using System.Net;
 using ServiceLib.Aether;
+using ServiceLib.Handler.Builder;
 using ServiceLib.Resx;
 
 namespace ServiceLib.Tests.Aether;
@@ -98,5 +100,51 @@ public class AetherCoreTests : IDisposable
         Assert.Empty(await AetherIdentityManager.MissingAsync(AetherIdentityManager.FilesNeededBy(AetherArguments.Build(AetherStandIn.Profile("gool"), 10819))));
         var status = await AetherIdentityManager.StatusAsync(AetherProtocol.Gool);
         Assert.Equal(identities[AetherPaths.WireGuardInnerFile], status.Secondary);
+    }
+
+    [Fact]
+    public async Task CoreStartRunsTheAetherCoreBehindXrayThroughItsExit()
+    {
+        AetherStandIn.WriteKeys(AetherPaths.MasqueFile);
+        using var server = new HttpListener();
+        var web = AetherPorts.PickLoopbackPort();
+        server.Prefixes.Add($"http://127.0.0.1:{web}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var ctx = await server.GetContextAsync();
+                ctx.Response.StatusCode = 204;
+                ctx.Response.Close();
+            }
+        });
+        var config = AppManager.Instance.Config;
+        var local = config.Inbound[0].LocalPort;
+        config.Inbound[0].LocalPort = AetherPorts.PickLoopbackPort();
+        try
+        {
+            var profile = AetherStandIn.Profile("masque");
+            profile.Finalmask = Global.FinalMaskPresets[0].Item2;
+            Assert.Equal(0, await ConfigHandler.AddServer(config, profile));
+            var built = await CoreConfigContextBuilder.BuildAll(config, profile);
+
+            await CoreManager.Instance.LoadCore(built.MainResult.Context, null);
+
+            Assert.True(await _cores.AwaitListeningAsync(TimeSpan.FromSeconds(10)));
+            // The profile's final mask made an exit, and the core dials out through it.
+            Assert.NotNull(AetherCoreLoad.UpstreamPort(_cores.Session!.Core));
+            Assert.Equal(AetherCore.Of(profile, _cores.ListenPort).Arguments, AetherArguments.WithoutOption(_cores.Session.Core.Arguments, "--upstream"));
+            using var client = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy($"socks5://127.0.0.1:{config.Inbound[0].LocalPort}") });
+            Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync($"http://127.0.0.1:{web}/")).StatusCode);
+
+            await CoreManager.Instance.CoreStop();
+            Assert.False(_cores.IsRunning);
+        }
+        finally
+        {
+            config.Inbound[0].LocalPort = local;
+            server.Stop();
+        }
     }
 }
