@@ -1,34 +1,33 @@
-using ReactiveUI.Fody.Helpers;
-using System.Reactive.Linq;
+using System.Collections.ObjectModel;
 
 namespace ServiceLib.ViewModels;
 
-public class LoginViewModel : MyReactiveObject
+public partial class LoginViewModel : MyReactiveObject
 {
     private const string AutoLoginNodeName = "自动";
     #region public props
 
     [Reactive]
-    public string Username { get; set; }
+    public partial string Username { get; set; }
 
     [Reactive]
-    public string Password { get; set; }
+    public partial string Password { get; set; }
 
     [Reactive]
-    public string MsgStatus { get; set; }
+    public partial string MsgStatus { get; set; }
 
     [Reactive]
-    public string SelectUrlName { get; set; }
+    public partial string SelectUrlName { get; set; }
 
     [Reactive]
-    public string SelectSub { get; set; }
+    public partial string SelectSub { get; set; }
 
     [Reactive]
-    public bool CanLogin { get; set; }
+    public partial bool CanLogin { get; set; }
 
-    public IObservableCollection<string> UrlNames { get; } = new ObservableCollectionExtended<string>();
-    public IObservableCollection<string> SubNames { get; } = new ObservableCollectionExtended<string>();
-    public ReactiveCommand<Unit, Unit> LoginCommand { get; }
+    public ObservableCollection<string> UrlNames { get; } = new();
+    public ObservableCollection<string> SubNames { get; } = new();
+    public ReactiveCommand<RxVoid, RxVoid> LoginCommand { get; }
 
     #endregion public props
 
@@ -66,8 +65,8 @@ public class LoginViewModel : MyReactiveObject
             new() { Name = "节点2", Index = 2 }
         };
 
-        UrlNames.AddRange(_urls.Select(t => t.Name));
-        SubNames.AddRange(_subs.Select(t => t.Name));
+        _urls.ForEach(t => UrlNames.Add(t.Name));
+        _subs.ForEach(t => SubNames.Add(t.Name));
 
         Username = _config.PrivateApiItem?.Username ?? string.Empty;
         Password = _config.PrivateApiItem?.Password ?? string.Empty;

@@ -15,4 +15,5 @@ public class PrivateApiItem
     public bool IsLoggedIn { get; set; }
     public DateTime? LastLoginTime { get; set; }
     public PrivateUrlConfig UrlConfig { get; set; }
+    public string? PasswordProtected { get; set; }
 }
