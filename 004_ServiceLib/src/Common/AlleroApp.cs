@@ -22,7 +22,7 @@ public static class AlleroApp
     public const int SubAutoUpdateMinutes = 360;
     private static readonly TimeSpan UpdateCheckInterval = TimeSpan.FromHours(12);
 
-    public static string UpdateUrl => $"{Site}/download/{(OperatingSystem.IsMacOS() ? "macos" : "windows")}/latest.json";
+    public static string UpdateUrl { get; internal set; } = $"{Site}/download/{(OperatingSystem.IsMacOS() ? "macos" : "windows")}/latest.json";
 
     /// <summary>
     /// Суффикс ассета под текущую машину. Для мака на Arm64 выкладывается

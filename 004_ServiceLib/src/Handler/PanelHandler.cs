@@ -16,7 +16,7 @@ public static class PanelHandler
     #region 常量
 
     public const string BuiltInPanelUrl = "https://panel.example";
-    public const string RemoteConfigUrl = "https://panel.example/app-config.json";
+    public static string RemoteConfigUrl { get; internal set; } = "https://panel.example/app-config.json";
     public const string SubId = "zennomex-panel";
     public const string SubRemarks = "无限";
 

@@ -74,7 +74,7 @@ public static class MinoniaConfig
     /// When a key appears more than once, GroupBy followed by Last keeps the value of the last
     /// attribute, and a null value becomes empty.
     /// </summary>
-    private static readonly Dictionary<string, string> _meta = typeof(MinoniaConfig).Assembly
+    internal static readonly Dictionary<string, string> _meta = typeof(MinoniaConfig).Assembly
         .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
         .Where(a => a.Key.StartsWith("Minonia", StringComparison.Ordinal))
         .GroupBy(a => a.Key)

@@ -9,7 +9,7 @@ namespace ServiceLib.Yak;
 /// <summary>Client for the EvvoNo payment API, authenticated like Yak Security.</summary>
 public static class YakPay
 {
-    public const string Base = "https://api.vpnservice.example/api/v1";
+    public static string Base { get; internal set; } = "https://api.vpnservice.example/api/v1";
     public const string SubPrefix = "https://sub.vpnservice.example/";
     private static readonly string[] LegacySubPrefixes = ["https://sub.vpnservice-old.example/", "https://s.vpnservice-old.example/"];
     public const string BotUrl = "https://t.me/examplevpnbot";

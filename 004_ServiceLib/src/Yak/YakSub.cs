@@ -25,8 +25,8 @@ public static class YakSub
     public static string? FallbackUrl(string? url)
     {
         var current = YakPay.CurrentSubUrl(url);
-        return current is null || !current.StartsWith("https://sub.main.example/", StringComparison.OrdinalIgnoreCase) ? null
-            : FallbackPrefix + current["https://sub.main.example/".Length..];
+        return current is null || !current.StartsWith(YakPay.SubPrefix, StringComparison.OrdinalIgnoreCase) ? null
+            : FallbackPrefix + current[YakPay.SubPrefix.Length..];
     }
 
     /// <summary>Canonical source URL: fallback URLs map back to the main host with the same path;<br/>
@@ -37,7 +37,7 @@ public static class YakSub
         // Fallback URLs skip CurrentSubUrl, and the prefix match ignores case.
         if (url.StartsWith(FallbackPrefix, StringComparison.OrdinalIgnoreCase))
         {
-            main = "https://sub.main.example/" + url[FallbackPrefix.Length..];
+            main = YakPay.SubPrefix + url[FallbackPrefix.Length..];
         }
         else
         {

@@ -13,7 +13,7 @@ public static class YakUpdate
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
-    private static string ManifestUrl =>
+    internal static string ManifestUrl { get; set; } =
         OperatingSystem.IsLinux()
             ? "https://vpn-updates.example/download/linux.json"
             : "https://vpn-updates.example/download/windows.json";
