@@ -97,7 +97,7 @@ public sealed class RalmeRiaApiHandler : HttpMessageHandler
     {
         // The URI is rebuilt with the port of the chosen path, so callers never set the port
         // themselves.
-        var uri = new UriBuilder(source.RequestUri!) { Port = primary ? 8443 : 443 }.Uri;
+        var uri = source.RequestUri!.Host == ApiHost ? new UriBuilder(source.RequestUri) { Port = primary ? 8443 : 443 }.Uri : source.RequestUri;
         // The content object is shared, not duplicated, so a body that was already consumed by a
         // failed primary send may not be resendable.
         var copy = new HttpRequestMessage(source.Method, uri) { Version = source.Version, Content = source.Content };

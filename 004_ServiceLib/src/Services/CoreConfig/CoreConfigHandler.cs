@@ -35,6 +35,7 @@ public static partial class CoreConfigHandler
                     _ => new CoreConfigV2rayService(context).GenerateClientConfigContent(),
                 };
             }
+            if (result.Success && RalmeRiaProtocolSession.Active is { } ralmeRia) result.Data = ralmeRia.Apply(result.Data?.ToString() ?? "", context.RunCoreType == ECoreType.sing_box);
             if (result.Success && fileName.IsNotEmpty())
             {
                 await File.WriteAllTextAsync(fileName, result.Data?.ToString());
