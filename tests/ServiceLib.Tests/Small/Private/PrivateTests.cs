@@ -11,7 +11,7 @@ namespace ServiceLib.Tests.Small.Private;
 /// </summary>
 public class PrivateTests : IDisposable
 {
-    private static readonly Config Config = AppManager.Instance.Config;
+    private static Config Config => AppManager.Instance.Config;
     private readonly PrivateApiItem? _saved = Config.PrivateApiItem;
     private readonly List<string> _urls = [.. PrivateApiService.Instance.Urls];
     private readonly List<string> _updateUrls = [.. PrivateApiService.Instance.UpdateUrls];
@@ -122,12 +122,13 @@ public class PrivateTests : IDisposable
         Assert.Null(PrivateCredentialStore.GetPassword(item));
     }
 
-    private sealed class Done : IObserver<RxVoid>
+    /// <summary>Completes when the observed sequence yields a value that passes, or ends.</summary>
+    private sealed class Until<T>(Func<T, bool> pass) : IObserver<T>
     {
-        public TaskCompletionSource Task { get; } = new();
+        public TaskCompletionSource Task { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public void OnCompleted() => Task.TrySetResult();
         public void OnError(Exception error) => Task.TrySetException(error);
-        public void OnNext(RxVoid value) { }
+        public void OnNext(T value) { if (pass(value)) Task.TrySetResult(); }
     }
 
     [Fact]
@@ -141,9 +142,10 @@ public class PrivateTests : IDisposable
         Assert.Equal(["自动", "备用 1"], vm.UrlNames);
         Assert.Equal(("a@p.test", "right"), (vm.Username, vm.Password));
 
-        for (var i = 0; i < 100 && !vm.CanLogin; i++) await Task.Delay(20);
-        var done = new Done();
-        using (vm.LoginCommand.Execute().Subscribe(done)) await done.Task.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var ready = new Until<bool>(can => can);
+        using (vm.LoginCommand.CanExecute.Subscribe(ready)) await ready.Task.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        var done = new Until<RxVoid>(_ => false);
+        using (vm.LoginCommand.Execute().Subscribe(done)) await done.Task.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal("登录成功", vm.MsgStatus);
         Assert.Contains(EViewAction.CloseWindow, actions);
         Assert.True(Config.PrivateApiItem!.IsLoggedIn);
