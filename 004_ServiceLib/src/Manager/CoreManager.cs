@@ -45,7 +45,9 @@ public sealed partial class CoreManager
             return;
         }
         _config ??= mainContext.AppConfig;
+        if ((mainContext = await PrepareVeloAsync(mainContext, preContext)) is null) return;
 
+        GardarexCoreWatch.MarkStarting();
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);
         var result = await CoreConfigHandler.GenerateClientConfig(mainContext, fileName);
         if (!result.Success)
@@ -59,7 +61,9 @@ public sealed partial class CoreManager
         {
             return;
         }
+        if (mainContext.RunCoreType == ECoreType.velocore && !await AttachVeloAsync(mainContext, preContext, fileName)) return;
         AppManager.Instance.RunningCoreType = mainContext.RunCoreType;
+        GardarexCoreWatch.MarkRunning();
 
         if (preContext is not null)
         {
@@ -84,6 +88,7 @@ public sealed partial class CoreManager
         try
         {
             IsReady = false;
+            await StopVeloAsync();
             foreach (var process in new[] { _process, _processPre })
             {
                 if (process is not null)
@@ -95,6 +100,7 @@ public sealed partial class CoreManager
             _process = null;
             _processPre = null;
             AppManager.Instance.RunningCoreType = null;
+            GardarexCoreWatch.MarkStopped();
         }
         catch (Exception ex)
         {
