@@ -1,5 +1,6 @@
 using System.Text;
 using System.Net;
+using System.Net.Sockets;
 
 namespace ServiceLib.Tests.Small;
 
@@ -13,12 +14,13 @@ internal sealed record Reply(int Status, string Body = "", string ContentType = 
 }
 
 /// <summary>
-/// Test-only HTTP server on 127.0.0.1 standing in for the panels, shops and update sites the
-/// clients talk to. Each request is recorded and answered by the test's handler.
+/// Test-only HTTP/1.1 server on 127.0.0.1 standing in for the panels, shops and update sites the
+/// clients talk to. Each request is recorded and answered by the test's handler; every answer
+/// closes its connection.
 /// </summary>
 internal sealed class Loopback : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly Func<Seen, Reply> _handler;
     public List<Seen> Requests { get; } = [];
     public string Url { get; }
@@ -26,48 +28,53 @@ internal sealed class Loopback : IDisposable
     public Loopback(Func<Seen, Reply> handler)
     {
         _handler = handler;
-        for (var attempt = 0; ; attempt++)
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}";
-            try
-            {
-                _listener.Prefixes.Add(Url + "/");
-                _listener.Start();
-                break;
-            }
-            catch (HttpListenerException) when (attempt < 5)
-            {
-                _listener.Prefixes.Clear();
-            }
-        }
+        _listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}";
         _ = Task.Run(Serve);
     }
 
     private async Task Serve()
     {
-        while (_listener.IsListening)
+        while (true)
         {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
+            TcpClient client;
+            try { client = await _listener.AcceptTcpClientAsync(); }
             catch { return; }
-            using var reader = new StreamReader(ctx.Request.InputStream);
-            var seen = new Seen(ctx.Request.HttpMethod, ctx.Request.Url!.PathAndQuery, await reader.ReadToEndAsync(), (WebHeaderCollection)ctx.Request.Headers);
-            lock (Requests) Requests.Add(seen);
-            Reply reply;
-            try { reply = _handler(seen); }
-            catch (Exception e) { reply = new Reply(500, e.Message, "text/plain"); }
-            ctx.Response.StatusCode = reply.Status;
-            ctx.Response.ContentType = reply.ContentType;
-            foreach (var (name, value) in reply.Headers) ctx.Response.Headers[name] = value;
-            var bytes = Encoding.UTF8.GetBytes(reply.Body);
-            ctx.Response.ContentLength64 = bytes.Length;
-            await ctx.Response.OutputStream.WriteAsync(bytes);
-            ctx.Response.Close();
+            _ = Task.Run(async () =>
+            {
+                using (client)
+                {
+                    try { await Answer(client.GetStream()); } catch (IOException) { }
+                }
+            });
         }
+    }
+
+    private async Task Answer(NetworkStream stream)
+    {
+        var head = new List<byte>();
+        var one = new byte[1];
+        while (!(head.Count >= 4 && head[^4] == '\r' && head[^3] == '\n' && head[^2] == '\r' && head[^1] == '\n'))
+        {
+            if (await stream.ReadAsync(one) == 0) return;
+            head.Add(one[0]);
+        }
+        var lines = Encoding.ASCII.GetString([.. head]).Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        var headers = new WebHeaderCollection();
+        foreach (var line in lines.Skip(1)) headers.Add(line[..line.IndexOf(':')].Trim(), line[(line.IndexOf(':') + 1)..].Trim());
+        var body = new byte[int.TryParse(headers["Content-Length"], out var n) ? n : 0];
+        await stream.ReadExactlyAsync(body);
+        var parts = lines[0].Split(' ');
+        var seen = new Seen(parts[0], parts[1], Encoding.UTF8.GetString(body), headers);
+        lock (Requests) Requests.Add(seen);
+        Reply reply;
+        try { reply = _handler(seen); }
+        catch (Exception e) { reply = new Reply(500, e.Message, "text/plain"); }
+        var bytes = Encoding.UTF8.GetBytes(reply.Body);
+        var text = new StringBuilder($"HTTP/1.1 {reply.Status} {(HttpStatusCode)reply.Status}\r\nContent-Type: {reply.ContentType}\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n");
+        foreach (var (name, value) in reply.Headers) text.Append($"{name}: {value}\r\n");
+        await stream.WriteAsync(Encoding.UTF8.GetBytes(text.Append("\r\n").ToString()));
+        await stream.WriteAsync(bytes);
     }
 
     public Seen Last(string path)
@@ -75,5 +82,5 @@ internal sealed class Loopback : IDisposable
         lock (Requests) return Requests.Last(r => r.PathAndQuery.StartsWith(path, StringComparison.Ordinal));
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _listener.Stop();
 }

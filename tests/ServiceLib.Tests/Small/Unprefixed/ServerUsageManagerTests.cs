@@ -4,11 +4,12 @@ namespace ServiceLib.Tests.Small.Unprefixed;
 
 public class ServerUsageManagerTests
 {
+    private static UIItem Ui => AppManager.Instance.Config.UiItem;
+
     [Fact]
     public async Task TicksAndTestsAreCountedWhileEnabledAndSavedToTheStore()
     {
-        var ui = AppManager.Instance.Config.UiItem;
-        var enabled = ui.GardarexStats;
+        var enabled = Ui.GardarexStats;
         var server = new ProfileItem { ConfigType = EConfigType.SOCKS, Address = "127.0.0.1", Port = 1080, Remarks = "usage-" + Guid.NewGuid().ToString("N") };
         Assert.Equal(0, await ConfigHandler.AddServer(AppManager.Instance.Config, server));
         var usage = ServerUsageManager.Instance;
@@ -18,11 +19,11 @@ public class ServerUsageManagerTests
         usage.Changed += Count;
         try
         {
-            ui.GardarexStats = false;
+            Ui.GardarexStats = false;
             usage.RecordTest(server.IndexId, 90);
             Assert.Null(usage.Get(server.IndexId));
 
-            ui.GardarexStats = true;
+            Ui.GardarexStats = true;
             usage.RecordTest(server.IndexId, 120);
             usage.RecordTest(server.IndexId, 80);
             usage.RecordTest(server.IndexId, -1);
@@ -37,7 +38,7 @@ public class ServerUsageManagerTests
         finally
         {
             usage.Changed -= Count;
-            ui.GardarexStats = enabled;
+            Ui.GardarexStats = enabled;
             usage.Tick(null);
             await SQLiteHelper.Instance.ExecuteAsync("delete from ServerUsageItem where IndexId = ?", server.IndexId);
             await ConfigHandler.RemoveServers(AppManager.Instance.Config, [server]);
