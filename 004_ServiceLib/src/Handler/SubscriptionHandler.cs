@@ -13,6 +13,7 @@ public static partial class SubscriptionHandler
     /// </summary>
     public static async Task UpdateProcess(Config config, string subId, bool blProxy, Func<bool, string, Task> updateFunc)
     {
+        await UpdateMinoniaMember(subId, updateFunc);
         var subs = (await AppManager.Instance.SubItems() ?? [])
             .Where(t => subId.IsNullOrEmpty() ? t.Enabled : t.Id == subId)
             .Where(t => t.Url.IsNotEmpty())
@@ -65,12 +66,14 @@ public static partial class SubscriptionHandler
         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
         using var request = new HttpRequestMessage(HttpMethod.Get, sub.Url);
         request.Headers.TryAddWithoutValidation("User-Agent", sub.UserAgent.NullIfEmpty() ?? config.CoreBasicItem.DefUserAgent.NullIfEmpty() ?? Global.DefaultSubUserAgent);
+        foreach (var (name, value) in FamilySubscriptionHeaders(sub)) request.Headers.TryAddWithoutValidation(name, value);
         using var response = await client.SendAsync(request);
         if (!response.IsSuccessStatusCode)
         {
             return (null, null);
         }
         var userInfo = response.Headers.TryGetValues(Global.SubscriptionUserInfoHeader, out var values) ? string.Join(";", values) : null;
+        KeepFamilyUserInfo(sub, userInfo);
         var text = (await response.Content.ReadAsStringAsync()).Trim();
         return (Utils.IsBase64String(text) ? Utils.Base64Decode(text) : text, userInfo);
     }
