@@ -59,7 +59,7 @@ public static partial class SubscriptionHandler
         var handler = new SocketsHttpHandler { AutomaticDecompression = DecompressionMethods.All };
         if (blProxy)
         {
-            handler.Proxy = new WebProxy($"socks5://{Global.Loopback}:{AppManager.Instance.GetLocalPort(EInboundProtocol.socks)}");
+            handler.Proxy = AppManager.Instance.GetLocalWebProxy();
             handler.UseProxy = true;
         }
         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };

@@ -85,6 +85,21 @@ public sealed partial class AppManager
         return localPort + (int)protocol;
     }
 
+    /// <summary>
+    /// The local socks inbound as the proxy of the app's own requests, with the inbound's
+    /// credentials when it has them.
+    /// </summary>
+    public WebProxy GetLocalWebProxy()
+    {
+        var inbound = Config.Inbound.FirstOrDefault();
+        var proxy = new WebProxy($"socks5://{Global.Loopback}:{GetLocalPort(EInboundProtocol.socks)}");
+        if (inbound?.User.IsNotEmpty() == true)
+        {
+            proxy.Credentials = new NetworkCredential(inbound.User, inbound.Pass);
+        }
+        return proxy;
+    }
+
     #region SqliteHelper
 
     public async Task<List<SubItem>?> SubItems()

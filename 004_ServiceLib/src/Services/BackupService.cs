@@ -18,9 +18,16 @@ public static class BackupService
             await ConfigHandler.SaveConfig(AppManager.Instance.Config);
             await ProfileExManager.Instance.SaveTo();
             Directory.CreateDirectory(temp);
-            foreach (var file in Directory.GetFiles(Utils.GetConfigPath()))
+            foreach (var file in Directory.GetFiles(Utils.GetConfigPath()).Where(t => !t.EndsWith("_temp") && !t.EndsWith(".tmp")))
             {
-                File.Copy(file, Path.Combine(temp, Path.GetFileName(file)), true);
+                try
+                {
+                    File.Copy(file, Path.Combine(temp, Path.GetFileName(file)), true);
+                }
+                catch (FileNotFoundException)
+                {
+                    // A state file replaced while the folder was read is not part of the backup.
+                }
             }
             File.Delete(zipFile);
             ZipFile.CreateFromDirectory(temp, zipFile);

@@ -21,7 +21,7 @@ public sealed partial class DownloadService : IDisposable
         var handler = new SocketsHttpHandler();
         if (viaProxy)
         {
-            handler.Proxy = new WebProxy($"socks5://{Global.Loopback}:{AppManager.Instance.GetLocalPort(EInboundProtocol.socks)}");
+            handler.Proxy = AppManager.Instance.GetLocalWebProxy();
             handler.UseProxy = true;
         }
         _client = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };

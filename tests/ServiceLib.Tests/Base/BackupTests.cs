@@ -3,6 +3,7 @@ using ServiceLib.Services;
 
 namespace ServiceLib.Tests.Base;
 
+[Collection(SharedStateCollection.Name)]
 public class BackupTests
 {
     [Fact]

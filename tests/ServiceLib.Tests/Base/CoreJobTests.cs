@@ -11,12 +11,14 @@ namespace ServiceLib.Tests.Base;
 /// servers: import and pick a server, start the core, ping through it, read the speed, update a
 /// subscription.
 /// </summary>
+[Collection(SharedStateCollection.Name)]
 public class CoreJobTests : IClassFixture<LoopbackServers>, IDisposable
 {
     private static Config Config => AppManager.Instance.Config;
     private readonly LoopbackServers _servers;
     private readonly int _oldPort;
     private readonly string _oldPing;
+    private readonly int _oldTimeout;
     private readonly string _subId = Guid.NewGuid().ToString();
 
     public CoreJobTests(LoopbackServers servers)
@@ -31,6 +33,8 @@ public class CoreJobTests : IClassFixture<LoopbackServers>, IDisposable
         }
         Config.Inbound[0].LocalPort = port;
         Config.SpeedTestItem.SpeedPingTestUrl = servers.Url("ping");
+        _oldTimeout = Config.SpeedTestItem.SpeedTestTimeout;
+        Config.SpeedTestItem.SpeedTestTimeout = 3;
     }
 
     public void Dispose()
@@ -39,6 +43,7 @@ public class CoreJobTests : IClassFixture<LoopbackServers>, IDisposable
         CoreManager.Instance.CoreStop().Wait();
         Config.Inbound[0].LocalPort = _oldPort;
         Config.SpeedTestItem.SpeedPingTestUrl = _oldPing;
+        Config.SpeedTestItem.SpeedTestTimeout = _oldTimeout;
         ConfigHandler.SaveConfig(Config).Wait();
         ConfigHandler.RemoveServersViaSubid(_subId, false).Wait();
     }
@@ -85,9 +90,8 @@ public class CoreJobTests : IClassFixture<LoopbackServers>, IDisposable
         await CoreManager.Instance.LoadCore(built.MainResult.Context, built.PreSocksResult?.Context);
         Assert.True(CoreManager.Instance.IsReady);
 
-        var port = AppManager.Instance.GetLocalPort(EInboundProtocol.socks);
-        LoopbackServers.WaitForPort(port);
-        using var client = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy($"socks5://127.0.0.1:{port}") });
+        LoopbackServers.WaitForPort(AppManager.Instance.GetLocalPort(EInboundProtocol.socks));
+        using var client = new HttpClient(new SocketsHttpHandler { Proxy = AppManager.Instance.GetLocalWebProxy() });
         Assert.Equal(256 * 1024, (await client.GetByteArrayAsync(_servers.Url("data"))).Length);
 
         for (var i = 0; i < 50 && speeds.Sum(t => t.ProxyDown) < 256 * 1024; i++)

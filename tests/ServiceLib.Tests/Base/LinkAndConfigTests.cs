@@ -7,6 +7,7 @@ using ServiceLib.Services.CoreConfig;
 
 namespace ServiceLib.Tests.Base;
 
+[Collection(SharedStateCollection.Name)]
 public class LinkAndConfigTests
 {
     private static Config Config => AppManager.Instance.Config;

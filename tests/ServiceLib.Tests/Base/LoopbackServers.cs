@@ -111,3 +111,13 @@ public sealed class LoopbackServers : IDisposable
         _server?.Dispose();
     }
 }
+
+/// <summary>
+/// Tests that run the shared core, change the shared config or a process-wide hook: they run
+/// alone, after the parallel tests, so no other family's test starts or stops the core under them.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class SharedStateCollection
+{
+    public const string Name = "Base shared state";
+}

@@ -2,6 +2,7 @@ using ServiceLib.Handler.SysProxy;
 
 namespace ServiceLib.Tests.Base;
 
+[Collection(SharedStateCollection.Name)]
 public class SystemSettingsTests
 {
     private static Config Config => AppManager.Instance.Config;
