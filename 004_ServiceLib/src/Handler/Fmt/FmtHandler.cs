@@ -28,6 +28,7 @@ public static partial class FmtHandler
                 EConfigType.Anytls => AnytlsFmt.ToUri(item),
                 EConfigType.Naive => NaiveFmt.ToUri(item),
                 EConfigType.Mieru => MieruFmt.ToUri(item),
+                EConfigType.Masque => MasqueFmt.ToUri(item),
                 _ => null,
             };
         }
@@ -76,6 +77,7 @@ public static partial class FmtHandler
                 "anytls://" => AnytlsFmt.Resolve(str, out msg),
                 "naive+https://" => NaiveFmt.Resolve(str, out msg),
                 "mierus://" => MieruFmt.Resolve(str, out msg),
+                "masque://" => MasqueFmt.Resolve(str, out msg),
                 _ => null,
             };
         }
