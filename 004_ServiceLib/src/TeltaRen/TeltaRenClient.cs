@@ -73,6 +73,8 @@ namespace ServiceLib.TeltaRen
         public int SystemNoticeShownCount { get; set; }
     }
 
+    // Out of the build: older copy of TorlaVikStorage (same logic, file teltaren.json); TeltaRenState above is built.
+#if TELTAREN_OLD_STORAGE
     public static class TeltaRenStorage
     {
         private static readonly SemaphoreSlim Locker = new(1, 1);
@@ -201,6 +203,7 @@ namespace ServiceLib.TeltaRen
         private static string Sha256Hex(string value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
 
     }
+#endif
 
     #endregion
 }

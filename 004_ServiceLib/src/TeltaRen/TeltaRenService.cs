@@ -28,7 +28,7 @@ using ServiceLib.Services;
 
 namespace ServiceLib.TeltaRen;
 
-public sealed class TeltaRenService
+public sealed partial class TeltaRenService
 {
     private const string TeltaRenSubId = "teltaren-current";
     private const string AesKey = "AES_KEY_PLACEHOLDER_32_BYTES_000";

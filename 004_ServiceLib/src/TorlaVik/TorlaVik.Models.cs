@@ -1,5 +1,4 @@
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using ServiceLib.Base;
 using ServiceLib.Common;
 using ServiceLib.Models;
@@ -10,14 +9,14 @@ namespace ServiceLib.TorlaVik;
 /// 线路购买页展示的套餐项。
 /// 面向页面绑定暴露价格、描述和推荐标识。
 /// </summary>
-public sealed class TorlaVikPlanCard : MyReactiveObject
+public sealed partial class TorlaVikPlanCard : MyReactiveObject
 {
     /// <summary>
     /// Drives BackgroundImage, TextColor and SubTextColor, but only this property raises change
     /// notifications, so views must re-read those derived values when the selection flips.
     /// </summary>
     [Reactive]
-    public bool IsSelected { get; set; }
+    public partial bool IsSelected { get; set; }
 
     public TorlaVikPlanItem Plan { get; init; } = new();
     public string Name => Plan.Name;
@@ -129,20 +128,20 @@ public sealed class TorlaVikCouponReward
 /// <summary>
 /// 支付方式列表项。选中态为运行时状态，供网格和文字颜色切换绑定。
 /// </summary>
-public sealed class TorlaVikPaymentItem : MyReactiveObject
+public sealed partial class TorlaVikPaymentItem : MyReactiveObject
 {
     public int Id { get; init; }
     public string Name { get; init; }
     public string PayType { get; init; }
 
     [Reactive]
-    public bool IsSelected { get; set; }
+    public partial bool IsSelected { get; set; }
 
     [Reactive]
-    public bool ShowDivider { get; set; }
+    public partial bool ShowDivider { get; set; }
 
     [Reactive]
-    public string SelectedIcon { get; set; }
+    public partial string SelectedIcon { get; set; }
 }
 
 /// <summary>
@@ -169,13 +168,13 @@ public sealed class TorlaVikHotSiteItem
 /// <summary>
 /// 常见问题展开卡片。
 /// </summary>
-public sealed class TorlaVikQuestionItem : MyReactiveObject
+public sealed partial class TorlaVikQuestionItem : MyReactiveObject
 {
     public string Title { get; init; } = string.Empty;
     public string Content { get; init; } = string.Empty;
 
     [Reactive]
-    public bool IsExpanded { get; set; }
+    public partial bool IsExpanded { get; set; }
 
     public string ArrowImage => "/Resources/TorlaVik/question_right.png";
 }
@@ -209,14 +208,14 @@ public sealed class TorlaVikSignState
 /// <summary>
 /// 订单记录列表展示项。
 /// </summary>
-public sealed class TorlaVikOrderItem : MyReactiveObject
+public sealed partial class TorlaVikOrderItem : MyReactiveObject
 {
     public string OrderId { get; init; } = string.Empty;
     public string RechargeName { get; init; } = string.Empty;
     public string PayType { get; init; } = string.Empty;
 
     [Reactive]
-    public int Status { get; set; }
+    public partial int Status { get; set; }
 
     public int VipLevel { get; init; }
     public double UsedBalance { get; init; }
@@ -284,14 +283,14 @@ public sealed class TorlaVikOrderItem : MyReactiveObject
 /// <summary>
 /// 我的团队列表展示项。
 /// </summary>
-public sealed class TorlaVikTeamItem : MyReactiveObject
+public sealed partial class TorlaVikTeamItem : MyReactiveObject
 {
     public string Email { get; init; }
     public long RegisterTime { get; init; }
     public int VipLevel { get; init; }
 
     [Reactive]
-    public bool ShowDivider { get; set; }
+    public partial bool ShowDivider { get; set; }
 
     public string RegisterTimeText => "注册时间：" + TorlaVikFormat.FormatTimestamp(RegisterTime);
 }
@@ -299,7 +298,7 @@ public sealed class TorlaVikTeamItem : MyReactiveObject
 /// <summary>
 /// 余额记录列表展示项。
 /// </summary>
-public sealed class TorlaVikBalanceItem : MyReactiveObject
+public sealed partial class TorlaVikBalanceItem : MyReactiveObject
 {
     public string Name { get; init; }
     public int Type { get; init; }
@@ -309,7 +308,7 @@ public sealed class TorlaVikBalanceItem : MyReactiveObject
     public long CreatedAt { get; init; }
 
     [Reactive]
-    public bool ShowDivider { get; set; }
+    public partial bool ShowDivider { get; set; }
 
     /// <summary>
     /// Extra content is shown only for record type 4, and only when it is non-empty.
@@ -326,7 +325,7 @@ public sealed class TorlaVikBalanceItem : MyReactiveObject
 /// <summary>
 /// 我的设备列表项，本机设备不可移除。
 /// </summary>
-public sealed class TorlaVikDeviceItem
+public sealed partial class TorlaVikDeviceItem : ReactiveObject
 {
     public int Id { get; init; }
     public string DeviceName { get; init; } = string.Empty;
@@ -334,11 +333,11 @@ public sealed class TorlaVikDeviceItem
     public string UpdatedAt { get; init; } = string.Empty;
     public bool IsCurrent { get; init; }
     /// <summary>
-    /// The attribute only takes effect on ReactiveObject types; this class does not derive from
-    /// one, so changes to this property are not announced.
+    /// The attribute only takes effect on ReactiveObject types, so this class derives from one and
+    /// divider changes made after the rows are added are announced.
     /// </summary>
     [Reactive]
-    public bool ShowDivider { get; set; } = true;
+    public partial bool ShowDivider { get; set; } = true;
 
     public string CurrentText => IsCurrent ? "本机" : "其他设备";
     /// <summary>
@@ -389,7 +388,7 @@ public sealed class TorlaVikDeviceState
 /// <summary>
 /// 提现币种规则：币种与比例、费率、最低金额成组保存。
 /// </summary>
-public sealed class TorlaVikWithdrawRule : MyReactiveObject
+public sealed partial class TorlaVikWithdrawRule : MyReactiveObject
 {
     public string WithdrawType { get; init; } = "usdt";
     public double Ratio { get; init; }
@@ -397,7 +396,7 @@ public sealed class TorlaVikWithdrawRule : MyReactiveObject
     public double WithdrawMin { get; init; }
     public string WithdrawTip { get; init; } = string.Empty;
     [Reactive]
-    public bool IsSelected { get; set; }
+    public partial bool IsSelected { get; set; }
 
     /// <summary>
     /// Unknown withdrawal types, including empty, fall back to USDT for both label and unit.

@@ -2,14 +2,10 @@ using System.Net.Http;
 using System.IO;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Reactive;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using DynamicData;
 using ReactiveUI;
 using ServiceLib.Base;
-using ServiceLib.UdpTest;
-using System.Reactive.Linq;
 
 namespace ServiceLib.TorlaVik;
 
@@ -203,11 +199,11 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
         DecreaseDeviceCmd = ReactiveCommand.Create(DecreaseDevice);
         BuyNowCmd = ReactiveCommand.CreateFromTask(BuyNowAsync);
         ContinueVipUpgradePayCmd = ReactiveCommand.CreateFromTask(ContinueVipUpgradePayAsync);
-        CloseVipSvipNoticeCmd = ReactiveCommand.Create(() => VipSvipNoticeVisible = false);
+        CloseVipSvipNoticeCmd = ReactiveCommand.Create(() => { VipSvipNoticeVisible = false; });
         SwitchSvipCmd = ReactiveCommand.Create(() => SwitchBuyLevel(2));
         SwitchVipCmd = ReactiveCommand.Create(() => SwitchBuyLevel(1));
         SignInCmd = ReactiveCommand.CreateFromTask(SignInAsync);
-        CloseSignDialogCmd = ReactiveCommand.Create(() => SignDialogVisible = false);
+        CloseSignDialogCmd = ReactiveCommand.Create(() => { SignDialogVisible = false; });
         OpenHotSiteCmd = ReactiveCommand.Create<TorlaVikHotSiteItem>(OpenHotSite);
         CopyHotSiteCmd = ReactiveCommand.Create<TorlaVikHotSiteItem>(CopyHotSite);
         OpenExternalCmd = ReactiveCommand.Create<string>(OpenExternal);
@@ -215,7 +211,7 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
         OpenCustomerSilentCmd = ReactiveCommand.Create(() => OpenCustomer(string.Empty));
         PasswordCustomerCmd = ReactiveCommand.Create(() => OpenCustomer("在线客服"));
         LogoutCmd = ReactiveCommand.CreateFromTask(LogoutAsync);
-        GoBuyCmd = ReactiveCommand.Create(() => SelectedTabIndex = 1);
+        GoBuyCmd = ReactiveCommand.Create(() => { SelectedTabIndex = 1; });
         OpenPageCmd = ReactiveCommand.CreateFromTask<string>(OpenPageAsync);
         BackPageCmd = ReactiveCommand.Create(() =>
         {
@@ -261,11 +257,11 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
             UpdateRoutingDialogState();
             RoutingModeDialogVisible = true;
         });
-        CloseRoutingModeDialogCmd = ReactiveCommand.Create(() => RoutingModeDialogVisible = false);
+        CloseRoutingModeDialogCmd = ReactiveCommand.Create(() => { RoutingModeDialogVisible = false; });
         SelectRoutingModeCmd = ReactiveCommand.CreateFromTask<string>(SelectRoutingModeAsync);
         OpenConnectionTestCmd = ReactiveCommand.CreateFromTask(OpenConnectionTestAsync);
         RunNetworkDiagnosticCmd = ReactiveCommand.CreateFromTask(RunNetworkDiagnosticAsync);
-        CloseConnectionTestCmd = ReactiveCommand.Create(() => ConnectionTestVisible = false);
+        CloseConnectionTestCmd = ReactiveCommand.Create(() => { ConnectionTestVisible = false; });
         RunPreConnectionDiagnosticCmd = ReactiveCommand.CreateFromTask(RunPreConnectionDiagnosticAsync);
         // The diagnostic panel cannot be closed while a diagnostic is loading, so the panel stays
         // visible until the run reports its result.
@@ -282,7 +278,7 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
         NextGuideCmd = ReactiveCommand.CreateFromTask(NextGuideAsync);
         SkipGuideCmd = ReactiveCommand.CreateFromTask(SkipGuideAsync);
         OpenUpdateCmd = ReactiveCommand.Create(OpenUpdate);
-        ToggleAgreeCmd = ReactiveCommand.Create(() => AuthAgree = !AuthAgree);
+        ToggleAgreeCmd = ReactiveCommand.Create(() => { AuthAgree = !AuthAgree; });
         OpenRichTextCmd = ReactiveCommand.CreateFromTask<string>(OpenRichTextAsync);
         SubmitPasswordCmd = ReactiveCommand.CreateFromTask(SubmitPasswordAsync);
         CreateActivationCmd = ReactiveCommand.CreateFromTask(CreateActivationAsync);
@@ -290,7 +286,7 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
         // targets a device (1) or an activation code (2).
         DeleteDeviceCmd = ReactiveCommand.Create<TorlaVikDeviceItem>(x => ShowDeleteConfirm(x?.Id ?? 0, 1));
         DeleteActivationCmd = ReactiveCommand.Create<TorlaVikActivationItem>(x => ShowDeleteConfirm(x?.Id ?? 0, 2));
-        CloseDeleteConfirmCmd = ReactiveCommand.Create(() => DeleteConfirmVisible = false);
+        CloseDeleteConfirmCmd = ReactiveCommand.Create(() => { DeleteConfirmVisible = false; });
         ConfirmDeleteCmd = ReactiveCommand.CreateFromTask(ConfirmDeleteAsync);
         SelectNodeFromListCmd = ReactiveCommand.CreateFromTask<TorlaVikNodeItem>(SelectNodeFromListAsync);
         SwitchNodeSvipCmd = ReactiveCommand.Create(() => SwitchNodeLevel(2));

@@ -1,7 +1,6 @@
 using System.Diagnostics;
-using System.Reactive.Concurrency;
-using System.Reactive.Disposables;
-using DynamicData;
+using ReactiveUI.Primitives.Concurrency;
+using Disposable = ReactiveUI.Primitives.Disposables.Scope;
 using ReactiveUI;
 
 namespace ServiceLib.TorlaVik;
@@ -52,7 +51,7 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
     {
         // Unauthorized notices can arrive off the UI thread, so the restart is marshalled onto the
         // main scheduler before it touches bound properties.
-        RxSchedulers.MainThreadScheduler.Schedule(message, (_, msg) =>
+        RxSchedulers.MainThreadScheduler.Schedule(message, (scheduler, msg) =>
         {
             _ = RestartFromUnauthorizedAsync(msg);
             return Disposable.Empty;

@@ -1,6 +1,7 @@
 using System.Net;
-using System.Reactive.Disposables;
-using System.Reactive.Linq;
+using Disposable = ReactiveUI.Primitives.Disposables.Scope;
+using Observable = ReactiveUI.Primitives.Signals.Signal;
+using ReactiveUI.Primitives.Concurrency;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -149,15 +150,19 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
                         continue;
                     }
 
-                    // This property is set from a pool thread, not through the main thread
-                    // scheduler.
-                    CurrentOrderDetail = detail;
+                    // The loop runs on a pool thread, so the bound property and the refresh
+                    // (which changes bound collections) go through the main thread scheduler.
+                    RxSchedulers.MainThreadScheduler.Schedule(detail, (_, item) =>
+                    {
+                        CurrentOrderDetail = item;
+                        return Disposable.Empty;
+                    });
                     // Status 2 is the only exit besides cancellation. The account data is
                     // refreshed once, then the loop ends.
                     if (detail.Status == 2)
                     {
                         Logging.SaveLog("TorlaVikMainViewModel.OrderDetailPolling.Success");
-                        await RefreshDataCoreAsync();
+                        RxSchedulers.MainThreadScheduler.Schedule(() => _ = RefreshDataCoreAsync());
                         break;
                     }
                 }

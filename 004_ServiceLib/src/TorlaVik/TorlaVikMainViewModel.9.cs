@@ -3,14 +3,7 @@ using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Reactive.Disposables;
-using System.Reactive;
-using System.Reactive.Concurrency;
-using System.Reactive.Linq;
-using System.Reactive.Subjects;
-using DynamicData;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using ServiceLib.Base;
 using ServiceLib.Common;
 using ServiceLib.Enums;
@@ -482,9 +475,9 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
     }
 }
 
-public sealed class TorlaVikNodeItem : MyReactiveObject
+public sealed partial class TorlaVikNodeItem : MyReactiveObject
 {
-    [Reactive] public bool IsSelected { get; set; }
+    [Reactive] public partial bool IsSelected { get; set; }
     public int Id { get; init; }
     public string Name { get; init; } = string.Empty;
     public int DelayMs { get; init; }

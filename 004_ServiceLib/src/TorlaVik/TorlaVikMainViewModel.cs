@@ -1,19 +1,14 @@
-using System.Reactive;
-using System.Reactive.Linq;
-using System.Reactive.Threading.Tasks;
-using DynamicData.Binding;
+using Unit = ReactiveUI.Primitives.RxVoid;
+using System.Collections.ObjectModel;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 using ServiceLib.Base;
 using ServiceLib.Common;
 using ServiceLib.Enums;
 using ServiceLib.Events;
 using ServiceLib.Handler;
 using ServiceLib.Models;
-using ServiceLib.Models.Profiles;
 using CoreConfig = ServiceLib.Models.Configs.Config;
 using ServiceLib.Resx;
-using ServiceLib.Sample;
 using ServiceLib.Services;
 using ServiceLib.Services.CoreConfig;
 
@@ -124,37 +119,37 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
     /// Nodes holds the full list and DisplayNodes the list the view shows. Keeping them separate
     /// lets the display be rebuilt without reloading from the service.
     /// </summary>
-    public IObservableCollection<TorlaVikNodeItem> Nodes { get; } = new ObservableCollectionExtended<TorlaVikNodeItem>();
-    public IObservableCollection<TorlaVikNodeItem> DisplayNodes { get; } = new ObservableCollectionExtended<TorlaVikNodeItem>();
-    public IObservableCollection<TorlaVikPlanItem> Plans { get; } = new ObservableCollectionExtended<TorlaVikPlanItem>();
-    public IObservableCollection<TorlaVikPlanCard> DisplayPlans { get; } = new ObservableCollectionExtended<TorlaVikPlanCard>();
-    public IObservableCollection<TorlaVikCouponItem> Coupons { get; } = new ObservableCollectionExtended<TorlaVikCouponItem>();
-    public IObservableCollection<TorlaVikCouponItem> CouponPageItems { get; } = new ObservableCollectionExtended<TorlaVikCouponItem>();
-    public IObservableCollection<TorlaVikHotSiteItem> HotSites { get; } = new ObservableCollectionExtended<TorlaVikHotSiteItem>();
-    public IObservableCollection<TorlaVikQuestionItem> Questions { get; } = new ObservableCollectionExtended<TorlaVikQuestionItem>();
-    public IObservableCollection<TorlaVikSignItem> SignItems { get; } = new ObservableCollectionExtended<TorlaVikSignItem>();
-    public IObservableCollection<TorlaVikSignItem> SignTopItems { get; } = new ObservableCollectionExtended<TorlaVikSignItem>();
-    public IObservableCollection<TorlaVikSignItem> SignBottomItems { get; } = new ObservableCollectionExtended<TorlaVikSignItem>();
-    public IObservableCollection<TorlaVikOrderItem> Orders { get; } = new ObservableCollectionExtended<TorlaVikOrderItem>();
-    public IObservableCollection<TorlaVikBalanceItem> BalanceItems { get; } = new ObservableCollectionExtended<TorlaVikBalanceItem>();
-    public IObservableCollection<TorlaVikTeamItem> TeamItems { get; } = new ObservableCollectionExtended<TorlaVikTeamItem>();
-    public IObservableCollection<TorlaVikDeviceItem> DeviceItems { get; } = new ObservableCollectionExtended<TorlaVikDeviceItem>();
-    public IObservableCollection<TorlaVikActivationItem> ActivationItems { get; } = new ObservableCollectionExtended<TorlaVikActivationItem>();
-    public IObservableCollection<TorlaVikQuestionItem> QuestionItems { get; } = new ObservableCollectionExtended<TorlaVikQuestionItem>();
-    public IObservableCollection<TorlaVikPaymentItem> PaymentItems { get; } = new ObservableCollectionExtended<TorlaVikPaymentItem>();
+    public ObservableCollection<TorlaVikNodeItem> Nodes { get; } = new ObservableCollection<TorlaVikNodeItem>();
+    public ObservableCollection<TorlaVikNodeItem> DisplayNodes { get; } = new ObservableCollection<TorlaVikNodeItem>();
+    public ObservableCollection<TorlaVikPlanItem> Plans { get; } = new ObservableCollection<TorlaVikPlanItem>();
+    public ObservableCollection<TorlaVikPlanCard> DisplayPlans { get; } = new ObservableCollection<TorlaVikPlanCard>();
+    public ObservableCollection<TorlaVikCouponItem> Coupons { get; } = new ObservableCollection<TorlaVikCouponItem>();
+    public ObservableCollection<TorlaVikCouponItem> CouponPageItems { get; } = new ObservableCollection<TorlaVikCouponItem>();
+    public ObservableCollection<TorlaVikHotSiteItem> HotSites { get; } = new ObservableCollection<TorlaVikHotSiteItem>();
+    public ObservableCollection<TorlaVikQuestionItem> Questions { get; } = new ObservableCollection<TorlaVikQuestionItem>();
+    public ObservableCollection<TorlaVikSignItem> SignItems { get; } = new ObservableCollection<TorlaVikSignItem>();
+    public ObservableCollection<TorlaVikSignItem> SignTopItems { get; } = new ObservableCollection<TorlaVikSignItem>();
+    public ObservableCollection<TorlaVikSignItem> SignBottomItems { get; } = new ObservableCollection<TorlaVikSignItem>();
+    public ObservableCollection<TorlaVikOrderItem> Orders { get; } = new ObservableCollection<TorlaVikOrderItem>();
+    public ObservableCollection<TorlaVikBalanceItem> BalanceItems { get; } = new ObservableCollection<TorlaVikBalanceItem>();
+    public ObservableCollection<TorlaVikTeamItem> TeamItems { get; } = new ObservableCollection<TorlaVikTeamItem>();
+    public ObservableCollection<TorlaVikDeviceItem> DeviceItems { get; } = new ObservableCollection<TorlaVikDeviceItem>();
+    public ObservableCollection<TorlaVikActivationItem> ActivationItems { get; } = new ObservableCollection<TorlaVikActivationItem>();
+    public ObservableCollection<TorlaVikQuestionItem> QuestionItems { get; } = new ObservableCollection<TorlaVikQuestionItem>();
+    public ObservableCollection<TorlaVikPaymentItem> PaymentItems { get; } = new ObservableCollection<TorlaVikPaymentItem>();
     /// <summary>
     /// Payment methods grouped by channel for the view. PaymentItems remains the complete list.
     /// </summary>
-    public IObservableCollection<TorlaVikPaymentItem> WechatPayments { get; } = new ObservableCollectionExtended<TorlaVikPaymentItem>();
-    public IObservableCollection<TorlaVikPaymentItem> AlipayPayments { get; } = new ObservableCollectionExtended<TorlaVikPaymentItem>();
-    public IObservableCollection<TorlaVikPaymentItem> CryptoPayments { get; } = new ObservableCollectionExtended<TorlaVikPaymentItem>();
+    public ObservableCollection<TorlaVikPaymentItem> WechatPayments { get; } = new ObservableCollection<TorlaVikPaymentItem>();
+    public ObservableCollection<TorlaVikPaymentItem> AlipayPayments { get; } = new ObservableCollection<TorlaVikPaymentItem>();
+    public ObservableCollection<TorlaVikPaymentItem> CryptoPayments { get; } = new ObservableCollection<TorlaVikPaymentItem>();
     /// <summary>
     /// Coupons split into ones that apply to the current purchase and ones that do not. Both must
     /// be rebuilt together when the plan or device count changes.
     /// </summary>
-    public IObservableCollection<TorlaVikCouponItem> SelectableCoupons { get; } = new ObservableCollectionExtended<TorlaVikCouponItem>();
-    public IObservableCollection<TorlaVikCouponItem> UnavailableCoupons { get; } = new ObservableCollectionExtended<TorlaVikCouponItem>();
-    public IObservableCollection<TorlaVikWithdrawRule> WithdrawRules { get; } = new ObservableCollectionExtended<TorlaVikWithdrawRule>();
+    public ObservableCollection<TorlaVikCouponItem> SelectableCoupons { get; } = new ObservableCollection<TorlaVikCouponItem>();
+    public ObservableCollection<TorlaVikCouponItem> UnavailableCoupons { get; } = new ObservableCollection<TorlaVikCouponItem>();
+    public ObservableCollection<TorlaVikWithdrawRule> WithdrawRules { get; } = new ObservableCollection<TorlaVikWithdrawRule>();
 
     public ReactiveCommand<Unit, Unit> InitializeCmd { get; }
     public ReactiveCommand<Unit, Unit> RefreshCmd { get; }
@@ -235,37 +230,37 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
     /// Fody weaves change notification into these setters. The string properties have no
     /// initializer, so they are null until first assigned, despite their non-nullable type.
     /// </summary>
-    [Reactive] public int SelectedTabIndex { get; set; }
-    [Reactive] public TorlaVikNodeItem? SelectedNode { get; set; }
-    [Reactive] public TorlaVikPlanItem? SelectedPlan { get; set; }
-    [Reactive] public TorlaVikCouponItem? MatchedCoupon { get; set; }
-    [Reactive] public int BuyLevel { get; set; }
-    [Reactive] public string SelectedNodeName { get; set; }
-    [Reactive] public string SelectedNodeFlagSource { get; set; }
-    [Reactive] public string SelectedNodeDelayText { get; set; }
-    [Reactive] public string HomeBannerSource { get; set; }
-    [Reactive] public int BuyDeviceCount { get; set; }
-    [Reactive] public string BuyActionName { get; set; }
-    [Reactive] public string BuyActionPrice { get; set; }
-    [Reactive] public string BuyCouponName { get; set; }
-    [Reactive] public string BuyCouponDeductText { get; set; }
+    [Reactive] public partial int SelectedTabIndex { get; set; }
+    [Reactive] public partial TorlaVikNodeItem? SelectedNode { get; set; }
+    [Reactive] public partial TorlaVikPlanItem? SelectedPlan { get; set; }
+    [Reactive] public partial TorlaVikCouponItem? MatchedCoupon { get; set; }
+    [Reactive] public partial int BuyLevel { get; set; }
+    [Reactive] public partial string SelectedNodeName { get; set; }
+    [Reactive] public partial string SelectedNodeFlagSource { get; set; }
+    [Reactive] public partial string SelectedNodeDelayText { get; set; }
+    [Reactive] public partial string HomeBannerSource { get; set; }
+    [Reactive] public partial int BuyDeviceCount { get; set; }
+    [Reactive] public partial string BuyActionName { get; set; }
+    [Reactive] public partial string BuyActionPrice { get; set; }
+    [Reactive] public partial string BuyCouponName { get; set; }
+    [Reactive] public partial string BuyCouponDeductText { get; set; }
     /// <summary>
     /// Starts fully opaque, so the coupon amount is visible until something lowers the opacity.
     /// </summary>
-    [Reactive] public double BuyCouponAmountOpacity { get; set; } = 1d;
-    [Reactive] public string BuyDeviceTitle { get; set; }
-    [Reactive] public string BuyDeviceDesc { get; set; }
-    [Reactive] public string BuyRechargeTip { get; set; }
-    [Reactive] public bool DeleteConfirmVisible { get; set; }
-    [Reactive] public string DeleteConfirmTitle { get; set; }
-    [Reactive] public string DeleteConfirmMessage { get; set; }
-    [Reactive] public bool VipSvipNoticeVisible { get; set; }
-    [Reactive] public string VipSvipDiffPriceText { get; set; }
-    [Reactive] public string VipSvipPlanPriceText { get; set; }
-    [Reactive] public string VipSvipExpectedPriceText { get; set; }
+    [Reactive] public partial double BuyCouponAmountOpacity { get; set; } = 1d;
+    [Reactive] public partial string BuyDeviceTitle { get; set; }
+    [Reactive] public partial string BuyDeviceDesc { get; set; }
+    [Reactive] public partial string BuyRechargeTip { get; set; }
+    [Reactive] public partial bool DeleteConfirmVisible { get; set; }
+    [Reactive] public partial string DeleteConfirmTitle { get; set; }
+    [Reactive] public partial string DeleteConfirmMessage { get; set; }
+    [Reactive] public partial bool VipSvipNoticeVisible { get; set; }
+    [Reactive] public partial string VipSvipDiffPriceText { get; set; }
+    [Reactive] public partial string VipSvipPlanPriceText { get; set; }
+    [Reactive] public partial string VipSvipExpectedPriceText { get; set; }
     /// <summary>
     /// Numeric form of VipSvipExpectedPriceText. Keep both in step when the upgrade notice is
     /// filled in.
     /// </summary>
-    [Reactive] public double VipSvipExpectedPrice { get; set; }
+    [Reactive] public partial double VipSvipExpectedPrice { get; set; }
 }

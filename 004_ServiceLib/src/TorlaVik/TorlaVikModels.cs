@@ -91,7 +91,7 @@ namespace ServiceLib.TorlaVik
     {
         public TorlaVikApiResponse Response { get; } = new()
         {
-            Code = code,
+            Code = -1,
             NetworkErrorCode = code,
             Msg = message
         };

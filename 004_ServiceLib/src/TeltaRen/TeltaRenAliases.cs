@@ -1,0 +1,34 @@
+// TeltaRen and TorlaVik are one client at two versions; one copy of each class is built (the fuller one).
+// TeltaRenService, TeltaRenState and TeltaRenWindowsSystemDiagnostics exist only as TeltaRen copies;
+// everything else is built from the TorlaVik copies. These aliases point each side's names at the built copy.
+global using TorlaVikService = ServiceLib.TeltaRen.TeltaRenService;
+global using TorlaVikState = ServiceLib.TeltaRen.TeltaRenState;
+global using TeltaRenStorage = ServiceLib.TorlaVik.TorlaVikStorage;
+global using TeltaRenApiService = ServiceLib.TorlaVik.TorlaVikApiService;
+global using TeltaRenApiClient = ServiceLib.TorlaVik.TorlaVikApiClient;
+global using TeltaRenApiResponse = ServiceLib.TorlaVik.TorlaVikApiResponse;
+global using TeltaRenNodeItem = ServiceLib.TorlaVik.TorlaVikNodeItem;
+global using TeltaRenUserProfile = ServiceLib.TorlaVik.TorlaVikUserProfile;
+global using TeltaRenPlanItem = ServiceLib.TorlaVik.TorlaVikPlanItem;
+global using TeltaRenCouponItem = ServiceLib.TorlaVik.TorlaVikCouponItem;
+global using TeltaRenCouponReward = ServiceLib.TorlaVik.TorlaVikCouponReward;
+global using TeltaRenConnectNodeData = ServiceLib.TorlaVik.TorlaVikConnectNodeData;
+global using TeltaRenHotSiteItem = ServiceLib.TorlaVik.TorlaVikHotSiteItem;
+global using TeltaRenQuestionItem = ServiceLib.TorlaVik.TorlaVikQuestionItem;
+global using TeltaRenPaymentItem = ServiceLib.TorlaVik.TorlaVikPaymentItem;
+global using TeltaRenPaymentConfig = ServiceLib.TorlaVik.TorlaVikPaymentConfig;
+global using TeltaRenSignItem = ServiceLib.TorlaVik.TorlaVikSignItem;
+global using TeltaRenSignState = ServiceLib.TorlaVik.TorlaVikSignState;
+global using TeltaRenOrderItem = ServiceLib.TorlaVik.TorlaVikOrderItem;
+global using TeltaRenOrderDetail = ServiceLib.TorlaVik.TorlaVikOrderDetail;
+global using TeltaRenTeamItem = ServiceLib.TorlaVik.TorlaVikTeamItem;
+global using TeltaRenBalanceItem = ServiceLib.TorlaVik.TorlaVikBalanceItem;
+global using TeltaRenBalanceRechargeConfig = ServiceLib.TorlaVik.TorlaVikBalanceRechargeConfig;
+global using TeltaRenWithdrawRule = ServiceLib.TorlaVik.TorlaVikWithdrawRule;
+global using TeltaRenWithdrawConfig = ServiceLib.TorlaVik.TorlaVikWithdrawConfig;
+global using TeltaRenDeviceItem = ServiceLib.TorlaVik.TorlaVikDeviceItem;
+global using TeltaRenActivationItem = ServiceLib.TorlaVik.TorlaVikActivationItem;
+global using TeltaRenDeviceState = ServiceLib.TorlaVik.TorlaVikDeviceState;
+global using TeltaRenFormat = ServiceLib.TorlaVik.TorlaVikFormat;
+global using TeltaRenDiagnosticCheck = ServiceLib.TorlaVik.TorlaVikDiagnosticCheck;
+global using TeltaRenDiagnosticProbes = ServiceLib.TorlaVik.TorlaVikDiagnosticProbes;
