@@ -1,9 +1,11 @@
 using ReactiveUI.Primitives.Signals;
+using System.Text.Json.Nodes;
 using ServiceLib.TorlaVik;
 
 namespace ServiceLib.Tests.TorlaVik;
 
-[CollectionDefinition("TorlaVik")]
+/// <summary>Run alone: the client changes process-wide state (routing, local port, system proxy).</summary>
+[CollectionDefinition("TorlaVik", DisableParallelization = true)]
 public sealed class TorlaVikCollection : ICollectionFixture<TorlaVikFixture>;
 
 /// <summary>One stand-in server for the run: the client keeps its verified base URL for the whole process.</summary>
@@ -67,5 +69,110 @@ public sealed class TorlaVikClientTests(TorlaVikFixture f)
         Assert.Equal(11, vm.SelectedNode!.Id);
         Assert.Equal("香港 01", TorlaVikStorage.State.NodeName);
         Assert.Equal("未连接", vm.StatusText);
+    }
+
+    [Fact]
+    public async Task RefreshReloadsAccountFromServer()
+    {
+        var vm = await f.StartAsync();
+        f.Me.Balance = 12.5;
+        f.Api.CouponCodes["REFRESH-1"] = (5, 1);
+        vm.CouponActivationCode = "REFRESH-1";
+        await vm.SubmitCouponCodeCmd.Execute();
+
+        await vm.RefreshCmd.Execute();
+
+        Assert.Equal("12.50", vm.BalanceText);
+        Assert.Equal("1", vm.CouponText);
+        Assert.Single(vm.Coupons);
+    }
+
+    [Fact]
+    public async Task NodeSwitchRefusedByServerRollsBackAndDisconnectStaysClean()
+    {
+        var vm = await f.StartAsync();
+        var svip = vm.Nodes.Single(x => x.Id == 21);
+
+        await vm.SelectNodeFromListCmd.Execute(svip);
+
+        Assert.Equal("当前节点需要开通会员", vm.StatusText);
+        Assert.False(vm.IsConnected);
+        Assert.Equal(11, vm.SelectedNode!.Id);
+        Assert.Equal(11, TorlaVikStorage.State.NodeId);
+        Assert.True(vm.Nodes.Single(x => x.Id == 11).IsSelected);
+
+        await vm.ToggleConnectionCmd.Execute();
+        Assert.Equal("当前节点需要开通会员", vm.StatusText);
+        await vm.DisconnectCmd.Execute();
+        Assert.Equal("未连接", vm.StatusText);
+        Assert.DoesNotContain(f.Api.Events, e => e.Name == "Windows连接");
+    }
+
+    [Fact]
+    public async Task RoutingModeIsPresetWhileDisconnected()
+    {
+        var config = AppManager.Instance.Config;
+        var before = config.RoutingBasicItem.RoutingIndexId;
+        var vm = await f.StartAsync();
+        try
+        {
+            await vm.OpenRoutingModeDialogCmd.Execute();
+            await vm.SelectRoutingModeCmd.Execute("global");
+
+            Assert.Equal("global", vm.RouteMode);
+            Assert.Equal("global", TorlaVikStorage.State.RouteMode);
+            Assert.False(vm.RoutingModeDialogVisible);
+            Assert.Equal("/Resources/TorlaVik/route_selected.png", vm.GlobalRouteIcon);
+            Assert.Contains("Global", (await ConfigHandler.GetDefaultRouting(config))!.Remarks);
+        }
+        finally
+        {
+            await vm.SelectRoutingModeCmd.Execute("smart");
+            if (await AppManager.Instance.GetRoutingItem(before) is { } old)
+            {
+                await ConfigHandler.SetDefaultRouting(config, old);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task ConnectionTestWhileDisconnectedRunsPreConnectionCheckAndRepairsRejectedLogin()
+    {
+        var config = AppManager.Instance.Config;
+        var port = config.Inbound[0].LocalPort;
+        var vm = await f.StartAsync();
+        try
+        {
+            TorlaVikStorage.State.Token = "revoked-token";
+
+            await vm.OpenConnectionTestCmd.Execute();
+
+            Assert.True(vm.PreConnectionDiagnosticVisible);
+            Assert.False(vm.PreConnectionDiagnosticLoading);
+            Assert.Contains("问题 1：登录已失效", vm.PreConnectionDiagnosticResultText);
+            Assert.Contains("处理结果：已重新登录游客账号，复测通过", vm.PreConnectionDiagnosticResultText);
+            Assert.Contains("检测与处理结果已上报。", vm.PreConnectionDiagnosticResultText);
+            Assert.NotNull(f.Me);
+            var conclusion = f.Api.Events.Select(e => JsonNode.Parse(e.Content)!).Last(e => (string)e["section"]! == "conclusion");
+            Assert.Contains(f.Api.Events, e => e.Name == "windows_diagnostic" && e.Content.Contains((string)conclusion["report_id"]!));
+        }
+        finally
+        {
+            config.Inbound[0].LocalPort = port;
+        }
+    }
+
+    [Fact]
+    public async Task NetworkDiagnosticReportsWhyTrafficFailsAndUploadsTheReport()
+    {
+        var vm = await f.StartAsync();
+        var before = f.Api.Events.Count;
+
+        await vm.RunNetworkDiagnosticCmd.Execute();
+
+        Assert.False(vm.ConnectionDiagnosticLoading);
+        Assert.StartsWith("发现问题：", vm.ConnectionDiagnosticText);
+        Assert.EndsWith("（已上报）", vm.ConnectionDiagnosticText);
+        Assert.Contains(f.Api.Events.Skip(before), e => e.Content.Contains("CORE_NOT_RUNNING"));
     }
 }
