@@ -224,7 +224,7 @@ public sealed class TorlaVikApiStandIn : IDisposable
 
     private JsonObject? MyOrder(User user, string id) => Orders.FirstOrDefault(o => S(o, "order_id") == id && S(o, "owner") == user.Token);
     private static JsonObject Node(int id, string name) => new() { ["id"] = id, ["name"] = name, ["delay"] = 80, ["free"] = 0 };
-    private static JsonObject Plan(int id, string name, double price, int days) => new() { ["id"] = id, ["name"] = name, ["price"] = price, ["days"] = days, ["device_num"] = 1, ["device_price"] = 20 };
+    private static JsonObject Plan(int id, string name, double price, int days) => new() { ["id"] = id, ["name"] = name, ["price"] = price, ["days"] = days, ["device_num"] = 1, ["max_extra_device_num"] = 3, ["device_price"] = 20 };
     private static double PlanPrice(int id) => id switch { 1 => 30, 2 => 80, 3 => 60, _ => 198 };
     private static JsonObject Pay(int id, string name, string type) => new() { ["id"] = id, ["name"] = name, ["pay_type"] = type };
     private static string PayType(string payId) => payId switch { "1" => "wxpay", "2" => "alipay", "3" => "usdt", "4" => "trx", _ => "balance" };
