@@ -74,10 +74,14 @@ public sealed partial class TeltaRenService
             {
                 return;
             }
-            evidence.RepairAttempted = true;
             try
             {
                 var (action, retest) = await repair(first);
+                if (action.Length == 0)
+                {
+                    return;
+                }
+                evidence.RepairAttempted = true;
                 evidence.RepairAction = action;
                 if (retest != null)
                 {
@@ -88,6 +92,7 @@ public sealed partial class TeltaRenService
             }
             catch (Exception ex) when (!token.IsCancellationRequested)
             {
+                evidence.RepairAttempted = true;
                 evidence.RepairResult = "自动修复失败：" + TorlaVikDiagnosticProbes.ErrorCode(ex);
             }
             result.Repairs.Add(evidence.Check + "：" + evidence.RepairResult);
@@ -114,10 +119,14 @@ public sealed partial class TeltaRenService
             output.FinalLocalPort = AppManager.Instance.GetLocalPort(EInboundProtocol.socks);
             return ($"本地端口已改为 {output.FinalLocalPort}", (await CheckLocalPortAsync(output.FinalLocalPort, false, token)) with { Check = "local_port_retest" });
         });
-        await Run("检测系统代理", () => Task.FromResult(CheckSystemProxy(initialPort, own: false)), async _ =>
+        await Run("检测系统代理", () => Task.FromResult(CheckSystemProxy(initialPort, own: false)), async first =>
         {
             // Only a leftover setting that points at this client's own ports is cleared; another
             // program's proxy is left for the user.
+            if (first.Code != "STALE_OWN_PROXY")
+            {
+                return (string.Empty, null);
+            }
             await SysProxyHandler.UpdateSysProxy(_config, true);
             return ("已清除本程序残留的系统代理", CheckSystemProxy(initialPort, own: false));
         });

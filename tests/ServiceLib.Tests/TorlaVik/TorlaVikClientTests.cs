@@ -158,7 +158,11 @@ public sealed class TorlaVikClientTests(TorlaVikFixture f)
         }
         finally
         {
-            config.Inbound[0].LocalPort = port;
+            if (config.Inbound[0].LocalPort != port)
+            {
+                config.Inbound[0].LocalPort = port;
+                await ConfigHandler.SaveConfig(config);
+            }
         }
     }
 
