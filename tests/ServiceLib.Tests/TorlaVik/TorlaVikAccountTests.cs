@@ -251,7 +251,7 @@ public sealed class TorlaVikAccountTests(TorlaVikFixture f)
             for (var i = 0; i < 3; i++)
             {
                 var vm = await f.StartAsync();
-                Assert.True(vm.SystemNoticeVisible);
+                await TorlaVikFixture.Until(() => vm.SystemNoticeVisible);
                 await vm.CloseSystemNoticeCmd.Execute();
                 Assert.False(vm.SystemNoticeVisible);
             }
@@ -272,7 +272,7 @@ public sealed class TorlaVikAccountTests(TorlaVikFixture f)
         {
             var vm = await f.StartAsync();
             Assert.Equal("有新版本", vm.UpdateStatusText);
-            Assert.True(vm.UpdateNoticeVisible);
+            await TorlaVikFixture.Until(() => vm.UpdateNoticeVisible);
             Assert.Equal("修复连接问题", vm.UpdateNoticeText);
             await vm.CloseUpdateNoticeCmd.Execute();
             Assert.False(vm.UpdateNoticeVisible);
