@@ -296,5 +296,7 @@ public sealed class TorlaVikAccountTests(TorlaVikFixture f)
 
         Assert.NotNull(f.Me);
         Assert.Equal("游客账号", vm.UserEmail);
+        // Every view model of this run restarts on the 401 event; let them finish.
+        await f.Api.QuietAsync();
     }
 }

@@ -49,6 +49,14 @@ public sealed class TorlaVikApiStandIn : IDisposable
         _ = Task.Run(LoopAsync);
     }
 
+    private long _lastRequest = Environment.TickCount64;
+
+    /// <summary>Waits until no request has come for 400 ms (every earlier view model has settled).</summary>
+    public async Task QuietAsync()
+    {
+        while (Environment.TickCount64 - Interlocked.Read(ref _lastRequest) < 400) await Task.Delay(50);
+    }
+
     public User? ByToken(string? token) { lock (_lock) return Users.FirstOrDefault(u => u.Token == token); }
 
     /// <summary>Guest registration on this machine starts a new account from now on.</summary>
@@ -60,6 +68,7 @@ public sealed class TorlaVikApiStandIn : IDisposable
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); } catch { return; }
+            Interlocked.Exchange(ref _lastRequest, Environment.TickCount64);
             var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
             var auth = ctx.Request.Headers["Authorization"]?.Replace("Bearer ", "");
             var q = ctx.Request.QueryString;
