@@ -21,10 +21,12 @@ public sealed class AetherDelayTester(AetherTestHost host)
             return AetherTestResult.Untested(missing);
         }
         var cores = host.Cores;
-        var core = AetherCore.Of(profile, cores.ListenPort);
         var (context, check) = await host.Build(profile).ConfigureAwait(false);
+        // A group is tested through its Aether member's core.
+        var aether = AetherHop.AetherProfileOf(context);
+        var core = AetherCore.Of(aether ?? profile, cores.ListenPort);
         var port = host.PickPort();
-        var config = context is not null && check.Success ? host.Generate(AetherHop.Of(context, core.Port), port) : null;
+        var config = context is not null && check.Success && aether is not null ? host.Generate(AetherHop.Of(context, core.Port), port) : null;
         if (config is not { Success: true })
         {
             Logging.SaveLog($"AetherTest: no test configuration for {profile.Remarks}: {config?.Msg ?? string.Join("; ", check.Errors)}");
