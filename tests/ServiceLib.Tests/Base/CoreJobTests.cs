@@ -82,7 +82,9 @@ public class CoreJobTests : IClassFixture<LoopbackServers>, IDisposable
     public async Task CoreStartedForAServerProxiesTrafficAndStatisticsReportIt()
     {
         var node = await AppManager.Instance.GetProfileItem((await Import(VmessLink("core"))).Single().IndexId);
-        var built = await CoreConfigContextBuilder.BuildAll(Config, node!);
+        // A routing without rules, so the loopback target goes through the proxy outbound
+        // whatever routing other tests left active.
+        var built = await CoreConfigContextBuilder.BuildAll(Config, node!, new RoutingItem { Remarks = "all proxy" });
         Assert.True(built.Success, string.Join(";", built.CombinedValidatorResult?.Errors ?? []));
 
         var speeds = new ConcurrentQueue<ServerSpeedItem>();
