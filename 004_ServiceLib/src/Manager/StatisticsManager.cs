@@ -26,6 +26,7 @@ public sealed partial class StatisticsManager
             return Task.CompletedTask;
         }
         var cts = _cts = new CancellationTokenSource();
+        StartVelo(updateFunc, cts.Token);
         _ = Task.Run(() => Run(config, updateFunc, cts.Token));
         return Task.CompletedTask;
     }
@@ -44,7 +45,7 @@ public sealed partial class StatisticsManager
             try
             {
                 await Task.Delay(1000, token);
-                if (!CoreManager.Instance.IsCoreRunning)
+                if (!CoreManager.Instance.IsCoreRunning || AppManager.Instance.RunningCoreType == ECoreType.velocore)
                 {
                     _singboxTotals = null;
                     continue;

@@ -1,10 +1,10 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using ReactiveUI.Primitives;
 using ServiceLib.Events;
 using ServiceLib.Services;
-using ServiceLib.Services.Statistics;
 
 namespace ServiceLib.Tests.Velo;
 
@@ -53,17 +53,22 @@ public class VeloRuntimeTests
             await Assert.ThrowsAsync<IOException>(() => settings.ReloadAsync(broken));
             File.Delete(broken);
 
-            // Direct traffic through the mixed port shows up in the per-second statistics.
+            // Direct traffic through the mixed port shows up in the app's per-second statistics
+            // (to the callback and as the statistics event).
             var speeds = new List<ServerSpeedItem>();
-            var stats = new StatisticsVeloService(item => { lock (speeds) speeds.Add(item); return Task.CompletedTask; });
+            var published = new List<ServerSpeedItem>();
+            using var seen = AppEvents.DispatcherStatisticsRequested.AsObservable().Subscribe(s => { lock (published) published.Add(s); });
+            config.GuiItem.EnableStatistics = true;
+            await StatisticsManager.Instance.Init(config, item => { lock (speeds) speeds.Add(item); return Task.CompletedTask; });
             using var http = new HttpClient(new HttpClientHandler { Proxy = new WebProxy($"socks5://127.0.0.1:{config.Inbound[0].LocalPort}") });
             for (var i = 0; i < 30 && !speeds.ToArray().Any(s => s.DirectDown > 0); i++)
             {
                 Assert.Equal(64 * 1024, (await http.GetByteArrayAsync(server.Url("/data"))).Length);
                 await Task.Delay(300);
             }
-            stats.Close();
+            StatisticsManager.Instance.Close();
             Assert.Contains(speeds.ToArray(), s => s.DirectDown > 0);
+            Assert.Contains(published.ToArray(), s => s.DirectDown > 0);
         }
         finally
         {
