@@ -47,6 +47,7 @@ public partial class SpeedtestService
             }
         }
         items = await TestAetherAsync(actionType, items, token);
+        await TestVeloAsync(actionType, items, token);
         var tested = 0;
         using var gate = new SemaphoreSlim(Math.Max(1, _config.SpeedTestItem.MixedConcurrencyCount));
         try
@@ -102,6 +103,7 @@ public partial class SpeedtestService
     /// </summary>
     private async Task<int> GetRealPingTime(ProfileItem item, CancellationToken token)
     {
+        if (_veloDelays.TryRemove(item.IndexId, out var veloDelay)) return veloDelay;
         var (context, validator) = await CoreConfigContextBuilder.Build(_config, item, false, false);
         if (context is null || !validator.Success)
         {

@@ -116,6 +116,37 @@ public class VeloRuntimeTests
     }
 
     [Fact]
+    public async Task RealPingsOfVelocoreProfilesRunInBatches()
+    {
+        using var server = new LoopbackServer();
+        var current = VeloKit.Node(EConfigType.Trojan, server.Port);
+        var extra = VeloKit.Node(EConfigType.Anytls, server.Port);
+        var dead = VeloKit.Node(EConfigType.Trojan, VeloKit.FreePort());
+        var vmess = VeloKit.Node(EConfigType.VMess, server.Port);
+        var (config, _) = await StartAsync(server, current);
+        var results = new ConcurrentDictionary<string, int>();
+        var service = new SpeedtestService(config, r => { results[r.IndexId] = int.Parse(r.Delay); return Task.CompletedTask; });
+        try
+        {
+            // The running catalog measures the current node, a temporary group the others; a node
+            // velocore rejects is left to the per-profile test, which has no velocore config.
+            await service.RunLoop(ESpeedActionType.Realping, [current, extra, dead, vmess]);
+            Assert.True(service.RunSucceeded);
+            Assert.True(results[current.IndexId] > 0 && results[extra.IndexId] > 0);
+            Assert.Equal((-1, -1), (results[dead.IndexId], results[vmess.IndexId]));
+        }
+        finally
+        {
+            await CoreManager.Instance.CoreStop();
+        }
+        // With no core running, a private velocore process measures them.
+        results.Clear();
+        await service.RunLoop(ESpeedActionType.Realping, [extra]);
+        Assert.True(results[extra.IndexId] > 0);
+        Assert.Empty(Directory.GetFiles(Utils.GetBinConfigPath(), "velo-test-*.conf"));
+    }
+
+    [Fact]
     public async Task NodeDiagnosticsRunInAPrivateCoreWhenNoneRuns()
     {
         await CoreManager.Instance.CoreStop();
