@@ -29,6 +29,7 @@ public static partial class ConfigHandler
         config.SpeedTestItem.SpeedTestUrl = config.SpeedTestItem.SpeedTestUrl.NullIfEmpty() ?? Global.SpeedTestUrls.First();
         config.UiItem.CurrentLanguage ??= Global.LanguageOptions.First();
         config.CoreBasicItem.DefUserAgent ??= Global.DefaultSubUserAgent;
+        VeloDnsSettings.Initialize(config);
         return config;
     }
 

@@ -189,6 +189,7 @@ public sealed partial class AppManager
     /// </summary>
     public ECoreType GetCoreType(ProfileItem? profileItem, EConfigType eConfigType)
     {
+        if (PrefersVelo(profileItem)) return ECoreType.velocore;
         if (profileItem?.CoreType is { } own)
         {
             return own;

@@ -53,6 +53,34 @@ public class VeloSettingViewModelTests
         }
     }
 
+    [Fact]
+    public async Task PreferVeloAndOldDnsDefaultsAreReadByTheBase()
+    {
+        var config = AppManager.Instance.Config;
+        var (dns, prefer) = (config.VeloDNSItem, config.CoreBasicItem.PreferVelo);
+        try
+        {
+            // The core choice moves a profile velocore carries to it where velocore can run
+            // (Windows x64 with velocore.exe); one it cannot carry keeps its own core.
+            config.CoreBasicItem.PreferVelo = true;
+            var trojan = VeloKit.Node(EConfigType.Trojan, 443);
+            var vmess = VeloKit.Node(EConfigType.VMess, 443);
+            trojan.CoreType = vmess.CoreType = ECoreType.sing_box;
+            Assert.Equal(VeloCoreSupport.IsAvailable ? ECoreType.velocore : ECoreType.sing_box, AppManager.Instance.GetCoreType(trojan, trojan.ConfigType));
+            Assert.Equal(ECoreType.sing_box, AppManager.Instance.GetCoreType(vmess, vmess.ConfigType));
+
+            // Loading the config replaces an older default DNS list.
+            config.VeloDNSItem = new() { Servers = "223.5.5.5,119.29.29.29" };
+            await ConfigHandler.SaveConfig(config);
+            Assert.Equal(VeloDnsSettings.DefaultServers, ConfigHandler.LoadConfig().VeloDNSItem.Servers);
+        }
+        finally
+        {
+            (config.VeloDNSItem, config.CoreBasicItem.PreferVelo) = (dns, prefer);
+            await ConfigHandler.SaveConfig(config);
+        }
+    }
+
     private static Task Run(ReactiveCommand<RxVoid, RxVoid> command)
     {
         var done = new TaskCompletionSource();
