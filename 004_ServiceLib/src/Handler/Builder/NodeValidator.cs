@@ -22,7 +22,7 @@ public static partial class NodeValidator
             ECoreType.sing_box => Global.SingboxSupportConfigType.Contains(item.ConfigType),
             ECoreType.mieru => item.ConfigType == EConfigType.Mieru,
             ECoreType.aether => item.ConfigType == EConfigType.Aether,
-            ECoreType.velocore => item.ConfigType is not (EConfigType.Aether or EConfigType.Mieru),
+            ECoreType.velocore => item.ConfigType is not EConfigType.Aether,
             _ => false,
         };
         if (item.ConfigType is not (EConfigType.Custom or EConfigType.Outbound or EConfigType.SingboxOutbound) && !supported)
