@@ -26,12 +26,14 @@ public static partial class SubscriptionHandler
                 var (text, userInfo) = await Download(config, sub, blProxy);
                 if (text.IsNullOrEmpty())
                 {
+                    await GardarexRecordAsync(sub, text, 0);
                     await updateFunc(false, $"{name}: {ResUI.OperationFailed}");
                     continue;
                 }
                 var count = await ConfigHandler.AddBatchServers(config, text, sub.Id, true);
                 if (count <= 0)
                 {
+                    await GardarexRecordAsync(sub, text, count);
                     await updateFunc(false, $"{name}: {ResUI.OperationFailed}");
                     continue;
                 }
@@ -41,11 +43,13 @@ public static partial class SubscriptionHandler
                     sub.Memo = userInfo;
                 }
                 await ConfigHandler.AddSubItem(config, sub);
+                await GardarexRecordAsync(sub, text, count);
                 await updateFunc(true, $"{name}: {count}");
             }
             catch (Exception ex)
             {
                 Logging.SaveLog("SubscriptionHandler", ex);
+                await GardarexRecordAsync(sub, null, 0, ex);
                 await updateFunc(false, $"{name}: {ex.Message}");
             }
         }
@@ -68,6 +72,7 @@ public static partial class SubscriptionHandler
         request.Headers.TryAddWithoutValidation("User-Agent", sub.UserAgent.NullIfEmpty() ?? config.CoreBasicItem.DefUserAgent.NullIfEmpty() ?? Global.DefaultSubUserAgent);
         foreach (var (name, value) in FamilySubscriptionHeaders(sub)) request.Headers.TryAddWithoutValidation(name, value);
         using var response = await client.SendAsync(request);
+        GardarexKeepAnswer(sub, response);
         if (!response.IsSuccessStatusCode)
         {
             return (null, null);
