@@ -47,6 +47,7 @@ public sealed partial class CoreManager
         }
         _config ??= mainContext.AppConfig;
         if ((mainContext = await PrepareVeloAsync(mainContext, preContext)) is null) return;
+        mainContext = await GardarexPrepareAsync(mainContext);
 
         GardarexCoreWatch.MarkStarting();
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);

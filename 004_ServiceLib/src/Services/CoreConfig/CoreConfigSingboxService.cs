@@ -41,6 +41,7 @@ public partial class CoreConfigSingboxService(CoreConfigContext context)
             config.experimental = new Experimental4Sbox { clash_api = new ClashApi4Sbox { external_controller = $"{Global.Loopback}:{inItem.LocalPort + (int)EInboundProtocol.api}" } };
         }
         ret.Data = JsonUtils.Serialize(config);
+        ret.Data = GardarexMerged(config) ?? ret.Data;
         return ret;
     }
 
@@ -241,6 +242,7 @@ public partial class CoreConfigSingboxService(CoreConfigContext context)
     private void GenRouting(SingboxConfig config)
     {
         var rules = JsonUtils.Deserialize<List<RulesItem>>(_context.RoutingItem?.RuleSet) ?? [];
+        rules = GardarexRules(rules);
         foreach (var rule in rules.Where(t => t.Enabled && t.RuleType != ERuleType.DNS))
         {
             var r = new Rule4Sbox

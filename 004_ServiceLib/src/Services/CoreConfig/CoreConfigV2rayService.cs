@@ -54,6 +54,7 @@ public partial class CoreConfigV2rayService(CoreConfigContext context)
         GenRouting(config);
         GenDns(config);
         ret.Data = JsonUtils.Serialize(config);
+        ret.Data = GardarexMerged(config) ?? ret.Data;
         ret.Success = true;
         return ret;
     }
@@ -292,6 +293,7 @@ public partial class CoreConfigV2rayService(CoreConfigContext context)
     {
         config.routing.domainStrategy = _context.RoutingItem?.DomainStrategy.NullIfEmpty() ?? _config.RoutingBasicItem.DomainStrategy;
         var rules = JsonUtils.Deserialize<List<RulesItem>>(_context.RoutingItem?.RuleSet) ?? [];
+        rules = GardarexRules(config, rules);
         foreach (var rule in rules.Where(t => t.Enabled && t.RuleType != ERuleType.DNS))
         {
             var domain = Geo(rule.Domain, "geosite:", "geosite.dat");
