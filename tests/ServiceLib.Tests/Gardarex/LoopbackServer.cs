@@ -10,6 +10,9 @@ public sealed class LoopbackServer : IDisposable
     public Dictionary<string, byte[]> Files { get; } = new(StringComparer.Ordinal);
     public List<string> Asked { get; } = [];
 
+    /// <summary>Headers every answer carries.</summary>
+    public Dictionary<string, string> Headers { get; } = new(StringComparer.OrdinalIgnoreCase);
+
     public LoopbackServer()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -43,6 +46,10 @@ public sealed class LoopbackServer : IDisposable
             lock (Asked)
             {
                 Asked.Add(path + (context.Request.Headers["Authorization"] is { } auth ? " " + auth : string.Empty));
+            }
+            foreach (var (name, value) in Headers)
+            {
+                context.Response.Headers[name] = value;
             }
             if (Files.TryGetValue(path, out var body) || Files.TryGetValue(context.Request.Url.AbsolutePath, out body))
             {
