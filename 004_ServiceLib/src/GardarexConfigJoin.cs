@@ -12,7 +12,8 @@ public static class GardarexConfigJoin
 
     /// <summary>
     /// The rules a builder writes in place of the active routing's: the provider's routing when the user
-    /// chose it for the node's subscription, else the routing's own rules with a Gardarex preset's appended;
+    /// chose it for the node's subscription, else the routing's own rules with a Gardarex preset's appended
+    /// (GardarexPresetRules: "to be appended at the end of the active routing rules");
     /// the rules of the partner's core fragment for this core go ahead of all. Without any of these, the
     /// given list itself.
     /// </summary>
@@ -27,7 +28,11 @@ public static class GardarexConfigJoin
         }
         else if (PresetOf(context.RoutingItem) is { } preset)
         {
-            rules = [.. rules, .. GardarexPresetRules.Rules(preset, false)];
+            // The routing's own rules (the user's sites and programs) go first; a copy of a preset rule
+            // already stored in it is not written twice.
+            var own = GardarexPresetRules.Rules(preset, false);
+            var stored = own.Select(r => JsonUtils.Serialize(r, false)).ToHashSet();
+            rules = [.. rules.Where(r => !stored.Contains(JsonUtils.Serialize(r, false))), .. own];
         }
         if (context.GardarexTraffic is { } traffic && traffic.CoreFor(core) is { } fragment)
         {

@@ -13,10 +13,12 @@ public sealed class ControlTests : IDisposable
     private readonly StatusBarViewModel _status = new(null);
     private readonly HostControlUi _ui;
     private readonly GardarexControlApp _app;
+    private readonly (HashSet<string?> Ids, string Active) _routings;
 
     public ControlTests()
     {
         _saved = (_config.UiItem.GardarexControl, _config.IndexId, _config.UiItem.GardarexPreferTun, GardarexKillSwitch.Item(_config).Enabled);
+        _routings = ((AppManager.Instance.RoutingItems().Result ?? []).Select(r => r.Id).ToHashSet(), _config.RoutingBasicItem.RoutingIndexId);
         _ui = new HostControlUi(_config, _status, TextWriter.Null);
         GardarexConnectionService.Instance.Attach(_config, _status, _ui);
         _app = new GardarexControlApp(_config, _status, GardarexConnectionService.Instance, _ui);
@@ -29,6 +31,16 @@ public sealed class ControlTests : IDisposable
         _config.IndexId = _saved.IndexId;
         _config.UiItem.GardarexPreferTun = _saved.Tun;
         GardarexKillSwitch.Item(_config).Enabled = _saved.Kill;
+        // the route commands store the presets as routings and make one active: put the routings back as they were
+        foreach (var item in (AppManager.Instance.RoutingItems().Result ?? []).Where(r => !_routings.Ids.Contains(r.Id)))
+        {
+            Handler.Data.ConfigDbHandler.RemoveRoutingItem(item).Wait();
+        }
+        _config.RoutingBasicItem.RoutingIndexId = _routings.Active;
+        if (AppManager.Instance.GetRoutingItem(_routings.Active).Result is { } active)
+        {
+            ConfigHandler.SetDefaultRouting(_config, active).Wait();
+        }
     }
 
     private (GardarexControlService Service, GardarexControlLink Link) Host()

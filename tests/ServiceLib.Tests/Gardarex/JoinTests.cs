@@ -88,6 +88,10 @@ public sealed class JoinTests
         Assert.Contains(routed, r => r!["protocol"]?[0]?.ToString() == "bittorrent" && r["outboundTag"]!.ToString() == "direct");
         Assert.Contains(routed, r => r!["domain"]?.AsArray().Any(d => d!.ToString() == "domain:xn--p1ai") == true);
         Assert.Equal(("0-65535", "proxy"), (routed[^1]!["port"]!.ToString(), routed[^1]!["outboundTag"]!.ToString()));
+        // a routing that already stores the preset's rules gets them once
+        var id = GardarexControlData.RouteId(EV2pnPreset.RussiaDirect);
+        var stored = Context(ECoreType.Xray, id) with { RoutingItem = new RoutingItem { Id = id, RuleSet = JsonUtils.Serialize(GardarexPresetRules.Rules(EV2pnPreset.RussiaDirect, false), false) } };
+        Assert.Single(Array(Build(stored), "routing.rules"), r => r!["protocol"]?[0]?.ToString() == "bittorrent");
 
         var singbox = Array(Build(Context(ECoreType.sing_box, GardarexControlData.RouteId(EV2pnPreset.BlockedOnly))), "route.rules");
         Assert.Contains(singbox, r => r!["ip_cidr"]?.AsArray().Any(ip => ip!.ToString() == "8.8.8.8") == true && r["outbound"]!.ToString() == "proxy");
