@@ -9,6 +9,7 @@ public partial class StatusBarViewModel : MyReactiveObject
     public static StatusBarViewModel Instance => _instance.Value;
 
     private RoutingItem? _selectedRouting;
+    private Task _routingChange = Task.CompletedTask;
     private bool _enableTun;
 
     /// <summary>
@@ -23,7 +24,9 @@ public partial class StatusBarViewModel : MyReactiveObject
             this.RaiseAndSetIfChanged(ref _selectedRouting, value);
             if (changed)
             {
-                _ = RoutingChangedAsync(value!);
+                // One pick at a time, in the order made: an earlier pick must not read the store
+                // before a later one and then activate its routing after it.
+                _routingChange = _routingChange.ContinueWith(_ => RoutingChangedAsync(value!), TaskScheduler.Default).Unwrap();
             }
         }
     }
