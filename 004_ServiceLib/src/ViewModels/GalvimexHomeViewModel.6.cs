@@ -24,7 +24,7 @@ namespace ServiceLib.ViewModels;
 /// экран «Главная»: подключить/отключить, смена сервера, статус, счёт, оплата и помощь.
 /// живёт целиком в ServiceLib.
 /// </summary>
-public partial class GalvimexHomeViewModel : MyReactiveObject
+public partial class GalvimexHomeViewModel : MyReactiveObject, IDisposable
 {
     public ObservableCollection<GalvimexAcctDeviceRow> AcctDevices { get; } = new();
     public ObservableCollection<GalvimexAcctPayRow> AcctPayments { get; } = new();
@@ -269,11 +269,11 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         });
         RetestCmd = ReactiveCommand.CreateFromTask(() => Bg(RetestAsync));
         RefreshServersCmd = ReactiveCommand.CreateFromTask(() => Bg(RefreshServerListAsync));
-        GalvimexSubscriptionRefresh.Changed += () => Bg(ServerListChangedAsync);
+        GalvimexSubscriptionRefresh.Changed += _serverListChanged = () => Bg(ServerListChangedAsync);
         SelectLocationCmd = ReactiveCommand.CreateFromTask<string>((string key) => Bg(() => SelectLocationAsync(key)));
-        GalvimexAccount.Changed += () => RenderAccountAsync();
+        GalvimexAccount.Changed += _accountChanged = () => RenderAccountAsync();
 
-        Bg(Init);     // фоново: не блокирует окно
+        _startup = Bg(Init);     // фоново: не блокирует окно
 
         // First runs come after 25, 15 and 10 seconds, then repeat at each interval. The returned
         // tasks are discarded, so their exceptions never reach the timer.
@@ -286,6 +286,25 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             // only sets it to 1 and never clears it.
             if (_wake.Observe(DateTime.UtcNow)) Volatile.Write(ref _wakeSeen, 1);
         }, null, GuardInterval, GuardInterval);
+    }
+
+    private readonly Action _serverListChanged;
+    private readonly Action _accountChanged;
+    private readonly Task _startup;
+
+    /// <summary>
+    /// Lets the startup work finish, then leaves the static change events and stops the timers, so
+    /// a closed screen neither polls nor reacts any more.
+    /// </summary>
+    public void Dispose()
+    {
+        _startup.Wait();
+        GalvimexSubscriptionRefresh.Changed -= _serverListChanged;
+        GalvimexAccount.Changed -= _accountChanged;
+        foreach (var timer in new[] { _supportTimer, _accountTimer, _guardTimer, _wakeTimer, _liveTimer, _updateTimer, _sessionTimer, _loginCountdown })
+        {
+            timer?.Dispose();
+        }
     }
 
     /// <summary>

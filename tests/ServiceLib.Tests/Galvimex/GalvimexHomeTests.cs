@@ -35,7 +35,8 @@ public class GalvimexHomeTests
         var indexId = config.IndexId;
         try
         {
-            var vm = new GalvimexHomeViewModel(new MainWindowViewModel(null));
+            using var main = new MainWindowViewModel(null);
+            using var vm = new GalvimexHomeViewModel(main);
             vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
             await Until(() => vm.ShowConnError, "the connection error");
             Assert.Equal(Loc.ErrTitleNoServer, vm.ConnErrTitle);
@@ -57,7 +58,8 @@ public class GalvimexHomeTests
     [Fact]
     public void TrayMenuFollowsTheHomeState()
     {
-        var vm = new GalvimexHomeViewModel(new MainWindowViewModel(null));
+        using var main = new MainWindowViewModel(null);
+        using var vm = new GalvimexHomeViewModel(main);
         var state = vm.TrayState();
         Assert.False(state.Connected);
         var items = GalvimexTrayMenu.Build(state with { HasSubscription = true, Countries = [("de", "Германия", true)] }, Loc);
@@ -82,7 +84,8 @@ public class GalvimexHomeTests
         GalvimexSettings.UpdateFeed = panel.Base + "/manifest.json";
         try
         {
-            var vm = new GalvimexHomeViewModel(new MainWindowViewModel(null));
+            using var main = new MainWindowViewModel(null);
+            using var vm = new GalvimexHomeViewModel(main);
             vm.UpdateCheckCmd.Execute().Subscribe(_ => { });
             await Until(() => vm.UpdateCheckResult == Loc.UpdateInvalid, "the invalid-manifest answer");
             Assert.False(vm.ShowUpdateBanner);
