@@ -9,7 +9,7 @@ using ServiceLib.Base;
 
 namespace ServiceLib.TorlaVik;
 
-public sealed partial class TorlaVikMainViewModel : MyReactiveObject
+public sealed partial class TorlaVikMainViewModel : MyReactiveObject, IDisposable
 {
     /// <summary>
     /// Builds the main screen state: every bound collection and label gets a value before commands
@@ -367,5 +367,16 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
         // values they set also drive the derived labels and buy action.
         BindCachedState();
         BindDefaultQuestions();
+    }
+
+    /// <summary>
+    /// A closed window leaves the static unauthorized event and stops its banner timer and order
+    /// polling, so it no longer restarts the account flow on another window's expired login.
+    /// </summary>
+    public void Dispose()
+    {
+        TorlaVikApiClient.UnauthorizedReceived -= OnUnauthorizedReceived;
+        _bannerRotationSubscription?.Dispose();
+        StopOrderDetailPolling();
     }
 }

@@ -5,8 +5,10 @@ namespace ServiceLib.Tests.TorlaVik;
 
 /// <summary>Plans, payments, coupons, orders, balance, devices and the account flows, through the view model's commands.</summary>
 [Collection("TorlaVik")]
-public sealed class TorlaVikAccountTests(TorlaVikFixture f)
+public sealed class TorlaVikAccountTests(TorlaVikFixture f) : IDisposable
 {
+    public void Dispose() => f.CloseStarted();
+
     private static async Task OpenPayConfirmForVipQuarterAsync(TorlaVikMainViewModel vm)
     {
         vm.SelectedTabIndex = 1;

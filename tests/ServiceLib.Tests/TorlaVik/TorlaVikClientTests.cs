@@ -31,6 +31,7 @@ public sealed class TorlaVikFixture : IDisposable
         TorlaVikStorage.State.Token = null;
         TorlaVikStorage.State.NodeId = 0;
         var vm = new TorlaVikMainViewModel();
+        _started.Add(vm);
         Status = () => vm.StatusText;
         await vm.InitializeCmd.Execute();
         await Until(() => vm.Plans.Count == 4 && vm.SignItems.Count == 7);
@@ -51,12 +52,27 @@ public sealed class TorlaVikFixture : IDisposable
 
     public TorlaVikApiStandIn.User Me => Api.ByToken(TorlaVikStorage.State.Token)!;
 
-    public void Dispose() => Api.Dispose();
+    private readonly List<TorlaVikMainViewModel> _started = [];
+
+    /// <summary>Closes the view models a test started: a live one restarts its account flow on any later expired login.</summary>
+    public void CloseStarted()
+    {
+        _started.ForEach(vm => vm.Dispose());
+        _started.Clear();
+    }
+
+    public void Dispose()
+    {
+        CloseStarted();
+        Api.Dispose();
+    }
 }
 
 [Collection("TorlaVik")]
-public sealed class TorlaVikClientTests(TorlaVikFixture f)
+public sealed class TorlaVikClientTests(TorlaVikFixture f) : IDisposable
 {
+    public void Dispose() => f.CloseStarted();
+
     [Fact]
     public async Task InitializeRegistersGuestAndLoadsProfileNodesAndDefaultNode()
     {
