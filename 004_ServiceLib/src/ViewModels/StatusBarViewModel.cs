@@ -10,6 +10,11 @@ public partial class StatusBarViewModel : MyReactiveObject
 
     private RoutingItem? _selectedRouting;
     private Task _routingChange = Task.CompletedTask;
+
+    /// <summary>
+    /// The routing picks still being applied; done once the last pick is stored.
+    /// </summary>
+    internal Task PendingRoutingChange => _routingChange;
     private bool _enableTun;
 
     /// <summary>

@@ -27,6 +27,8 @@ public sealed class ControlTests : IDisposable
 
     public void Dispose()
     {
+        // the route commands pick routings on the status bar, which stores them in the background: let them land before putting things back
+        _status.PendingRoutingChange.Wait();
         _config.UiItem.GardarexControl = _saved.Level;
         _config.IndexId = _saved.IndexId;
         _config.UiItem.GardarexPreferTun = _saved.Tun;
