@@ -106,19 +106,8 @@ public class AetherCoreTests : IDisposable
     public async Task CoreStartRunsTheAetherCoreBehindXrayThroughItsExit()
     {
         AetherStandIn.WriteKeys(AetherPaths.MasqueFile);
-        using var server = new HttpListener();
-        var web = AetherPorts.PickLoopbackPort();
-        server.Prefixes.Add($"http://127.0.0.1:{web}/");
-        server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-            {
-                var ctx = await server.GetContextAsync();
-                ctx.Response.StatusCode = 204;
-                ctx.Response.Close();
-            }
-        });
+        using var server = new Velo.LoopbackServer();
+        var web = server.Port;
         var config = AppManager.Instance.Config;
         var local = config.Inbound[0].LocalPort;
         config.Inbound[0].LocalPort = AetherPorts.PickLoopbackPort();
@@ -144,7 +133,6 @@ public class AetherCoreTests : IDisposable
         finally
         {
             config.Inbound[0].LocalPort = local;
-            server.Stop();
         }
     }
 }

@@ -49,19 +49,8 @@ public class AetherScanAndTestTests : IDisposable
     public async Task DelayTestRunsTheProfileOnTheAetherCore()
     {
         AetherStandIn.WriteKeys(AetherPaths.MasqueFile);
-        using var server = new HttpListener();
-        var port = AetherPorts.PickLoopbackPort();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-            {
-                var ctx = await server.GetContextAsync();
-                ctx.Response.StatusCode = 204;
-                ctx.Response.Close();
-            }
-        });
+        using var server = new Velo.LoopbackServer();
+        var port = server.Port;
         var config = AppManager.Instance.Config;
         var url = config.SpeedTestItem.SpeedPingTestUrl;
         config.SpeedTestItem.SpeedPingTestUrl = $"http://127.0.0.1:{port}/generate_204";
@@ -83,7 +72,6 @@ public class AetherScanAndTestTests : IDisposable
         finally
         {
             config.SpeedTestItem.SpeedPingTestUrl = url;
-            server.Stop();
         }
     }
 }

@@ -17,4 +17,14 @@ public partial record CoreConfigContext
     public bool IsWindows { get; init; } = OperatingSystem.IsWindows();
     public bool UseSingboxTunBridge { get; init; }
     public string? VeloCatalogPath { get; init; }
+
+    /// <summary>
+    /// The profiles whose outbounds the config holds: a group's non-group members, in ChildItems
+    /// order, or the node itself.
+    /// </summary>
+    public List<ProfileItem> ProxyItems() => Node.ConfigType.IsGroupType()
+        ? (Node.GetProtocolExtra().ChildItems.String2List() ?? [])
+            .Select(id => AllProxiesMap.GetValueOrDefault(id)).OfType<ProfileItem>()
+            .Where(t => !t.ConfigType.IsGroupType()).ToList()
+        : [Node];
 }

@@ -40,8 +40,7 @@ public partial class CoreConfigSingboxService(CoreConfigContext context)
         {
             config.experimental = new Experimental4Sbox { clash_api = new ClashApi4Sbox { external_controller = $"{Global.Loopback}:{inItem.LocalPort + (int)EInboundProtocol.api}" } };
         }
-        ret.Data = JsonUtils.Serialize(config);
-        ret.Data = GardarexMerged(config) ?? ret.Data;
+        ret.Data = GardarexMerged(config) ?? JsonUtils.Serialize(config);
         return ret;
     }
 
@@ -89,11 +88,7 @@ public partial class CoreConfigSingboxService(CoreConfigContext context)
     {
         msg = string.Empty;
         var node = _context.Node;
-        var items = node.ConfigType.IsGroupType()
-            ? (node.GetProtocolExtra().ChildItems.String2List() ?? [])
-                .Select(id => _context.AllProxiesMap.GetValueOrDefault(id)).OfType<ProfileItem>()
-                .Where(t => !t.ConfigType.IsGroupType()).ToList()
-            : [node];
+        var items = _context.ProxyItems();
         var built = new List<(ProfileItem Item, Outbound4Sbox Outbound)>();
         for (var i = 0; i < items.Count; i++)
         {

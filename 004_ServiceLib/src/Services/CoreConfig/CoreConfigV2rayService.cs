@@ -53,8 +53,7 @@ public partial class CoreConfigV2rayService(CoreConfigContext context)
         }
         GenRouting(config);
         GenDns(config);
-        ret.Data = JsonUtils.Serialize(config);
-        ret.Data = GardarexMerged(config) ?? ret.Data;
+        ret.Data = GardarexMerged(config) ?? JsonUtils.Serialize(config);
         ret.Success = true;
         return ret;
     }
@@ -89,11 +88,7 @@ public partial class CoreConfigV2rayService(CoreConfigContext context)
     {
         msg = string.Empty;
         var node = _context.Node;
-        var items = node.ConfigType.IsGroupType()
-            ? (node.GetProtocolExtra().ChildItems.String2List() ?? [])
-                .Select(id => _context.AllProxiesMap.GetValueOrDefault(id)).OfType<ProfileItem>()
-                .Where(t => !t.ConfigType.IsGroupType()).ToList()
-            : [node];
+        var items = _context.ProxyItems();
         for (var i = 0; i < items.Count; i++)
         {
             var tag = items.Count == 1 && !IsBalanced || node.ConfigType == EConfigType.ProxyChain && i == items.Count - 1
