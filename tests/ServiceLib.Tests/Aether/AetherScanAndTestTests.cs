@@ -1,4 +1,3 @@
-using System.Net;
 using ServiceLib.Aether;
 using ServiceLib.Resx;
 using ServiceLib.Services;
