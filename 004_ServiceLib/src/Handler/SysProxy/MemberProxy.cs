@@ -42,7 +42,7 @@ public static class MemberProxy
     /// Record equality compares all four fields, so Apply and Restore spot any change to a
     /// connection with a single != on whole snapshots.
     /// </summary>
-    private sealed record Settings(int Flags, string Server, string Bypass, string Pac);
+    internal sealed record Settings(int Flags, string Server, string Bypass, string Pac);
     /// <summary>
     /// A null Connection stands for the default LAN settings. Previous is what Read returned before
     /// Apply, and Applied is what Apply wrote.
@@ -165,7 +165,7 @@ public static class MemberProxy
 
     private static Settings Read(string? connection) => Transfer(connection, null);
 
-    private static void Write(string? connection, Settings settings) => Transfer(connection, settings);
+    internal static void Write(string? connection, Settings settings) => Transfer(connection, settings);
 
     /// <summary>
     /// Transfer serves both directions. With writing null, it queries the four options and builds a

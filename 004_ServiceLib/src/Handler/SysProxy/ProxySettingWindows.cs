@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 namespace ServiceLib.Handler.SysProxy;
@@ -92,48 +93,19 @@ public static class ProxySettingWindows
 
     /// <summary>
     /// Sets flags, proxy server, bypass list and auto-config URL of one connection (null = the
-    /// LAN settings) and tells WinINet to reload them.
+    /// LAN settings) through MemberProxy's WinINet write, which also tells WinINet to reload them;
+    /// false when WinINet refused.
     /// </summary>
     public static bool SetProxy(string? connection, PerConnFlags flags, string? server, string? bypass, string? autoConfigUrl)
     {
-        var size = Marshal.SizeOf<InternetConnectionOption>();
-        var texts = new[] { server, bypass, autoConfigUrl };
-        var options = Marshal.AllocHGlobal(size * 4);
-        var name = Marshal.StringToHGlobalUni(connection);
-        var values = new InternetConnectionOption[4];
         try
         {
-            values[0].m_Option = PerConnOption.INTERNET_PER_CONN_FLAGS;
-            values[0].m_Value.m_Int = (int)flags;
-            for (var i = 1; i < 4; i++)
-            {
-                values[i].m_Option = (PerConnOption)(i + 1);
-                values[i].m_Value.m_StringPtr = Marshal.StringToHGlobalUni(texts[i - 1] ?? string.Empty);
-            }
-            for (var i = 0; i < 4; i++)
-            {
-                Marshal.StructureToPtr(values[i], options + i * size, false);
-            }
-            var list = new InternetPerConnOptionList
-            {
-                dwSize = Marshal.SizeOf<InternetPerConnOptionList>(),
-                szConnection = name,
-                dwOptionCount = 4,
-                options = options,
-            };
-            var ok = NativeMethods.InternetSetOption(IntPtr.Zero, InternetOption.INTERNET_OPTION_PER_CONNECTION_OPTION, ref list, list.dwSize);
-            NativeMethods.InternetSetOption(IntPtr.Zero, InternetOption.INTERNET_OPTION_SETTINGS_CHANGED, 0, 0);
-            NativeMethods.InternetSetOption(IntPtr.Zero, InternetOption.INTERNET_OPTION_REFRESH, 0, 0);
-            return ok;
+            MemberProxy.Write(connection, new MemberProxy.Settings((int)flags, server ?? string.Empty, bypass ?? string.Empty, autoConfigUrl ?? string.Empty));
+            return true;
         }
-        finally
+        catch (Win32Exception)
         {
-            for (var i = 1; i < 4; i++)
-            {
-                Marshal.FreeHGlobal(values[i].m_Value.m_StringPtr);
-            }
-            Marshal.FreeHGlobal(name);
-            Marshal.FreeHGlobal(options);
+            return false;
         }
     }
 }
@@ -145,9 +117,6 @@ public static class NativeMethods
 {
     [DllImport("wininet.dll", EntryPoint = "InternetSetOptionW", SetLastError = true)]
     public static extern bool InternetSetOption(IntPtr hInternet, ProxySettingWindows.InternetOption option, IntPtr buffer, int bufferLength);
-
-    [DllImport("wininet.dll", EntryPoint = "InternetSetOptionW", SetLastError = true)]
-    public static extern bool InternetSetOption(IntPtr hInternet, ProxySettingWindows.InternetOption option, ref ProxySettingWindows.InternetPerConnOptionList list, int bufferLength);
 
     /// <summary>
     /// The notify-only options, which take no buffer.
