@@ -23,10 +23,6 @@ public sealed partial class SQLiteHelper
 
     public CreateTableResult CreateTable<T>() => _db.CreateTable<T>();
 
-    public async Task<int> InsertAllAsync(System.Collections.IEnumerable models) => await _dbAsync.InsertAllAsync(models);
-
-    public async Task<int> InsertAsync(object model) => await _dbAsync.InsertAsync(model);
-
     public async Task<int> ReplaceAsync(object model) => await _dbAsync.InsertOrReplaceAsync(model);
 
     public async Task<int> ReplaceAllAsync(System.Collections.IEnumerable models)
