@@ -70,7 +70,7 @@ public partial class ProfileItem
         => AllowInsecure.Equals("true", StringComparison.OrdinalIgnoreCase);
 
     public List<string>? GetAlpn()
-        => Alpn.IsNullOrEmpty() ? null : Alpn.String2List();
+        => Alpn.String2List();
 
     /// <summary>
     /// Complete enough to save: a group only needs remarks, a custom config its file, every
