@@ -41,8 +41,6 @@ public sealed partial class AppManager
     /// </summary>
     public ECoreType? RunningCoreType { get; set; }
 
-    public bool IsRunningCore(ECoreType type) => RunningCoreType == type;
-
     private AppManager()
     {
         SQLiteHelper.Instance.CreateTable<SubItem>();
@@ -117,9 +115,6 @@ public sealed partial class AppManager
         return await SQLiteHelper.Instance.TableAsync<ProfileItem>().Where(t => t.Subid == subid).ToListAsync();
     }
 
-    public async Task<List<string>?> ProfileItemIndexes(string subid)
-        => (await ProfileItems(subid))?.Select(t => t.IndexId).ToList();
-
     /// <summary>
     /// The server rows of a subscription ("" = all), filtered by remarks or address, with their
     /// last delays.
@@ -163,9 +158,6 @@ public sealed partial class AppManager
         var byId = items.ToDictionary(it => it.IndexId);
         return ids.Where(byId.ContainsKey).Select(id => byId[id]).ToList();
     }
-
-    public async Task<ProfileItem?> GetProfileItemViaRemarks(string? remarks)
-        => remarks.IsNullOrEmpty() ? null : await SQLiteHelper.Instance.TableAsync<ProfileItem>().FirstOrDefaultAsync(it => it.Remarks == remarks);
 
     public async Task<List<RoutingItem>?> RoutingItems()
         => await SQLiteHelper.Instance.TableAsync<RoutingItem>().OrderBy(t => t.Sort).ToListAsync();
