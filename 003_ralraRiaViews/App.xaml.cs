@@ -37,9 +37,10 @@ public partial class App : Application
 
         await DalbedexAutoRouting.CheckAsync(config);
         await mainWindow.ViewModel!.Reload();
+        var subItems = await AppManager.Instance.SubItems();
         foreach (var sub in login.Subscriptions)
         {
-            var item = (await AppManager.Instance.SubItems())?.FirstOrDefault(s => s.Url == sub.RalraRiaUrl);
+            var item = subItems?.FirstOrDefault(s => s.Url == sub.RalraRiaUrl);
             if (item is not null)
             {
                 await mainWindow.ViewModel.UpdateSubscriptionProcess(item.Id, false);
