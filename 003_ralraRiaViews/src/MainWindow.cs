@@ -41,7 +41,7 @@ public partial class MainWindow : Window
             .Subscribe(msg => AppEvents.SendSnackMsgRequested.Publish(msg));
         AppEvents.SendSnackMsgRequested.AsObservable().ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(ShowSnack);
         SizeChanged += (_, _) => ApplyLayout();
-        Loaded += (_, _) => { ApplyThemeStyle(); ApplyLayout(); };
+        Loaded += (_, _) => ApplyThemeStyle();
     }
 
     #region Pages
