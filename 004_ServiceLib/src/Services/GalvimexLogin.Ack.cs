@@ -14,7 +14,8 @@ public static partial class GalvimexLogin
         string? state = null;
         try
         {
-            state = Parse(body)?.TrialHandover?.State ?? Parse(body)?.Status;
+            var parsed = Parse(body);
+            state = parsed?.TrialHandover?.State ?? parsed?.Status;
         }
         catch (Exception)
         {
