@@ -41,12 +41,8 @@ public static class GardarexPortOwner
     {
         try
         {
-            if (OperatingSystem.IsLinux())
-            {
-                return new FileInfo($"/proc/{pid}/exe").LinkTarget;
-            }
             using var process = Process.GetProcessById(pid);
-            return process.MainModule?.FileName;
+            return GardarexImport.ImagePath(process);
         }
         catch
         {
