@@ -25,6 +25,7 @@ public partial class MainWindowViewModel : MyReactiveObject, IDisposable
         BlReloadEnabled = true;
         _reloadSubscription = StatusBarViewModel.ReloadRequested.AsObservable().Subscribe(v => { _ = Reload(); });
         _ = CoreManager.Instance.Init(_config, UpdateHandler);
+        _ = StatisticsManager.Instance.Init(_config, _ => Task.CompletedTask);
     }
 
     /// <summary>

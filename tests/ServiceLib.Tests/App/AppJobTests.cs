@@ -1,6 +1,9 @@
+using System.Collections.Concurrent;
 using System.Text;
+using ServiceLib.Tests.Base;
 using ServiceLib.ViewModels;
 using ReactiveUI.Primitives;
+using ServiceLib.Events;
 using ServiceLib.Resx;
 
 namespace ServiceLib.Tests.App;
@@ -88,6 +91,35 @@ public class AppJobTests : IDisposable
         {
             await ConfigHandler.SetDefaultRouting(Config, old!);
         }
+    }
+
+    [Fact]
+    public async Task TrafficThroughTheAppsCoreReachesTheLiveStatistics()
+    {
+        using var servers = new LoopbackServers();
+        var port = Utils.GetFreePort(41000);
+        while (Utils.GetFreePort(port + 1) != port + 1)
+        {
+            port = Utils.GetFreePort(port + 2);
+        }
+        Config.Inbound[0].LocalPort = port;
+        var link = "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(
+            $$"""{"v":"2","ps":"stats","add":"127.0.0.1","port":"{{servers.VmessPort}}","id":"{{servers.VmessId}}","aid":"0","net":"tcp"}"""));
+        Assert.Equal(1, await ConfigHandler.AddBatchServers(Config, link, _subId, false));
+        Config.IndexId = (await AppManager.Instance.ProfileItems(_subId))![0].IndexId;
+        var seen = new ConcurrentQueue<ServerSpeedItem>();
+        using var events = AppEvents.DispatcherStatisticsRequested.AsObservable().Subscribe(seen.Enqueue);
+
+        using var main = new MainWindowViewModel(null);
+        await main.Reload();
+        LoopbackServers.WaitForPort(AppManager.Instance.GetLocalPort(EInboundProtocol.socks));
+        using var client = new HttpClient(new SocketsHttpHandler { Proxy = AppManager.Instance.GetLocalWebProxy() });
+        for (var i = 0; i < 20 && seen.Sum(s => s.ProxyDown + s.DirectDown) < 256 * 1024; i++)
+        {
+            await client.GetByteArrayAsync(servers.Url("data"));
+            await Task.Delay(300);
+        }
+        Assert.True(seen.Sum(s => s.ProxyDown + s.DirectDown) >= 256 * 1024);
     }
 
     [Fact]
