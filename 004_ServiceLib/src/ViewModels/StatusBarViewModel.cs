@@ -25,7 +25,10 @@ public partial class StatusBarViewModel : MyReactiveObject
         get => _selectedRouting;
         set
         {
-            var changed = value is not null && value.Id != _selectedRouting?.Id;
+            // The core was built with the last pick; before any pick, with the routing the config
+            // names. A pick other than that one is stored and reloads the core, even when the
+            // settings view's own store has already made it the active one.
+            var changed = value is not null && value.Id != (_selectedRouting?.Id ?? _config.RoutingBasicItem.RoutingIndexId);
             this.RaiseAndSetIfChanged(ref _selectedRouting, value);
             if (changed)
             {
@@ -102,11 +105,6 @@ public partial class StatusBarViewModel : MyReactiveObject
 
     private async Task RoutingChangedAsync(RoutingItem item)
     {
-        var active = await ConfigHandler.GetDefaultRouting(_config);
-        if (active?.Id == item.Id && active.IsActive)
-        {
-            return;
-        }
         if (await ConfigHandler.SetDefaultRouting(_config, item) == 0)
         {
             NoticeManager.Instance.SendMessageEx(item.Remarks);

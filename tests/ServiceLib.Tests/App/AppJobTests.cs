@@ -81,11 +81,21 @@ public class AppJobTests : IDisposable
         {
             var vm = new StatusBarViewModel(null) { SelectedRouting = old };
             var other = (await AppManager.Instance.RoutingItems())!.First(t => t.Id != old!.Id);
-            var reload = Reloads(vm);
-            vm.SelectedRouting = other;
-            await reload.Task.WaitAsync(TimeSpan.FromSeconds(5));
-            Assert.Equal(other.Id, (await ConfigHandler.GetDefaultRouting(Config))!.Id);
-            Assert.True((await AppManager.Instance.GetRoutingItem(other.Id))!.IsActive);
+            await vm.PendingRoutingChange;
+            var reloads = 0;
+            vm.ReloadRequested.AsObservable().Subscribe(_ => Interlocked.Increment(ref reloads));
+            // As DalbedexSettingsView.CmbRouting_SelectionChanged: the status bar's pick, then the
+            // view's own store, which may land before the pick is applied.
+            for (var i = 0; i < 10; i++)
+            {
+                var pick = i % 2 == 0 ? other : old!;
+                vm.SelectedRouting = pick;
+                await ConfigHandler.SetDefaultRouting(Config, pick);
+            }
+            await vm.PendingRoutingChange;
+            Assert.Equal(10, reloads);
+            Assert.Equal(old!.Id, (await ConfigHandler.GetDefaultRouting(Config))!.Id);
+            Assert.True((await AppManager.Instance.GetRoutingItem(old.Id))!.IsActive);
         }
         finally
         {
