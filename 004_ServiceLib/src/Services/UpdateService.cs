@@ -12,31 +12,41 @@ public partial class UpdateService(Config config, Func<bool, string, Task> updat
     /// Looks up the core's newest release (pre-releases too when asked) and, unless the
     /// installed program already has that version or checkOnly is set, downloads its archive for
     /// this system into the temp folder; the callback then gets true and the archive's path.
+    /// The app's own row (Dalbedex) reads the list CheckUpdateItem.AppReleaseApiUrl names, is
+    /// compared with the app's version, and downloads its release's first asset.
     /// </summary>
     public async Task CheckUpdateCore(ECoreType type, bool preRelease, bool checkOnly = false)
     {
+        var app = type == ECoreType.Dalbedex;
         var info = CoreInfoManager.Instance.GetCoreInfo(type);
         var template = Utils.IsWindows() ? info?.DownloadUrlWin64 : info?.DownloadUrlLinux64;
-        if (info?.ReleaseApiUrl is null || template is null)
+        var releaseApiUrl = app ? _config.CheckUpdateItem.AppReleaseApiUrl.NullIfEmpty() : info?.ReleaseApiUrl;
+        if (releaseApiUrl is null || (template is null && !app))
         {
-            await _updateFunc(false, $"{type}: {ResUI.OperationFailed}");
+            await _updateFunc(false, $"{type}: {(app ? ResUI.dalbedex_update_no_source : ResUI.OperationFailed)}");
             return;
         }
         using var downloader = await DownloadService.CreateDownloadServiceWithCheck(_config.CheckUpdateItem.UpdateViaProxy);
-        var releases = JsonUtils.ParseJson(await downloader.TryDownloadString(info.ReleaseApiUrl, null)) as JsonArray;
-        var tag = releases?.FirstOrDefault(r => preRelease || r?["prerelease"]?.GetValue<bool>() != true)?["tag_name"]?.ToString();
+        var releases = JsonUtils.ParseJson(await downloader.TryDownloadString(releaseApiUrl, null)) as JsonArray;
+        var release = releases?.FirstOrDefault(r => preRelease || r?["prerelease"]?.GetValue<bool>() != true);
+        var tag = release?["tag_name"]?.ToString();
         if (tag.IsNullOrEmpty())
         {
             await _updateFunc(false, $"{type}: {ResUI.OperationFailed}");
             return;
         }
-        var current = await GetCoreVersion(info);
+        var current = app ? Utils.GetVersionInfo().Split('+')[0] : await GetCoreVersion(info!);
         if (checkOnly || current == tag.TrimStart('v'))
         {
             await _updateFunc(false, $"{type}: {current ?? "-"} -> {tag}");
             return;
         }
-        var url = string.Format(template, tag, tag.TrimStart('v'));
+        var url = app ? release!["assets"]?.AsArray().FirstOrDefault()?["browser_download_url"]?.ToString() : string.Format(template!, tag, tag.TrimStart('v'));
+        if (url.IsNullOrEmpty())
+        {
+            await _updateFunc(false, $"{type}: {ResUI.OperationFailed}");
+            return;
+        }
         await Download(downloader, url, Utils.GetTempPath(Path.GetFileName(new Uri(url).AbsolutePath)));
     }
 

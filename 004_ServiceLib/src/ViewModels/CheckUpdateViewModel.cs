@@ -55,7 +55,12 @@ public partial class CheckUpdateViewModel : MyReactiveObject
             var service = new UpdateService(_config, async (success, msg) =>
             {
                 model.Remarks = msg;
-                if (success && !model.IsGeoFile)
+                // The app does not replace itself: its row says where the package is.
+                if (success && model.CoreType == ECoreType.Dalbedex)
+                {
+                    model.Remarks = $"{model.CoreType}: {string.Format(ResUI.dalbedex_update_downloaded, msg)}";
+                }
+                else if (success && !model.IsGeoFile)
                 {
                     await InstallCoreAsync(model, msg);
                 }

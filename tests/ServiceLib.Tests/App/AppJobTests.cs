@@ -314,6 +314,42 @@ public class AppJobTests : IDisposable
     }
 
     [Fact]
+    public async Task AppRowReportsTheNewerReleaseDownloadsItAndNamesAMissingList()
+    {
+        using var web = new AppLoopback();
+        var file = $"Dalbedex-{Guid.NewGuid():N}.zip";
+        web.Routes["/releases"] = ($$"""[{"tag_name":"v99.1.0-beta","prerelease":true},{"tag_name":"v99.0.0","prerelease":false,"assets":[{"browser_download_url":"{{web.Url("/" + file)}}"}]}]""", null);
+        web.Routes["/" + file] = ("package", null);
+        Config.CheckUpdateItem.AppReleaseApiUrl = web.Url("/releases");
+        var vm = new CheckUpdateViewModel(View) { EnableUpdateViaProxy = false };
+        var app = vm.CheckUpdateModels.Single(m => m.CoreType == ECoreType.Dalbedex);
+        foreach (var m in vm.CheckUpdateModels)
+        {
+            m.IsSelected = m == app;
+        }
+        var version = Utils.GetVersionInfo().Split('+')[0];
+        try
+        {
+            app.IsCheckPreRelease = true;
+            await vm.CheckOnlyCmd.Execute().ToTask();
+            Assert.Equal($"Dalbedex: {version} -> v99.1.0-beta", app.Remarks);
+
+            app.IsCheckPreRelease = false;
+            await vm.CheckUpdateCmd.Execute().ToTask();
+            Assert.Equal($"Dalbedex: {string.Format(ResUI.dalbedex_update_downloaded, Utils.GetTempPath(file))}", app.Remarks);
+            Assert.Equal("package", await File.ReadAllTextAsync(Utils.GetTempPath(file)));
+
+            Config.CheckUpdateItem.AppReleaseApiUrl = "";
+            await vm.CheckOnlyCmd.Execute().ToTask();
+            Assert.Equal($"Dalbedex: {ResUI.dalbedex_update_no_source}", app.Remarks);
+        }
+        finally
+        {
+            File.Delete(Utils.GetTempPath(file));
+        }
+    }
+
+    [Fact]
     public async Task BackupAndRestoreBringBackTheSettingsAndTheServers()
     {
         var item = await AddServer("backed-up");

@@ -108,6 +108,8 @@ public partial class CheckUpdateItem
 {
     public bool CheckPreReleaseUpdate { get; set; }
     public bool UpdateViaProxy { get; set; }
+    /// <summary>The app's release list (GitHub-style releases JSON) for the update dialog; none by default.</summary>
+    public string? AppReleaseApiUrl { get; set; }
 }
 
 [Serializable]
