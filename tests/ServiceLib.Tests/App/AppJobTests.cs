@@ -1,6 +1,9 @@
+using System.Collections.Concurrent;
 using System.Text;
+using ServiceLib.Tests.Base;
 using ServiceLib.ViewModels;
 using ReactiveUI.Primitives;
+using ServiceLib.Events;
 using ServiceLib.Resx;
 
 namespace ServiceLib.Tests.App;
@@ -78,16 +81,55 @@ public class AppJobTests : IDisposable
         {
             var vm = new StatusBarViewModel(null) { SelectedRouting = old };
             var other = (await AppManager.Instance.RoutingItems())!.First(t => t.Id != old!.Id);
-            var reload = Reloads(vm);
-            vm.SelectedRouting = other;
-            await reload.Task.WaitAsync(TimeSpan.FromSeconds(5));
-            Assert.Equal(other.Id, (await ConfigHandler.GetDefaultRouting(Config))!.Id);
-            Assert.True((await AppManager.Instance.GetRoutingItem(other.Id))!.IsActive);
+            await vm.PendingRoutingChange;
+            var reloads = 0;
+            vm.ReloadRequested.AsObservable().Subscribe(_ => Interlocked.Increment(ref reloads));
+            // As DalbedexSettingsView.CmbRouting_SelectionChanged: the status bar's pick, then the
+            // view's own store, which may land before the pick is applied.
+            for (var i = 0; i < 10; i++)
+            {
+                var pick = i % 2 == 0 ? other : old!;
+                vm.SelectedRouting = pick;
+                await ConfigHandler.SetDefaultRouting(Config, pick);
+            }
+            await vm.PendingRoutingChange;
+            Assert.Equal(10, reloads);
+            Assert.Equal(old!.Id, (await ConfigHandler.GetDefaultRouting(Config))!.Id);
+            Assert.True((await AppManager.Instance.GetRoutingItem(old.Id))!.IsActive);
         }
         finally
         {
             await ConfigHandler.SetDefaultRouting(Config, old!);
         }
+    }
+
+    [Fact]
+    public async Task TrafficThroughTheAppsCoreReachesTheLiveStatistics()
+    {
+        using var servers = new LoopbackServers();
+        var port = Utils.GetFreePort(41000);
+        while (Utils.GetFreePort(port + 1) != port + 1)
+        {
+            port = Utils.GetFreePort(port + 2);
+        }
+        Config.Inbound[0].LocalPort = port;
+        var link = "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(
+            $$"""{"v":"2","ps":"stats","add":"127.0.0.1","port":"{{servers.VmessPort}}","id":"{{servers.VmessId}}","aid":"0","net":"tcp"}"""));
+        Assert.Equal(1, await ConfigHandler.AddBatchServers(Config, link, _subId, false));
+        Config.IndexId = (await AppManager.Instance.ProfileItems(_subId))![0].IndexId;
+        var seen = new ConcurrentQueue<ServerSpeedItem>();
+        using var events = AppEvents.DispatcherStatisticsRequested.AsObservable().Subscribe(seen.Enqueue);
+
+        using var main = new MainWindowViewModel(null);
+        await main.Reload();
+        LoopbackServers.WaitForPort(AppManager.Instance.GetLocalPort(EInboundProtocol.socks));
+        using var client = new HttpClient(new SocketsHttpHandler { Proxy = AppManager.Instance.GetLocalWebProxy() });
+        for (var i = 0; i < 20 && seen.Sum(s => s.ProxyDown + s.DirectDown) < 256 * 1024; i++)
+        {
+            await client.GetByteArrayAsync(servers.Url("data"));
+            await Task.Delay(300);
+        }
+        Assert.True(seen.Sum(s => s.ProxyDown + s.DirectDown) >= 256 * 1024);
     }
 
     [Fact]
@@ -268,6 +310,42 @@ public class AppJobTests : IDisposable
         finally
         {
             (info.ReleaseApiUrl, Config.CheckUpdateItem.UpdateViaProxy) = (oldUrl, oldProxy);
+        }
+    }
+
+    [Fact]
+    public async Task AppRowReportsTheNewerReleaseDownloadsItAndNamesAMissingList()
+    {
+        using var web = new AppLoopback();
+        var file = $"Dalbedex-{Guid.NewGuid():N}.zip";
+        web.Routes["/releases"] = ($$"""[{"tag_name":"v99.1.0-beta","prerelease":true},{"tag_name":"v99.0.0","prerelease":false,"assets":[{"browser_download_url":"{{web.Url("/" + file)}}"}]}]""", null);
+        web.Routes["/" + file] = ("package", null);
+        Config.CheckUpdateItem.AppReleaseApiUrl = web.Url("/releases");
+        var vm = new CheckUpdateViewModel(View) { EnableUpdateViaProxy = false };
+        var app = vm.CheckUpdateModels.Single(m => m.CoreType == ECoreType.Dalbedex);
+        foreach (var m in vm.CheckUpdateModels)
+        {
+            m.IsSelected = m == app;
+        }
+        var version = Utils.GetVersionInfo().Split('+')[0];
+        try
+        {
+            app.IsCheckPreRelease = true;
+            await vm.CheckOnlyCmd.Execute().ToTask();
+            Assert.Equal($"Dalbedex: {version} -> v99.1.0-beta", app.Remarks);
+
+            app.IsCheckPreRelease = false;
+            await vm.CheckUpdateCmd.Execute().ToTask();
+            Assert.Equal($"Dalbedex: {string.Format(ResUI.dalbedex_update_downloaded, Utils.GetTempPath(file))}", app.Remarks);
+            Assert.Equal("package", await File.ReadAllTextAsync(Utils.GetTempPath(file)));
+
+            Config.CheckUpdateItem.AppReleaseApiUrl = "";
+            await vm.CheckOnlyCmd.Execute().ToTask();
+            Assert.Equal($"Dalbedex: {ResUI.dalbedex_update_no_source}", app.Remarks);
+        }
+        finally
+        {
+            File.Delete(Utils.GetTempPath(file));
         }
     }
 
