@@ -157,9 +157,23 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         OnUi(() =>
         {
             // With no profiles the screen always shows disconnected and NoServer.
-            IsConnected = hasProfiles ? connected : false;
+            var shown = hasProfiles && connected;
+            // Leaving the connected state drops the session line; a guard hint takes its place.
+            if ((IsConnected && !shown) || guardHint != null)
+            {
+                SubStatusText = guardHint ?? string.Empty;
+            }
+            IsConnected = shown;
             UpdateLocation(hasProfiles ? server : null);
             IsBusy = busy;
+            // Once no operation is in flight, the status line shows the guard title (no connection,
+            // kill switch, dropped) or the real connected / disconnected state.
+            if (!busy)
+            {
+                IsConnecting = false;
+                StatusText = guardTitle ?? (shown ? Loc.Connected : Loc.TapToConnect);
+            }
+            StatusWarn = guardTitle != null;
         });
         await RenderAccountAsync();
         UpdateLiveForState(connected && engineAlive && !interrupted);

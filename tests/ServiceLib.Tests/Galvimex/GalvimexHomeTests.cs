@@ -1,7 +1,9 @@
 using System.IO.Pipes;
+using System.Text;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using ServiceLib.Services;
+using ServiceLib.Tests.Base;
 using ServiceLib.ViewModels;
 
 namespace ServiceLib.Tests.Galvimex;
@@ -41,17 +43,42 @@ public class GalvimexHomeTests
             await Until(() => vm.ShowConnError, "the connection error");
             Assert.Equal(Loc.ErrTitleNoServer, vm.ConnErrTitle);
             Assert.False(vm.IsConnected);
-
-            vm.DebugFakeConnected();
-            await Until(() => vm.IsConnected, "the connected state");
-            vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
-            await Until(() => !vm.IsConnected && !vm.IsDisconnecting, "the disconnect");
-            Assert.False(vm.TrayState().Connected);
         }
         finally
         {
             await ConfigHandler.DeleteSubItem(config, sub.Id);
             config.IndexId = indexId;
+        }
+    }
+
+    [Fact]
+    public async Task ConnectThroughAnAnsweringServerShowsConnectedAndDisconnectShowsDisconnected()
+    {
+        using var servers = new LoopbackServers();
+        var config = AppManager.Instance.Config;
+        config.Inbound[0].LocalPort = Utils.GetFreePort(40000);
+        config.SpeedTestItem.SpeedPingTestUrl = servers.Url("ping");
+        var sub = new SubItem { Remarks = "gx-connect-ok", Url = $"http://127.0.0.1:1/subscription/{Guid.NewGuid():N}" };
+        await ConfigHandler.AddSubItem(config, sub);
+        var vmess = $$"""{"v":"2","ps":"🇩🇪 Германия 1","add":"127.0.0.1","port":"{{servers.VmessPort}}","id":"{{servers.VmessId}}","aid":"0","net":"tcp"}""";
+        Assert.Equal(1, await ConfigHandler.AddBatchServers(config, "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(vmess)), sub.Id, false));
+        try
+        {
+            using var main = new MainWindowViewModel(null);
+            using var vm = new GalvimexHomeViewModel(main);
+            vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
+            await Until(() => vm.StatusText == Loc.Connected, "the connected state", 60);
+            Assert.True(vm.IsConnected && !vm.IsConnecting);
+            Assert.True(vm.TrayState().Connected);
+
+            vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
+            await Until(() => vm.StatusText == Loc.TapToConnect, "the disconnected state");
+            Assert.False(vm.IsConnected || vm.IsConnecting);
+            Assert.False(vm.TrayState().Connecting);
+        }
+        finally
+        {
+            await ConfigHandler.DeleteSubItem(config, sub.Id);
         }
     }
 
