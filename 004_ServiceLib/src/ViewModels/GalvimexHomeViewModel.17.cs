@@ -2,8 +2,8 @@
  * Importing and startup share `_config`, `_connected` and `_delays` through two entry points.
  * `ImportUrlAsync` stages profiles, makes the first one the default so the state refresh shows
  * them, then re-selects by measured delay. When a tunnel was up, it reloads the core and accepts
- * the switch only after the probe. `Init` derives the location choice and the connected flag from
- * saved settings, then starts the background startup tasks.
+ * the switch only after the probe. `Init` stores the routing presets, derives the location choice
+ * and the connected flag from saved settings, then starts the background startup tasks.
  */
 using System.Net.Http;
 using System.Text.Json;
@@ -145,6 +145,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             }
             var hasProfiles = await HasProfilesAsync();
             await GalvimexSecurity.ApplyHardenedDefaults(_config, !hasProfiles);
+            await EnsureRoutingPresetsAsync();
             // The connection state is inferred from the saved settings (a forced system proxy or
             // TUN), and only when profiles exist. `_connectedAt` is therefore the load time, not
             // the real start time.
@@ -168,6 +169,36 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         {
             // Any other startup failure is logged here, so `Init` never throws.
             Logging.SaveLog(_tag, ex);
+        }
+    }
+
+    /// <summary>
+    /// Stores the three routings SetRoutingAsync switches between, each only when missing:
+    /// everything through the proxy; Russian sites and addresses direct; only the blocked lists
+    /// through the proxy. Private addresses stay direct in all three.
+    /// </summary>
+    private async Task EnsureRoutingPresetsAsync()
+    {
+        RulesItem Rule(string outbound, List<string>? domain = null, List<string>? ip = null, string? port = null)
+            => new() { Id = Utils.GetGuid(false), OutboundTag = outbound, Domain = domain, Ip = ip, Port = port };
+        var items = await AppManager.Instance.RoutingItems() ?? [];
+        var sort = items.Count;
+        foreach (var (remarks, rules) in new (string, List<RulesItem>)[]
+        {
+            ("RUv1-Всё", [Rule(Global.DirectTag, ip: ["geoip:private"]), Rule(Global.ProxyTag, port: "0-65535")]),
+            ("RUv1-Всё, кроме РФ", [Rule(Global.DirectTag, ip: ["geoip:private"]), Rule(Global.DirectTag, domain: ["geosite:category-ru"]),
+                Rule(Global.DirectTag, ip: ["geoip:ru"]), Rule(Global.ProxyTag, port: "0-65535")]),
+            ("RUv1-Заблокированное", [Rule(Global.DirectTag, ip: ["geoip:private"]), Rule(Global.ProxyTag, domain: ["geosite:ru-blocked"]),
+                Rule(Global.ProxyTag, ip: ["geoip:ru-blocked"]), Rule(Global.DirectTag, port: "0-65535")]),
+        })
+        {
+            if (items.All(r => r.Remarks != remarks))
+            {
+                await ConfigHandler.SaveRoutingItem(_config, new RoutingItem
+                {
+                    Remarks = remarks, DomainStrategy = "IPIfNonMatch", Sort = ++sort, RuleSet = JsonUtils.Serialize(rules, false),
+                });
+            }
         }
     }
 }

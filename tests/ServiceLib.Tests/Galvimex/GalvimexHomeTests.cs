@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Text;
 using ReactiveUI;
 using ReactiveUI.Primitives;
+using ServiceLib.Handler.Data;
 using ServiceLib.Services;
 using ServiceLib.Tests.Base;
 using ServiceLib.ViewModels;
@@ -80,6 +81,34 @@ public class GalvimexHomeTests
         {
             await ConfigHandler.DeleteSubItem(config, sub.Id);
         }
+    }
+
+    [Fact]
+    public async Task EachRoutingModeSwitchesOnAFreshStoreAndThePresetsAreStoredOnce()
+    {
+        async Task<List<RoutingItem>> Presets() => (await AppManager.Instance.RoutingItems() ?? []).Where(r => r.Remarks.StartsWith("RUv1-")).ToList();
+        foreach (var old in await Presets())
+        {
+            await ConfigDbHandler.RemoveRoutingItem(old);
+        }
+        using (var main = new MainWindowViewModel(null))
+        using (var vm = new GalvimexHomeViewModel(main))
+        {
+            await Until(() => Presets().Result.Count == 3, "the routing presets");
+            foreach (var (mode, shown, rest) in new (string, Func<bool>, string)[]
+                     { ("all", () => vm.RouteAll, "proxy"), ("blocked", () => vm.RouteBlockedOnly, "direct"), ("except-ru", () => vm.RouteExceptRu, "proxy") })
+            {
+                vm.SetRoutingCmd.Execute(mode).Subscribe(_ => { });
+                await Until(shown, "the " + mode + " routing");
+                var rules = JsonUtils.Deserialize<List<RulesItem>>((await ConfigHandler.GetDefaultRouting(AppManager.Instance.Config))!.RuleSet)!;
+                Assert.Equal(rest, rules[^1].OutboundTag);
+            }
+        }
+        using (var main = new MainWindowViewModel(null))
+        using (new GalvimexHomeViewModel(main))
+        {
+        }
+        Assert.Equal(3, (await Presets()).Count);
     }
 
     [Fact]
