@@ -10,9 +10,23 @@ using ServiceLib.ViewModels;
 namespace ServiceLib.Tests.Galvimex;
 
 /// <summary>The home view model's jobs, driven through its commands.</summary>
-public class GalvimexHomeTests
+public class GalvimexHomeTests : IDisposable
 {
     private static GalvimexLocale Loc => GalvimexLocale.Current;
+
+    private static async Task<List<RoutingItem>> Presets() => (await AppManager.Instance.RoutingItems() ?? []).Where(r => r.Remarks.StartsWith("RUv1-")).ToList();
+
+    /// <summary>
+    /// The view model's start stores the RUv1 routings: they go again, so the store is left as
+    /// fresh as the next test (and the other families' routing tests) found it.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (var item in Presets().Result)
+        {
+            ConfigDbHandler.RemoveRoutingItem(item).Wait();
+        }
+    }
 
     private static async Task Until(Func<bool> done, string what, int seconds = 30)
     {
@@ -86,11 +100,6 @@ public class GalvimexHomeTests
     [Fact]
     public async Task EachRoutingModeSwitchesOnAFreshStoreAndThePresetsAreStoredOnce()
     {
-        async Task<List<RoutingItem>> Presets() => (await AppManager.Instance.RoutingItems() ?? []).Where(r => r.Remarks.StartsWith("RUv1-")).ToList();
-        foreach (var old in await Presets())
-        {
-            await ConfigDbHandler.RemoveRoutingItem(old);
-        }
         using (var main = new MainWindowViewModel(null))
         using (var vm = new GalvimexHomeViewModel(main))
         {
