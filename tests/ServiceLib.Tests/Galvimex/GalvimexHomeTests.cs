@@ -1,15 +1,32 @@
 using System.IO.Pipes;
+using System.Text;
 using ReactiveUI;
 using ReactiveUI.Primitives;
+using ServiceLib.Handler.Data;
 using ServiceLib.Services;
+using ServiceLib.Tests.Base;
 using ServiceLib.ViewModels;
 
 namespace ServiceLib.Tests.Galvimex;
 
 /// <summary>The home view model's jobs, driven through its commands.</summary>
-public class GalvimexHomeTests
+public class GalvimexHomeTests : IDisposable
 {
     private static GalvimexLocale Loc => GalvimexLocale.Current;
+
+    private static async Task<List<RoutingItem>> Presets() => (await AppManager.Instance.RoutingItems() ?? []).Where(r => r.Remarks.StartsWith("RUv1-")).ToList();
+
+    /// <summary>
+    /// The view model's start stores the RUv1 routings: they go again, so the store is left as
+    /// fresh as the next test (and the other families' routing tests) found it.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (var item in Presets().Result)
+        {
+            ConfigDbHandler.RemoveRoutingItem(item).Wait();
+        }
+    }
 
     private static async Task Until(Func<bool> done, string what, int seconds = 30)
     {
@@ -41,18 +58,66 @@ public class GalvimexHomeTests
             await Until(() => vm.ShowConnError, "the connection error");
             Assert.Equal(Loc.ErrTitleNoServer, vm.ConnErrTitle);
             Assert.False(vm.IsConnected);
-
-            vm.DebugFakeConnected();
-            await Until(() => vm.IsConnected, "the connected state");
-            vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
-            await Until(() => !vm.IsConnected && !vm.IsDisconnecting, "the disconnect");
-            Assert.False(vm.TrayState().Connected);
         }
         finally
         {
             await ConfigHandler.DeleteSubItem(config, sub.Id);
             config.IndexId = indexId;
         }
+    }
+
+    [Fact]
+    public async Task ConnectThroughAnAnsweringServerShowsConnectedAndDisconnectShowsDisconnected()
+    {
+        using var servers = new LoopbackServers();
+        var config = AppManager.Instance.Config;
+        config.Inbound[0].LocalPort = Utils.GetFreePort(40000);
+        config.SpeedTestItem.SpeedPingTestUrl = servers.Url("ping");
+        var sub = new SubItem { Remarks = "gx-connect-ok", Url = $"http://127.0.0.1:1/subscription/{Guid.NewGuid():N}" };
+        await ConfigHandler.AddSubItem(config, sub);
+        var vmess = $$"""{"v":"2","ps":"🇩🇪 Германия 1","add":"127.0.0.1","port":"{{servers.VmessPort}}","id":"{{servers.VmessId}}","aid":"0","net":"tcp"}""";
+        Assert.Equal(1, await ConfigHandler.AddBatchServers(config, "vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(vmess)), sub.Id, false));
+        try
+        {
+            using var main = new MainWindowViewModel(null);
+            using var vm = new GalvimexHomeViewModel(main);
+            vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
+            await Until(() => vm.StatusText == Loc.Connected, "the connected state", 60);
+            Assert.True(vm.IsConnected && !vm.IsConnecting);
+            Assert.True(vm.TrayState().Connected);
+
+            vm.ConnectToggleCmd.Execute().Subscribe(_ => { });
+            await Until(() => vm.StatusText == Loc.TapToConnect, "the disconnected state");
+            Assert.False(vm.IsConnected || vm.IsConnecting);
+            Assert.False(vm.TrayState().Connecting);
+        }
+        finally
+        {
+            await ConfigHandler.DeleteSubItem(config, sub.Id);
+        }
+    }
+
+    [Fact]
+    public async Task EachRoutingModeSwitchesOnAFreshStoreAndThePresetsAreStoredOnce()
+    {
+        using (var main = new MainWindowViewModel(null))
+        using (var vm = new GalvimexHomeViewModel(main))
+        {
+            await Until(() => Presets().Result.Count == 3, "the routing presets");
+            foreach (var (mode, shown, rest) in new (string, Func<bool>, string)[]
+                     { ("all", () => vm.RouteAll, "proxy"), ("blocked", () => vm.RouteBlockedOnly, "direct"), ("except-ru", () => vm.RouteExceptRu, "proxy") })
+            {
+                vm.SetRoutingCmd.Execute(mode).Subscribe(_ => { });
+                await Until(shown, "the " + mode + " routing");
+                var rules = JsonUtils.Deserialize<List<RulesItem>>((await ConfigHandler.GetDefaultRouting(AppManager.Instance.Config))!.RuleSet)!;
+                Assert.Equal(rest, rules[^1].OutboundTag);
+            }
+        }
+        using (var main = new MainWindowViewModel(null))
+        using (new GalvimexHomeViewModel(main))
+        {
+        }
+        Assert.Equal(3, (await Presets()).Count);
     }
 
     [Fact]
