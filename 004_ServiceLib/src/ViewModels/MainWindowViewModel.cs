@@ -7,6 +7,8 @@ public partial class MainWindowViewModel : MyReactiveObject, IDisposable
 {
     private readonly SemaphoreSlim _reloadGate = new(1, 1);
     private readonly IDisposable _reloadSubscription;
+    private readonly Timer _subTimer;
+    private readonly ConcurrentDictionary<string, long> _subScheduled = new();
 
     public ProfilesViewModel ProfilesViewModel { get; }
     public StatusBarViewModel StatusBarViewModel { get; }
@@ -24,6 +26,7 @@ public partial class MainWindowViewModel : MyReactiveObject, IDisposable
         ProfilesViewModel = new ProfilesViewModel(updateView);
         BlReloadEnabled = true;
         _reloadSubscription = StatusBarViewModel.ReloadRequested.AsObservable().Subscribe(v => { _ = Reload(); });
+        _subTimer = new Timer(_ => _ = UpdateDueSubscriptions(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
         _ = CoreManager.Instance.Init(_config, UpdateHandler);
     }
 
@@ -73,9 +76,31 @@ public partial class MainWindowViewModel : MyReactiveObject, IDisposable
     }
 
     /// <summary>
-    /// Stops following the status bar's reload requests.
+    /// The subscription schedule's tick (once a minute): each subscription <see cref="GardarexSubSchedule.IsDue"/>
+    /// finds due is updated.
     /// </summary>
-    public void Dispose() => _reloadSubscription.Dispose();
+    public async Task UpdateDueSubscriptions()
+    {
+        await SubInfoManager.Instance.LoadAsync();
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        foreach (var sub in await AppManager.Instance.SubItems() ?? [])
+        {
+            if (GardarexSubSchedule.IsDue(sub, SubInfoManager.Instance.Get(sub.Id), _subScheduled.GetValueOrDefault(sub.Id), now))
+            {
+                _subScheduled[sub.Id] = now;
+                await UpdateSubscriptionProcess(sub.Id, false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Stops following the status bar's reload requests and the subscription schedule.
+    /// </summary>
+    public void Dispose()
+    {
+        _reloadSubscription.Dispose();
+        _subTimer.Dispose();
+    }
 
     private Task UpdateHandler(bool notify, string msg)
     {
