@@ -50,6 +50,7 @@ public sealed partial class CoreManager
         mainContext = await GardarexPrepareAsync(mainContext);
 
         GardarexCoreWatch.MarkStarting();
+        _gardarexRestart = false;
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);
         var result = await CoreConfigHandler.GenerateClientConfig(mainContext, fileName);
         if (!result.Success)
@@ -66,6 +67,7 @@ public sealed partial class CoreManager
         if (mainContext.RunCoreType == ECoreType.velocore && !await AttachVeloAsync(mainContext, preContext, fileName)) return;
         AppManager.Instance.RunningCoreType = mainContext.RunCoreType;
         GardarexCoreWatch.MarkRunning();
+        GardarexWatchExit(_process);
 
         if (preContext is not null)
         {
@@ -103,7 +105,7 @@ public sealed partial class CoreManager
             _process = null;
             _processPre = null;
             AppManager.Instance.RunningCoreType = null;
-            GardarexCoreWatch.MarkStopped();
+            if (!_gardarexRestart) GardarexCoreWatch.MarkStopped();
         }
         catch (Exception ex)
         {
