@@ -131,7 +131,7 @@ public sealed class GardarexPartners
         }
     }
 
-    /// <summary>Verifies and merges the indexes, then takes every pack in term (from the kept copy when it still matches).</summary>
+    /// <summary>Verifies and merges the indexes, then takes every pack in term (from the kept copy when it still matches), and brings the partners' routings in the store in line (<see cref="GardarexPartnerRoutes.SyncAsync"/>).</summary>
     private async Task<bool> BuildAsync(List<(string Source, byte[] Json, string Signature)> feeds, CancellationToken cancellationToken, bool offline = false)
     {
         GardarexPartnerIndex? root = null, hub = null;
@@ -206,6 +206,7 @@ public sealed class GardarexPartners
         Index = merged;
         All = partners;
         Problems = problems;
+        await GardarexPartnerRoutes.SyncAsync(AppManager.Instance.Config, partners);
         return true;
     }
 }
