@@ -29,6 +29,12 @@ public static partial class NodeValidator
         {
             errors.Add(string.Format(ResUI.MsgCoreNotSupportProtocol, coreType, item.ConfigType));
         }
+        // The Xray-family cores carry every transport; sing-box's config builder writes only these ("tcp" and raw are none).
+        if (coreType == ECoreType.sing_box
+            && item.GetNetwork() is not (nameof(ETransport.raw) or "tcp" or nameof(ETransport.ws) or nameof(ETransport.httpupgrade) or nameof(ETransport.grpc)))
+        {
+            errors.Add(string.Format(ResUI.MsgCoreNotSupportProtocol, coreType, item.GetNetwork()));
+        }
         if (item.ConfigType is EConfigType.VMess or EConfigType.VLESS or EConfigType.Trojan or EConfigType.Shadowsocks or EConfigType.Hysteria2 or EConfigType.TUIC
             && item.Password.IsNullOrEmpty())
         {
