@@ -8,7 +8,8 @@ namespace ServiceLib.Services;
 public static class BackupService
 {
     /// <summary>
-    /// Saves the config and the delays, then zips a copy of the data folder into zipFile.
+    /// Saves the config and the delays, then zips a copy of the data folder into zipFile; the copied
+    /// store loses the locked subscriptions first.
     /// </summary>
     public static async Task<bool> LocalBackup(string zipFile)
     {
@@ -29,6 +30,7 @@ public static class BackupService
                     // A state file replaced while the folder was read is not part of the backup.
                 }
             }
+            await GardarexLocks.Instance.StripFromBackupAsync(Path.Combine(temp, Global.ConfigDbFileName));
             File.Delete(zipFile);
             ZipFile.CreateFromDirectory(temp, zipFile);
             return true;
