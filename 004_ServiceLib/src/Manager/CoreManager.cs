@@ -62,6 +62,8 @@ public sealed partial class CoreManager
         _process = await RunProcess(mainContext.RunCoreType, fileName, mainContext.Node.DisplayLog);
         if (_process is null)
         {
+            // A restart the ladder asked for that does not start ends there.
+            if (GardarexCoreWatch.State == EV2pnCoreState.Restarting) GardarexCoreWatch.MarkFailed(EV2pnFailure.StartFailed);
             return;
         }
         if (mainContext.RunCoreType == ECoreType.velocore && !await AttachVeloAsync(mainContext, preContext, fileName)) return;
