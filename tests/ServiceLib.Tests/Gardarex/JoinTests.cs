@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using ServiceLib.Handler.Builder;
@@ -157,14 +156,7 @@ public sealed class JoinTests
             """);
         File.WriteAllText(Path.Combine(folder, "transport.json"), """{"fragment":{"packets":"1-3"}}""");
         GardarexPackWriter.Write(folder, new JsonObject { ["schema"] = 1, ["id"] = "joiner", ["name"] = "Joiner" });
-        using var key = ECDsa.Create();
-        var (priv, pub) = GardarexPartnerSigning.NewKey();
-        key.ImportFromPem(priv);
-        GardarexPartnerPublisher.WriteOut(Path.Combine(root, "out"), GardarexPartnerPublisher.Publish(Path.Combine(root, "partners"), today, DateTimeOffset.UtcNow, local: true), key);
-        foreach (var file in Directory.GetFiles(Path.Combine(root, "out")))
-        {
-            server.Files["/feed/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
-        }
+        var pub = server.ServePartners(root, today);
 
         var partners = GardarexPartners.Instance;
         var (sources, keys, kept) = (partners.Sources, partners.RootKeys, partners.Folder);

@@ -29,6 +29,20 @@ public sealed class LoopbackServer : IDisposable
 
     public void Put(string path, string text) => Files[path] = System.Text.Encoding.UTF8.GetBytes(text);
 
+    /// <summary>Publishes the partner folders under root/partners, signed with a new key, and serves them under /feed; the public key.</summary>
+    public string ServePartners(string root, DateOnly today)
+    {
+        using var key = System.Security.Cryptography.ECDsa.Create();
+        var (priv, pub) = GardarexPartnerSigning.NewKey();
+        key.ImportFromPem(priv);
+        GardarexPartnerPublisher.WriteOut(Path.Combine(root, "out"), GardarexPartnerPublisher.Publish(Path.Combine(root, "partners"), today, DateTimeOffset.UtcNow, local: true), key);
+        foreach (var file in Directory.GetFiles(Path.Combine(root, "out")))
+        {
+            Files["/feed/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+        }
+        return pub;
+    }
+
     private async Task ServeAsync()
     {
         while (_listener.IsListening)

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using ServiceLib.Resx;
 using ServiceLib.Tests.Base;
@@ -42,14 +41,7 @@ public sealed class StartedPartsTests : IDisposable
             """);
         File.WriteAllText(Path.Combine(folder, "routing.json"), """{"name":"Starter","default":"direct","rules":[{"domains":["youtube.com"],"to":"proxy"}]}""");
         GardarexPackWriter.Write(folder, new JsonObject { ["schema"] = 1, ["id"] = "starter", ["name"] = "Starter Net", ["lock"] = true });
-        using var key = ECDsa.Create();
-        var (priv, pub) = GardarexPartnerSigning.NewKey();
-        key.ImportFromPem(priv);
-        GardarexPartnerPublisher.WriteOut(Path.Combine(_root, "out"), GardarexPartnerPublisher.Publish(Path.Combine(_root, "partners"), today, DateTimeOffset.UtcNow, local: true), key);
-        foreach (var file in Directory.GetFiles(Path.Combine(_root, "out")))
-        {
-            _server.Files["/feed/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
-        }
+        var pub = _server.ServePartners(_root, today);
         var partners = GardarexPartners.Instance;
         _partners = (partners.Sources, partners.RootKeys, partners.Folder);
         (partners.Sources, partners.RootKeys, partners.Folder) = ([$"{_server.Url}/feed"], [pub], Path.Combine(_root, "kept"));
