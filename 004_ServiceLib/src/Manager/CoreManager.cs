@@ -50,6 +50,7 @@ public sealed partial class CoreManager
         mainContext = await GardarexPrepareAsync(mainContext);
 
         GardarexCoreWatch.MarkStarting();
+        _gardarexRestart = false;
         var fileName = Utils.GetBinConfigPath(Global.CoreConfigFileName);
         var result = await CoreConfigHandler.GenerateClientConfig(mainContext, fileName);
         if (!result.Success)
@@ -61,11 +62,14 @@ public sealed partial class CoreManager
         _process = await RunProcess(mainContext.RunCoreType, fileName, mainContext.Node.DisplayLog);
         if (_process is null)
         {
+            // A restart the ladder asked for that does not start ends there.
+            if (GardarexCoreWatch.State == EV2pnCoreState.Restarting) GardarexCoreWatch.MarkFailed(EV2pnFailure.StartFailed);
             return;
         }
         if (mainContext.RunCoreType == ECoreType.velocore && !await AttachVeloAsync(mainContext, preContext, fileName)) return;
         AppManager.Instance.RunningCoreType = mainContext.RunCoreType;
         GardarexCoreWatch.MarkRunning();
+        GardarexWatchExit(_process);
 
         if (preContext is not null)
         {
@@ -103,7 +107,7 @@ public sealed partial class CoreManager
             _process = null;
             _processPre = null;
             AppManager.Instance.RunningCoreType = null;
-            GardarexCoreWatch.MarkStopped();
+            if (!_gardarexRestart) GardarexCoreWatch.MarkStopped();
         }
         catch (Exception ex)
         {
