@@ -20,6 +20,7 @@ public sealed class GardarexConnectionService
     private Config? _config;
     private IV2pnConnectionState? _state;
     private IV2pnConnectionUi? _ui;
+    private readonly GardarexAutoSwitch _autoSwitch = new();
 
     /// <summary>
     /// Counts every request. An asynchronous request that finds a newer one has arrived
@@ -181,6 +182,43 @@ public sealed class GardarexConnectionService
         if (_state is { } state && !state.EnableTun && (ESysProxyType)state.SystemProxySelected is not ESysProxyType.ForcedClear and var current && current != method)
         {
             state.SystemProxySelected = (int)method;
+        }
+    }
+
+    /// <summary>Attached to this status bar with both switches down: its reload stops the core instead of starting it.</summary>
+    public bool IsOffFor(StatusBarViewModel status) => ReferenceEquals(_state, status) && !IsOn(status);
+
+    /// <summary>How long a first failed check waits to be checked again.</summary>
+    public TimeSpan RecheckDelay { get; set; } = GardarexAutoSwitch.Confirm;
+
+    /// <summary>The failover after the status bar's availability check: what <see cref="GardarexAutoSwitch"/>
+    /// answers is carried out, a recheck after <see cref="RecheckDelay"/>, or a real ping of the other visible
+    /// servers and a switch to the fastest of them.</summary>
+    public async Task CheckedAsync(StatusBarViewModel status)
+    {
+        if (_config is not { } config || !ReferenceEquals(_state, status))
+        {
+            return;
+        }
+        switch (_autoSwitch.OnResult(GardarexAutoSwitch.Enabled(config), IsConnected, config.IndexId, status.CurrentAvailability, DateTime.Now))
+        {
+            case EV2pnAutoAction.RecheckSoon:
+                await Task.Delay(RecheckDelay);
+                await status.TestServerAvailability(true);
+                await CheckedAsync(status);
+                break;
+            case EV2pnAutoAction.Search:
+                _autoSwitch.Searched(DateTime.Now);
+                var others = (await ConfigDbQuery.ProfileItems(string.Empty) ?? [])
+                    .Where(p => p.IndexId != config.IndexId && !GardarexPartnerLive.Instance.Hidden(p.Subid, p.Remarks, p.Address)).ToList();
+                await new SpeedtestService(config, _ => Task.CompletedTask, true, _ => Task.FromResult(true)).RunLoop(ESpeedActionType.Realping, others);
+                if (GardarexServerPicker.PickFastest(others, p => ProfileExManager.Instance.GetTestDelay(p.IndexId),
+                    p => GardarexDelayHistory.Flaky(GardarexDelayHistory.Instance.Get(p.IndexId))) is { } fastest)
+                {
+                    await ConfigHandler.SetDefaultServerIndex(config, fastest.IndexId);
+                    status.ReloadRequested.Publish();
+                }
+                break;
         }
     }
 

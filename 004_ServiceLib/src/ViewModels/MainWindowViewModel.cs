@@ -29,14 +29,22 @@ public partial class MainWindowViewModel : MyReactiveObject, IDisposable
 
     /// <summary>
     /// Restarts the core on the default server with the current config, then re-applies the
-    /// system proxy mode. Reloads run one at a time.
+    /// system proxy mode and checks the server through it. Reloads run one at a time; with the
+    /// Gardarex switch off the core is stopped instead.
     /// </summary>
     public async Task Reload()
     {
+        StatusBarViewModel.InvalidateAvailability();
         await _reloadGate.WaitAsync();
         BlReloadEnabled = false;
+        var loaded = false;
         try
         {
+            if (GardarexConnectionService.Instance.IsOffFor(StatusBarViewModel))
+            {
+                await CoreManager.Instance.CoreStop();
+                return;
+            }
             var node = await ConfigHandler.GetDefaultServer(_config);
             if (node is null)
             {
@@ -52,6 +60,7 @@ public partial class MainWindowViewModel : MyReactiveObject, IDisposable
             }
             await CoreManager.Instance.LoadCore(result.MainResult.Context, result.PreSocksResult?.Context);
             await StatusBarViewModel.ChangeSystemProxyAsync(_config.SystemProxyItem.SysProxyType, true);
+            loaded = CoreManager.Instance.IsReady;
         }
         catch (Exception ex)
         {
@@ -62,6 +71,11 @@ public partial class MainWindowViewModel : MyReactiveObject, IDisposable
         {
             BlReloadEnabled = true;
             _reloadGate.Release();
+        }
+        if (loaded)
+        {
+            await StatusBarViewModel.TestServerAvailability(true);
+            await GardarexConnectionService.Instance.CheckedAsync(StatusBarViewModel);
         }
     }
 
