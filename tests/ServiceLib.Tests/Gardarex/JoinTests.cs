@@ -190,6 +190,26 @@ public sealed class JoinTests
         }
     }
 
+    [Fact]
+    public async Task TheCoreStartWritesTheBypassVariantTheNodeLearned()
+    {
+        var node = Node("gx-learned-" + Guid.NewGuid().ToString("N"));
+        Assert.Equal(0, await ConfigHandler.AddServer(Config, node));
+        try
+        {
+            Config.GardarexBypassItem = new() { Enabled = true };
+            GardarexBypass.Remember(Config, node.IndexId, GardarexBypass.AnyNetwork, GardarexBypass.FragmentFine.Id);
+            var built = await CoreConfigContextBuilder.BuildAll(Config, node, new RoutingItem { Remarks = "gx-join" });
+            await CoreManager.Instance.LoadCore(built.MainResult.Context, null);
+            var mask = Outbound(File.ReadAllText(Utils.GetBinConfigPath(Global.CoreConfigFileName)), "proxy")["streamSettings"]!["finalmask"]!["tcp"]![0]!["settings"]!;
+            Assert.Equal(("tlshello", "10-30"), (mask["packets"]!.ToString(), mask["lengths"]![0]!.ToString()));
+        }
+        finally
+        {
+            await ConfigHandler.RemoveServersViaSubid(node.Subid, false);
+        }
+    }
+
     /// <summary>What the builders wrote for this context before Gardarex joined them.</summary>
     private const string XrayBefore = """
 {

@@ -15,17 +15,20 @@ public partial class CoreConfigV2rayService
 
     /// <summary>
     /// The config text with the subscription partner's traffic: the proxy outbounds dial through its dialer
-    /// and carry its transport, and its outbounds, balancers and their observatories join. Null when the
-    /// node has no partner traffic.
+    /// and carry its transport, and its outbounds, balancers and their observatories join. The bypass variant
+    /// learned for the node (<see cref="GardarexBypassPlan"/>) goes on the proxy outbounds first. Null when the
+    /// node has neither.
     /// </summary>
     private string? GardarexMerged(V2rayConfig config)
     {
-        if (_context.GardarexTraffic is not { } traffic)
+        var learned = GardarexBypassPlan.From(_context.AppConfig).For(_context.Node)?.Transport;
+        var traffic = _context.GardarexTraffic;
+        if (traffic is null && learned is null)
         {
             return null;
         }
-        var id = traffic.PartnerId;
-        var core = traffic.CoreFor(ECoreType.Xray);
+        var id = traffic?.PartnerId ?? string.Empty;
+        var core = traffic?.CoreFor(ECoreType.Xray);
         if (core is not null)
         {
             core.MergeXrayRouting(config, id);
@@ -50,9 +53,10 @@ public partial class CoreConfigV2rayService
                 stream["sockopt"] = sockopt;
                 sockopt["dialerProxy"] = dialer;
             }
-            traffic.Transport?.ApplyXray(outbound);
+            learned?.ApplyXray(outbound);
+            traffic?.Transport?.ApplyXray(outbound);
         }
-        core?.MergeOutbounds(root, id, traffic.Transport);
+        core?.MergeOutbounds(root, id, traffic?.Transport);
         return JsonUtils.Serialize(root);
     }
 }
