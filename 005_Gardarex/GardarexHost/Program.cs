@@ -1,11 +1,13 @@
-// Hosts GardarexControlService the way the desktop app of that version does (attach the connection
-// service, build GardarexControlApp, start the service on the program folder, dispose on exit), so
-// v2pnctl can be run against it:
-//   GardarexHost [--folder <dir>] [--level off|read|control]
+// Hosts GardarexControlService the way the desktop app of that version does (create the main view
+// model, which runs the core, attach the connection service, build GardarexControlApp, start the
+// service on the program folder, reload, dispose and exit as the app does), so v2pnctl can be run
+// against it; --add imports share links as the window's paste does:
+//   GardarexHost [--folder <dir>] [--level off|read|control] [--add <share link>]
 //   v2pnctl --instance <dir> status
 using GardarexHost;
 using ServiceLib;
 using ServiceLib.Enums;
+using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.ViewModels;
 
@@ -24,6 +26,13 @@ var status = StatusBarViewModel.Instance;
 status.SystemProxySelected = (int)config.SystemProxyItem.SysProxyType;
 status.EnableTun = config.TunModeItem.EnableTun;
 var ui = new HostControlUi(config, status, Console.Out);
+// The app's own main view model, as App creates it with its window: it answers the reload requests and runs the core.
+using var main = new MainWindowViewModel(null);
+if (Option("--add") is { } link && await ConfigHandler.AddBatchServers(config, link, string.Empty, false) < 1)
+{
+    Console.Error.WriteLine($"No server in {link}");
+    return 1;
+}
 GardarexConnectionService.Instance.Attach(config, status, ui);
 var app = new GardarexControlApp(config, status, GardarexConnectionService.Instance, ui);
 
@@ -39,5 +48,7 @@ Console.WriteLine($"Try: v2pnctl --instance \"{folder}\" status      (Ctrl+C or 
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 _ = Task.Run(() => { while (Console.ReadLine() != null) { } stop.TrySetResult(); });
+await main.Reload();
 await stop.Task;
+await AppManager.Instance.AppExitAsync(false);
 return 0;
