@@ -2,7 +2,6 @@ using System.IO.Pipes;
 using System.Text;
 using ReactiveUI;
 using ReactiveUI.Primitives;
-using ServiceLib.Handler.Data;
 using ServiceLib.Services;
 using ServiceLib.Tests.Base;
 using ServiceLib.ViewModels;
@@ -10,23 +9,11 @@ using ServiceLib.ViewModels;
 namespace ServiceLib.Tests.Galvimex;
 
 /// <summary>The home view model's jobs, driven through its commands.</summary>
-public class GalvimexHomeTests : IDisposable
+public class GalvimexHomeTests
 {
     private static GalvimexLocale Loc => GalvimexLocale.Current;
 
     private static async Task<List<RoutingItem>> Presets() => (await AppManager.Instance.RoutingItems() ?? []).Where(r => r.Remarks.StartsWith("RUv1-")).ToList();
-
-    /// <summary>
-    /// The view model's start stores the RUv1 routings: they go again, so the store is left as
-    /// fresh as the next test (and the other families' routing tests) found it.
-    /// </summary>
-    public void Dispose()
-    {
-        foreach (var item in Presets().Result)
-        {
-            ConfigDbHandler.RemoveRoutingItem(item).Wait();
-        }
-    }
 
     private static async Task Until(Func<bool> done, string what, int seconds = 30)
     {
