@@ -25,6 +25,7 @@ config.UiItem.GardarexControl = Option("--level") switch
 var status = StatusBarViewModel.Instance;
 status.SystemProxySelected = (int)config.SystemProxyItem.SysProxyType;
 status.EnableTun = config.TunModeItem.EnableTun;
+status.SelectedRouting = await AppManager.Instance.GetRoutingItem(config.RoutingBasicItem.RoutingIndexId);
 var ui = new HostControlUi(config, status, Console.Out);
 // The app's own main view model, as App creates it with its window: it answers the reload requests and runs the core.
 using var main = new MainWindowViewModel(null);
