@@ -209,8 +209,7 @@ public sealed class GardarexConnectionService
                 break;
             case EV2pnAutoAction.Search:
                 _autoSwitch.Searched(DateTime.Now);
-                var others = (await ConfigDbQuery.ProfileItems(string.Empty) ?? [])
-                    .Where(p => p.IndexId != config.IndexId && !GardarexPartnerLive.Instance.Hidden(p.Subid, p.Remarks, p.Address)).ToList();
+                var others = (await GardarexControlApp.VisibleServersAsync()).Where(p => p.IndexId != config.IndexId).ToList();
                 await new SpeedtestService(config, _ => Task.CompletedTask, true, _ => Task.FromResult(true)).RunLoop(ESpeedActionType.Realping, others);
                 if (GardarexServerPicker.PickFastest(others, p => ProfileExManager.Instance.GetTestDelay(p.IndexId),
                     p => GardarexDelayHistory.Flaky(GardarexDelayHistory.Instance.Get(p.IndexId))) is { } fastest)

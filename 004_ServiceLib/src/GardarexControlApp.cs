@@ -72,7 +72,7 @@ public sealed class GardarexControlApp : IV2pnControlApp
     /// A null query result counts as no servers; listing, counting, name lookup and the fastest
     /// test all go through this filter, so a hidden server is never offered or picked by them.
     /// </summary>
-    private static async Task<List<ProfileItem>> VisibleServersAsync()
+    internal static async Task<List<ProfileItem>> VisibleServersAsync()
         => ((await ConfigDbQuery.ProfileItems(string.Empty) ?? [])
                 .Where(p => !GardarexPartnerLive.Instance.Hidden(p.Subid, p.Remarks, p.Address)))
             .ToList();
