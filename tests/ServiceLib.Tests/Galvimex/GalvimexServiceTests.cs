@@ -161,8 +161,10 @@ public class GalvimexServiceTests
         using var panel = new GalvimexTestPanel();
         var (verifier, challenge) = GalvimexLogin.NewPollProof();
         Assert.NotEqual(verifier, challenge);
+        // the waits move the clock, so a stalled machine cannot run the 300 s window out
+        var clock = DateTimeOffset.UtcNow;
         var session = GalvimexLogin.ToProtectedSession(
-            new GalvimexLoginStartResponse("ABCD1234", "https://t.me/example_bot?start=login_ABCD1234", 300, 1, PollRecovery: true), DateTimeOffset.UtcNow, verifier);
+            new GalvimexLoginStartResponse("ABCD1234", "https://t.me/example_bot?start=login_ABCD1234", 300, 1, PollRecovery: true), clock, verifier);
         Assert.NotNull(session);
         var calls = 0;
         panel.On("GET", "/app/login/poll/ABCD1234", r => ++calls switch
@@ -179,7 +181,7 @@ public class GalvimexServiceTests
                     null, null, TimeSpan.FromSeconds(5), c, loginVerifier: session.PollVerifier);
                 return GalvimexLogin.InterpretPoll(http.Status, http.Body, http.RetryAfter);
             },
-            (d, _) => { waits.Add(d); return Task.CompletedTask; }, () => DateTimeOffset.UtcNow, CancellationToken.None);
+            (d, _) => { waits.Add(d); clock += d; return Task.CompletedTask; }, () => clock, CancellationToken.None);
 
         Assert.Equal(GalvimexPollKind.Ok, outcome.Kind);
         Assert.Equal("https://panel.example/subscription/abc", outcome.SubscriptionUrl);

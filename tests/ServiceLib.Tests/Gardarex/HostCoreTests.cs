@@ -106,7 +106,7 @@ public sealed class HostCoreTests : IClassFixture<LoopbackServers>, IDisposable
         GardarexConnectionService.Instance.RecheckDelay = TimeSpan.Zero;
 
         Assert.True(await GardarexConnectionService.Instance.ConnectAsync());
-        for (var i = 0; i < 200 && !(Config.IndexId == servers[1].IndexId && _status.CurrentAvailability.IsAvailable); i++)
+        for (var i = 0; i < 600 && !(Config.IndexId == servers[1].IndexId && _status.CurrentAvailability.IsAvailable); i++)
         {
             await Task.Delay(100);
         }

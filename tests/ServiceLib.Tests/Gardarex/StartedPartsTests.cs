@@ -51,6 +51,10 @@ public sealed class StartedPartsTests : IDisposable
     public async Task TheScheduleTickUpdatesADueSubscriptionOnce()
     {
         _server.Put("/sub", "trojan://secret@127.0.0.1:8443?sni=example.org#gx-due");
+        // a default server the update leaves in place: the update asks for no reload that would outlive the test
+        var kept = new ProfileItem { ConfigType = EConfigType.SOCKS, Address = "127.0.0.1", Port = 1080, Remarks = "gx-kept" };
+        Assert.Equal(0, await ConfigHandler.AddServer(Config, kept));
+        Config.IndexId = kept.IndexId;
         var sub = (await GardarexSubs.AddSubscriptionAsync(Config, _server.Url + "/sub"))!.Value.Item;
         try
         {
@@ -65,6 +69,7 @@ public sealed class StartedPartsTests : IDisposable
         {
             await ConfigHandler.RemoveServersViaSubid(sub.Id, false);
             await ConfigHandler.DeleteSubItem(Config, sub.Id);
+            await ConfigHandler.RemoveServers(Config, [kept]);
         }
     }
 
