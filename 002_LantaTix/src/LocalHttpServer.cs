@@ -21,6 +21,7 @@ public class LocalHttpServer : IDisposable
     {
         // A null argument keeps whatever data was cached earlier.
         if (data != null) _data = data;
+        if (_listener.IsListening) return true;
         _cts = new CancellationTokenSource();
         try
         {
