@@ -128,6 +128,8 @@ namespace LantaTix
                     txtCaptcha.Focus();
                     return;
                 }
+                if (!btnLogin.IsEnabled)
+                    return;
                 await DoLogin();
             }
         }
