@@ -71,7 +71,7 @@ public static class PluginParamsStore
     {
         lock (_lock)
         {
-            EnsureLoadedLocked();
+            try { EnsureLoadedLocked(); } catch { return null; }
             // Returns the cached instance itself, so changing it alters the cache without
             // persisting.
             return _cache!.TryGetValue(fingerprint, out var p) ? p : null;
@@ -81,12 +81,12 @@ public static class PluginParamsStore
     private static void EnsureLoadedLocked()
     {
         if (_cache != null) return;
-        // Set before any file read, so a read or parse failure leaves an empty store for the rest
-        // of the process, with no retry.
+        // Set before any file read, so a parse failure leaves an empty store for the rest
+        // of the process; a read failure resets it so the next call tries again.
         _cache = new Dictionary<string, PluginParams>();
         if (!File.Exists(StorePath)) return;
         string json;
-        try { json = File.ReadAllText(StorePath); } catch { return; }
+        try { json = File.ReadAllText(StorePath); } catch { _cache = null; throw; }
 
         // Try new format first: Dictionary<string, PluginParams>
         try
@@ -139,6 +139,6 @@ public static class PluginParamsStore
             File.WriteAllText(tmp, json);
             File.Move(tmp, StorePath, overwrite: true);
         }
-        catch { /* silently swallow */ }
+        catch { throw; /* let the caller see the failure */ }
     }
 }
