@@ -457,9 +457,11 @@ public partial class DalbedexHomeView : System.Windows.Controls.UserControl
             // updates even if that event doesn't fire.
             CheckConnectionState();
         }
-        catch
+        catch (System.Exception ex)
         {
-            // Ignore errors
+            // Re-read the real state and tell the user the action did not complete
+            CheckConnectionState();
+            System.Windows.MessageBox.Show(ex.Message);
         }
     }
 
