@@ -95,6 +95,7 @@ public partial class DalbedexServersView : UserControl
 
     private string _selectedSubId = string.Empty;
     private List<ServerDisplayItem> _allItems = new();
+    private int _loadVersion;
 
     public void SetWide(bool wide)
     {
@@ -111,6 +112,7 @@ public partial class DalbedexServersView : UserControl
     {
         try
         {
+            var version = ++_loadVersion;
             await LoadChipsAsync();
             // Search text is trimmed, so spaces alone act as no filter.
             var rawModels = await AppManager.Instance.ProfileModels(_selectedSubId, txtSearch.Text.Trim());
@@ -154,6 +156,7 @@ public partial class DalbedexServersView : UserControl
             }
             // Once the user has sorted by ping, every reload keeps that order, so searching or
             // switching chips does not fall back to profile order.
+            if (version != _loadVersion) return;
             _allItems = _sortedByPing ? items.OrderBy(PingKey).ToList() : items;
             listServers.ItemsSource = _allItems;
             var empty = _allItems.Count == 0;
@@ -487,23 +490,22 @@ public partial class DalbedexServersView : UserControl
     private async void BtnTestAll_Click(object sender, RoutedEventArgs e)
     {
         if (_allItems.Count == 0) return;
-        var ids = _allItems.Select(it => it.Model.IndexId).ToList();
-        var profiles = await AppManager.Instance.GetProfileItemsOrderedByIndexIds(ids);
-        if (profiles.Count == 0) return;
-
-        foreach (var it in _allItems)
-        {
-            // Resetting to 0 makes every row show as untested while the run is going, so stale
-            // results are not mistaken for new ones.
-            it.Model.Delay = 0;
-            it.UpdatePing();
-        }
-
         // The button is disabled to block overlapping runs, and finally re-enables it even if the
         // test throws.
         btnTestAll.IsEnabled = false;
         try
         {
+            var ids = _allItems.Select(it => it.Model.IndexId).ToList();
+            var profiles = await AppManager.Instance.GetProfileItemsOrderedByIndexIds(ids);
+            if (profiles.Count == 0) return;
+
+            foreach (var it in _allItems)
+            {
+                // Resetting to 0 makes every row show as untested while the run is going, so stale
+                // results are not mistaken for new ones.
+                it.Model.Delay = 0;
+                it.UpdatePing();
+            }
             // The service is created once and reused. Results can arrive off the UI thread, hence
             // Invoke. Each result is matched by IndexId, and non-numeric delay text is ignored.
             _speedtest ??= new SpeedtestService(_config, result =>
