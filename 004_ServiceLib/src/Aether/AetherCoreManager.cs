@@ -947,7 +947,7 @@ public sealed class AetherCoreManager
         if (process is not null)
         {
             // The process is killed here too, in case the block does not honour the cancellation.
-            await process.KillAsync(_host.ExitWait).ConfigureAwait(false);
+            await EndProcessAsync(process, SourceOf(run.Role)).ConfigureAwait(false);
         }
 
         // Twice the exit wait: one for the kill and one for the run's cleanup, which ends the
