@@ -106,9 +106,13 @@ public sealed partial class AetherSocksAnswers
 
         // A kept connection is tried first; if it is still waiting it stays kept, and nothing new
         // is opened.
-        if (kept is not null && await ReadAsync(kept).ConfigureAwait(false) == Reply.Waiting)
+        if (kept is not null)
         {
-            return Keep(port, kept);
+            switch (await ReadAsync(kept).ConfigureAwait(false))
+            {
+                case Reply.Answered: return true;
+                case Reply.Waiting: return Keep(port, kept);
+            }
         }
 
         var client = await GreetAsync(port).ConfigureAwait(false);
