@@ -257,9 +257,9 @@ public sealed partial class GardarexAppUpdater : ReactiveObject
             }
 
             var (version, file) = pending.Value;
-            // Only a version strictly above the running one is installed, whatever IsWanted
-            // allowed.
-            if (new SemanticVersion(version) <= new SemanticVersion(CurrentVersion))
+            // Only a version strictly above the running one is installed, unless a local build is
+            // returning to the release channel, where IsWanted already allowed a lower release.
+            if (!_returningToRelease && new SemanticVersion(version) <= new SemanticVersion(CurrentVersion))
             {
                 Fail($"Gardarex {version} is not newer than installed Gardarex {CurrentVersion}.");
                 return false;
