@@ -120,7 +120,7 @@ public static class GardarexPresetRules
     public static string? NormalizeDomain(string input)
     {
         var value = (input ?? string.Empty).Trim();
-        if (value.Length == 0 || value.Length > 253)
+        if (value.Length == 0)
         {
             return null;
         }
@@ -146,7 +146,7 @@ public static class GardarexPresetRules
         // Dots at either end are dropped, so "example.com." is kept as "example.com".
         value = value.Trim('.').ToLowerInvariant();
         // Address literals return null here rather than reaching the label checks.
-        if (IPAddress.TryParse(value, out _))
+        if (value.Length > 253 || IPAddress.TryParse(value, out _))
         {
             return null;
         }
