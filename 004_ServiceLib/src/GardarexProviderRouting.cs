@@ -93,6 +93,13 @@ public sealed record GardarexProviderRouting(string? DomainStrategy, List<RulesI
                 continue;
             }
 
+            // A rule left with no condition at all would match every connection, so it goes.
+            if (rule.domain is not { Count: > 0 } && rule.ip is not { Count: > 0 } && rule.protocol is not { Count: > 0 }
+                && rule.port.IsNullOrEmpty() && rule.network.IsNullOrEmpty())
+            {
+                continue;
+            }
+
             picked.Add(rule);
         }
 
