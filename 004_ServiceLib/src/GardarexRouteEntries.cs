@@ -102,8 +102,12 @@ public static class GardarexRouteEntries
             return true;
         }
 
-        // a network wider than /8 takes in the local ranges too
-        return prefix is { } p && p < 8;
+        // a network wider than /8 takes in the local ranges too; an IPv6 one only when it holds
+        // ::1, fc00::/7 or fe80::/10
+        if (prefix is not { } p || p >= 8)
+            return false;
+        var top = ip.GetAddressBytes()[0] >> (8 - p);
+        return ip.AddressFamily is AddressFamily.InterNetwork || top == 0 || top == 0xfc >> (8 - p) || top == 0xfe >> (8 - p);
     }
 
     /// Whether an entry names a DNS resolver or a name with "dns" in it.
