@@ -401,6 +401,11 @@ public static class GardarexRunTrail
     {
         lock (Gate)
         {
+            // Once the run is ending, Running is not written over the final state.
+            if (state == RunState.Running && _ending)
+            {
+                return false;
+            }
             // A run that was taken over by a newer one does not write the record back.
             var previous = Read();
             // A record from another pid that started later than this run means a newer instance
