@@ -74,7 +74,8 @@ public static class GardarexRunningPrograms
         var windows = OperatingSystem.IsWindows() ? Environment.GetFolderPath(Environment.SpecialFolder.Windows) : null;
         // Titled runs after Pick, so version info is read only for programs that survive the
         // filter.
-        return Pick(running, windows, AppContext.BaseDirectory, OperatingSystem.IsMacOS()).Select(Titled).ToList();
+        return Pick(running, windows, AppContext.BaseDirectory, OperatingSystem.IsMacOS()).Select(Titled)
+            .OrderByDescending(p => p.HasWindow).ThenBy(p => p.Title, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
     /// <summary>The core processes. Read rather than hard-coded: a list kept here would go stale the moment a core is
