@@ -446,8 +446,12 @@ public static class GardarexThemePalette {
         // Only a gradient of two or more colours yields several stops. Everything else is a single
         // stop from the first brand colour, which becomes "solid" below.
         List<GardarexColor> stops = theme.Background.Kind == "gradient" && theme.Background.Colors.Count >= 2
-            ? theme.Background.Colors.Select(GardarexColor.Parse).Select(AwayFromState).ToList()
+            ? theme.Background.Colors.Select(GardarexColor.TryParse).OfType<GardarexColor>().Select(AwayFromState).ToList()
             : new List<GardarexColor> { brands[0] };
+        if (stops.Count == 0)
+        {
+            stops.Add(brands[0]);
+        }
         if (dark)
         {
             // In dark mode, any stop above HSL lightness 0.42 is pulled down to 0.42 and then
@@ -553,7 +557,7 @@ public static class GardarexThemePalette {
             var colors = Derive(theme, dark);
             // Mirrors how Derive picks its first brand when no accent is given, which is how
             // Describe calls it.
-            var brand = AwayFromState(GardarexColor.TryParse(theme.Brand.FirstOrDefault()) ?? GardarexColor.Parse(FallbackBrand));
+            var brand = AwayFromState(theme.Brand.Select(GardarexColor.TryParse).FirstOrDefault(c => c is not null) ?? GardarexColor.Parse(FallbackBrand));
             var mode = dark ? "dark" : "light";
             if (colors.Accent != brand.Hex)
             {
