@@ -194,11 +194,19 @@ public static class PanelHandler
                     continue;
                 }
 
-                // Any network or parse failure here leaves the whole loop through the catch below,
-                // so the remaining queued fallbacks are not tried and resolution falls back to the
-                // cache.
-                var json = await _http.GetStringAsync(url);
-                var root = JsonUtils.ParseJson(json);
+                // A network or parse failure here skips only this URL, so the remaining queued
+                // fallbacks are still tried.
+                JsonNode? root;
+                try
+                {
+                    var json = await _http.GetStringAsync(url);
+                    root = JsonUtils.ParseJson(json);
+                }
+                catch (Exception ex)
+                {
+                    Logging.SaveLog(_tag, ex);
+                    continue;
+                }
                 if (root is null)
                 {
                     continue;
