@@ -32,6 +32,7 @@ public sealed class ServerUsageManager
     /// task.
     /// </summary>
     private Task? _load;
+    private bool _loaded;
 
     public static ServerUsageManager Instance => _instance.Value;
 
@@ -65,6 +66,7 @@ public sealed class ServerUsageManager
             lock (_lock)
             {
                 _book.Load(items, days);
+                _loaded = true;
                 // Pruning runs on the filled book under the lock; the row deletes for the returned
                 // keys happen after it is released.
                 stale = _book.PruneDays(DateTime.Now, KeepDays);
@@ -153,8 +155,8 @@ public sealed class ServerUsageManager
         List<ServerUsageItem> items;
         lock (_lock)
         {
-            // Nothing marked dirty means there is nothing to write.
-            if (_book.DirtyItems.Count == 0 && _book.DirtyDays.Count == 0)
+            // Nothing is written before a successful load, or when nothing is marked dirty.
+            if (!_loaded || (_book.DirtyItems.Count == 0 && _book.DirtyDays.Count == 0))
             {
                 return;
             }
@@ -179,6 +181,11 @@ public sealed class ServerUsageManager
         catch (Exception e)
         {
             Logging.SaveLog(_tag, e);
+            lock (_lock)
+            {
+                items.ForEach(t => _book.DirtyItems.Add(t.IndexId));
+                days.ForEach(d => _book.DirtyDays.Add(d.Day));
+            }
         }
     }
 
