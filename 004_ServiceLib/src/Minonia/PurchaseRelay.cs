@@ -76,9 +76,13 @@ public sealed class PurchaseRelay : IDisposable
             }
         };
         // The first msedge.exe that exists wins, searched in this folder order.
-        _edge = new[] { Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.LocalApplicationData }
-                    .Select(folder => Path.Combine(Environment.GetFolderPath(folder), "Microsoft", "Edge", "Application", "msedge.exe"))
-                    .FirstOrDefault(File.Exists) ?? throw new FileNotFoundException("Microsoft Edge");
+        try
+        {
+            _edge = new[] { Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.LocalApplicationData }
+                        .Select(folder => Path.Combine(Environment.GetFolderPath(folder), "Microsoft", "Edge", "Application", "msedge.exe"))
+                        .FirstOrDefault(File.Exists) ?? throw new FileNotFoundException("Microsoft Edge");
+        }
+        catch { handler.Dispose(); _lease.Dispose(); throw; }
         // A new GUID-named profile per relay keeps its cookies apart from other sessions; Dispose
         // deletes it.
         _profile = Path.Combine(Path.GetTempPath(), "MinoNiaCheckout-" + Guid.NewGuid().ToString("N"));
@@ -94,7 +98,7 @@ public sealed class PurchaseRelay : IDisposable
             // A browser that cannot join the job is killed rather than left outside it.
             if (!_job.AddProcess(_browser.Handle)) throw new InvalidOperationException();
         }
-        catch { StopBrowser(); _browser.Dispose(); _panel.Dispose(); _lease.Dispose(); throw; }
+        catch { StopBrowser(); _job?.Dispose(); _browser.Dispose(); _panel.Dispose(); _lease.Dispose(); throw; }
         // This is registered last, so expiry can only fire once every field is set, and it kills
         // the browser when the lease ends.
         _expiry = _lease.Token.Register(StopBrowser);
@@ -191,6 +195,7 @@ public sealed class PurchaseRelay : IDisposable
         try { if (!_browser.HasExited) _browser.Kill(entireProcessTree: true); }
         catch (InvalidOperationException) { }
         catch (System.ComponentModel.Win32Exception) { }
+        catch (AggregateException) { }
     }
     public void Dispose()
     {
