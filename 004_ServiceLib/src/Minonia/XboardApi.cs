@@ -163,9 +163,11 @@ public static class XboardApi
     private static async Task<string> Send(HttpRequestMessage req, string? authData, CancellationToken ct,
         HttpClient? client = null)
     {
-        // Callers own and dispose the request message; Send only adds headers to it.
+        // Callers own and dispose the request message; Send adds headers to it, and an empty body
+        // when it has none so the Content-Language content header can be carried.
         req.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-        req.Headers.TryAddWithoutValidation("Content-Language", Language());
+        req.Content ??= new ByteArrayContent(Array.Empty<byte>());
+        req.Content.Headers.TryAddWithoutValidation("Content-Language", Language());
         req.Headers.UserAgent.TryParseAdd("MinoNiaProxy/" + MinoniaInfo.Version);
         // authData is sent exactly as given, so callers include any "Bearer " prefix themselves.
         if (!string.IsNullOrEmpty(authData)) req.Headers.TryAddWithoutValidation("Authorization", authData);
