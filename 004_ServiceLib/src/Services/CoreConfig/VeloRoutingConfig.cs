@@ -156,6 +156,7 @@ public static class VeloRoutingConfig
         {
             "warning" => "warn",
             "none" => "error",
+            "error" => "error",
             "debug" => "debug",
             _ => "info"
         };
