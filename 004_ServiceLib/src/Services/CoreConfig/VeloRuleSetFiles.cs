@@ -190,7 +190,18 @@ public static class VeloRuleSetFiles
             List<string> failed = [];
             foreach (var url in RemoteUrls(config))
             {
-                var name = FileName(url);
+                string name;
+                try
+                {
+                    name = FileName(url);
+                }
+                catch (FormatException ex)
+                {
+                    failed.Add(url);
+                    Logging.SaveLog("Velo rule set download", ex);
+                    continue;
+                }
+
                 // Without force, a copy younger than MaxAge, one day, is kept and counted as
                 // unchanged.
                 if (!force && UpdatedUtc(url, index) is { } updatedAt && DateTime.UtcNow - updatedAt <= MaxAge)
@@ -338,6 +349,11 @@ public static class VeloRuleSetFiles
             }
 
             var referenced = LoadIndex().Values.Select(entry => entry.Dir).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            if (referenced.Count == 0)
+            {
+                return;
+            }
+
             foreach (var directory in Directory.GetDirectories(Root))
             {
                 var hash = Path.GetFileName(directory);
