@@ -182,7 +182,7 @@ public static class VeloRuleTargets
                         // Only the last occurrence is tested. With map a→b, "TYPE,v,node:a"
                         // becomes "TYPE,v,node:b", while "TYPE,v,node:ab" is kept because the
                         // character after the token is 'b'.
-                        if (index >= 0 && (end == line.Length || line[end] == ','))
+                        if (index >= 0 && (end == line.Length || line[end] == ',' || (line[end] == '\r' && end == line.Length - 1)))
                         {
                             return string.Concat(line.AsSpan(0, index + 1), NodePolicy(id), line.AsSpan(end));
                         }
