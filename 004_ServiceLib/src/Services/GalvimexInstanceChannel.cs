@@ -69,8 +69,17 @@ public static class GalvimexInstanceChannel
         RemoveStaleSocket(name);
 
         _ = Task.Run(() => ListenLoop(name, onShow, cts.Token));
-        // The caller receives the token source whose token the background loop checks.
-        return cts;
+        // The caller receives a handle that cancels the token the background loop checks.
+        return new ListenerHandle(cts);
+    }
+
+    private sealed class ListenerHandle(CancellationTokenSource cts) : IDisposable
+    {
+        public void Dispose()
+        {
+            cts.Cancel();
+            cts.Dispose();
+        }
     }
 
     private static async Task ListenLoop(string name, Action onShow, CancellationToken ct)
