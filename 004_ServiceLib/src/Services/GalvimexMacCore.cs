@@ -631,6 +631,7 @@ public sealed class GalvimexMacProcess : ProcessService
         try
         {
             var carry = string.Empty;
+            var decoder = Encoding.UTF8.GetDecoder();
             while (!ct.IsCancellationRequested)
             {
                 try
@@ -642,6 +643,7 @@ public sealed class GalvimexMacProcess : ProcessService
                     if (fs.Length < offset)
                     {
                         offset = 0; // log truncated: start over
+                        decoder.Reset();
                     }
 
                     if (fs.Length > offset)
@@ -654,7 +656,8 @@ public sealed class GalvimexMacProcess : ProcessService
                         offset += n;
                         // Only complete lines are passed on: a chunk ending "abc\ndef" sends "abc"
                         // and keeps "def" for the next read.
-                        carry += Encoding.UTF8.GetString(buf, 0, n);
+                        var chars = new char[Encoding.UTF8.GetMaxCharCount(n)];
+                        carry += new string(chars, 0, decoder.GetChars(buf, 0, n, chars, 0));
 
                         int nl;
                         while ((nl = carry.IndexOf('\n')) >= 0)
