@@ -165,7 +165,7 @@ public static class GalvimexMacShell
         var deadMatcher = new List<string>();
         // Distinct avoids duplicate tests when the core path equals an orphan path. The installed
         // root path is always included.
-        foreach (var fp in orphanPaths.Append(coreExe).Append(RootCoreExe).Distinct())
+        foreach (var fp in (orphanPaths ?? Enumerable.Empty<string>()).Append(coreExe).Append(RootCoreExe).Distinct())
         {
             var q = ShQuote(fp);
             if (q == null)
