@@ -110,6 +110,11 @@ public sealed class VeloCtlClient : IAsyncDisposable
         // The entry is added before the frame is written, so a reply that arrives quickly still
         // finds its completion.
         _pending[id] = completion;
+        if (_stop.IsCancellationRequested)
+        {
+            _pending.TryRemove(id, out _);
+            throw new IOException("Velo ctl is disconnected.");
+        }
 
         // Cancelling the token cancels the wait for a reply, but a frame that is already written
         // still reaches the server.
