@@ -59,6 +59,7 @@ public sealed class VeloMainBatchSession : IVeloBatchSession, IAsyncDisposable
         // Zero timeout: a second batch returns null right away instead of waiting.
         if (!await Exclusive.WaitAsync(0, token)) return null;
         var installed = false;
+        string? global = null;
         try
         {
             var (candidates, rejected) = await VeloBatchConfig.BuildAsync(config, nodes, MemberPrefix, true, token);
@@ -66,7 +67,7 @@ public sealed class VeloMainBatchSession : IVeloBatchSession, IAsyncDisposable
             // Reads GLOBAL before installing the overlay, so the user's choice is known before the
             // overlay can change it.
             var overlay = await ValidatedOverlay(settings, entries, rejected, token) ?? throw new InvalidOperationException(string.Join("; ", rejected.Values.Distinct()));
-            var global = await GlobalSelection(settings.Control, token);
+            global = await GlobalSelection(settings.Control, token);
             await settings.SetOverlayAsync(overlay, token);
             installed = true;
             using var readyCancel = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -97,6 +98,7 @@ public sealed class VeloMainBatchSession : IVeloBatchSession, IAsyncDisposable
             {
                 try { await settings.SetOverlayAsync(null); }
                 catch (Exception ex) { Logging.SaveLog("Velo main batch rollback", ex); }
+                await new VeloMainBatchSession(settings, new(), new(), global).RestoreGlobalAsync();
             }
             Exclusive.Release();
             throw;
