@@ -54,11 +54,12 @@ public sealed class TeltaRenApiClient
         {
             // A verified address skips the ping. It is still re-added to the direct-connection
             // list in case that list was replaced.
-            if (BaseUrlVerified && Extension.IsNotEmpty(BaseUrl))
+            var verifiedUrl = BaseUrl;
+            if (BaseUrlVerified && Extension.IsNotEmpty(verifiedUrl))
             {
-                await EnsureBaseUrlInDirectDomainsAsync(BaseUrl!);
-                Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerified: {BaseUrl}");
-                return BaseUrl!;
+                await EnsureBaseUrlInDirectDomainsAsync(verifiedUrl!);
+                Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerified: {verifiedUrl}");
+                return verifiedUrl!;
             }
 
             // Prefers the in-memory address and falls back to the persisted one. It must pass a
@@ -93,11 +94,12 @@ public sealed class TeltaRenApiClient
         {
             if (!forceRefresh)
             {
-                if (BaseUrlVerified && Extension.IsNotEmpty(BaseUrl))
+                var verifiedUrl = BaseUrl;
+                if (BaseUrlVerified && Extension.IsNotEmpty(verifiedUrl))
                 {
-                    await EnsureBaseUrlInDirectDomainsAsync(BaseUrl!);
-                    Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerifiedAfterLock: {BaseUrl}");
-                    return BaseUrl!;
+                    await EnsureBaseUrlInDirectDomainsAsync(verifiedUrl!);
+                    Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerifiedAfterLock: {verifiedUrl}");
+                    return verifiedUrl!;
                 }
 
                 var cached = Extension.IsNotEmpty(BaseUrl) ? BaseUrl! : TeltaRenStorage.State.BaseUrl;
