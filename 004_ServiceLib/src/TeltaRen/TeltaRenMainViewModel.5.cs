@@ -33,7 +33,7 @@ public sealed partial class TeltaRenMainViewModel : MyReactiveObject
         _teamHasMore = true;
         _couponPage = 1;
         _couponHasMore = true;
-        _couponSelectPage = 2;
+        _couponSelectPage = 1;
         _couponSelectHasMore = true;
         _homeBannerSources = new List<string>();
         Nodes = new ObservableCollectionExtended<TeltaRenNodeItem>();
