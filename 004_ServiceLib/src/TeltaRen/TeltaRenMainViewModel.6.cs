@@ -424,7 +424,6 @@ public sealed partial class TeltaRenMainViewModel : MyReactiveObject
         SyncConnectionStateFromCore();
         if (IsConnected)
         {
-            await DisconnectAsync();
             return;
         }
 
