@@ -90,7 +90,7 @@ public sealed partial class TeltaRenMainViewModel : MyReactiveObject
         }
         _orderDetailPollingCts = new CancellationTokenSource();
         var token = _orderDetailPollingCts.Token;
-        _ = Task.Run(async () =>
+        var poll = async () =>
         {
             // At most 45 polls at 2-second intervals, which is about 90 seconds, and fewer if the
             // token is cancelled.
@@ -114,7 +114,8 @@ public sealed partial class TeltaRenMainViewModel : MyReactiveObject
                     break;
                 }
             }
-        }, token);
+        };
+        _ = poll().ContinueWith(t => Logging.SaveLog("TeltaRenMainViewModel.OrderDetailPolling", t.Exception!), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>
