@@ -877,6 +877,7 @@ public sealed partial class TeltaRenService
         _config.SystemProxyItem.SysProxyType = ESysProxyType.ForcedChange;
         _config.TunModeItem.EnableTun = false;
         await ApplyRoutingModeAsync(routeMode);
+        var previousProfile = await ConfigHandler.GetDefaultServer(_config);
         await ConfigHandler.SetDefaultServerIndex(_config, profile.IndexId);
 
         try
@@ -896,6 +897,17 @@ public sealed partial class TeltaRenService
             // never left pointing at a closed port. Errors inside the rollback are logged, not
             // thrown, so the original exception is the one rethrown.
             await SafeStopConnectionAsync();
+            try
+            {
+                if (previousProfile != null && previousProfile.IndexId != profile.IndexId)
+                {
+                    await ConfigHandler.SetDefaultServerIndex(_config, previousProfile.IndexId);
+                }
+            }
+            catch (Exception restoreEx)
+            {
+                Logging.SaveLog("TeltaRenService.Connect.RestoreDefaultServer", restoreEx);
+            }
             throw;
         }
 
@@ -906,6 +918,11 @@ public sealed partial class TeltaRenService
         TeltaRenStorage.State.NodeFlagUrl = node.FlagUrl;
         TeltaRenStorage.State.RouteMode = routeMode;
         await TeltaRenStorage.SaveAsync();
+        // Once the connection succeeds, older profiles of the same config type under this
+        // subscription id are deleted, so each type keeps only the profile just written. The new
+        // IndexId is excluded, so the active profile survives. Single quotes in the id are doubled
+        // because the statement is built as a string.
+        await SQLiteHelper.Instance.ExecuteAsync($"delete from ProfileItem where Subid = '{TeltaRenSubId}' and ConfigType = {(int)profile.ConfigType} and IndexId <> '{profile.IndexId?.Replace("'", "''")}'");
         StartSystemProxyGuard();
 
         // Deliberately not awaited. A failed event log must not block or fail a connect that has
@@ -1377,7 +1394,7 @@ public sealed partial class TeltaRenService
         }
 
         // Tagging every profile with the fixed subscription id is what lets the cleanup query
-        // below find and prune earlier profiles from this service.
+        // in ConnectNodeAsync find and prune earlier profiles from this service.
         profile.Subid = TeltaRenSubId;
         profile.IsSub = false;
 
@@ -1398,11 +1415,6 @@ public sealed partial class TeltaRenService
             throw new InvalidOperationException("当前节点配置故障");
         }
 
-        // Once the upsert succeeds, older profiles of the same config type under this subscription
-        // id are deleted, so each type keeps only the profile just written. The new IndexId is
-        // excluded, so the active profile survives. Single quotes in the id are doubled because
-        // the statement is built as a string.
-        await SQLiteHelper.Instance.ExecuteAsync($"delete from ProfileItem where Subid = '{TeltaRenSubId}' and ConfigType = {(int)profile.ConfigType} and IndexId <> '{profile.IndexId?.Replace("'", "''")}'");
         Logging.SaveLog($"TeltaRenService.UpsertProfile.Done: index={profile.IndexId}, type={profile.ConfigType}");
         return profile;
     }
@@ -2188,10 +2200,10 @@ public sealed partial class TeltaRenService
     private static List<TeltaRenCouponItem> ParseCoupons(JsonObject data)
     {
         // Coupons are looked up under list, items, data.list, then data as an array.
-        var arr = data["list"]?.AsArray()
-                  ?? data["items"]?.AsArray()
-                  ?? (data["data"] as JsonObject)?["list"]?.AsArray()
-                  ?? data["data"]?.AsArray();
+        var arr = data["list"] as JsonArray
+                  ?? data["items"] as JsonArray
+                  ?? (data["data"] as JsonObject)?["list"] as JsonArray
+                  ?? data["data"] as JsonArray;
         if (arr == null)
         {
             return new List<TeltaRenCouponItem>();
