@@ -125,7 +125,7 @@ public static class TeltaRenWindowsSystemDiagnostics
             using var proxyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", true);
             checks.Add(new TeltaRenDiagnosticCheck("proxy_permission", proxyKey == null ? "unknown" : "pass", proxyKey == null ? "PROXY_KEY_MISSING" : "PROXY_KEY_WRITABLE", "代理写入权限", proxyKey == null ? "未找到当前用户代理设置" : "可打开代理设置的写入句柄；实际写入后仍须核验", 0));
         }
-        catch (UnauthorizedAccessException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
             checks.Add(new TeltaRenDiagnosticCheck("proxy_permission", "fail", "PROXY_WRITE_DENIED", "代理写入权限", "当前用户无权写入代理设置；需要管理员或设备管理方处理权限", 0));
         }
