@@ -260,7 +260,8 @@ public sealed class TorlaVikApiClient
         {
             Logging.SaveLog($"TorlaVikApiClient.Request.Timeout: url={url}, currentBase={BaseUrl ?? TorlaVikStorage.State.BaseUrl ?? string.Empty}");
             await LogNetworkDiagnosticsAsync("Request.Timeout", finalUrl);
-            if (!isAbsoluteUrl && allowBaseUrlRetry)
+            if (!isAbsoluteUrl && allowBaseUrlRetry
+                && normalizedMethod is "GET" or "HEAD" or "PUT" or "DELETE" or "OPTIONS")
             {
                 return await RetryRequestWithFreshBaseUrlAsync(url, method, data, handleUnauthorized, "timeout");
             }
@@ -337,7 +338,7 @@ public sealed class TorlaVikApiClient
     /// </summary>
     private async Task RecordRequestFailureAsync()
     {
-        if (Interlocked.Increment(ref RequestFailureCount) < 5)
+        if (Interlocked.Increment(ref RequestFailureCount) != 5)
         {
             return;
         }
