@@ -14,7 +14,7 @@ public sealed class TorlaVikDiagnosticOutbox(string directory)
             Directory.CreateDirectory(_directory);
             // An existing file for this id is kept as is, so enqueueing the same id twice stores
             // the batch only once.
-            var p = Path.Combine(_directory, id + ".json"); if (!File.Exists(p)) { await SaveAsync(p, new(owner, id, events.ToArray())); }
+            var p = Path.Combine(_directory, id + ".json"); if (!File.Exists(p) && !_acknowledged.Contains((owner, id))) { await SaveAsync(p, new(owner, id, events.ToArray())); }
         }
         finally { _gate.Release(); }
     }
