@@ -180,8 +180,9 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
         Plans.Clear();
         Plans.AddRange(plans);
 
+        var coupons = await couponsTask;
         Coupons.Clear();
-        Coupons.AddRange(await couponsTask);
+        Coupons.AddRange(coupons);
 
         RenderDisplayPlans();
         BindCachedState();
@@ -257,12 +258,14 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
             var questionsTask = _service.GetQuestionsAsync();
             var signStateTask = _service.GetSignStateAsync();
 
+            var plans = await plansTask;
             Plans.Clear();
-            Plans.AddRange(await plansTask);
+            Plans.AddRange(plans);
             LogStartupStep(timer, "DeferredPlansLoaded");
 
+            var coupons = await couponsTask;
             Coupons.Clear();
-            Coupons.AddRange(await couponsTask);
+            Coupons.AddRange(coupons);
             LogStartupStep(timer, "DeferredCouponsLoaded");
 
             RenderDisplayPlans();
