@@ -25,6 +25,9 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
     /// </summary>
     private enum ReportStage { Editing, Sending, Sent, Offline, Bot }
 
+    /// <summary>Set when a send of a crash report has written its draft.</summary>
+    private bool _reportCrashDraftSaved;
+
     /// <summary>
     /// A chip passed in always wins over the draft's chip.
     /// </summary>
@@ -80,6 +83,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         // A crash always goes under the "other" chip, which also makes ReportCanSend true even if
         // the crash text were blank.
         _reportChip = "other";
+        _reportCrashDraftSaved = false;
         OnUi(() =>
         {
             ReportText = crash;
@@ -109,6 +113,11 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             ReportIsCrash = false;
             if (!ReportSent && !ReportOffline)
             {
+                if (_reportCrashDraftSaved)
+                {
+                    GalvimexReportDraft.Delete();   // the draft written when the send began
+                }
+                _reportCrashDraftSaved = false;
                 ReportText = string.Empty;          // a crash report is not kept as a draft
                 _reportChip = null;
                 ShowReport = false;
@@ -244,6 +253,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             Chip = _reportChip ?? "other", Text = ReportText, Attach = ReportAttach, Pending = true,
             RequestId = requestId, RequestFingerprint = _reportRequestIdentity.Fingerprint,
         }.Save();
+        _reportCrashDraftSaved = ReportIsCrash;
         OnUi(() =>
         {
             SetReportStage(ReportStage.Sending);
