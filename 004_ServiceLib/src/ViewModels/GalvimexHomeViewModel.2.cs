@@ -220,7 +220,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         var r = await GalvimexAccountApi.RenameAsync(node, id.Value, name, index, CancellationToken.None);
         var text = AcctFailText(r);
         if (text != null) { SheetError(text); return; }
-        OnUi(CloseAcctSheet);
+        OnUi(() => { AcctSheetBusy = false; CloseAcctSheet(); });
         await Acct2LoadAsync(true);
     }
 
