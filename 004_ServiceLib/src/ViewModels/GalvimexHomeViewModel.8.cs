@@ -612,7 +612,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             return;
         }
         TimeSpan elapsed = DateTime.Now - _connectedAt;
-        string text = $"{Loc.Protected} · {elapsed:hh\\:mm\\:ss}";
+        string text = $"{Loc.Protected} · {(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
         // Identical text is not reposted, which keeps per-second UI posts to real changes.
         if (text == _lastSessionText)
         {
