@@ -210,13 +210,25 @@ public static class YakPay
         // With no stored token this returns null, not false, so a device that was never signed in
         // is not reported as rejected.
         if (!HasSession) return null;
+        await AuthLock.WaitAsync();
         try
         {
-            await Get("auth/session");
+            // Only the stored tokens are tried here; device auth would mint a new session and hide a rejection.
+            var s = YakSettings.Instance;
+            if (s.AccessToken.IsNotEmpty())
+                try
+                {
+                    await Call("auth/session", null, s.AccessToken);
+                    return true;
+                }
+                catch (HttpError e) when (e.Code == 401 || e.Code == 403) { }
+            if (s.RefreshToken.IsNullOrEmpty()) return false;
+            Save(await Call("auth/refresh", new JsonObject { ["refresh_token"] = s.RefreshToken }));
             return true;
         }
         catch (HttpError e) when (e.Code == 401 || e.Code == 403) { return false; }
         catch (Exception) { return null; }
+        finally { AuthLock.Release(); }
     }
 
     public static async Task SignOutAsync()
