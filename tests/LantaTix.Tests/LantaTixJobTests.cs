@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Text;
 using RenveTraApi;
 using ServiceLib.Common;
@@ -220,5 +221,23 @@ public sealed class LantaTixJobTests : IDisposable
         Assert.Contains(outbounds, o => (string?)o!["detour"] == (string?)shadowTls["tag"]);
         Assert.Contains(outbounds, o => (string?)o!["plugin"] == "v2ray-plugin" && (string?)o["plugin_opts"] == "mode=websocket;tls;host=ws.example.org;path=/ws");
         await ConfigHandler.RemoveServersViaSubid(subId, false);
+    }
+
+    [Fact]
+    public void AParamsFileLockedAtFirstLoadKeepsItsEntriesOnTheNextSave()
+    {
+        var keep = PluginParamsStore.Fingerprint("keep.example.org", 443, "keep");
+        PluginParamsStore.Save(keep, new PluginParams { SsV2ray = new SsV2rayPluginParams { Host = "keep.example.org" } });
+        // Forget the loaded store, as in a new process.
+        var cache = typeof(PluginParamsStore).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static)!;
+        cache.SetValue(null, null);
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), RenveTraConfig.AppDataSubdir, "renvetra_plugin_params.json");
+        using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Null(PluginParamsStore.Get(keep));
+        }
+        PluginParamsStore.Save(PluginParamsStore.Fingerprint("new.example.org", 443, "new"), new PluginParams { ShadowTls = new ShadowTlsParams() });
+        cache.SetValue(null, null);
+        Assert.Equal("keep.example.org", PluginParamsStore.Get(keep)?.SsV2ray?.Host);
     }
 }
