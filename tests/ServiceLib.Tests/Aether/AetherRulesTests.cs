@@ -57,6 +57,22 @@ public class AetherRulesTests : IDisposable
     }
 
     [Fact]
+    public async Task SocksProbeTakesALateAnswerOnTheKeptConnection()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var answers = new AetherSocksAnswers(TimeSpan.FromMilliseconds(300));
+        var accepted = listener.AcceptTcpClientAsync();
+        Assert.False(await answers.AnswersAsync(port));
+        using var slow = await accepted;
+        await slow.GetStream().ReadExactlyAsync(new byte[3]);
+        await slow.GetStream().WriteAsync(new byte[] { 5, 0 });
+        Assert.True(await answers.AnswersAsync(port));
+        listener.Stop();
+    }
+
+    [Fact]
     public async Task StandaloneRunsGiveWayToSessionsAndHolds()
     {
         AetherStandIn.WriteKeys(AetherPaths.WireGuardFile);
