@@ -112,6 +112,10 @@ public sealed class SubsRoutingTests
     }
 
     [Fact]
+    public void APastedLinkWithALongPathGivesItsHost()
+        => Assert.Equal("example.com", GardarexPresetRules.NormalizeDomain("https://Example.com/watch?q=" + new string('a', 300)));
+
+    [Fact]
     public void GeoTagsDelayHistoryPickerAndAdvice()
     {
         static byte[] Entry(string code)
