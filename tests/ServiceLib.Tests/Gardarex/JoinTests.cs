@@ -112,6 +112,13 @@ public sealed class JoinTests
         await GardarexProviderRouting.SetChosenAsync(node.Subid, false);
     }
 
+    [Fact]
+    public void AProviderRuleLeftWithoutAConditionIsDropped()
+    {
+        var provider = GardarexProviderRouting.Parse("""{"rules":[{"inboundTag":["socks"],"outboundTag":"block"},{"domain":["full:provider.test"],"outboundTag":"direct"}]}""", (_, _) => true)!;
+        Assert.Equal("direct", Assert.Single(provider.Rules).outboundTag);
+    }
+
     private static GardarexCoreFragment Fragment(string json)
         => GardarexCoreFragment.Parse(Encoding.UTF8.GetBytes(json), out var problem) ?? throw new Xunit.Sdk.XunitException(problem);
 

@@ -42,6 +42,17 @@ public class PanelHandlerTests
     }
 
     [Fact]
+    public async Task AnUnreachableFallbackConfigIsSkippedForTheNextOne()
+    {
+        using var panel = Start("p3@panel.test");
+        using var chain = new Loopback(r => r.PathAndQuery == "/app-config.json"
+            ? Reply.Json($$"""{"config_urls":["http://127.0.0.1:9/a.json", "{{panel.Url}}/b.json"]}""")
+            : new Reply(404));
+        PanelHandler.RemoteConfigUrl = chain.Url + "/app-config.json";
+        Assert.Equal(panel.Url, await PanelHandler.ResolvePanelUrlAsync());
+    }
+
+    [Fact]
     public async Task SubscriptionSyncImportsThePanelsServersAndLogoutRemovesThem()
     {
         var config = AppManager.Instance.Config;
