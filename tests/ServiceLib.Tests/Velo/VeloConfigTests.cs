@@ -239,5 +239,10 @@ public class VeloConfigTests
         Assert.True(VeloRuleTargets.Remap(config, new Dictionary<string, string> { ["a"] = "b" }));
         Assert.Equal("DOMAIN,a.test,node:b\nDOMAIN,b.test,node:ab", config.CoreBasicItem.VeloRoutingRules);
         Assert.Equal("node:b", config.CoreBasicItem.NativeRuleSets[0].Policy);
+
+        // Rules saved with Windows line endings are remapped too.
+        config.CoreBasicItem.VeloRoutingRules = "DOMAIN,a.test,node:b\r\nFINAL,proxy";
+        VeloRuleTargets.Remap(config, new Dictionary<string, string> { ["b"] = "c" });
+        Assert.Equal("DOMAIN,a.test,node:c\r\nFINAL,proxy", config.CoreBasicItem.VeloRoutingRules);
     }
 }

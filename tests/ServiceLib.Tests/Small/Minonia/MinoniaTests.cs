@@ -40,6 +40,7 @@ public class MinoniaTests
         Assert.Equal("alice", MinoniaSession.Account);
         Assert.True(MinoniaSession.IsAdmin);
         Assert.Contains("password=pw", panel.Last("/api/v1/passport").Body);
+        Assert.Contains(panel.Last("/api/v1/passport").Headers["Content-Language"], new[] { "en-US", "zh-CN" });
 
         var refused = await Assert.ThrowsAsync<XboardException>(() => MinoniaSync.Login("bob", "pw"));
         Assert.Equal("Wrong email or password", refused.Message);
