@@ -223,4 +223,15 @@ public class GalvimexHomeTests
             await shown.Task.WaitAsync(TimeSpan.FromSeconds(5));
         }
     }
+
+    [Fact]
+    public async Task AStoppedListenerNoLongerAnswers()
+    {
+        var name = "gx-test-" + Guid.NewGuid().ToString("N")[..8];
+        var listener = GalvimexInstanceChannel.StartListener(() => { }, name);
+        await Until(() => GalvimexInstanceChannel.TrySignalExisting(name, 500), "the listener");
+        listener.Dispose();
+        await Task.Delay(200);
+        Assert.False(GalvimexInstanceChannel.TrySignalExisting(name, 500));
+    }
 }
