@@ -57,6 +57,23 @@ public class YakTests
     }
 
     [Fact]
+    public async Task RejectedStoredTokensReadAsSignedOutThoughTheDeviceCouldSignInAnew()
+    {
+        using var api = new Loopback(r => (r.PathAndQuery, r.Headers["Authorization"]) switch
+        {
+            ("/api/v1/auth/device", _) => Reply.Json(Tokens("dev")),
+            ("/api/v1/auth/session", "Bearer dev") => Reply.Json("{}"),
+            _ => new Reply(401, "{}"),
+        });
+        YakPay.Base = api.Url + "/api/v1";
+        YakSettings.Instance.AccessToken = "old";
+        YakSettings.Instance.RefreshToken = "r-old";
+        YakSettings.Instance.AccessExp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
+        Assert.False(await YakPay.SessionAliveAsync());
+        YakPay.ForgetSession();
+    }
+
+    [Fact]
     public async Task SubscriptionDeepLinkIsTakenOnceOnTheCurrentDomainAndItsUsageIsKeptByUrl()
     {
         YakLinks.Store("evvono://install-sub?url=" + Uri.EscapeDataString("https://s.vpnservice-old.example/k/abc?x=1"));
