@@ -39,11 +39,12 @@ public sealed class TorlaVikApiClient
         if (!forceRefresh)
         {
             // Fast path without the lock. A verified address is reused without another ping.
-            if (BaseUrlVerified && BaseUrl.IsNotEmpty())
+            var verifiedUrl = BaseUrl;
+            if (BaseUrlVerified && verifiedUrl.IsNotEmpty())
             {
-                await EnsureBaseUrlInDirectDomainsAsync(BaseUrl);
-                Logging.SaveLog($"TorlaVikApiClient.BaseUrl.UsingVerified: {BaseUrl}");
-                return BaseUrl;
+                await EnsureBaseUrlInDirectDomainsAsync(verifiedUrl);
+                Logging.SaveLog($"TorlaVikApiClient.BaseUrl.UsingVerified: {verifiedUrl}");
+                return verifiedUrl;
             }
 
             // Falls back to the address saved in storage when none is held in memory.
@@ -75,11 +76,12 @@ public sealed class TorlaVikApiClient
         {
             if (!forceRefresh)
             {
-                if (BaseUrlVerified && BaseUrl.IsNotEmpty())
+                var verifiedUrl = BaseUrl;
+                if (BaseUrlVerified && verifiedUrl.IsNotEmpty())
                 {
-                    await EnsureBaseUrlInDirectDomainsAsync(BaseUrl);
-                    Logging.SaveLog($"TorlaVikApiClient.BaseUrl.UsingVerifiedAfterLock: {BaseUrl}");
-                    return BaseUrl;
+                    await EnsureBaseUrlInDirectDomainsAsync(verifiedUrl);
+                    Logging.SaveLog($"TorlaVikApiClient.BaseUrl.UsingVerifiedAfterLock: {verifiedUrl}");
+                    return verifiedUrl;
                 }
 
                 var cached = BaseUrl.IsNotEmpty() ? BaseUrl : TorlaVikStorage.State.BaseUrl;
