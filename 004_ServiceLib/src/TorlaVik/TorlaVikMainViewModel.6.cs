@@ -419,11 +419,7 @@ public sealed partial class TorlaVikMainViewModel : MyReactiveObject
     public async Task StartProxyFromTrayAsync()
     {
         SyncConnectionStateFromCore();
-        if (IsConnected)
-        {
-            await DisconnectAsync();
-        }
-        else
+        if (!IsConnected)
         {
             await ConnectAsync();
         }
