@@ -190,8 +190,9 @@ public sealed partial class TeltaRenMainViewModel : MyReactiveObject
         var plans = await plansTask;
         Plans.Clear();
         Plans.AddRange(plans);
+        var coupons = await couponsTask;
         Coupons.Clear();
-        Coupons.AddRange(await couponsTask);
+        Coupons.AddRange(coupons);
         RenderDisplayPlans();
         BindCachedState();
 
@@ -259,11 +260,13 @@ public sealed partial class TeltaRenMainViewModel : MyReactiveObject
             var questionsTask = _service.GetQuestionsAsync();
             var signStateTask = _service.GetSignStateAsync();
 
+            var plans = await plansTask;
             Plans.Clear();
-            Plans.AddRange(await plansTask);
+            Plans.AddRange(plans);
             LogStartupStep(timer, "DeferredPlansLoaded");
+            var coupons = await couponsTask;
             Coupons.Clear();
-            Coupons.AddRange(await couponsTask);
+            Coupons.AddRange(coupons);
             LogStartupStep(timer, "DeferredCouponsLoaded");
             RenderDisplayPlans();
 
