@@ -282,7 +282,8 @@ public sealed class TeltaRenApiClient
             Logging.SaveLog($"TeltaRenApiClient.Request.Timeout: url={url}, currentBase={BaseUrl ?? TeltaRenStorage.State.BaseUrl ?? string.Empty}");
             await LogNetworkDiagnosticsAsync("Request.Timeout", finalUrl);
             // Only relative requests retry, because only they depend on the selected BaseUrl.
-            if (!isAbsoluteUrl && allowBaseUrlRetry)
+            if (!isAbsoluteUrl && allowBaseUrlRetry
+                && normalizedMethod is "GET" or "HEAD" or "PUT" or "DELETE" or "OPTIONS")
             {
                 return await RetryRequestWithFreshBaseUrlAsync(url, method, data, handleUnauthorized, "timeout");
             }
@@ -356,7 +357,7 @@ public sealed class TeltaRenApiClient
     private async Task RecordRequestFailureAsync()
     {
         // Interlocked keeps the count exact when requests fail concurrently.
-        if (Interlocked.Increment(ref RequestFailureCount) < 5)
+        if (Interlocked.Increment(ref RequestFailureCount) != 5)
         {
             return;
         }
