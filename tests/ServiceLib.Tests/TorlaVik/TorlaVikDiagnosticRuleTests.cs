@@ -61,4 +61,20 @@ public sealed class TorlaVikDiagnosticRuleTests
         Assert.True(await outbox.FlushAsync("me", "report-1", Send, CancellationToken.None));
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public async Task OutboxDoesNotResendABatchEnqueuedAgainAfterDelivery()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "tv-outbox-" + Guid.NewGuid().ToString("N"));
+        var outbox = new TorlaVikDiagnosticOutbox(dir);
+        var sent = new List<string>();
+        Task<bool> Send(string evt, CancellationToken _) { sent.Add(evt); return Task.FromResult(true); }
+        await outbox.EnqueueAsync("me", "report-2", ["a"]);
+        Assert.True(await outbox.FlushAsync("me", "report-2", Send, CancellationToken.None));
+
+        await outbox.EnqueueAsync("me", "report-2", ["a"]);
+        Assert.True(await outbox.FlushAsync("me", null, Send, CancellationToken.None));
+        Assert.Equal(["a"], sent);
+        Directory.Delete(dir, true);
+    }
 }
