@@ -54,11 +54,12 @@ public sealed class TeltaRenApiClient
         {
             // A verified address skips the ping. It is still re-added to the direct-connection
             // list in case that list was replaced.
-            if (BaseUrlVerified && Extension.IsNotEmpty(BaseUrl))
+            var verifiedUrl = BaseUrl;
+            if (BaseUrlVerified && Extension.IsNotEmpty(verifiedUrl))
             {
-                await EnsureBaseUrlInDirectDomainsAsync(BaseUrl!);
-                Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerified: {BaseUrl}");
-                return BaseUrl!;
+                await EnsureBaseUrlInDirectDomainsAsync(verifiedUrl!);
+                Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerified: {verifiedUrl}");
+                return verifiedUrl!;
             }
 
             // Prefers the in-memory address and falls back to the persisted one. It must pass a
@@ -93,11 +94,12 @@ public sealed class TeltaRenApiClient
         {
             if (!forceRefresh)
             {
-                if (BaseUrlVerified && Extension.IsNotEmpty(BaseUrl))
+                var verifiedUrl = BaseUrl;
+                if (BaseUrlVerified && Extension.IsNotEmpty(verifiedUrl))
                 {
-                    await EnsureBaseUrlInDirectDomainsAsync(BaseUrl!);
-                    Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerifiedAfterLock: {BaseUrl}");
-                    return BaseUrl!;
+                    await EnsureBaseUrlInDirectDomainsAsync(verifiedUrl!);
+                    Logging.SaveLog($"TeltaRenApiClient.BaseUrl.UsingVerifiedAfterLock: {verifiedUrl}");
+                    return verifiedUrl!;
                 }
 
                 var cached = Extension.IsNotEmpty(BaseUrl) ? BaseUrl! : TeltaRenStorage.State.BaseUrl;
@@ -280,7 +282,8 @@ public sealed class TeltaRenApiClient
             Logging.SaveLog($"TeltaRenApiClient.Request.Timeout: url={url}, currentBase={BaseUrl ?? TeltaRenStorage.State.BaseUrl ?? string.Empty}");
             await LogNetworkDiagnosticsAsync("Request.Timeout", finalUrl);
             // Only relative requests retry, because only they depend on the selected BaseUrl.
-            if (!isAbsoluteUrl && allowBaseUrlRetry)
+            if (!isAbsoluteUrl && allowBaseUrlRetry
+                && normalizedMethod is "GET" or "HEAD" or "PUT" or "DELETE" or "OPTIONS")
             {
                 return await RetryRequestWithFreshBaseUrlAsync(url, method, data, handleUnauthorized, "timeout");
             }
@@ -354,7 +357,7 @@ public sealed class TeltaRenApiClient
     private async Task RecordRequestFailureAsync()
     {
         // Interlocked keeps the count exact when requests fail concurrently.
-        if (Interlocked.Increment(ref RequestFailureCount) < 5)
+        if (Interlocked.Increment(ref RequestFailureCount) != 5)
         {
             return;
         }
