@@ -1,158 +1,249 @@
-using System.Net.Http;
-using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using MaterialDesignThemes.Wpf;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using ServiceLib.Enums;
+using ServiceLib.Events;
 using ServiceLib.Handler;
-using ServiceLib.Models.Dto;
+using ServiceLib.Manager;
+using ServiceLib.Models.Entities;
+using ServiceLib.Resx;
 using ServiceLib.ViewModels;
+using Button = System.Windows.Controls.Button;
 
 namespace ralraRia.Views;
 
-// ─── Helper wrapper so ProfileItemModel works with ReactiveUI bindings ───
-public class ServerDisplayItem : ReactiveObject
+/// <summary>
+/// The Dalbedex shell: hosts Home, Servers, Add and Settings (one at a time when narrow, Home
+/// beside another page when wide), the edit pages, the dialogs and the notices.
+/// </summary>
+public partial class MainWindow : Window
 {
-    /// <summary>
-    /// Display wrapper around one server entry. Plain auto-properties raise no change notice; the
-    /// Update methods raise PropertyChanged by hand after setting values.
-    /// </summary>
-    public ProfileItemModel Model { get; set; } = new();
-    public string CountryCode { get; set; }
-    public bool IsActive { get; set; }
+    private const double WideWidth = 900;
+    private DalbedexPage _page = DalbedexPage.Home;
+    private readonly DispatcherTimer _snackTimer = new() { Interval = TimeSpan.FromSeconds(4) };
 
-    public string AvatarText { get; set; } = "SL";
-    public string CleanRemarks { get; set; } = string.Empty;
-    public string SubtitleLine { get; set; } = string.Empty;
-    public string PingText { get; set; } = "-";
-    public Brush PingBgBrush { get; set; } = Brushes.Transparent;
-    public Brush PingBorderBrush { get; set; } = Brushes.Transparent;
-    public Brush PingFgBrush { get; set; } = new SolidColorBrush(Color.FromRgb(148, 163, 184));
+    public MainWindowViewModel? ViewModel { get; }
 
-    public Brush CardBgBrush { get; set; } = Brushes.Transparent;
-    public Brush CardBorderBrush { get; set; } = Brushes.Transparent;
-    public Thickness CardBorderThickness { get; set; } = new Thickness(1);
-    
-    public Brush TextPrimaryBrush { get; set; } = Brushes.White;
-    public Brush TextSecondaryBrush { get; set; } = new SolidColorBrush(Color.FromRgb(148, 163, 184));
-    public Brush AvatarBgBrush { get; set; } = new SolidColorBrush(Color.FromArgb(37, 255, 255, 255));
-    public Brush AvatarBorderBrush { get; set; } = new SolidColorBrush(Color.FromArgb(53, 255, 255, 255));
-    
-    public System.Windows.Media.ImageSource FlagImage { get; set; }
-    /// <summary>
-    /// These two are computed, so nothing raises PropertyChanged for them. If FlagImage changes
-    /// after binding, both must be raised, or the flag and initials go stale.
-    /// </summary>
-    public Visibility FlagVisibility => FlagImage != null ? Visibility.Visible : Visibility.Collapsed;
-    public Visibility AvatarTextVisibility => FlagImage == null ? Visibility.Visible : Visibility.Collapsed;
+    public bool IsWide { get; private set; }
 
-    /// <summary>
-    /// Rebuilds the ping badge from Model.Delay. Positive means a measured latency, negative means
-    /// the test failed, and zero means not yet tested.
-    /// </summary>
-    public void UpdatePing()
+    public MainWindow()
     {
-        int delay = Model.Delay;
-        if (delay > 0)
+        InitializeComponent();
+        ViewModel = new MainWindowViewModel(UpdateViewHandler);
+        foreach (var btn in new[] { btnNavHome, btnNavServers, btnNavAdd, btnNavSettings })
         {
-            PingText = $"{delay} ms";
-            PingFgBrush = new SolidColorBrush(Color.FromRgb(34, 197, 94));
-            PingBgBrush = new SolidColorBrush(Color.FromArgb(36, 34, 197, 94));
-            PingBorderBrush = new SolidColorBrush(Color.FromArgb(70, 34, 197, 94));
+            btn.Style = (Style)FindResource("MaterialDesignIconButton");
         }
-        else if (delay < 0)
-        {
-            PingText = "✕";
-            PingFgBrush = new SolidColorBrush(Color.FromRgb(239, 68, 68));
-            PingBgBrush = new SolidColorBrush(Color.FromArgb(36, 239, 68, 68));
-            PingBorderBrush = new SolidColorBrush(Color.FromArgb(70, 239, 68, 68));
-        }
-        else
-        {
-            PingText = "-";
-            PingFgBrush = new SolidColorBrush(Color.FromRgb(148, 163, 184));
-            PingBgBrush = Brushes.Transparent;
-            PingBorderBrush = Brushes.Transparent;
-        }
+        _snackTimer.Tick += (_, _) => { _snackTimer.Stop(); snackbar.Visibility = Visibility.Collapsed; };
+        NoticeManager.Instance.Notices.AsObservable().ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Subscribe(msg => AppEvents.SendSnackMsgRequested.Publish(msg));
+        AppEvents.SendSnackMsgRequested.AsObservable().ObserveOn(RxSchedulers.MainThreadScheduler).Subscribe(ShowSnack);
+        SizeChanged += (_, _) => ApplyLayout();
+        Loaded += (_, _) => ApplyThemeStyle();
+    }
 
-        // Brushes are replaced, not mutated, so each replaced property must be raised for bindings
-        // to pick up the new instance.
-        this.RaisePropertyChanged(nameof(PingText));
-        this.RaisePropertyChanged(nameof(PingFgBrush));
-        this.RaisePropertyChanged(nameof(PingBgBrush));
-        this.RaisePropertyChanged(nameof(PingBorderBrush));
+    #region Pages
+
+    public void NavigateTo(DalbedexPage page)
+    {
+        _page = page;
+        ApplyLayout();
+    }
+
+    private void BtnNav_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: string tag } && Enum.TryParse<DalbedexPage>(tag, out var page))
+        {
+            NavigateTo(page);
+        }
     }
 
     /// <summary>
-    /// Any look other than "White", "Glass" or "Black", including null, falls through to the
-    /// default gradient style. The comparison is exact and case-sensitive.
+    /// Narrow: only the current page shows. Wide: Home on the left, the current other page
+    /// (Servers by default) on the right, with its title shown by the shell.
     /// </summary>
-    public void UpdateStyling(string look, Brush accentBrush)
+    private void ApplyLayout()
     {
-        // Refreshes the badge too, so a single call restyles the whole card.
-        UpdatePing();
+        IsWide = ActualWidth >= WideWidth;
+        var right = _page == DalbedexPage.Home ? DalbedexPage.Servers : _page;
+        colRight.Width = IsWide ? new GridLength(1.4, GridUnitType.Star) : new GridLength(0);
+        var pages = new (DalbedexPage page, FrameworkElement view)[]
+        {
+            (DalbedexPage.Home, viewHome), (DalbedexPage.Servers, viewServers), (DalbedexPage.Add, viewAdd), (DalbedexPage.Settings, viewSettings),
+        };
+        foreach (var (page, view) in pages)
+        {
+            var visible = IsWide ? page == DalbedexPage.Home || page == right : page == _page;
+            Grid.SetColumn(view, IsWide && page != DalbedexPage.Home ? 1 : 0);
+            view.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+        }
+        viewServers.SetWide(IsWide);
+        viewAdd.SetWide(IsWide);
+        viewSettings.SetWide(IsWide);
+        (editHost.Content as IDalbedexEditPage)?.SetWide(IsWide);
+        txtPaneTitle.Visibility = IsWide ? Visibility.Visible : Visibility.Collapsed;
+        txtPaneTitle.Text = right.ToString();
+        foreach (var view in new FrameworkElement[] { viewServers, viewAdd, viewSettings })
+        {
+            view.Margin = IsWide ? new Thickness(0, 44, 0, 84) : new Thickness(0);
+        }
+        navBar.Visibility = editHost.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+        var accent = new SolidColorBrush(DalbedexHomeView.ParseColor(AppManager.Instance.Config.UiItem.DalbedexAccent ?? "#7AB0FF"));
+        foreach (var btn in new[] { btnNavHome, btnNavServers, btnNavAdd, btnNavSettings })
+        {
+            var active = (string)btn.Tag == _page.ToString();
+            btn.Foreground = active ? accent : new SolidColorBrush(Color.FromRgb(148, 163, 184));
+        }
+    }
 
-        if (look == "White")
+    public void ApplyThemeStyle()
+    {
+        var ui = AppManager.Instance.Config.UiItem;
+        var look = ui.DalbedexLook ?? "Nexus";
+        backdrop.Look = look;
+        backdrop.AccentColor = DalbedexHomeView.ParseColor(ui.DalbedexAccent ?? "#7AB0FF");
+        backdrop.InvalidateVisual();
+        var white = look == "White";
+        navBar.Background = new SolidColorBrush(white ? Color.FromArgb(0xF0, 255, 255, 255) : Color.FromArgb(0xE0, 0x14, 0x15, 0x19));
+        navBar.BorderBrush = new SolidColorBrush(white ? Color.FromRgb(226, 231, 240) : Color.FromArgb(0x40, 255, 255, 255));
+        txtPaneTitle.Foreground = white ? new SolidColorBrush(Color.FromRgb(15, 23, 42)) : Brushes.White;
+        viewHome.ApplyThemeStyle();
+        viewServers.ApplyThemeStyle();
+        viewAdd.ApplyThemeStyle();
+        viewSettings.ApplyThemeStyle();
+        if (editHost.Content is FrameworkElement page)
         {
-            TextPrimaryBrush = new SolidColorBrush(Color.FromRgb(15, 23, 42));
-            TextSecondaryBrush = new SolidColorBrush(Color.FromRgb(71, 85, 105));
-            AvatarBgBrush = new SolidColorBrush(Color.FromRgb(241, 245, 249));
-            AvatarBorderBrush = new SolidColorBrush(Color.FromRgb(226, 231, 240));
-            CardBgBrush = Brushes.White;
-            // The active card takes the caller's accent brush as is. Other cards get a fresh
-            // neutral border, and the border grows from 1 to 1.5 to mark the active one.
-            CardBorderBrush = IsActive ? accentBrush : new SolidColorBrush(Color.FromRgb(226, 231, 240));
-            CardBorderThickness = new Thickness(IsActive ? 1.5 : 1.0);
+            DalbedexEditTheme.Apply(page);
         }
-        else if (look == "Glass")
+        ApplyLayout();
+    }
+
+    #endregion Pages
+
+    #region Edit pages and dialogs
+
+    /// <summary>
+    /// Shows an edit page over the pages until it saves (true) or cancels (false).
+    /// </summary>
+    private async Task<bool> ShowEditPage(FrameworkElement page, TaskCompletionSource<bool> done)
+    {
+        ((IDalbedexEditPage)page).Cancelled += () => done.TrySetResult(false);
+        DalbedexEditTheme.Apply(page);
+        editHost.Content = page;
+        editHost.Visibility = Visibility.Visible;
+        ApplyLayout();
+        try
         {
-            TextPrimaryBrush = Brushes.White;
-            TextSecondaryBrush = new SolidColorBrush(Color.FromRgb(203, 213, 225));
-            AvatarBgBrush = new SolidColorBrush(Color.FromArgb(37, 255, 255, 255));
-            AvatarBorderBrush = new SolidColorBrush(Color.FromArgb(53, 255, 255, 255));
-            CardBgBrush = new SolidColorBrush(Color.FromArgb(32, 255, 255, 255));
-            CardBorderBrush = IsActive ? accentBrush : new SolidColorBrush(Color.FromArgb(64, 255, 255, 255));
-            CardBorderThickness = new Thickness(IsActive ? 1.5 : 1.0);
+            return await done.Task;
         }
-        else if (look == "Black")
+        finally
         {
-            TextPrimaryBrush = Brushes.White;
-            TextSecondaryBrush = new SolidColorBrush(Color.FromRgb(148, 163, 184));
-            AvatarBgBrush = new SolidColorBrush(Color.FromRgb(31, 34, 42));
-            AvatarBorderBrush = new SolidColorBrush(Color.FromRgb(42, 44, 51));
-            CardBgBrush = new SolidColorBrush(Color.FromRgb(20, 21, 25));
-            CardBorderBrush = IsActive ? accentBrush : new SolidColorBrush(Color.FromRgb(42, 44, 51));
-            CardBorderThickness = new Thickness(IsActive ? 1.5 : 1.0);
+            editHost.Content = null;
+            editHost.Visibility = Visibility.Collapsed;
+            ApplyLayout();
+        }
+    }
+
+    public Task<bool> ShowEditPageAsync(SubEditViewModel vm)
+    {
+        var done = new TaskCompletionSource<bool>();
+        return ShowEditPage(new DalbedexSubEditView(vm, () => done.TrySetResult(true)), done);
+    }
+
+    /// <summary>
+    /// The host side of the base view models' requests.
+    /// </summary>
+    private async Task<bool> UpdateViewHandler(EViewAction action, object? obj)
+    {
+        switch (action)
+        {
+            case EViewAction.AddServer2Window when obj is ProfileItem item:
+                {
+                    var done = new TaskCompletionSource<bool>();
+                    var page = new DalbedexEditCustomView
+                    {
+                        ViewModel = new AddServer2ViewModel(item, (a, _) =>
+                        {
+                            if (a == EViewAction.CloseWindow)
+                            {
+                                done.TrySetResult(true);
+                            }
+                            return Task.FromResult(true);
+                        }),
+                    };
+                    return await ShowEditPage(page, done);
+                }
+            case EViewAction.AddServerWindow when obj is ProfileItem item:
+                {
+                    var done = new TaskCompletionSource<bool>();
+                    return await ShowEditPage(new DalbedexEditServerView(item, () => done.TrySetResult(true)), done);
+                }
+            case EViewAction.ShareServer when obj is string url:
+                await DialogHost.Show(DalbedexShareView.Create(url));
+                return true;
+            case EViewAction.ShowYesNo:
+                return MessageBox.Show(this, obj is ProfileItem p ? $"{p.Remarks}\n\nRemove this server?" : "Are you sure?",
+                    Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+            case EViewAction.ShowMsg:
+                NoticeManager.Instance.Enqueue(obj?.ToString());
+                return true;
+        }
+        return false;
+    }
+
+    public void MenuCheckUpdate_Click(object? sender, RoutedEventArgs? e)
+        => _ = DialogHost.Show(new DalbedexUpdateView(new CheckUpdateViewModel(UpdateViewHandler)));
+
+    public void MenuBackupAndRestore_Click(object? sender, RoutedEventArgs? e)
+        => _ = DialogHost.Show(new DalbedexBackupView(new BackupAndRestoreViewModel(UpdateViewHandler)));
+
+    /// <summary>
+    /// Reads a QR code off the screens and imports what it holds (a subscription URL or share
+    /// links) like the Add page does.
+    /// </summary>
+    public async Task ScanScreenTaskAsync()
+    {
+        WindowState = WindowState.Minimized;
+        await Task.Delay(300);
+        string? text;
+        try
+        {
+            text = await Task.Run(ralraRia.Common.QrScreenScanner.ScanScreens);
+        }
+        finally
+        {
+            WindowState = WindowState.Normal;
+            Activate();
+        }
+        if (text.IsNullOrEmpty())
+        {
+            NoticeManager.Instance.Enqueue(ResUI.dalbedex_add_failed);
+            return;
+        }
+        var config = AppManager.Instance.Config;
+        if (Uri.TryCreate(text, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+        {
+            var sub = new SubItem { Id = Utils.GetGuid(false), Url = text!, Remarks = uri.Host, Enabled = true };
+            await ConfigHandler.AddSubItem(config, sub);
+            await ViewModel!.UpdateSubscriptionProcess(sub.Id, false);
         }
         else
         {
-            // Nexus/Default — translucent gradient card with subtle border
-            TextPrimaryBrush = Brushes.White;
-            TextSecondaryBrush = new SolidColorBrush(Color.FromRgb(148, 163, 184));
-            AvatarBgBrush = new SolidColorBrush(Color.FromArgb(37, 255, 255, 255));
-            AvatarBorderBrush = new SolidColorBrush(Color.FromArgb(53, 255, 255, 255));
-            var cardGrad = new LinearGradientBrush(
-                Color.FromArgb(0xC0, 0x16, 0x20, 0x3E),
-                Color.FromArgb(0xB0, 0x0A, 0x10, 0x22),
-                new Point(0, 0), new Point(0, 1));
-            // The gradient is frozen once it is built, which makes it read-only and lets it be
-            // shared across threads. The other brushes here are left unfrozen.
-            cardGrad.Freeze();
-            CardBgBrush = cardGrad;
-            // 0x35 alpha is 53 out of 255, about 21% opacity, for a faint border on inactive
-            // cards.
-            CardBorderBrush = IsActive ? accentBrush : new SolidColorBrush(Color.FromArgb(0x35, 0x82, 0xA0, 0xFF));
-            CardBorderThickness = new Thickness(IsActive ? 1.5 : 1.0);
+            var count = await ConfigHandler.AddBatchServers(config, text!, viewServers.SelectedSubId, false);
+            NoticeManager.Instance.Enqueue(count > 0 ? $"{ResUI.dalbedex_add_success} ({count})" : ResUI.dalbedex_add_failed);
         }
-
-        // Every property set in the branches above is raised here. A new themed property needs its
-        // own raise, or the view keeps the old value.
-        this.RaisePropertyChanged(nameof(TextPrimaryBrush));
-        this.RaisePropertyChanged(nameof(TextSecondaryBrush));
-        this.RaisePropertyChanged(nameof(AvatarBgBrush));
-        this.RaisePropertyChanged(nameof(AvatarBorderBrush));
-        this.RaisePropertyChanged(nameof(CardBgBrush));
-        this.RaisePropertyChanged(nameof(CardBorderBrush));
-        this.RaisePropertyChanged(nameof(CardBorderThickness));
+        await viewServers.LoadServersAsync();
     }
+
+    private void ShowSnack(string msg)
+    {
+        txtSnack.Text = msg;
+        snackbar.Visibility = Visibility.Visible;
+        _snackTimer.Stop();
+        _snackTimer.Start();
+    }
+
+    #endregion Edit pages and dialogs
 }

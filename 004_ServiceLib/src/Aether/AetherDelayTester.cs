@@ -1,170 +1,103 @@
-using ServiceLib.Common;
-using ServiceLib.Handler.Builder;
-using ServiceLib.Manager;
-using ServiceLib.Models.CoreConfigs;
-using ServiceLib.Models.Dto;
-using ServiceLib.Models.Entities;
-using ServiceLib.Services;
-using ServiceLib.Services.CoreConfig;
+using System.Threading.Channels;
 
 namespace ServiceLib.Aether;
 
 /// <summary>
-/// The result of testing one profile: its delay, and why it was not tested if it wasn't.
+/// Tests the delay of an Aether profile: a test Xray with the profile as a SOCKS hop to the core's
+/// port, the core itself — the session's when it already runs this profile, else a test run of its
+/// own — and one request through the Xray, timed.
 /// </summary>
-public sealed record AetherTestResult(int Delay, string Reason = null)
+public sealed class AetherDelayTester(AetherTestHost host)
 {
-    /// <summary>
-    /// The profile could not be run at all.
-    /// </summary>
-    public static readonly AetherTestResult Failed = new(-1);
+    /// <summary>How often the core's port is probed while it comes up.</summary>
+    public static TimeSpan PollInterval { get; } = TimeSpan.FromMilliseconds(250);
 
-    /// <summary>
-    /// The profile was never run, for the given reason.
-    /// </summary>
-    public static AetherTestResult Untested(string reason) => new(0, reason);
+    public static AetherDelayTester Default() => new(AetherTestHost.Default());
 
-    /// <summary>
-    /// Failed uses -1, so a delay of zero is reserved for a profile that never ran, and IsUntested
-    /// tells the two apart.
-    /// </summary>
-    public bool IsUntested => Delay == 0;
-}
-
-/// <summary>
-/// The things that touch the machine or the network, as one value.
-///
-/// Every step that reaches a core or a port goes through one of these, so each can be
-/// replaced.
-/// </summary>
-public sealed class AetherTestHost
-{
-    public required AetherCoreManager       Cores   { get; init; }
-    public required Func<ProfileItem, Task<CoreConfigContextBuilderResult>>         Build   { get; init; }
-    public required Func<CoreConfigContext, int, RetResult>      Generate            { get; init; }
-    public required Func<string, Task<IAsyncDisposable>>         StartXray           { get; init; }
-    public AetherUplinkBinding   Uplink            { get; init; }
-
-    /// <summary>
-    /// Unset steps fall back to the application's own port, wait and probe methods, so a
-    /// replacement host only needs to give the required members.
-    /// </summary>
-    public Func<int>                                                              PickPort    { get; init; } = AetherPorts.PickLoopbackPort;
-    public Func<int, TimeSpan, CancellationToken, Task<bool>>                     WaitForPort { get; init; } = AetherCoreLoad.WaitForPortAsync;
-    public Func<int, CancellationToken, Task<bool>>                               AnswersSocks
-        { get; init; } = AetherCoreManager.AnswersSocksAsync;
-    /// <summary>
-    /// By default no core is reported missing.
-    /// </summary>
-    public Func<string>                                                           MissingCore { get; init; } = () => null;
-    public TimeSpan                                                               Budget      { get; init; } = AetherCoreManager.TestBudget;
-    public TimeSpan                                                               Poll        { get; init; } = AetherDelayTester.PollInterval;
-
-    /// <summary>
-    /// The same steps the application runs on, each one a small method on its owner.
-    /// </summary>
-    public static AetherTestHost Default() => new()
+    public async Task<AetherTestResult> TestAsync(ProfileItem profile, string url, CancellationToken ct = default)
     {
-        Cores   = AetherCoreManager.Instance,
-        Build   = AetherTestHost.BuildContext,
-        Generate = AetherTestHost.GenerateConfig,
-        StartXray = AetherTestHost.StartTestXrayAsync,
-        Uplink  = AetherUplinkBinding.Default,
-        MissingCore = AetherCoreLoad.MissingCoreMessage
-    };
+        if (host.MissingCore() is { } missing)
+        {
+            return AetherTestResult.Untested(missing);
+        }
+        var cores = host.Cores;
+        var (context, check) = await host.Build(profile).ConfigureAwait(false);
+        // A group is tested through its Aether member's core.
+        var aether = AetherHop.AetherProfileOf(context);
+        var core = AetherCore.Of(aether ?? profile, cores.ListenPort);
+        var port = host.PickPort();
+        var config = context is not null && check.Success && aether is not null ? host.Generate(AetherHop.Of(context, core.Port), port) : null;
+        if (config is not { Success: true })
+        {
+            Logging.SaveLog($"AetherTest: no test configuration for {profile.Remarks}: {config?.Msg ?? string.Join("; ", check.Errors)}");
+            return AetherTestResult.Failed;
+        }
+        var content = config.Data?.ToString() ?? string.Empty;
 
-    private static Task<CoreConfigContextBuilderResult> BuildContext(ProfileItem profile)
-    {
-        return CoreConfigContextBuilder.Build(AppManager.Instance.Config, profile, false, false);
+        // A session that already runs this profile is tested as it runs.
+        if (cores.Session is { } session && core.RunsAs(session.Arguments) && session.ExitKey == core.Exit.Key)
+        {
+            return await cores.AwaitTestableAsync(ct).ConfigureAwait(false) is { } why
+                ? AetherTestResult.Untested(why)
+                : await MeasureAsync(content, port, url, ct).ConfigureAwait(false);
+        }
+
+        var run = new AetherStandaloneRun(core.Arguments, AetherRole.Test) { Exit = core.Exit == AetherExit.Plain ? null! : core.Exit };
+        var result = await cores.RunStandaloneAsync(run, (lines, token) => ReadyThenMeasureAsync(lines, core.Port, content, port, url, token), ct)
+            .ConfigureAwait(false);
+        return result.Outcome switch
+        {
+            AetherRunOutcome.Done => result.Value ?? AetherTestResult.Failed,
+            AetherRunOutcome.Busy => AetherTestResult.Untested(ResUI.MsgAetherTestBusy),
+            AetherRunOutcome.Stopped => AetherTestResult.Untested(ResUI.MsgAetherCoreStopped),
+            AetherRunOutcome.CannotStart => AetherTestResult.Untested(ResUI.MsgAetherCoreCannotStart),
+            _ => AetherTestResult.Failed,
+        };
     }
 
-    /// <summary>
-    /// The port is the one the generated test configuration is built for, so it should come from
-    /// PickPort.
-    /// </summary>
-    private static RetResult GenerateConfig(CoreConfigContext context, int port)
+    /// <summary>Waits for the core to answer on its port within the budget, then measures; null
+    /// when it did not come up.</summary>
+    private async Task<AetherTestResult?> ReadyThenMeasureAsync(ChannelReader<string> lines, int corePort, string content, int port, string url, CancellationToken ct)
     {
-        return new CoreConfigV2rayService(context).GenerateClientSpeedtestConfig(port);
-    }
-
-    /// <summary>
-    /// Writes a test configuration and runs a core on it.
-    /// </summary>
-    private static async Task<IAsyncDisposable> StartTestXrayAsync(string content)
-    {
-        // A fresh GUID per test keeps concurrent tests from writing to, or deleting, each other's
-        // configuration file.
-        var fileName = string.Format("configTest{0}.json", Utils.GetGuid(false));
-        var file = Utils.GetBinConfigPath(fileName);
-        try
+        var exited = false;
+        _ = Task.Run(async () =>
         {
-            // A write failure is logged and reported as null, the same as a core that did not
-            // start, so callers see one failure shape; the partly written file is still removed.
-            await File.WriteAllTextAsync(file, content).ConfigureAwait(false);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Logging.SaveLog("AetherTest: the test configuration could not be written", ex);
-            TestXray.DeleteFile(file);
-            return null;
-        }
-
-        // The core is given the bare file name, while the path is kept only for writing and
-        // removing the file.
-        var process = await CoreManager.Instance.RunAetherExitXrayAsync(fileName).ConfigureAwait(false);
-        if (process == null)
-        {
-            TestXray.DeleteFile(file);
-            return null;
-        }
-
-        return new TestXray(process, file);
-    }
-
-    private sealed class TestXray : IAsyncDisposable
-    {
-        private ProcessService _process;
-        private string _file;
-        private int    _stopped;
-
-        public TestXray(ProcessService process, string file)
-        {
-            _process = process;
-            _file    = file;
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            // Only the first dispose stops the core and removes the file; any later or concurrent
-            // call returns at once.
-            if (Interlocked.Exchange(ref _stopped, 1) != 0)
+            await foreach (var _ in lines.ReadAllAsync(ct).ConfigureAwait(false))
             {
-                return;
             }
+            exited = true;
+        }, ct);
+        var ready = await AetherCoreManager.AwaitReadyAsync(host.Budget, host.Poll, () => !Volatile.Read(ref exited),
+            token => host.AnswersSocks(corePort, token), ct).ConfigureAwait(false);
+        return ready ? await MeasureAsync(content, port, url, ct).ConfigureAwait(false) : null;
+    }
 
+    /// <summary>Starts the test Xray and times one request through it.</summary>
+    private async Task<AetherTestResult> MeasureAsync(string content, int port, string url, CancellationToken ct)
+    {
+        var xray = await host.StartXray(content).ConfigureAwait(false);
+        if (xray is null)
+        {
+            return AetherTestResult.Failed;
+        }
+        await using (xray.ConfigureAwait(false))
+        {
+            if (!await host.WaitForPort(port, host.Budget, ct).ConfigureAwait(false))
+            {
+                return AetherTestResult.Failed;
+            }
             try
             {
-                // The file is removed even when stopping fails, since the catch only logs.
-                await _process.StopAsync().ConfigureAwait(false);
-                _process.Dispose();
+                using var handler = new SocketsHttpHandler { Proxy = new WebProxy($"socks5://{Global.Loopback}:{port}"), UseProxy = true };
+                using var client = new HttpClient(handler) { Timeout = host.Budget };
+                var watch = Stopwatch.StartNew();
+                using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+                return new AetherTestResult(Math.Max(1, (int)watch.ElapsedMilliseconds));
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
             {
-                Logging.SaveLog("AetherTest: the Xray of a test could not be stopped", ex);
-            }
-
-            DeleteFile(_file);
-        }
-
-        public static void DeleteFile(string file)
-        {
-            try
-            {
-                File.Delete(file);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                Logging.SaveLog("AetherTest: a test configuration could not be removed", ex);
+                Logging.SaveLog($"AetherTest: the request through the test Xray failed: {ex.Message}");
+                return AetherTestResult.Failed;
             }
         }
     }
