@@ -236,9 +236,9 @@ public partial class DalbedexHomeView : System.Windows.Controls.UserControl
             btnPillConnect.BorderThickness = new System.Windows.Thickness(1);
             // The label lives inside the control template, so it is found by name; before the
             // template is applied the lookup fails and the text is left as is.
-            if (btnPillConnect.Template?.FindName("txtPillLabel", btnPillConnect) is System.Windows.Controls.TextBlock lblO)
+            if (btnPillConnect.Template?.FindName("txtPillLabel", btnPillConnect) is System.Windows.Controls.TextBlock pillLabel)
             {
-                lblO.Text = ResUI.dalbedex_disconnect;
+                pillLabel.Text = ResUI.dalbedex_disconnect;
             }
         }
         else
@@ -249,9 +249,9 @@ public partial class DalbedexHomeView : System.Windows.Controls.UserControl
             grad.Freeze();
             btnPillConnect.Background = grad;
             btnPillConnect.BorderThickness = new System.Windows.Thickness(0);
-            if (btnPillConnect.Template?.FindName("txtPillLabel", btnPillConnect) is System.Windows.Controls.TextBlock lblO)
+            if (btnPillConnect.Template?.FindName("txtPillLabel", btnPillConnect) is System.Windows.Controls.TextBlock pillLabel)
             {
-                lblO.Text = ResUI.dalbedex_connect;
+                pillLabel.Text = ResUI.dalbedex_connect;
             }
         }
     }

@@ -21,7 +21,7 @@ public sealed partial class GardarexDelayHistory
                 root[id] = new JsonArray(list.Select(d => (JsonNode)d).ToArray());
             }
             var times = new JsonObject();
-            foreach (var (id, at) in _at)
+            foreach (var (id, at) in _measuredAt)
             {
                 times[id] = at;
             }

@@ -33,10 +33,10 @@ public sealed partial class GardarexDelayHistory
     private static readonly Lazy<GardarexDelayHistory> _instance = new(() => new GardarexDelayHistory(() => Utils.GetConfigPath("gardarex-delays.json")));
     private readonly Func<string> _file;
     /// <summary>
-    /// Also serves as the lock object guarding _history, _at, _loaded and _saveQueued.
+    /// Also serves as the lock object guarding _history, _measuredAt, _loaded and _saveQueued.
     /// </summary>
     private readonly Dictionary<string, List<int>> _history = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, long> _at = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, long> _measuredAt = new(StringComparer.Ordinal);
     /// <summary>
     /// Set before reading, so a missing, oversized or unreadable file is never retried and the
     /// instance carries on with what it has.
@@ -68,7 +68,7 @@ public sealed partial class GardarexDelayHistory
             list.Add(delay > 0 ? delay : -1);
             // Stored as whole Unix seconds. DateTimeOffset treats a DateTime of unspecified kind
             // as local time.
-            _at[indexId] = new DateTimeOffset(now ?? DateTime.UtcNow).ToUnixTimeSeconds();
+            _measuredAt[indexId] = new DateTimeOffset(now ?? DateTime.UtcNow).ToUnixTimeSeconds();
             if (list.Count > Keep)
             {
                 // For example, the 11th sample makes Count 11, and RemoveRange(0, 1) drops the
@@ -111,7 +111,7 @@ public sealed partial class GardarexDelayHistory
         lock (_history)
         {
             Load();
-            return indexId != null && _at.TryGetValue(indexId, out var at)
+            return indexId != null && _measuredAt.TryGetValue(indexId, out var at)
                 ? DateTimeOffset.FromUnixTimeSeconds(at).UtcDateTime
                 : null;
         }
@@ -139,9 +139,9 @@ public sealed partial class GardarexDelayHistory
                 _history.Remove(id);
             }
 
-            foreach (var id in _at.Keys.Where(id => !keep.Contains(id)).ToList())
+            foreach (var id in _measuredAt.Keys.Where(id => !keep.Contains(id)).ToList())
             {
-                _at.Remove(id);
+                _measuredAt.Remove(id);
             }
         }
 
@@ -187,7 +187,7 @@ public sealed partial class GardarexDelayHistory
                         // Timestamps that are not integral numbers are skipped.
                         if ((at.Value as JsonValue)?.TryGetValue(out long v) == true)
                         {
-                            _at[at.Key] = v;
+                            _measuredAt[at.Key] = v;
                         }
                     }
                 }

@@ -125,7 +125,7 @@ public static class MinoniaStrings
     /// InventoryChange and TestSummary entries hold composite-format placeholders, which Get
     /// returns unfilled.
     /// </summary>
-    private static readonly Dictionary<string, (string Hans, string Hant, string En)> _t = new()
+    private static readonly Dictionary<string, (string Hans, string Hant, string En)> _texts = new()
     {
         ["Connected"] = ("已连接", "已連線", "Connected"),
         ["Disconnected"] = ("未连接", "未連線", "Disconnected"),
@@ -217,7 +217,7 @@ public static class MinoniaStrings
     public static string Get(string key, string? language = null)
     {
         // An unknown key is returned as is, so a missing entry shows its key instead of throwing.
-        if (!_t.TryGetValue(key, out var v)) return key;
+        if (!_texts.TryGetValue(key, out var v)) return key;
         return Normalize(language ?? Language) switch
         {
             "zh-Hans" => v.Hans,

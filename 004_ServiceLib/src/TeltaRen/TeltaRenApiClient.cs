@@ -249,31 +249,31 @@ public sealed class TeltaRenApiClient
             }
             ResetRequestFailureCount();
 
-            var code200 = ReadInt(node, "code", (int)response.StatusCode);
-            var msg200 = ReadString(node, "msg");
+            var apiCode = ReadInt(node, "code", (int)response.StatusCode);
+            var apiMsg = ReadString(node, "msg");
             // A 401 inside a 200 body is treated like an HTTP 401. Auth is cleared, but the normal
             // response with code 401 is still returned.
-            if (code200 == 401)
+            if (apiCode == 401)
             {
-                Logging.SaveLog($"TeltaRenApiClient.Request.ApiUnauthorized: base={baseUrl}, url={RedactUrl(finalUrl)}, msg={msg200}");
-                if (Extension.IsNullOrEmpty(msg200))
+                Logging.SaveLog($"TeltaRenApiClient.Request.ApiUnauthorized: base={baseUrl}, url={RedactUrl(finalUrl)}, msg={apiMsg}");
+                if (Extension.IsNullOrEmpty(apiMsg))
                 {
-                    msg200 = UnauthorizedMessage;
+                    apiMsg = UnauthorizedMessage;
                 }
                 if (handleUnauthorized)
                 {
-                    await HandleUnauthorizedAsync(msg200);
+                    await HandleUnauthorizedAsync(apiMsg);
                 }
             }
-            if (code200 != 200)
+            if (apiCode != 200)
             {
-                Logging.SaveLog($"TeltaRenApiClient.Request.ApiCode: code={code200}, base={baseUrl}, url={RedactUrl(finalUrl)}, msg={msg200}");
+                Logging.SaveLog($"TeltaRenApiClient.Request.ApiCode: code={apiCode}, base={baseUrl}, url={RedactUrl(finalUrl)}, msg={apiMsg}");
             }
 
             return new TeltaRenApiResponse
             {
-                Code = code200,
-                Msg = msg200,
+                Code = apiCode,
+                Msg = apiMsg,
                 Data = node["data"]?.DeepClone()
             };
         }

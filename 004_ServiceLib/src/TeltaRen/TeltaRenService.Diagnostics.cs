@@ -112,9 +112,9 @@ public sealed partial class TeltaRenService
         {
             var inbound = _config.Inbound.First(x => x.Protocol == nameof(EInboundProtocol.socks));
             var offset = Enum.GetValues<EInboundProtocol>().Max(x => (int)x);
-            var base0 = TorlaVikPortAllocator.FindAvailable(inbound.LocalPort + 1, offset,
+            var basePort = TorlaVikPortAllocator.FindAvailable(inbound.LocalPort + 1, offset,
                 candidate => Enum.GetValues<EInboundProtocol>().All(p => IsPortFree(candidate + (int)p)));
-            inbound.LocalPort = base0;
+            inbound.LocalPort = basePort;
             await ConfigHandler.SaveConfig(_config);
             output.FinalLocalPort = AppManager.Instance.GetLocalPort(EInboundProtocol.socks);
             return ($"本地端口已改为 {output.FinalLocalPort}", (await CheckLocalPortAsync(output.FinalLocalPort, false, token)) with { Check = "local_port_retest" });

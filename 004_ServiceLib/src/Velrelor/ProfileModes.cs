@@ -199,7 +199,7 @@ public static class ProfileModes
             foreach (var inb in Objs(o["inbounds"]))
                 if (inb["sniffing"] is JsonObject s) s["routeOnly"] = true;
             if (o["routing"] is JsonObject rt) rt["domainStrategy"] = "AsIs";
-            if (o["dns"] is JsonObject dgm) { dgm["disableFallback"] = true; dgm["disableCache"] = false; }
+            if (o["dns"] is JsonObject dns) { dns["disableFallback"] = true; dns["disableCache"] = false; }
         }
 
         if (dpi)

@@ -30,24 +30,24 @@ public sealed class GalvimexLocationRow : ReactiveUI.ReactiveObject
     /// Current snapshot that every property reads through, so replacing it in Update is the only
     /// way the row's values change.
     /// </summary>
-    private GalvimexLocationRowData _d;
+    private GalvimexLocationRowData _data;
 
     public GalvimexLocationRow(GalvimexLocationRowData d)
     {
-        _d = d;
+        _data = d;
     }
 
-    public string Key => _d.Key;
-    public string Title => _d.Title;
-    public string Badge => _d.Badge;
-    public string Caption => _d.Caption;
+    public string Key => _data.Key;
+    public string Title => _data.Title;
+    public string Badge => _data.Badge;
+    public string Caption => _data.Caption;
     /// <summary>
     /// Derived from Caption, so Update raises it together with Caption; an empty caption gives
     /// false.
     /// </summary>
-    public bool HasCaption => _d.Caption.Length > 0;
-    public string PingText => _d.PingText;
-    public bool IsSelected => _d.IsSelected;
+    public bool HasCaption => _data.Caption.Length > 0;
+    public string PingText => _data.PingText;
+    public bool IsSelected => _data.IsSelected;
 
     /// <summary>
     /// The grades are exclusive bands of Ms: 120 gives IsGood, 200 IsMid, 301 IsBad and -1 IsDown,
@@ -57,7 +57,7 @@ public sealed class GalvimexLocationRow : ReactiveUI.ReactiveObject
     {
         get
         {
-            var ms = _d.Ms;
+            var ms = _data.Ms;
             return ms > 0 && ms <= 150;
         }
     }
@@ -66,20 +66,20 @@ public sealed class GalvimexLocationRow : ReactiveUI.ReactiveObject
     {
         get
         {
-            var ms = _d.Ms;
+            var ms = _data.Ms;
             return ms > 150 && ms <= 300;
         }
     }
 
-    public bool IsBad => _d.Ms > 300;
-    public bool IsDown => _d.Ms < 0;
+    public bool IsBad => _data.Ms > 300;
+    public bool IsDown => _data.Ms < 0;
 
     /// <summary>Applies a new row of the same location (same Key) and raises only properties that changed.</summary>
     public void Update(GalvimexLocationRowData d)
     {
         // Record equality compares every member, Key and Ms included, so an identical snapshot
         // returns before any notification is raised.
-        var c = _d;
+        var c = _data;
         if (c == d)
         {
             return;
@@ -88,7 +88,7 @@ public sealed class GalvimexLocationRow : ReactiveUI.ReactiveObject
         // The snapshot is swapped before raising, so handlers that read properties see the new
         // values. Key is never compared or raised, so callers must pass data for the same
         // location.
-        _d = d;
+        _data = d;
         if (c.Title != d.Title)
         {
             this.RaisePropertyChanged(nameof(Title));

@@ -237,15 +237,15 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         }
         // Later edits in the window do not change what this send posts.
         string message = ReportPreview;    // exactly what will be sent
-        var sub0 = await CurrentSubAsync();
-        if (sub0 is null)
+        var sub = await CurrentSubAsync();
+        if (sub is null)
         {
             OnUi(() => SetReportStage(ReportStage.Bot));   // account went away: no id bump
             return;
         }
         // The request id is persisted with the draft BEFORE the POST so a later retry
         // carries the same identity.
-        string? requestId = _reportRequestIdentity.For(sub0.Url, message);
+        string? requestId = _reportRequestIdentity.For(sub.Url, message);
         // Pending is stored as true before the send, so the draft is already queued if the send
         // never returns a result.
         new GalvimexReportDraft
@@ -265,7 +265,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         GalvimexSendResult res = new(GalvimexSendKind.Offline, null, null);
         try
         {
-            res = await GalvimexSupport.SendAsync(sub0, message, socks, CancellationToken.None, requestId);
+            res = await GalvimexSupport.SendAsync(sub, message, socks, CancellationToken.None, requestId);
         }
         catch (Exception ex)
         {
@@ -273,7 +273,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         }
         // The subscription is checked again after the await; if it changed or logging out began,
         // the result is discarded and the window closes.
-        if (_loggingOut || !GalvimexSupport.SameSubscription(sub0, await CurrentSubAsync()))
+        if (_loggingOut || !GalvimexSupport.SameSubscription(sub, await CurrentSubAsync()))
         {
             OnUi(() =>
             {

@@ -43,12 +43,12 @@ public static partial class CoreConfigVeloService
         {
             var extra = node.GetProtocolExtra();
             var transport = node.GetTransportExtra();
-            var parts = new List<string> { type, Q(node.Address.Trim('[', ']')), node.Port.ToString() };
+            var parts = new List<string> { type, QuoteValue(node.Address.Trim('[', ']')), node.Port.ToString() };
             void Add(string key, string? value, bool quote = true)
             {
                 if (!value.IsNullOrEmpty())
                 {
-                    parts.Add(key + "=" + (quote ? Q(value!) : value));
+                    parts.Add(key + "=" + (quote ? QuoteValue(value!) : value));
                 }
             }
 
@@ -108,7 +108,7 @@ public static partial class CoreConfigVeloService
                 if (network == "xhttp")
                 {
                     Add("xhttp-mode", transport.XhttpMode, false);
-                    parts.AddRange(VeloXhttpOptions.Options(transport.XhttpExtra).Select(o => o.Quote ? o.Key + "=" + Q(o.Value) : o.Key + "=" + o.Value));
+                    parts.AddRange(VeloXhttpOptions.Options(transport.XhttpExtra).Select(o => o.Quote ? o.Key + "=" + QuoteValue(o.Value) : o.Key + "=" + o.Value));
                 }
             }
 

@@ -13,7 +13,7 @@ public static partial class CoreConfigVeloService
     /// The value is wrapped in quotes without escaping. A quote, CR, LF or NUL would break the
     /// line, so they are rejected with FormatException.
     /// </summary>
-    private static string Q(string value)
+    private static string QuoteValue(string value)
     {
         if (value.IndexOfAny(['"', '\r', '\n', '\0']) >= 0)
         {
