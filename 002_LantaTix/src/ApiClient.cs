@@ -123,8 +123,7 @@ public class ApiClient : IDisposable
             {
                 var resp = await _http.GetAsync($"{baseUrl}/api/captcha");
                 resp.EnsureSuccessStatusCode();
-                var result = await resp.Content.ReadFromJsonAsync<CaptchaResponse>();
-                return result;
+                return await resp.Content.ReadFromJsonAsync<CaptchaResponse>();
             }
             catch (HttpRequestException ex)
             {

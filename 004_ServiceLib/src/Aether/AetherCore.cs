@@ -42,7 +42,7 @@ public sealed record AetherCore
     /// <summary>
     /// A command with no readable listener port falls back to 10819.
     /// </summary>
-    public int Port => AetherArguments.ListenerPortOf(Arguments) ?? 10819;
+    public int Port => AetherArguments.ListenerPortOf(Arguments) ?? AetherPorts.DefaultListenPort;
 
     /// <summary>
     /// Every port the core binds, in listener order.

@@ -47,7 +47,7 @@ public sealed class AetherCoreHost
     /// The local port the instance listens on. Injected rather than read here, so the configured
     /// port can be read at each spawn.
     /// </summary>
-    public Func<int> ListenPort { get; init; } = () => 10819;
+    public Func<int> ListenPort { get; init; } = () => AetherPorts.DefaultListenPort;
 
     /// <summary>
     /// Where the host's files live. Required, because every installed instance reads from it.

@@ -227,7 +227,7 @@ public static class MinoniaSync
         item.Url = string.Empty;
         item.Enabled = false;
         item.UserAgent = "ralraRia/7.25.6";
-        item.AutoUpdateInterval = 360;
+        item.AutoUpdateInterval = MinoniaConfig.SubscriptionUpdateMinutes;
         item.Filter = @"^(?!\s*(剩余流量：|套餐到期：|距离下次重置剩余：|过滤掉\d+条线路)).*$";
         if (await ConfigHandler.AddSubItem(config, item) != 0) throw new IOException("Subscription storage unavailable");
         // The id is recorded only when the item has one after AddSubItem, and the config is saved

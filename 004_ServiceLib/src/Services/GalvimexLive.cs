@@ -62,7 +62,7 @@ public sealed class GalvimexSpeedHistory
 public static class GalvimexLive
 {
     /// <summary>The graph of an idle link (all samples zero).</summary>
-    public static readonly string FlatGraph = GraphPaths(new long[60], new long[60]).DownArea;
+    public static readonly string FlatGraph = GraphPaths(new long[GalvimexSpeedHistory.Capacity], new long[GalvimexSpeedHistory.Capacity]).DownArea;
 
     public const double GraphWidth = 360;
     public const double GraphHeight = 44;

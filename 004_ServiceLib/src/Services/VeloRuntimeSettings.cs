@@ -384,7 +384,7 @@ public sealed class VeloRuntimeSettings
             // A missing "ok" or "rules" field counts as rejection, not success.
             if (validation["ok"]?.GetValue<bool>() != true || validation["rules"]?.GetValue<int>() != expectedRules)
             {
-                throw new IOException((string)("Velo rejected configuration or dropped routing rules: " + validation["errors"]?.ToJsonString()));
+                throw new IOException("Velo rejected configuration or dropped routing rules: " + validation["errors"]?.ToJsonString());
             }
             // keep the snapshot inside the configuration tree and pass only its name
             var name = "reload-" + Guid.NewGuid().ToString("N") + ".conf";

@@ -203,9 +203,9 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
         var text = GalvimexSupport.NormalizeOutgoing(input);
         if (text == null)
         {
-            if (input?.Trim().Length > 4000)
+            if (input?.Trim().Length > GalvimexSupport.MaxLength)
             {
-                ShowSupportError(Loc.ChatTooLong(4000));
+                ShowSupportError(Loc.ChatTooLong(GalvimexSupport.MaxLength));
             }
             return;
         }
@@ -297,7 +297,7 @@ public partial class GalvimexHomeViewModel : MyReactiveObject
             }
             var error = result.Kind switch
             {
-                GalvimexSendKind.Invalid => Loc.ChatTooLong(4000),
+                GalvimexSendKind.Invalid => Loc.ChatTooLong(GalvimexSupport.MaxLength),
                 GalvimexSendKind.RateLimited => Loc.ChatRateLimited(checked((int)Math.Ceiling(result.RetryAfter?.TotalSeconds ?? 30d))),
                 GalvimexSendKind.Guest => Loc.ChatGuest,
                 _ => Loc.ChatSendFailed
