@@ -3,7 +3,7 @@ namespace ServiceLib.TorlaVik;
 public sealed partial class TorlaVikMainViewModel : MyReactiveObject
 {
     /// <summary>
-    /// Ported from the TeltaRen copy: submits the balance recharge or the plan order chosen on the
+    /// Submits the balance recharge or the plan order chosen on the
     /// pay confirmation page, then opens the order detail (which polls while the order is unpaid).
     /// </summary>
     private async Task ConfirmPayAsync()
