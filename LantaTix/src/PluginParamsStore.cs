@@ -130,15 +130,12 @@ public static class PluginParamsStore
 
     private static void PersistLocked()
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
-            var json = JsonSerializer.Serialize(_cache, new JsonSerializerOptions { WriteIndented = true });
-            // Atomic write: temp + move
-            var tmp = StorePath + ".tmp";
-            File.WriteAllText(tmp, json);
-            File.Move(tmp, StorePath, overwrite: true);
-        }
-        catch { throw; /* let the caller see the failure */ }
+        // A failed write reaches the caller.
+        Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
+        var json = JsonSerializer.Serialize(_cache, new JsonSerializerOptions { WriteIndented = true });
+        // Atomic write: temp + move
+        var tmp = StorePath + ".tmp";
+        File.WriteAllText(tmp, json);
+        File.Move(tmp, StorePath, overwrite: true);
     }
 }
