@@ -461,7 +461,7 @@ public partial class DalbedexHomeView : System.Windows.Controls.UserControl
         {
             // Re-read the real state and tell the user the action did not complete
             CheckConnectionState();
-            System.Windows.MessageBox.Show(ex.Message);
+            NoticeManager.Instance.Enqueue(ex.Message);
         }
     }
 
