@@ -51,10 +51,16 @@ public static class GardarexInfo
     /// </summary>
     public static string BugReportUrl(string diagnostics)
     {
-        // Keeps the first 5000 characters and appends a newline and an ellipsis, so a
-        // 12000-character log becomes 5002 characters before escaping; shorter text passes through
-        // unchanged.
-        var text = diagnostics.Length > 5000 ? diagnostics[..5000] + "\n…" : diagnostics;
+        // Keeps the leading characters whose escaped form fits in 5000 characters and appends a
+        // newline and an ellipsis when it cuts; text that fits passes through unchanged.
+        var budget = 5000;
+        var cut = 0;
+        foreach (var rune in diagnostics.EnumerateRunes())
+        {
+            if ((budget -= Uri.EscapeDataString(rune.ToString()).Length) < 0) break;
+            cut += rune.Utf16SequenceLength;
+        }
+        var text = cut < diagnostics.Length ? diagnostics[..cut] + "\n…" : diagnostics;
         var version = $"Gardarex {DisplayVersion}, {RuntimeInformation.OSDescription}";
         // Both values go through Uri.EscapeDataString so spaces, line breaks and ampersands in the
         // logs cannot break the query string apart.

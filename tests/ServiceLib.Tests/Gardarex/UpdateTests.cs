@@ -79,4 +79,15 @@ public sealed class UpdateTests
         Assert.Equal("https://a.test/download/v1.2.0/Gardarex-macos-arm64.zip",
             GardarexInfo.PackageUrl("https://a.test", "1.2.0", GardarexInfo.PackageName(System.Runtime.InteropServices.Architecture.Arm64, System.Runtime.InteropServices.OSPlatform.OSX)!));
     }
+
+    [Fact]
+    public void ABugReportOfALongNonAsciiLogStaysUnderTheUrlLimit()
+    {
+        var log = string.Concat(Enumerable.Repeat("сбой: нет связи с узлом\r\n", 400));
+        var url = GardarexInfo.BugReportUrl(log);
+        Assert.True(url.Length < 8192, $"{url.Length} characters");
+        Assert.StartsWith(Uri.EscapeDataString("сбой: нет"), url.Split("&logs=")[1]);
+        Assert.EndsWith(Uri.EscapeDataString("\n…"), url);
+        Assert.EndsWith(Uri.EscapeDataString("short log"), GardarexInfo.BugReportUrl("short log"));
+    }
 }
