@@ -62,7 +62,7 @@ public sealed class BrametiaDohOverSocksResolver
                 timeoutCts.CancelAfter(_timeout);
                 return await QuerySingleServerAsync(dohServer, dnsMessage, timeoutCts.Token);
             }
-            catch (Exception ex) when (ex is IOException or SocketException or TimeoutException or OperationCanceledException or AuthenticationException)
+            catch (Exception ex) when (ex is IOException or SocketException or TimeoutException or OperationCanceledException or AuthenticationException or NotSupportedException)
             {
                 lastError = ex;
                 if (cancellationToken.IsCancellationRequested)

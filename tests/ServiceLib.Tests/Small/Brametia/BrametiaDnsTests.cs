@@ -126,6 +126,10 @@ public class BrametiaDnsTests : IDisposable
         var resolver = new BrametiaDohOverSocksResolver("127.0.0.1", socks.Port,
             [Doh(IPAddress.Parse("10.9.9.9"), "503 Service Unavailable"), Doh(IPAddress.Parse("10.4.5.6"))], TimeSpan.FromSeconds(3), Plain);
         Assert.Equal(IPAddress.Parse("10.4.5.6"), AnsweredIp(await resolver.QueryAsync(Query("doh.test", 7), default)));
+
+        var afterIpv6 = new BrametiaDohOverSocksResolver("127.0.0.1", socks.Port,
+            [new IPEndPoint(IPAddress.IPv6Loopback, 443), Doh(IPAddress.Parse("10.4.5.7"))], TimeSpan.FromSeconds(3), Plain);
+        Assert.Equal(IPAddress.Parse("10.4.5.7"), AnsweredIp(await afterIpv6.QueryAsync(Query("doh.test", 8), default)));
     }
 
     [Fact]
