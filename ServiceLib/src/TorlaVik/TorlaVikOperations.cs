@@ -71,11 +71,7 @@ public static class TorlaVikConnectionTransition
                     "切换失败且清理未完成（" + TorlaVikDiagnosticProbes.ErrorCode(cleanupFailure) + "），未尝试重启旧模式，以免遗留进程或代理冲突。",
                     new AggregateException(failure, cleanupFailure));
             }
-            if (failure is OperationCanceledException)
-            {
-                throw;
-            }
-            // 清理完成后恢复上一种模式。
+            // 清理完成后恢复上一种模式（取消也一样，恢复后再原样传播取消）。
             try
             {
                 await rollback();
@@ -96,6 +92,10 @@ public static class TorlaVikConnectionTransition
                 throw new InvalidOperationException(
                     "切换失败且旧模式恢复失败（" + TorlaVikDiagnosticProbes.ErrorCode(rollbackFailure) + "）。" + cleanupResult,
                     new AggregateException(failure, rollbackFailure));
+            }
+            if (failure is OperationCanceledException)
+            {
+                throw;
             }
             throw new InvalidOperationException(
                 "切换失败，已恢复旧模式的核心。" + cleanupResult,

@@ -125,6 +125,17 @@ public sealed class TorlaVikClientTests(TorlaVikFixture f) : IDisposable
     }
 
     [Fact]
+    public async Task ACancelledModeSwitchCleansUpAndRestoresTheOldMode()
+    {
+        var steps = new List<string>();
+        await Assert.ThrowsAsync<OperationCanceledException>(() => TorlaVikConnectionTransition.ApplyAsync(
+            () => throw new OperationCanceledException(),
+            () => { steps.Add("cleanup"); return Task.FromResult(""); },
+            () => { steps.Add("rollback"); return Task.CompletedTask; }));
+        Assert.Equal(["cleanup", "rollback"], steps);
+    }
+
+    [Fact]
     public async Task RoutingModeIsPresetWhileDisconnected()
     {
         var config = AppManager.Instance.Config;
