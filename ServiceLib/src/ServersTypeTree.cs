@@ -35,7 +35,7 @@ namespace ServiceLib {
 				}
 				else
 				{
-					root.getChildById(row["ClassID"].ToString()).addChild(child);
+					root.getChildById(child.ParentId).addChild(child);
 				}
 			}
 		}
@@ -59,7 +59,7 @@ namespace ServiceLib {
 				}
 				else
 				{
-					root.getChildById(row["ClassID"].ToString()).addChild(child);
+					root.getChildById(child.ParentId).addChild(child);
 				}
 			}
 		}
